@@ -1,0 +1,10 @@
+namespace MelvaVex.BCommon
+{
+	/// <summary>
+	/// Links an error sender to the object that collects its errors.
+	/// </summary>
+	public interface ICalculationErrorSender
+	{
+		void SetParent(IAcceptsCalculationErrors acceptsCalculationErrors);
+	}
+}
