@@ -86,7 +86,7 @@ namespace MelvaVex.Services
 
                         if (!string.IsNullOrWhiteSpace(command.Pivot.Name) &&
                             command.Pivot.Name.Split('.', 2).Length == 2 &&
-                            !string.Equals(parts[0], command.Pivot.Table, StringComparison.Ordinal))
+                            !string.Equals(command.Pivot.Name.Split('.', 2)[0], command.Pivot.Table, StringComparison.Ordinal))
                         {
                             errors.Add("Pivot table must match the table part of pivot name.");
                         }
