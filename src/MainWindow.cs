@@ -11,7 +11,6 @@ using MelvaVex.Proxy;
 using MelvaVex.Query;
 using MelvaVex.SetBuilder;
 using MelvaVex.Utility;
-using Kant.Wpf.Controls.Chart.SankeyDiagram.ViewModels;
 using MaterialDesignThemes.Wpf;
 using MongoDB.Bson;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using Kant.Wpf.Controls.Chart.SankeyDiagram;
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
-using xFunc.Maths.Expressions;
 using static MelvaVex.BCommon.BConsole;
 using static MelvaVex.BCommon.BHelpers;
 using static MelvaVex.ScriptBotControl;

@@ -12,7 +12,6 @@ using Telerik.Windows.Data;
 using Telerik.Windows.Documents.Spreadsheet.Model.Charts.Enums;
 using Telerik.Windows.DragDrop;
 using Telerik.Windows.DragDrop.Behaviors;
-using xFunc.Maths.Expressions;
 using static DJCore.DJJson;
 using static MelvaVex.Misc.Constructs;
 using static MelvaVex.Misc.Lists;

@@ -1,6 +1,5 @@
 namespace MelvaVex
 {
-    using Kant.Wpf.Controls.Chart.SankeyDiagram;
     using MongoDB.Bson;
     using System.Collections.Generic;
     using System.Windows;

@@ -26,7 +26,6 @@ using System.Net.Http;
 using Parquet.Serialization;
 using Parquet.Schema;
 using DJServer.Data.Tables;
-using Kant.Wpf.Controls.Chart.SankeyDiagram;
 
 namespace MelvaVex.Proxy
 {

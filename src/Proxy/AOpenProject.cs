@@ -15,7 +15,6 @@ using DJServer.Model;
 using static MelvaVex.Proxy.AGenProfile;
 using System.Net.Http;
 using DocumentFormat.OpenXml.Drawing.Charts;
-using xFunc.Maths;
 using Parquet.Serialization;
 using Parquet.Schema;
 using DJServer.Data.Tables;
