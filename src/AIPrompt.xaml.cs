@@ -9,10 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using BCommon;
-using MelvaVex.Commands;
 using MelvaVex.Models;
 using MelvaVex.Services;
-using LBocc;
 using MelvaVex.Proxy;
 
 namespace MelvaVex
@@ -41,6 +39,7 @@ namespace MelvaVex
             _geminiService = new GeminiService(new HttpClient(), apiKey ?? "", "gemini-2.5-flash");
             _definitionRepository = new ApiDefinitionRepository(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ApiDefinitions"));
             _validator = new CommandValidator();
+            Closing += FormClosing;
         }
         #region method overrides
         private void FormClosing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -17,11 +17,8 @@ using System.ComponentModel;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using System.Numerics;
-using Telerik.Windows.Documents.Spreadsheet.Utilities;
 using Newtonsoft.Json.Linq;
-using ZensaNix;
 using System.Windows.Media.Animation;
-using Telerik.Windows.Documents.Spreadsheet.Formatting;
 
 namespace MelvaVex {
     public partial class AutoAttributeSelector : Window {

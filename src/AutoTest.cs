@@ -1,9 +1,6 @@
 using BCommon;
 using MelvaVex;
-using MelvaVex.ControlDesigners;
-using MelvaVex.GROUP;
 using MelvaVex.Proxy;
-using TorlaNix;
 using MongoDB.Bson;
 using Newtonsoft.Json.Linq;
 using System;

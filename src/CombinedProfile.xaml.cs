@@ -7,7 +7,6 @@ using AldeTix.BCommon;
 using MFProfileControl;
 using MongoDB.Bson;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Chart;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Collections.Generic;
 using MongoDB.Bson;
 using BCommon;
-using ScriptRunnerControl;
 using MelvaVex.Proxy;
 using System.Linq;
 using System.ComponentModel;

@@ -1,6 +1,5 @@
 using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
-using MelvaVex.DataBridge;
 using MelvaVex.Proxy;
 using MaterialDesignThemes.Wpf;
 using System;
@@ -83,6 +82,11 @@ namespace MelvaVex
         public string IFCGetDescription()
         {
             return "no description";
+        }
+
+        public string IFCGetDatasetAsText()
+        {
+            return "";
         }
 
         public string IFCGetTitle()

@@ -17,7 +17,6 @@ using System.Text;
 using MelvaVex.BCommon;
 using System.Windows.Media;
 using static BCommon.BMongoTools;
-using static MelvaVex.BCommon.LogDocument;
 
 namespace MelvaVex {
     /// <summary>

@@ -13,7 +13,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using BCommon;
-using DashBoardExControl;
+using static MelvaVex.DashBoardExControl;
 using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
@@ -21,7 +21,6 @@ using DJServer.BCommon;
 using MaterialDesignThemes.Wpf;
 using MongoDB.Bson;
 using Telerik.Windows.Documents.Spreadsheet.Model;
-using Telerik.Windows.Documents.Spreadsheet.Utilities;
 
 namespace MelvaVex
 {

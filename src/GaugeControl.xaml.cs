@@ -21,7 +21,6 @@ using Ookii.Dialogs.Wpf;
 
 using static MelvaVex.GlobalDrag;
 
-using C = MelvaVex.GlobalConstants;
 
 namespace MelvaVex
 {

@@ -1,8 +1,6 @@
 namespace MelvaVex
 {
-    using BDesigner;
     using global::BCommon;
-    using global::BCommon.Data;
     using MelvaVex.Proxy;
     using MaterialDesignThemes.Wpf;
     using Microsoft.Win32;
@@ -20,8 +18,7 @@ namespace MelvaVex
     using System.Windows.Input;
     using System.Windows.Interop;
     using System.Windows.Threading;
-    using static BCommon.BTools;
-    using static Configurations;
+    using static global::BCommon.BTools;
 
     /// <summary>
     /// Interaction logic for GetDetails.xaml

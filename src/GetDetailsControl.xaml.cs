@@ -240,14 +240,14 @@ namespace MelvaVex
 
         private void miExportToExcel_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            string filename = BCommon.BTools.SaveLocatedFile("Export Excel File To", "Excel_Path", "Excel documents (.xlsx)|*.xlsx", ".xlsx");
+            string filename = global::BCommon.BTools.SaveLocatedFile("Export Excel File To", "Excel_Path", "Excel documents (.xlsx)|*.xlsx", ".xlsx");
             // An empty file name means the save dialog was cancelled.
             if (filename == "")
                 return;
 
             // Exports the whole table, ignoring the current selection; dataTable is null until the
             // first successful load.
-            BCommon.BTools.ExcelWrite(dataTable, filename);
+            global::BCommon.BTools.ExcelWrite(dataTable, filename);
         }
 
 

@@ -1,13 +1,10 @@
-using BDesigner;
 using global::BCommon;
-using global::BCommon.Data;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using static BCommon.BTools;
-using static Configurations;
 
 namespace MelvaVex
 {

@@ -1,5 +1,4 @@
 using MongoDB.Bson;
-using Org.BouncyCastle.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
@@ -16,7 +15,6 @@ using System.Windows.Input;
 using System.Windows.Media.Media3D;
 using static MelvaVex.GlobalDrag;
 using static MelvaVex.MainWindow;
-using static MelvaVex.RDT.Buffer;
 
 namespace MelvaVex
 {

@@ -16,7 +16,6 @@ using MelvaVex.Comms;
 using MelvaVex.CustomControls;
 using MelvaVex.Interfaces;
 using MelvaVex.Proxy;
-using DataGrid = Telerik.Windows.Controls.GridView.RadGridView;
 namespace MelvaVex
 {
     /// <summary>
@@ -348,7 +347,7 @@ namespace MelvaVex
 
             // Shared with other code so it can marshal work back to the UI thread of this window.
             ABase.dispatcher = base.Dispatcher;
-            this.globalScriptRunner = new ScriptRunnerControl(null);
+            globalScriptRunner = new ScriptRunnerControl(null);
             // These trees hold a placeholder item from the XAML that must be removed before real
             // sets and collections are added.
             this.trTargetSets.Items.Clear();    // Remove the default added in XAML required for XAML to compile.

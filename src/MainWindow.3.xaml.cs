@@ -869,7 +869,6 @@ namespace MelvaVex
             steadyErrorIcon = !steadyErrorIcon;
         }
 
-        private Brush erOn, erOff;
         private void errorIconTimer_Timer(object sender, EventArgs e)
         {
             if (UISystem.report != null)

@@ -1,7 +1,6 @@
 using BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
-using Mongo;
 using MongoDB.Bson;
 using System;
 using System.Collections.Generic;

@@ -12,10 +12,7 @@ using System.Linq;
 using MelvaVex.CustomControls;
 using static MelvaVex.Proxy.API;
 using MelvaVex.Proxy;
-using MelvaVex.Control;
-using MelvaVex.Dialogs;
 using System.Net.WebSockets;
-using Telerik.Windows.Spreadsheet.History.Commands;
 using BCommon;
 using MelvaVex.BCommon;
 using System.Net.NetworkInformation;
@@ -535,7 +532,7 @@ namespace MelvaVex
         private void btnLast_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (lastProject != null && lastProject != "")
-                Open.OpenProject(lastProject);
+                OpenControl.OpenProject(lastProject);
         }
 
         private void btnNew_Click(object sender, RoutedEventArgs e)

@@ -1,4 +1,4 @@
-using MelvaVex.Proxy.AMultiStats;
+using static MelvaVex.Proxy.AMultiStats;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -18,8 +18,6 @@ using RadioButton = System.Windows.Controls.RadioButton;
 using MelvaVex.Proxy;
 using System.Threading.Tasks;
 using AldeTix.Models;
-using Telerik.Windows.Documents.Fixed.Model;
-using static MFProfileControl.ProcessItem;
 using MFProfileControl;
 using ClosedXML.Excel;
 using System.Net.Http;
@@ -439,7 +437,7 @@ namespace MelvaVex
             {
                 if (Keyboard.IsKeyDown(Key.LeftCtrl))
                 {
-                    GlobalDrag.SetDraggedObject(this);
+                    GlobalDrag.SetDraggedObject(this, null);
                     BTools.DoDragDrop(this, this, DragDropEffects.Copy);
                 }
                 return;

@@ -10,16 +10,12 @@ using AldeTix.Database;
 using MongoDB.Bson;
 using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
-using static MelvaVex.CustomControls.TableSelectorControl;
 using Telerik.Windows.Controls;
-using static MelvaVex.BInput;
-using MelvaVex.ChartControls;
 
 using Telerik.Windows.Documents.Spreadsheet.FormatProviders.OpenXml.Xlsx;
 using ClosedXML.Excel;
 using System.IO;
 using System.Windows.Media.Imaging;
-using Telerik.Windows.Controls.Chart;
 using System.Windows.Input;
 using System.Windows.Documents;
 
@@ -31,8 +27,6 @@ using System.Windows.Media.TextFormatting;
 using System.Windows.Markup;
 
 using MaterialDesignThemes.Wpf;
-using Telerik.Windows.Controls.NavigationView;
-using Telerik.Windows.Documents.Spreadsheet.Formatting;
 using System.Threading.Tasks;
 
 namespace MelvaVex

@@ -1,7 +1,6 @@
 using BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
-using MelvaVex.Visuals;
 using MongoDB.Bson;
 using System;
 using System.Collections.Generic;
@@ -16,7 +15,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
-using Telerik.Windows.SyntaxEditor.Core.Tagging;
 using static MelvaVex.ScriptRunnerControl;
 using Clipboard = System.Windows.Clipboard;
 using ComboBox = System.Windows.Controls.ComboBox;

@@ -6,18 +6,8 @@ using Parquet;
 using Parquet.Data;
 using Parquet.Schema;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.FileDialogs;
 using Telerik.Windows.Controls.GridView;
 using Telerik.Windows.Data;
-using Telerik.Windows.Documents.Spreadsheet.Model.Charts.Enums;
-using Telerik.Windows.DragDrop;
-using Telerik.Windows.DragDrop.Behaviors;
-using static DJCore.DJJson;
-using static MelvaVex.Misc.Constructs;
-using static MelvaVex.Misc.Lists;
-using static DJLib.CSVUtils;
-using static DJLib.Functions;
-using static DJLib.LineDataSet;
 using Binding = System.Windows.Data.Binding;
 using Bson = MongoDB.Bson.BsonArray;
 using Color = System.Windows.Media.Color;
@@ -25,81 +15,10 @@ using Path = System.IO.Path;
 
 namespace MelvaVex {
     public partial class ScriptRunnerControl : System.Windows.Controls.UserControl, IFormControl {
-        internal System.Windows.Controls.Grid gmain;
-        internal System.Windows.Controls.Menu mainMenu;
-        internal System.Windows.Controls.MenuItem miFile;
-        internal System.Windows.Controls.MenuItem mnuNew;
-        internal System.Windows.Controls.MenuItem mnuLoad;
-        internal System.Windows.Controls.MenuItem miOpenRecent;
-        internal System.Windows.Controls.MenuItem mnuSave;
-        internal System.Windows.Controls.MenuItem mnuSaveAs;
-        internal System.Windows.Controls.MenuItem mnuPush;
-        internal System.Windows.Controls.MenuItem mnuPull;
-        internal System.Windows.Controls.MenuItem miPullRecent;
-        internal System.Windows.Controls.MenuItem localPushPullMenu;
-        internal System.Windows.Controls.MenuItem mnuLocalPush;
-        internal System.Windows.Controls.MenuItem mnuLocalPull;
-        internal System.Windows.Controls.MenuItem mnuAppendFromFile;
-        internal System.Windows.Controls.MenuItem mnuRunAsJob;
-        internal System.Windows.Controls.MenuItem mnuExportGrid;
-        internal System.Windows.Controls.MenuItem mnuViewJson;
-        internal System.Windows.Controls.MenuItem mnuExecutionHistory;
-        internal System.Windows.Controls.MenuItem mnuEmptyViewer;
-        internal System.Windows.Controls.TextBlock lblLocalRemote;
-        internal System.Windows.Controls.TextBlock lblFilename;
-        internal System.Windows.Controls.Label lblRunTime;
-        internal Telerik.Windows.Controls.RadGridView dtgScriptRad;
-        internal System.Windows.Controls.Label T0;
-        internal System.Windows.Controls.Label T1;
-        internal System.Windows.Controls.Label T2;
-        internal System.Windows.Controls.Label T3;
-        internal System.Windows.Controls.Label T4;
-        internal System.Windows.Controls.Label T5;
-        internal System.Windows.Controls.Label T6;
-        internal System.Windows.Controls.Label editLabel;
-        internal System.Windows.Controls.Label T7;
-        internal System.Windows.Controls.Label T8;
-        internal System.Windows.Controls.Label T9;
-        internal System.Windows.Controls.Label T10;
-        internal System.Windows.Controls.Label T11;
-        internal System.Windows.Controls.Label T12;
-        internal System.Windows.Controls.Label TMenuDown;
-        internal System.Windows.Controls.Label TMenuUp;
-        internal System.Windows.Controls.Label T13;
-        internal System.Windows.Controls.TabItem errTab;
-        internal System.Windows.Controls.TextBox txtError;
-        internal System.Windows.Controls.TabItem logTab;
-        internal System.Windows.Controls.TextBox txtLog;
-        internal System.Windows.Controls.Button btnRun;
-        internal System.Windows.Controls.Button btnCancel;
-        internal System.Windows.Controls.CheckBox cbJson;
-        internal System.Windows.Controls.CheckBox cbShowDetail;
-        internal System.Windows.Controls.CheckBox cbAutoRefresh;
-        internal System.Windows.Controls.ProgressBar pbProgress;
-        internal System.Windows.Controls.Grid JSONWindow;
-        internal Telerik.Windows.Controls.RadSyntaxEditor txtJson;
-        internal System.Windows.Controls.Grid RemarkWindow;
-        internal System.Windows.Controls.TextBox remarkText;
-        internal System.Windows.Controls.TextBox remarkDescription;
-        internal System.Windows.Controls.Button btnDataSet;
-        internal System.Windows.Controls.Button btnApply;
-        internal System.Windows.Controls.TextBox tbSearch;
-        internal System.Windows.Controls.TextBox tbReplace;
-        internal System.Windows.Controls.CheckBox cbConfirm;
-        internal System.Windows.Controls.Label lblSearchNext;
-        internal System.Windows.Controls.Label lblReplaceNext;
-        internal System.Windows.Controls.TextBox txtProject;
-        internal System.Windows.Controls.Button btnRecord;
-        internal System.Windows.Controls.CheckBox cbConstructsOnly;
-        internal System.Windows.Controls.CheckBox cbAutoSave;
-        internal System.Windows.Controls.CheckBox cbSample;
-        internal System.Windows.Controls.CheckBox cbIgnoreErrors;
-        internal System.Windows.Controls.CheckBox cbIgnoreDSTAMP;
-        internal System.Windows.Controls.Label Help;
-        internal System.Windows.Controls.Label OpenInRunner;
 
         /// <summary>
-        /// Call this once, after every field above has been assigned. Each += adds another
+        /// Call this once, after InitializeComponent has assigned the named elements of
+        /// ScriptRunnerControl.xaml. Each += adds another
         /// subscription, so a second call makes every handler run twice per event. A null field
         /// throws NullReferenceException partway through, leaving only the earlier handlers
         /// attached.

@@ -5,7 +5,7 @@ using BCommon;
 using MelvaVex.Proxy;
 namespace MelvaVex;
 
-public partial class ScriptRunnerControl : UserControl, IFormControl, IComponentConnector, IStyleConnector
+public partial class ScriptRunnerControl : UserControl, IFormControl, IComponentConnector
 {
 	private sealed partial class ol
 	{

@@ -8,11 +8,10 @@ using System.Windows.Threading;
 using BCommon;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
-using AldeTix.BCommon;
+using DJServer.BCommon;
 using MongoDB.Bson.Serialization;
 using ClosedXML.Excel;
 using System.Text.Json;
-using Telerik.Windows.Controls;
 
 namespace MelvaVex;
 

@@ -1,5 +1,5 @@
 using MelvaVex.BCommon;
-using DJSpreadsheet;
+using static MelvaVex.VennSheet;
 using System;
 using System.Collections.Generic;
 using System.Data;

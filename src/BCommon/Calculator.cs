@@ -1,5 +1,3 @@
-using DJServer.Database;
-using DJServer;
 using Microsoft.VisualBasic.Devices;
 using MongoDB.Bson;
 using Parquet;
@@ -8,18 +6,14 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using MelvaVex.BCommon;
-using DJServer.BCommon;
 using MongoDB.Driver;
 using Parquet.Schema;
 using MelvaVex.Proxy;
 using System.Windows.Threading;
-using static MelvaVex.BCommon.BasicScriptEditor.CastedScriptEditor;
-using static DJServer.BCommon.ComplexQueryRepresentation;
 using MelvaVex.StyleableWindow;
 using JWT;
 using MelvaVex.CustomControls;
 using ClosedXML.Excel;
-using jnsoft.Helpers;
 using System.Windows.Controls.Primitives;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 

@@ -1,5 +1,3 @@
-using MelvaVex.BCommon.BasicScriptEditor;
-using DJServer.BCommon;
 using MongoDB.Bson;
 namespace MelvaVex.BCommon
 {

@@ -1,4 +1,3 @@
-using MelvaVex.BCommon.BasicScriptEditor;
 using MongoDB.Bson;
 namespace MelvaVex.BCommon
 {

@@ -1,4 +1,3 @@
-using Telerik.Windows.Shapes;
 
 namespace MelvaVex.BCommon
 {

@@ -3,7 +3,6 @@ using DJServer.BCommon;
 using MongoDB.Bson;
 using System.Windows;
 using System.Windows.Controls;
-using static MelvaVex.BCommon.BasicScriptEditor.ChartBuilder;
 
 namespace MelvaVex.BCommon
 {

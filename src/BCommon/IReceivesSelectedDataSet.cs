@@ -1,7 +1,5 @@
-using MelvaVex.BCommon.BasicScriptEditor;
 using MongoDB.Bson;
 using System.Windows.Controls;
-using Telerik.Windows.Controls.ChartView;
 
 namespace MelvaVex.BCommon
 {

@@ -44,7 +44,7 @@ namespace MelvaVex.CustomControls
         {
             this.gridDataSets.ShowSearchPanel = true;
 
-            BCommon.BTools.SetupSearchPanel(gridDataSets, 1000);
+            global::BCommon.BTools.SetupSearchPanel(gridDataSets, 1000);
         }
 
         double listbox_click_x = 0;
@@ -74,7 +74,7 @@ namespace MelvaVex.CustomControls
 
                 // Drag starts only once the pointer has moved the threshold distance from the
                 // start point. For example, moving from (10,10) to (13,14) covers a distance of 5.
-                if (distance_squared < BCommon.BTools.MOUSEMOVEDRAGDISTANCE)
+                if (distance_squared < global::BCommon.BTools.MOUSEMOVEDRAGDISTANCE)
                 {
                     return;
                 }
@@ -334,7 +334,7 @@ namespace MelvaVex.CustomControls
                 var distance_squared =
                     Math.Sqrt((Math.Pow(x - tree_click_x, 2) + (Math.Pow(y - tree_click_y, 2))));
 
-                if (distance_squared < BCommon.BTools.MOUSEMOVEDRAGDISTANCE)
+                if (distance_squared < global::BCommon.BTools.MOUSEMOVEDRAGDISTANCE)
                 {
                     return;
                 }
@@ -389,7 +389,7 @@ namespace MelvaVex.CustomControls
 
                         // The dragged object is registered with GlobalDrag before the drag starts
                         // so that drop targets can read it.
-                        BCommon.BTools.DoDragDrop(trDBContent, this.trDBContent.SelectedValue, DragDropEffects.Copy);
+                        global::BCommon.BTools.DoDragDrop(trDBContent, this.trDBContent.SelectedValue, DragDropEffects.Copy);
                     }
                 }
             }
@@ -474,13 +474,13 @@ namespace MelvaVex.CustomControls
             {
                 foreach (RTable t in this.current.tables)
                 {
-                    TreeViewItem tti1 = BCommon.BTools.DJTreeviewItem();
+                    TreeViewItem tti1 = global::BCommon.BTools.DJTreeviewItem();
                     tti1.Header = CustomizeTreeViewItem(t, t.name, "table");
                     tti1.Tag = t;
 
                     foreach (RField f in t.datasets)
                     {
-                        TreeViewItem tti2 = BCommon.BTools.DJTreeviewItem();
+                        TreeViewItem tti2 = global::BCommon.BTools.DJTreeviewItem();
                         tti2.Header = CustomizeTreeViewItem(f, f.name, f.iconName);
                         tti2.Tag = f;
 
@@ -495,7 +495,7 @@ namespace MelvaVex.CustomControls
                             {
                                 if (v != "")
                                 {
-                                    TreeViewItem tti3 = BCommon.BTools.DJTreeviewItem();
+                                    TreeViewItem tti3 = global::BCommon.BTools.DJTreeviewItem();
                                     tti3.Header = v;
                                     tti3.Tag = "discrete";
 
@@ -720,7 +720,7 @@ namespace MelvaVex.CustomControls
                     s.AddFieldRow("or", FieldEntry.Create(r.ItemArray[1].ToString() + "." + r.ItemArray[0].ToString()), "=", "1");
                     s.setName = r.ItemArray[0].ToString();
                     GlobalDrag.SetDraggedObject(this, new GlobalDrag.DraggedTargetSet(s));
-                    BCommon.BTools.DoDragDrop(gridDataSets, gridDataSets.SelectedItem, DragDropEffects.Copy);
+                    global::BCommon.BTools.DoDragDrop(gridDataSets, gridDataSets.SelectedItem, DragDropEffects.Copy);
                 }
             }
         }

@@ -1,4 +1,4 @@
-using DashBoardExControl;
+using static MelvaVex.DashBoardExControl;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -25,7 +25,7 @@ namespace MelvaVex.CustomControls
             // visible.
             try
             {
-                if (!BCommon.BTools.IsHelpAdmin())
+                if (!global::BCommon.BTools.IsHelpAdmin())
                 {
                     txtDescription.IsReadOnly = true;
                     btnSend.Visibility = Visibility.Collapsed;
@@ -40,7 +40,7 @@ namespace MelvaVex.CustomControls
         {
             try
             {
-                return BCommon.BTools.HelpHasVideoFile(key);
+                return global::BCommon.BTools.HelpHasVideoFile(key);
             }catch { }
             return false;
         }
@@ -52,7 +52,7 @@ namespace MelvaVex.CustomControls
         {
             try
             {
-                return BCommon.BTools.HelpHasURL(key);
+                return global::BCommon.BTools.HelpHasURL(key);
             }
             catch { }
             return false;
@@ -61,7 +61,7 @@ namespace MelvaVex.CustomControls
         {
             try
             {
-                BCommon.BTools.HelpPlayVideoFile(key);
+                global::BCommon.BTools.HelpPlayVideoFile(key);
             }catch { }
         }
 
@@ -69,7 +69,7 @@ namespace MelvaVex.CustomControls
         {
             try
             {
-                BCommon.BTools.HelpOpenUrl(key);
+                global::BCommon.BTools.HelpOpenUrl(key);
             }
             catch { }
         }
@@ -91,7 +91,7 @@ namespace MelvaVex.CustomControls
             }
             // The help text is loaded before the key is stored. Both button states are then
             // computed from the new key.
-            BCommon.BTools.SetContextHelp(_key, txtDescription);
+            global::BCommon.BTools.SetContextHelp(_key, txtDescription);
             key = _key;
             btnPlayVideo.IsEnabled = HasVideoFile(key);
             btnOpenURL.IsEnabled = HasURL(key);

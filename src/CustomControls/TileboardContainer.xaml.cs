@@ -1,12 +1,11 @@
-using DashBoardExControl;
-using DJDesign;
-using MelvaVex.BAChartEditControl;
+using static MelvaVex.DashBoardExControl;
 using MelvaVex.BCommon;
-using DJQuery;
 using DJServer;
 using DJServer.BCommon;
 using MongoDB.Bson;
 using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

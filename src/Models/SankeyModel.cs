@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DJServer.BCommon;
-using DJServer.Commands.Query;
 
 namespace MelvaVex.Models
 {

@@ -1,6 +1,4 @@
 using BCommon;
-using BCommon.Rules;
-using LorriTorSystem.Rules;
 using MongoDB.Bson;
 using System.Collections.Generic;
 

@@ -1,6 +1,4 @@
 using BCommon;
-using LorriTorSystem.Rules;
-using MelvaVex.Controls;
 using System.Windows;
 using System.Windows.Controls;
 

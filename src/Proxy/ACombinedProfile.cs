@@ -1,7 +1,7 @@
 using BCommon;
 using MongoDB.Bson;
 using MelvaVex.BCommon;
-using AldeTix.BCommon;
+using DJServer.BCommon;
 
 namespace MelvaVex.Proxy
 {

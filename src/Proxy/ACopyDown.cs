@@ -1,6 +1,5 @@
 using BCommon;
 using MongoDB.Bson;
-using AldeTix.BCommon;
 
 namespace MelvaVex.Proxy
 

@@ -4,15 +4,14 @@ using BCommon;
 namespace MelvaVex.Proxy
 {
     using MelvaVex.BCommon;
-    using AldeTix.BCommon;
+    using DJServer.BCommon;
     using System.Collections.Generic;
-    using Tasks;
 
     internal class AMultiGenProfile : ABase, IDataModelProvider, IDataTableModelAPI, ICanSerializeAPI
     {
         public BsonDocument dataSet;
                public string project;
-        public AldeTix.BCommon.DataTableModel model;
+        public DataTableModel model;
         public List<AGenProfile> fieldEntries = new List<AGenProfile> ();
 
         public AMultiGenProfile(string _project, List<AGenProfile> fieldEntries, BsonDocument _dataSet)
@@ -71,7 +70,7 @@ namespace MelvaVex.Proxy
             return dataSet;
         }
 
-        public AldeTix.BCommon.DataTableModel GetModel()
+        public DataTableModel GetModel()
         {
             return model;
         }

@@ -15,17 +15,13 @@ using System.Windows.Media;
 using Telerik.Windows.Controls;
 using System.Windows.Documents;
 using DJServer.BCommon;
-using Telerik.Windows.Controls.Data.PropertyGrid;
 using Telerik.Windows.SyntaxEditor;
 using MelvaVex.CustomControls;
 using System.Runtime.ConstrainedExecution;
 using MaterialDesignThemes.Wpf;
-using DJServer.Model;
-using MelvaVex.Model;
 using System.Net.Http;
 using Parquet.Serialization;
 using Parquet.Schema;
-using DJServer.Data.Tables;
 
 namespace MelvaVex.Proxy
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using BCommon;
 using DJClasses;
 using MongoDB.Bson;
-using OverlapFormControlEx;
 
 namespace MelvaVex.Proxy
 {

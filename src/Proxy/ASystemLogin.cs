@@ -14,7 +14,6 @@ using System.Reflection;
 using System.Windows.Input;
 using MelvaVex.Proxy;
 using System.Threading;
-using AldeTix.BCommon;
 using System.Text;
 
 namespace MelvaVex.Proxy

@@ -1,7 +1,6 @@
 using MongoDB.Bson;
 using BCommon;
 using MelvaVex.Proxy;
-using AldeTix.BCommon;
 
 namespace MelvaVex.Proxy
 {

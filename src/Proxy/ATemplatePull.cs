@@ -2,7 +2,6 @@ using MongoDB.Bson;
 using GallaRio.Comms;
 using BCommon;
 using MelvaVex.Proxy;
-using AldeTix.BCommon;
 
 namespace MelvaVex.Proxy
 {

@@ -4,7 +4,6 @@ using GallaRio.Comms;
 using BCommon;
 using System.Collections.Generic;
 using MelvaVex.Proxy;
-using AldeTix.BCommon;
 using System.Threading;
 
 namespace MelvaVex.Proxy

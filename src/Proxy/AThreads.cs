@@ -1,12 +1,9 @@
 using BCommon;
 using MelvaVex;
 using MelvaVex.BCommon;
-using MelvaVex.Manager;
-using MelvaVex.ManagerAPI;
 using DJServer.BCommon;
 using MongoDB.Bson;
 using MongoDB.Bson.IO;
-using Parquet.Data.Analysis;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;

@@ -1,10 +1,8 @@
 using BCommon;
 using MelvaVex.BCommon;
 using MelvaVex.Proxy;
-using MelvaVex.ServerTransaction;
 using DJServer.BCommon;
 using Ookii.Dialogs.Wpf;
-using Parquet.Data.Analysis;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;

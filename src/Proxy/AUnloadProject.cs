@@ -1,8 +1,6 @@
 using BCommon;
 using MelvaVex;
 using MelvaVex.BCommon;
-using MelvaVex.Manager;
-using MelvaVex.ManagerAPI;
 using DJServer.BCommon;
 using MongoDB.Bson;
 using MongoDB.Bson.IO;

@@ -5,8 +5,6 @@ using System.Windows;
 using Telerik.Windows.Controls;
 using MongoDB.Bson;
 using BCommon;
-using UI.Common;
-using DJCommon;
 using Microsoft.Win32;
 
 namespace MelvaVex.Proxy

@@ -1,4 +1,3 @@
-using MelvaVex.Data;
 
 namespace MelvaVex.Proxy
 {

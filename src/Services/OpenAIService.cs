@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -99,9 +100,10 @@ namespace MelvaVex.Services
                     "OpenAI response was incomplete: " + responseText);
             }
 
-            // Assumes the text is the first content item of the first output item. If the output
-            // starts with a different kind of item, the lookup throws.
-            var firstOutput = document.RootElement.GetProperty("output")[0];
+            // The text is the first content item of the first "message" output item. A reasoning
+            // model puts a "reasoning" item, which has no content, before it.
+            var firstOutput = document.RootElement.GetProperty("output").EnumerateArray()
+                .First(item => item.GetProperty("type").GetString() == "message");
             var firstContent = firstOutput.GetProperty("content")[0];
             var text = firstContent.GetProperty("text").GetString();
 

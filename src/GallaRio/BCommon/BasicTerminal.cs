@@ -1,6 +1,5 @@
 using BCommon;
 using GallaRio.BCommon.Basic;
-using DJCommon;
 using MelvaVex;
 using MelvaVex.BCommon;
 using System;

@@ -1,0 +1,4 @@
+namespace MelvaVex
+{
+    // being written by helper "dialogs"
+}
