@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace MelvaVex.BCommon
+namespace BCommon
 {
     /// <summary>
     /// Puts text on the system clipboard so that it stays there after the program closes.

@@ -3,7 +3,7 @@ using ClosedXML.Excel;
 using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
-using AldeTix.BCommon;
+using DJServer.BCommon;
 using MFProfileControl;
 using MongoDB.Bson;
 using Telerik.Windows.Controls;

@@ -18,7 +18,7 @@ namespace MelvaVex
                 // Windows builds home from HOMEDRIVE and HOMEPATH, Unix and macOS from HOME; the
                 // file is djcred.json there.
                 var content = System.IO.File.ReadAllText($"{home}{System.IO.Path.DirectorySeparatorChar}djcred.json");
-                var jObject = BCommon.BMongoTools.Serialize(content);
+                var jObject = global::BCommon.BMongoTools.Serialize(content);
 
                 // Any missing key or wrong type throws here and the method returns false; fields
                 // assigned before the failure keep their new values.
@@ -26,7 +26,7 @@ namespace MelvaVex
                 username = jObject["username"].AsString;
                 url = jObject["url"].AsString;
                 // Read through the helper rather than AsString, unlike the other keys.
-                project = BCommon.BMongoTools.GetString(jObject, "project");
+                project = global::BCommon.BMongoTools.GetString(jObject, "project");
                 port = jObject["port"].AsInt32;
                 return true;
             }

@@ -3,7 +3,7 @@ using ClosedXML.Excel;
 using MelvaVex;
 using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
-using AldeTix.BCommon;
+using DJServer.BCommon;
 using MaterialDesignThemes.Wpf;
 using MongoDB.Bson;
 using System;

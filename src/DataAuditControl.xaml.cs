@@ -23,7 +23,7 @@ using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using Telerik.Windows.Data;
 using System.Windows.Data;
-using AldeTix.BCommon;
+using DJServer.BCommon;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
@@ -1229,7 +1229,7 @@ namespace MelvaVex
             if (noThread)
             {
                 // The synchronous path shows no dialog on failure and leaves the grid empty.
-                AGetDetailsEx call = new AGetDetailsEx(UISystem.activeproject, filterTable);
+                AGetDetailsEx call = new AGetDetailsEx(UISystem.activeproject, filterTable?.name);
                 call.Execute();
                 if (call.Succeeded())
                     Complete(call);
@@ -1238,7 +1238,7 @@ namespace MelvaVex
 
             global::BCommon.BTools.BusyThenWaitForRendered();
 
-            API.GetDetailsEx(UISystem.activeproject, filterTable, (_call) =>
+            API.GetDetailsEx(UISystem.activeproject, filterTable?.name, (_call) =>
             {
                 AGetDetailsEx call = (AGetDetailsEx)_call;
                 if (call.Succeeded())
@@ -1877,7 +1877,7 @@ namespace MelvaVex
             }
         }
 
-        private void EngineeringMenuClick(object sender, RoutedEventArgs e)
+        internal void EngineeringMenuClick(object sender, RoutedEventArgs e)
         {
             try
             {

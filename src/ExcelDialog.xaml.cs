@@ -5,7 +5,7 @@ namespace MelvaVex
 {
     /// <summary>
     /// Picks the Excel template a dashboard writes into: the file, the sheet and the row offset.
-    /// xlTemplate is "" when no file was chosen; cancelled tells whether the user cancelled.
+    /// xlTemplate is "" when no file was named; cancelled tells whether the user cancelled.
     /// </summary>
     public partial class ExcelDialog : Window
     {
@@ -47,7 +47,7 @@ namespace MelvaVex
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
-            xlTemplate = "";
+            xlTemplate = txtTemplate.Text.Trim();
             cancelled = true;
             Close();
         }

@@ -15,7 +15,7 @@ using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
 
-using AldeTix.BCommon;
+using DJServer.BCommon;
 using MongoDB.Bson;
 using Ookii.Dialogs.Wpf;
 

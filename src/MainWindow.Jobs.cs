@@ -2346,5 +2346,155 @@ namespace MelvaVex
         }
 
         #endregion
+
+        #region calls from the tools
+
+        internal static void RegisterRecorder(ScriptRunnerControl recorder)
+        {
+            if (!scriptRunnerControls.Contains(recorder))
+                scriptRunnerControls.Add(recorder);
+        }
+
+        internal static void DeRegisterRecorder(ScriptRunnerControl recorder)
+        {
+            scriptRunnerControls.Remove(recorder);
+        }
+
+        /// <summary>
+        /// The main window's marker shows red while a script records, green while one runs.
+        /// </summary>
+        internal static void StartedScriptRecording()
+        {
+            if (main != null)
+            {
+                main.lbHilite.Foreground = Brushes.Red;
+                main.lbHilite.Visibility = Visibility.Visible;
+            }
+        }
+
+        internal static void StartedScriptRunning()
+        {
+            if (main != null)
+            {
+                main.lbHilite.Foreground = Brushes.Green;
+                main.lbHilite.Visibility = Visibility.Visible;
+            }
+        }
+
+        internal static void StoppedScriptRecording()
+        {
+            if (main != null)
+                main.lbHilite.Visibility = Visibility.Collapsed;
+        }
+
+        internal static List<AGetCollection.CollectionEntry> GetDynamicReportCollectionEntries()
+        {
+            return dynamicReportCollection != null ? dynamicReportCollection.entries : new List<AGetCollection.CollectionEntry>();
+        }
+
+        internal static void OpenNamedReport(string name)
+        {
+            Report report = FindReport(name);
+            if (report != null)
+                Report.OpenReportInWindowOrTable(report);
+        }
+
+        /// <summary>
+        /// Shows the field ("table.field") or table in the explorer.
+        /// </summary>
+        internal static void NavagetTo(string entity)
+        {
+            if (main != null)
+            {
+                main.DataTab.IsSelected = true;
+                main.fieldSelectorControl.NavigateTo(entity);
+            }
+        }
+
+        internal static void NavagetToDataset(string name)
+        {
+            if (main == null)
+                return;
+            main.tiTargetsets.IsSelected = true;
+            main.tiDataSets.IsSelected = true;
+            foreach (Set s in storedTargesets)
+            {
+                if (s.Name == name)
+                {
+                    if (s.Parent is TreeViewItem)
+                        (s.Parent as TreeViewItem).IsExpanded = true;
+                    s.IsSelected = true;
+                    s.BringIntoView();
+                    return;
+                }
+            }
+        }
+
+        internal static void NavagetToSegment(string segment, string value)
+        {
+            if (main == null)
+                return;
+            main.tiTargetsets.IsSelected = true;
+            main.tiSegmentss.IsSelected = true;
+        }
+
+        /// <summary>
+        /// A help link "location:name" names an element of the main window (lower case): a tab is
+        /// selected, a menu item or button is clicked, anything else takes the focus.
+        /// </summary>
+        internal static void ActivateFromHelpLink(string location)
+        {
+            FrameworkElement fe = FindNamed(main, location);
+            if (fe is TabItem)
+                (fe as TabItem).IsSelected = true;
+            else if (fe is MenuItem)
+                (fe as MenuItem).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            else if (fe is Button)
+                (fe as Button).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            else if (fe != null)
+                fe.Focus();
+        }
+
+        private static Control hilitedControl;
+        private static Brush hilitedBrush;
+
+        internal static void ActivateFromHelpLink_MouseEnter(string location)
+        {
+            ActivateFromHelpLink_MouseLeave(location);
+            Control c = FindNamed(main, location) as Control;
+            if (c != null)
+            {
+                hilitedControl = c;
+                hilitedBrush = c.Background;
+                c.Background = Brushes.Yellow;
+            }
+        }
+
+        internal static void ActivateFromHelpLink_MouseLeave(string location)
+        {
+            if (hilitedControl != null)
+            {
+                hilitedControl.Background = hilitedBrush;
+                hilitedControl = null;
+            }
+        }
+
+        private static FrameworkElement FindNamed(DependencyObject parent, string lowerName)
+        {
+            if (parent == null)
+                return null;
+            FrameworkElement fe = parent as FrameworkElement;
+            if (fe != null && fe.Name.ToLower() == lowerName)
+                return fe;
+            foreach (object child in LogicalTreeHelper.GetChildren(parent))
+            {
+                FrameworkElement found = FindNamed(child as DependencyObject, lowerName);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        #endregion
     }
 }

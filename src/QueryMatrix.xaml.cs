@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 
-using AldeTix.BCommon;
+using DJServer.BCommon;
 using Telerik.Windows.Controls;
 using MongoDB.Bson;
 using MelvaVex.CustomControls;
@@ -17,7 +17,6 @@ using BCommon;
 using RadioButton = System.Windows.Controls.RadioButton;
 using MelvaVex.Proxy;
 using System.Threading.Tasks;
-using AldeTix.Models;
 using MFProfileControl;
 using ClosedXML.Excel;
 using System.Net.Http;

@@ -3,7 +3,7 @@ using ClosedXML.Excel;
 using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
-using AldeTix.BCommon;
+using DJServer.BCommon;
 using MaterialDesignThemes.Wpf;
 using MongoDB.Bson;
 using System;
@@ -1057,7 +1057,7 @@ namespace MelvaVex
                 cbSetupTable.Items.Clear();
                 if (UIStructure.database != null)
                 {
-                    foreach (AldeTix.BCommon.RTable t in UIStructure.database.GetSortedTables())
+                    foreach (RTable t in UIStructure.database.GetSortedTables())
                     {
                         cbSetupTable.Items.Add(t.name.ToString());
                     }

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using GallaRio;
 using System.Threading.Tasks;
 using BCommon;
 using Telerik.Windows.Controls;

@@ -1,7 +1,6 @@
 using BCommon;
 using MelvaVex.BCommon;
 using MelvaVex.Proxy;
-using DJLib.Spartan;
 using DocumentFormat.OpenXml;
 using MongoDB.Bson;
 using Ookii.Dialogs.Wpf;

@@ -22,8 +22,6 @@ using Telerik.Windows.SyntaxEditor.Core.Tokenization;
 using Telerik.Windows.SyntaxEditor.Core.Tokenization.Languages.JSON;
 using Side = Telerik.Windows.Controls.Docking.Side;
 
-using WELSATIX.BCommon;
-using WELSATIX.BCommon.EditorTagging;
 using MelvaVex.BCommon;
 
 namespace MelvaVex

@@ -1,4 +1,3 @@
-using AldeTix.BCommon;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,5 +1,5 @@
 using MelvaVex.BCommon;
-using AldeTix.BCommon;
+using DJServer.BCommon;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Telerik.Documents.Common.Model;

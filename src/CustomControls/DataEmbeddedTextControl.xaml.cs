@@ -1,6 +1,6 @@
 using BCommon;
 using MelvaVex.BCommon;
-using AldeTix.BCommon;
+using DJServer.BCommon;
 using MongoDB.Bson;
 using System;
 using System.IO;

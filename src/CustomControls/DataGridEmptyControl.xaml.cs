@@ -1,5 +1,5 @@
 using MelvaVex.BCommon;
-using AldeTix.BCommon;
+using DJServer.BCommon;
 using MongoDB.Bson;
 using System;
 using System.Data;

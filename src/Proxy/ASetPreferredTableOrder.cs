@@ -2,7 +2,6 @@ using MongoDB.Bson;
 using BCommon;
 using System.Collections.Generic;
 using MelvaVex.Proxy;
-using GallaRio;
 
 namespace MelvaVex.Proxy
 {

@@ -1,0 +1,7 @@
+namespace MelvaVex
+{
+    // being written by helper "dialogs"
+    public partial class AddRank
+    {
+    }
+}
