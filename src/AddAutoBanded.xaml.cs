@@ -1,7 +1,89 @@
+using BCommon;
+using MelvaVex.Proxy;
+using MongoDB.Bson;
+using System.Windows;
+using System.Windows.Controls;
+
 namespace MelvaVex
 {
-    // being written by helper "dialogs"
-    public partial class AddAutoBanded
+    /// <summary>
+    /// Auto banded field: the values of the numeric field split into the given number of bands,
+    /// named by their ranges or, with named bands, by name.
+    /// </summary>
+    public partial class AddAutoBanded : Window
     {
+        private ScriptRunnerControl scriptRunnerControl;
+        private ScriptRunnerControl.ScriptEntry referencedScript;
+
+        public AddAutoBanded(BsonDocument creator)
+        {
+            Setup();
+            Load(creator);
+        }
+
+        public AddAutoBanded(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        {
+            scriptRunnerControl = _scriptRunnerControl;
+            referencedScript = _referencedScript;
+            Setup();
+            btnBuild.Content = "Save";
+            Load(referencedScript.bson);
+        }
+
+        void Setup()
+        {
+            InitializeComponent();
+            UISystem.Style(this);
+            Login.Scale(this, gmain);
+            BTools.TranslateSpaceOn(txtName);
+            FieldEditors.FillTables(cboTable);
+        }
+
+        void Load(BsonDocument doc)
+        {
+            try
+            {
+                cboTable.SelectedItem = doc.GetString("targetTable");
+                cboField.SelectedItem = doc.GetString("p1");
+                txtName.Text = doc.GetString("name") ?? "";
+                if (doc.Contains("bands"))
+                    txtBands.Text = doc.GetIntegerOrDefault("bands", 10).ToString();
+                chkNamed.IsChecked = doc.GetBooleanOrFalse("named");
+                FieldEditors.LoadFilter(filterBox, doc);
+            }
+            catch
+            {
+            }
+        }
+
+        private void btnBuild_Click(object sender, RoutedEventArgs e)
+        {
+            string table = cboTable.Text.Trim();
+            string field = cboField.Text.Trim();
+            string name = txtName.Text.Trim();
+            TargetSet ts = FieldEditors.FilterOrNull(filterBox);
+            if (!int.TryParse(txtBands.Text.Trim(), out int bands) || bands < 1)
+            {
+                MessageDialog.Show("Auto Banded", "The number of bands must be a whole number above 0");
+                return;
+            }
+            bool named = chkNamed.IsChecked == true;
+            if (referencedScript != null)
+            {
+                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, new BsonDocument
+                {
+                    { "targetTable", table }, { "p1", field }, { "name", name }, { "auto", true },
+                    { "bands", bands }, { "named", named }, { "dataSet", FieldEditors.SetValue(ts) }
+                });
+                Close();
+                return;
+            }
+            FieldEditors.Build(this, "Auto Banded", table, name, overwrite => new ABuildBespokeBanding(name, table, field, bands, named, ts, overwrite));
+        }
+
+        private void cboTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            FieldEditors.FillFields(cboField, cboTable.SelectedItem as string);
+        }
     }
 }

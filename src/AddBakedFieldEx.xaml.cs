@@ -1,7 +1,87 @@
+using BCommon;
+using MongoDB.Bson;
+using System.Windows;
+
 namespace MelvaVex
 {
-    // being written by helper "dialogs"
-    public partial class AddBakedFieldEx
+    /// <summary>
+    /// Function field: a field built by one of the server's functions from its parameters p1,
+    /// p2 ... (fields, or constants after #).
+    /// </summary>
+    public partial class AddBakedFieldEx : Window
     {
+        private ScriptRunnerControl scriptRunnerControl;
+        private ScriptRunnerControl.ScriptEntry referencedScript;
+
+        public AddBakedFieldEx()
+        {
+            Setup();
+        }
+
+        public AddBakedFieldEx(BsonDocument creator)
+        {
+            Setup();
+            Load(creator);
+        }
+
+        public AddBakedFieldEx(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        {
+            scriptRunnerControl = _scriptRunnerControl;
+            referencedScript = _referencedScript;
+            Setup();
+            btnBuild.Content = "Save";
+            Load(referencedScript.bson);
+        }
+
+        void Setup()
+        {
+            InitializeComponent();
+            UISystem.Style(this);
+            Login.Scale(this, gmain);
+            BTools.TranslateSpaceOn(txtName);
+            FieldEditors.FillTables(cboTable);
+        }
+
+        /// <summary>
+        /// Starts on the function picked from the function list.
+        /// </summary>
+        public void mnuFunctionSearch(SystemMetadata.FList f)
+        {
+            txtFunction.Text = f.name;
+            txtDescription.Text = f.description;
+            Title = "Function Field: " + f.name;
+        }
+
+        void Load(BsonDocument doc)
+        {
+            try
+            {
+                cboTable.SelectedItem = doc.GetString("targetTable");
+                txtName.Text = doc.GetString("name") ?? "";
+                txtFunction.Text = doc.GetString("function") ?? "";
+                FieldEditors.SetParameters(txtParameters, doc);
+                FieldEditors.LoadFilter(filterBox, doc);
+            }
+            catch
+            {
+            }
+        }
+
+        private void btnBuild_Click(object sender, RoutedEventArgs e)
+        {
+            BsonDocument settings = new BsonDocument
+            {
+                { "function", txtFunction.Text.Trim() }, { "targetTable", cboTable.Text.Trim() }, { "name", txtName.Text.Trim() },
+                { "dataSet", FieldEditors.SetValue(FieldEditors.FilterOrNull(filterBox)) }
+            };
+            FieldEditors.AddParameters(settings, txtParameters, referencedScript?.bson);
+            if (referencedScript != null)
+            {
+                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, settings);
+                Close();
+                return;
+            }
+            FieldEditors.Build(this, "Function Field", cboTable.Text.Trim(), txtName.Text.Trim(), overwrite => FieldEditors.RawBuild("BuildBakedField", settings, overwrite));
+        }
     }
 }

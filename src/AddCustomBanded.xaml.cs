@@ -1,7 +1,102 @@
+using BCommon;
+using MelvaVex.Proxy;
+using MongoDB.Bson;
+using System.Windows;
+using System.Windows.Controls;
+
 namespace MelvaVex
 {
-    // being written by helper "dialogs"
-    public partial class AddCustomBanded
+    /// <summary>
+    /// Banded field: each value of the numeric field falls in the band whose low and high hold it
+    /// and takes that band's label.
+    /// </summary>
+    public partial class AddCustomBanded : Window
     {
+        private ScriptRunnerControl scriptRunnerControl;
+        private ScriptRunnerControl.ScriptEntry referencedScript;
+
+        public AddCustomBanded()
+        {
+            Setup();
+        }
+
+        public AddCustomBanded(BsonDocument creator)
+        {
+            Setup();
+            Load(creator);
+        }
+
+        public AddCustomBanded(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        {
+            scriptRunnerControl = _scriptRunnerControl;
+            referencedScript = _referencedScript;
+            Setup();
+            btnBuild.Content = "Save";
+            Load(referencedScript.bson);
+        }
+
+        void Setup()
+        {
+            InitializeComponent();
+            UISystem.Style(this);
+            Login.Scale(this, gmain);
+            BTools.TranslateSpaceOn(txtName);
+            FieldEditors.FillTables(cboTable);
+        }
+
+        /// <summary>
+        /// Starts on the field, with the given name (the field's own name plus "_band" when blank).
+        /// </summary>
+        public void SetStartup(string name, RField field)
+        {
+            cboTable.SelectedItem = field.table.name;
+            cboField.SelectedItem = field.name;
+            txtName.Text = string.IsNullOrEmpty(name) ? field.name + "_band" : name;
+        }
+
+        void Load(BsonDocument doc)
+        {
+            try
+            {
+                cboTable.SelectedItem = doc.GetString("targetTable");
+                cboField.SelectedItem = doc.GetString("p1");
+                txtName.Text = doc.GetString("name") ?? "";
+                FieldEditors.SetLines(txtLabels, doc, "label");
+                FieldEditors.SetLines(txtLows, doc, "low");
+                FieldEditors.SetLines(txtHighs, doc, "high");
+                FieldEditors.LoadFilter(filterBox, doc);
+            }
+            catch
+            {
+            }
+        }
+
+        private void btnBuild_Click(object sender, RoutedEventArgs e)
+        {
+            string table = cboTable.Text.Trim();
+            string field = cboField.Text.Trim();
+            string name = txtName.Text.Trim();
+            TargetSet ts = FieldEditors.FilterOrNull(filterBox);
+            if (referencedScript != null)
+            {
+                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, new BsonDocument
+                {
+                    { "targetTable", table }, { "p1", field }, { "name", name }, { "auto", false },
+                    { "label", FieldEditors.Lines(txtLabels).ArrayToBSonArray() },
+                    { "low", FieldEditors.Lines(txtLows).ArrayToBSonArray() },
+                    { "high", FieldEditors.Lines(txtHighs).ArrayToBSonArray() },
+                    { "dataSet", FieldEditors.SetValue(ts) }
+                });
+                Close();
+                return;
+            }
+            FieldEditors.Build(this, "Banded", table, name, overwrite => new ABuildBespokeBanding(name, table, field,
+                FieldEditors.Lines(txtLabels), FieldEditors.Lines(txtLows), FieldEditors.Lines(txtHighs), ts, overwrite));
+        }
+
+        private void cboTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            FieldEditors.FillFields(cboField, cboTable.SelectedItem as string);
+        }
     }
 }

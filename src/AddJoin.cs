@@ -6,7 +6,8 @@ using MelvaVex.Proxy;
 namespace MelvaVex
 {
     /// <summary>
-    /// Joins a field of a primary table to a field of a foreign table (AddJoin).
+    /// Joins a field of a primary table to a field of a foreign table (AddJoin, or AddJoinLayer for
+    /// a layered join), or two tables many to many through a pivoting table (AddMMJoin).
     /// </summary>
     public class AddJoin : Window
     {
@@ -14,6 +15,8 @@ namespace MelvaVex
         private readonly ComboBox cboPrimaryField = new ComboBox() { Margin = new Thickness(4) };
         private readonly ComboBox cboForeignTable = new ComboBox() { Margin = new Thickness(4) };
         private readonly ComboBox cboForeignField = new ComboBox() { Margin = new Thickness(4) };
+        private readonly ComboBox cboKind = new ComboBox() { Margin = new Thickness(4) };
+        private readonly ComboBox cboPivotTable = new ComboBox() { Margin = new Thickness(4), IsEnabled = false };
 
         public AddJoin()
         {
@@ -29,11 +32,13 @@ namespace MelvaVex
             AddRow(grid, 1, "Primary Field:", cboPrimaryField);
             AddRow(grid, 2, "Foreign Table:", cboForeignTable);
             AddRow(grid, 3, "Foreign Field:", cboForeignField);
+            AddRow(grid, 4, "Kind:", cboKind);
+            AddRow(grid, 5, "Pivoting Table:", cboPivotTable);
 
             Button btnJoin = new Button() { Content = "Join", Width = 90, Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
             btnJoin.Click += btnJoin_Click;
             grid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
-            Grid.SetRow(btnJoin, 4);
+            Grid.SetRow(btnJoin, 6);
             Grid.SetColumn(btnJoin, 1);
             grid.Children.Add(btnJoin);
             Content = grid;
@@ -44,8 +49,14 @@ namespace MelvaVex
                 {
                     cboPrimaryTable.Items.Add(t.name);
                     cboForeignTable.Items.Add(t.name);
+                    cboPivotTable.Items.Add(t.name);
                 }
             }
+            cboKind.Items.Add("Join");
+            cboKind.Items.Add("Join Layer");
+            cboKind.Items.Add("Many To Many");
+            cboKind.SelectedIndex = 0;
+            cboKind.SelectionChanged += (s, e) => cboPivotTable.IsEnabled = cboKind.SelectedIndex == 2;
             cboPrimaryTable.SelectionChanged += (s, e) => FillFields(cboPrimaryTable, cboPrimaryField);
             cboForeignTable.SelectionChanged += (s, e) => FillFields(cboForeignTable, cboForeignField);
             UISystem.Style(this);
@@ -75,21 +86,36 @@ namespace MelvaVex
 
         private void btnJoin_Click(object sender, RoutedEventArgs e)
         {
-            if (cboPrimaryField.SelectedItem == null || cboForeignField.SelectedItem == null)
+            ABase call;
+            if (cboKind.SelectedIndex == 2)
             {
-                MessageDialog.Show("", "Select both fields to join");
-                return;
+                if (cboPrimaryTable.SelectedItem == null || cboForeignTable.SelectedItem == null || cboPivotTable.SelectedItem == null)
+                {
+                    MessageDialog.Show("", "Select both tables and the pivoting table");
+                    return;
+                }
+                call = new AAddMMJoin(UISystem.activeproject, cboPrimaryTable.SelectedItem.ToString(), cboForeignTable.SelectedItem.ToString(), cboPivotTable.SelectedItem.ToString());
             }
-            AAddJoin call = new AAddJoin(UISystem.activeproject, cboPrimaryTable.SelectedItem.ToString(), cboPrimaryField.SelectedItem.ToString(),
-                cboForeignTable.SelectedItem.ToString(), cboForeignField.SelectedItem.ToString(), null);
+            else
+            {
+                if (cboPrimaryField.SelectedItem == null || cboForeignField.SelectedItem == null)
+                {
+                    MessageDialog.Show("", "Select both fields to join");
+                    return;
+                }
+                string pt = cboPrimaryTable.SelectedItem.ToString();
+                string pf = cboPrimaryField.SelectedItem.ToString();
+                string ft = cboForeignTable.SelectedItem.ToString();
+                string ff = cboForeignField.SelectedItem.ToString();
+                if (cboKind.SelectedIndex == 1)
+                    call = new AAddJoinLayer(UISystem.activeproject, pt, pf, ft, ff, null);
+                else
+                    call = new AAddJoin(UISystem.activeproject, pt, pf, ft, ff, null);
+            }
             if (call.Execute().Succeeded())
             {
                 MainWindow.RefreshTreeAndSets();
                 Close();
-            }
-            else
-            {
-                MessageDialog.Show("Add Join", call.ReportErrors(""));
             }
         }
     }

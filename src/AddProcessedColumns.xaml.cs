@@ -1,7 +1,72 @@
+using BCommon;
+using MongoDB.Bson;
+using System.Windows;
+
 namespace MelvaVex
 {
-    // being written by helper "dialogs"
-    public partial class AddProcessedColumns
+    /// <summary>
+    /// Processed fields: the server's column processing (function "processcolumns") over the
+    /// table, with its parameters p1, p2 ... and, where asked, every function at once.
+    /// </summary>
+    public partial class AddProcessedColumns : Window
     {
+        private ScriptRunnerControl scriptRunnerControl;
+        private ScriptRunnerControl.ScriptEntry referencedScript;
+
+        public AddProcessedColumns(BsonDocument creator)
+        {
+            Setup();
+            Load(creator);
+        }
+
+        public AddProcessedColumns(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        {
+            scriptRunnerControl = _scriptRunnerControl;
+            referencedScript = _referencedScript;
+            Setup();
+            btnBuild.Content = "Save";
+            Load(referencedScript.bson);
+        }
+
+        void Setup()
+        {
+            InitializeComponent();
+            UISystem.Style(this);
+            Login.Scale(this, gmain);
+            BTools.TranslateSpaceOn(txtName);
+            FieldEditors.FillTables(cboTable);
+        }
+
+        void Load(BsonDocument doc)
+        {
+            try
+            {
+                cboTable.SelectedItem = doc.GetString("targetTable");
+                txtName.Text = doc.GetString("name") ?? "";
+                chkAllFunctions.IsChecked = doc.GetBooleanOrFalse("allFunctions");
+                FieldEditors.SetParameters(txtParameters, doc);
+                FieldEditors.LoadFilter(filterBox, doc);
+            }
+            catch
+            {
+            }
+        }
+
+        private void btnBuild_Click(object sender, RoutedEventArgs e)
+        {
+            BsonDocument settings = new BsonDocument
+            {
+                { "function", "processcolumns" }, { "targetTable", cboTable.Text.Trim() }, { "name", txtName.Text.Trim() },
+                { "allFunctions", chkAllFunctions.IsChecked == true }, { "dataSet", FieldEditors.SetValue(FieldEditors.FilterOrNull(filterBox)) }
+            };
+            FieldEditors.AddParameters(settings, txtParameters, referencedScript?.bson);
+            if (referencedScript != null)
+            {
+                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, settings);
+                Close();
+                return;
+            }
+            FieldEditors.Build(this, "Process Fields", cboTable.Text.Trim(), txtName.Text.Trim(), overwrite => FieldEditors.RawBuild("BuildBakedField", settings, overwrite));
+        }
     }
 }

@@ -1,7 +1,93 @@
+using BCommon;
+using MelvaVex.Proxy;
+using MongoDB.Bson;
+using System.Windows;
+using System.Windows.Controls;
+
 namespace MelvaVex
 {
-    // being written by helper "dialogs"
-    public partial class AddRank
+    /// <summary>
+    /// Rank field: the rows of the table ranked on the rank field for each record of the primary
+    /// table; with a key field the rows are joined on it (rank2).
+    /// </summary>
+    public partial class AddRank : Window
     {
+        private ScriptRunnerControl scriptRunnerControl;
+        private ScriptRunnerControl.ScriptEntry referencedScript;
+
+        public AddRank(BsonDocument creator)
+        {
+            Setup();
+            Load(creator);
+        }
+
+        public AddRank(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        {
+            scriptRunnerControl = _scriptRunnerControl;
+            referencedScript = _referencedScript;
+            Setup();
+            btnBuild.Content = "Save";
+            Load(referencedScript.bson);
+        }
+
+        void Setup()
+        {
+            InitializeComponent();
+            UISystem.Style(this);
+            Login.Scale(this, gmain);
+            BTools.TranslateSpaceOn(txtName);
+            FieldEditors.FillTables(cboPrimaryTable);
+            FieldEditors.FillTables(cboTable);
+        }
+
+        void Load(BsonDocument doc)
+        {
+            try
+            {
+                cboTable.SelectedItem = doc.GetString("targetTable");
+                cboPrimaryTable.SelectedItem = doc.GetString("p1");
+                cboField.SelectedItem = doc.GetString("p2");
+                cboKeyField.Text = doc.GetString("p3") ?? "";
+                txtName.Text = doc.GetString("name") ?? "";
+                chkAscending.IsChecked = doc.GetBooleanOrDefault("ascending", true);
+                chkAlwaysIncrement.IsChecked = doc.GetBooleanOrFalse("alwaysIncrement");
+                FieldEditors.LoadFilter(filterBox, doc);
+            }
+            catch
+            {
+            }
+        }
+
+        private void btnBuild_Click(object sender, RoutedEventArgs e)
+        {
+            string primary = cboPrimaryTable.Text.Trim();
+            string table = cboTable.Text.Trim();
+            string field = cboField.Text.Trim();
+            string key = cboKeyField.Text.Trim();
+            string name = txtName.Text.Trim();
+            bool ascending = chkAscending.IsChecked == true;
+            bool always = chkAlwaysIncrement.IsChecked == true;
+            TargetSet ts = FieldEditors.FilterOrNull(filterBox);
+            if (referencedScript != null)
+            {
+                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, new BsonDocument
+                {
+                    { "function", key == "" ? "rank" : "rank2" }, { "targetTable", table }, { "p1", primary }, { "p2", field },
+                    { "p3", key == "" ? (BsonValue)BsonNull.Value : key }, { "name", name },
+                    { "ascending", ascending }, { "alwaysIncrement", always }, { "dataSet", FieldEditors.SetValue(ts) }
+                });
+                Close();
+                return;
+            }
+            FieldEditors.Build(this, "Rank", table, name, overwrite => key == ""
+                ? new ABuildRank(UISystem.activeproject, primary, table, field, name, ts, ascending, always, overwrite)
+                : new ABuildRank(UISystem.activeproject, primary, table, field, key, name, ts, ascending, always, overwrite));
+        }
+
+        private void cboTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            FieldEditors.FillFields(cboField, cboTable.SelectedItem as string);
+            FieldEditors.FillFields(cboKeyField, cboTable.SelectedItem as string);
+        }
     }
 }

@@ -70,10 +70,6 @@ namespace MelvaVex
                 MessageDialog.Show("", "Password Changed");
                 Close();
             }
-            else
-            {
-                MessageDialog.Show("Change Password", call.ReportErrors(""));
-            }
         }
     }
 }

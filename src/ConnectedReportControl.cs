@@ -6,6 +6,10 @@ namespace MelvaVex
     /// </summary>
     public class ConnectedReportControl : FlowReport
     {
+        public ConnectedReportControl() : base()
+        {
+        }
+
         public ConnectedReportControl(Report report) : base(report)
         {
         }

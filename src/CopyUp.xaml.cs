@@ -1,7 +1,84 @@
+using BCommon;
+using MelvaVex.Proxy;
+using MongoDB.Bson;
+using System.Windows;
+using System.Windows.Controls;
+
 namespace MelvaVex
 {
-    // being written by helper "dialogs"
-    public partial class CopyUp
+    /// <summary>
+    /// Copy up: a field of a joined table copied to the target table. The step keeps its settings
+    /// as copy down does: "p2" the source table, "p1" the source field, "targetTable" the target.
+    /// </summary>
+    public partial class CopyUp : Window
     {
+        private ScriptRunnerControl scriptRunnerControl;
+        private ScriptRunnerControl.ScriptEntry referencedScript;
+
+        public CopyUp(BsonDocument creator)
+        {
+            Setup();
+            Load(creator);
+        }
+
+        public CopyUp(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        {
+            scriptRunnerControl = _scriptRunnerControl;
+            referencedScript = _referencedScript;
+            Setup();
+            btnBuild.Content = "Save";
+            Load(referencedScript.bson);
+        }
+
+        void Setup()
+        {
+            InitializeComponent();
+            UISystem.Style(this);
+            Login.Scale(this, gmain);
+            BTools.TranslateSpaceOn(txtName);
+            FieldEditors.FillTables(cboSourceTable);
+            FieldEditors.FillTables(cboTargetTable);
+        }
+
+        void Load(BsonDocument doc)
+        {
+            try
+            {
+                cboTargetTable.SelectedItem = doc.GetString("targetTable");
+                cboSourceTable.SelectedItem = doc.GetString("p2");
+                cboSourceField.SelectedItem = doc.GetString("p1");
+                txtName.Text = doc.GetString("name") ?? "";
+                FieldEditors.LoadFilter(filterBox, doc);
+            }
+            catch
+            {
+            }
+        }
+
+        private BsonDocument Settings()
+        {
+            return new BsonDocument
+            {
+                { "targetTable", cboTargetTable.Text.Trim() }, { "p2", cboSourceTable.Text.Trim() }, { "p1", cboSourceField.Text.Trim() },
+                { "name", txtName.Text.Trim() }, { "dataSet", FieldEditors.SetValue(FieldEditors.FilterOrNull(filterBox)) }
+            };
+        }
+
+        private void btnBuild_Click(object sender, RoutedEventArgs e)
+        {
+            BsonDocument settings = Settings();
+            if (referencedScript != null)
+            {
+                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, settings);
+                Close();
+                return;
+            }
+            FieldEditors.Build(this, "Copy Up", cboTargetTable.Text.Trim(), txtName.Text.Trim(), overwrite => FieldEditors.RawBuild("CopyUp", settings, overwrite));
+        }
+
+        private void cboSourceTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            FieldEditors.FillFields(cboSourceField, cboSourceTable.SelectedItem as string);
+        }
     }
 }

@@ -28,6 +28,10 @@ namespace MelvaVex
             }
         }
 
+        public CorrelationControl() : base()
+        {
+        }
+
         public CorrelationControl(Report report) : base(report)
         {
         }

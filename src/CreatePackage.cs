@@ -1,4 +1,3 @@
-using ARV;
 using BCommon;
 using Microsoft.Win32;
 using System;

@@ -1,5 +1,9 @@
+using BCommon;
 using MelvaVex.BCommon;
+using MelvaVex.CustomControls;
 using MongoDB.Bson;
+using System.Windows;
+using System.Windows.Media;
 using Telerik.Windows.Controls;
 
 namespace MelvaVex
@@ -23,8 +27,131 @@ namespace MelvaVex
             "MelvaVex.DashBoardTilesControl"
         };
 
+        /// <summary>
+        /// Tile backgrounds of a board whose palette is cycled, tile after tile.
+        /// </summary>
+        private static readonly Color[] cycledBackgrounds = new Color[]
+        {
+            Color.FromRgb(0xE3, 0xF2, 0xFD), Color.FromRgb(0xE8, 0xF5, 0xE9), Color.FromRgb(0xFF, 0xF3, 0xE0),
+            Color.FromRgb(0xF3, 0xE5, 0xF5), Color.FromRgb(0xFC, 0xE4, 0xEC), Color.FromRgb(0xE0, 0xF7, 0xFA)
+        };
+
+        private int sizeIndex;
+        private bool constructing = false;
+        private bool cycledPalette = false;
+
+        /// <summary>
+        /// A new board of empty tiles, sizeDefinition ("3x3") columns by rows; sizeIndex is the
+        /// number of that size among the board sizes.
+        /// </summary>
+        public DashBoardExControl(int _sizeIndex, string _sizeDefinition) : base()
+        {
+            sizeIndex = _sizeIndex;
+            sizeDefinition = _sizeDefinition;
+            int columns = GetColumns();
+            rtv.ColumnsCount = columns;
+            while (dashboardEntries.Count < columns * GetRows())
+                AddControl();
+            DesignMode_Click(null, null);
+        }
+
         public DashBoardExControl(Report report) : base(report)
         {
+            sizeIndex = BMongoTools.GetAsInt(report.def, "sizeIndex");
+            sizeDefinition = BMongoTools.GetString(report.def, "sizeDefinition");
+            cycledPalette = BMongoTools.GetBooleanOrFalse(report.def, "cyclePalette");
+            rtv.ColumnsCount = GetColumns();
+            Loaded += DashBoardExControl_Loaded;
+        }
+
+        private int GetColumns()
+        {
+            int columns;
+            if (sizeDefinition != null && int.TryParse(sizeDefinition.Split('x')[0], out columns) && columns > 0)
+                return columns;
+            return 2;
+        }
+
+        private int GetRows()
+        {
+            int rows;
+            string[] parts = sizeDefinition != null ? sizeDefinition.Split('x') : new string[0];
+            if (parts.Length > 1 && int.TryParse(parts[1], out rows) && rows > 0)
+                return rows;
+            return GetColumns();
+        }
+
+        /// <summary>
+        /// Runs after the board's own load has calculated its tiles: a cycled palette gives each
+        /// tile its own background.
+        /// </summary>
+        private void DashBoardExControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            Loaded -= DashBoardExControl_Loaded;
+            if (!cycledPalette)
+                return;
+            for (int i = 0; i < dashboardEntries.Count; i++)
+            {
+                if (dashboardEntries[i].control == null)
+                    continue;
+                FormStyling styling = new FormStyling();
+                styling.background = new SolidColorBrush(cycledBackgrounds[i % cycledBackgrounds.Length]);
+                dashboardEntries[i].control.AdoptStyle(ref styling);
+            }
+        }
+
+        /// <summary>
+        /// The board is built in code to be saved as a report: reports placed in it are not
+        /// calculated.
+        /// </summary>
+        public void SetConstructingMode()
+        {
+            constructing = true;
+        }
+
+        /// <summary>
+        /// Adds a row of empty tiles.
+        /// </summary>
+        public void AddConstructingRow()
+        {
+            for (int i = 0; i < GetColumns(); i++)
+                AddControl();
+            DesignMode_Click(null, null);
+        }
+
+        /// <summary>
+        /// Places the report in the tile at pos; the tile shows it under the report's name.
+        /// </summary>
+        public void AddConstructingReport(int pos, Report report)
+        {
+            DashboardEntry entry = dashboardEntries[pos];
+            entry.report = report.Serialize();
+            if (!constructing)
+                CalculateEntry(entry);
+        }
+
+        public void SetConstructedCycledPalette()
+        {
+            cycledPalette = true;
+        }
+
+        public BsonDocument SerializeReport(int idx, string n, string d, object srcControl = null)
+        {
+            return ((ICanSerializeReport)this).SerializeReport(idx, n, d, srcControl);
+        }
+
+        /// <summary>
+        /// The board's size and palette mode are saved with its tiles.
+        /// </summary>
+        protected override Report GetReport(string filename, string description)
+        {
+            Report r = base.GetReport(filename, description);
+            r.def["sizeIndex"] = sizeIndex;
+            if (sizeDefinition != null)
+                r.def["sizeDefinition"] = sizeDefinition;
+            if (cycledPalette)
+                r.def["cyclePalette"] = true;
+            return r;
         }
 
         /// <summary>
@@ -76,11 +203,11 @@ namespace MelvaVex
 
             /// <summary>
             /// The renderer's current state and title are taken from a tile that shows a report;
-            /// an empty slot keeps only its place.
+            /// an empty slot keeps only its place, and a report not yet shown keeps what it has.
             /// </summary>
             public BsonDocument Serialize()
             {
-                if (report != null && control != null)
+                if (report != null && control != null && !(control is DataGridEmptyControl))
                 {
                     controlState = control.GetSerializedState();
                     controlTitle = control.GetTitle();

@@ -25,9 +25,9 @@ namespace MelvaVex
     {
         Window ownerWindow;
         TabItemTool ownerTab;
-        List<DashBoardExControl.DashboardEntry> dashboardEntries = new List<DashBoardExControl.DashboardEntry>();
+        protected List<DashBoardExControl.DashboardEntry> dashboardEntries = new List<DashBoardExControl.DashboardEntry>();
         ContextMenu mnuRightClick = null;
-        string sizeDefinition = null;
+        protected string sizeDefinition = null;
         bool setTo = false;
         int xlOffset = 0;
         object mouseOverControl = null;
@@ -315,7 +315,7 @@ namespace MelvaVex
         /// Replaces the tile's placeholder with a live control built from the entry's stored
         /// report. Any exception is swallowed and the tile keeps its current content.
         /// </summary>
-        private void CalculateEntry(DashBoardExControl.DashboardEntry entry)
+        protected void CalculateEntry(DashBoardExControl.DashboardEntry entry)
         {
             try
             {
@@ -897,7 +897,7 @@ namespace MelvaVex
         /// Builds a version 2 definition. Loading skips anything below version 2, so this number
         /// must match the check in DashBoard_Loaded.
         /// </summary>
-        private Report GetReport(string filename, string description)
+        protected virtual Report GetReport(string filename, string description)
         {
             Report r = new Report(filename, description);
 
@@ -963,7 +963,7 @@ namespace MelvaVex
         /// Appends one empty slot both to dashboardEntries and to the tile view, keeping list index
         /// and tile order in step.
         /// </summary>
-        private void AddControl()
+        protected void AddControl()
         {
             DashBoardExControl.DashboardEntry dbe = new DashBoardExControl.DashboardEntry();
             IEmbeddedDisplayControl edc = new DataGridEmptyControl("EMPTY SLOT");
@@ -1129,7 +1129,7 @@ namespace MelvaVex
             }
         }
 
-        private void DesignMode_Click(object sender, RoutedEventArgs e)
+        protected void DesignMode_Click(object sender, RoutedEventArgs e)
         {
             foreach (var entry in dashboardEntries)
             {

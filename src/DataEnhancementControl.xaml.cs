@@ -134,8 +134,8 @@ namespace MelvaVex
 
             // Both table combos list the same tables, so the target and source may be the same
             // table.
-            FillSortedTableCombo(cboTargetTable, UIStructure.database, false);
-            FillSortedTableCombo(cboSourceTable, UIStructure.database, false);
+            global::BCommon.BTools.FillSortedTableCombo(cboTargetTable, UIStructure.database, false);
+            global::BCommon.BTools.FillSortedTableCombo(cboSourceTable, UIStructure.database, false);
             
             List<string> ruleStrings = new List<string>();
 
@@ -306,7 +306,7 @@ namespace MelvaVex
                     RTable? t = UIStructure.database.FindTable(tableName);
                     if (t != null)
                     {
-                        FillSortedFieldCombo(cboLinkFieldTarget, t);
+                        global::BCommon.BTools.FillSortedFieldCombo(cboLinkFieldTarget, t);
                     }
                 }
             }
@@ -322,7 +322,7 @@ namespace MelvaVex
                     RTable? t = UIStructure.database.FindTable(tableName);
                     if (t != null)
                     {
-                        FillSortedFieldCombo(cboLinkFieldSource, t);
+                        global::BCommon.BTools.FillSortedFieldCombo(cboLinkFieldSource, t);
                         // The source field list is rebuilt from the whole table each time, but
                         // fieldsToCopy is not cleared, so fields already moved stay selected and
                         // reappear on the left.
@@ -400,8 +400,8 @@ namespace MelvaVex
             p.ShowDialog();
 
             // The combos are refilled so a table added by the dialog can be chosen.
-            FillSortedTableCombo(cboTargetTable, UIStructure.database, false);
-            FillSortedTableCombo(cboSourceTable, UIStructure.database, false);
+            global::BCommon.BTools.FillSortedTableCombo(cboTargetTable, UIStructure.database, false);
+            global::BCommon.BTools.FillSortedTableCombo(cboSourceTable, UIStructure.database, false);
 
 
         }

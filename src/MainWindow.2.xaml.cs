@@ -604,13 +604,13 @@ namespace MelvaVex
         }
 
         private void OpenLastDroppedProject(bool justOpen, bool ignoreDependencines) {
-            Open.OpenProject(UISystem.lastDroppedProject);
+            OpenControl.OpenProject(UISystem.lastDroppedProject);
         }
 
         static private void StackPanelButton_Click(object sender, RoutedEventArgs e) {
             try {
 
-                Open.OpenProject(((sender as Button).Content).ToString());
+                OpenControl.OpenProject(((sender as Button).Content).ToString());
             }
             catch{
             }

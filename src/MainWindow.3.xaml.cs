@@ -234,7 +234,7 @@ namespace MelvaVex
                 if (Application.Current != null)
                 {
                     main.ResetScreen();
-                    Open.OpenProject(s);
+                    OpenControl.OpenProject(s);
                 }
             }
             catch { }
@@ -585,7 +585,7 @@ namespace MelvaVex
                     ICanSerializeReport ce = tabL.Children[i] as ICanSerializeReport;
                     if (ce != null)
                     {
-                        BsonDocument doc = ce.SerializeReport(0, s);
+                        BsonDocument doc = ce.SerializeReport(0, s, "");
                         if (doc != null)
                         {
                             Report.OpenReportInWindowOrTable(new Report(doc));
@@ -613,7 +613,7 @@ namespace MelvaVex
                     ICanSerializeReport ce = tabR.Children[i] as ICanSerializeReport;
                     if (ce != null)
                     {
-                        BsonDocument doc = ce.SerializeReport(0, s);
+                        BsonDocument doc = ce.SerializeReport(0, s, "");
                         if (doc != null)
                         {
                             Report.OpenReportInWindowOrTable(new Report(doc));

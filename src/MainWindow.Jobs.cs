@@ -92,7 +92,6 @@ namespace MelvaVex
                 else
                 {
                     Job.CloseTask(id, false, call.errors);
-                    MessageDialog.Show(title, call.ReportErrors(""));
                 }
             });
         }
@@ -140,9 +139,7 @@ namespace MelvaVex
             }
             if (MessageDialog.ShowRed("Warning", "Shut Down Server?", "Shut Down") == MessageBoxResult.OK)
             {
-                ASystemCommand call = new ASystemCommand("shutdown", "");
-                if (!call.Execute().Succeeded())
-                    MessageDialog.Show("Shut Down", call.ReportErrors(""));
+                new ASystemCommand("shutdown", "").Execute();
             }
         }
 
@@ -377,8 +374,6 @@ namespace MelvaVex
             ASetPreferredTableOrder call = new ASetPreferredTableOrder(UISystem.activeproject, po.fields);
             if (call.Execute().Succeeded())
                 btnRefreshStructure_Click(sender, e);
-            else
-                MessageDialog.Show("Order Tables", call.ReportErrors(""));
         }
 
         private void mnuShowHideTables_Click(object sender, RoutedEventArgs e)
@@ -402,18 +397,12 @@ namespace MelvaVex
             string table = Path.GetFileNameWithoutExtension(rd.returnValue);
             ARaw create = new ARaw(new BsonDocument { { "method", "CreateOrOpenProject" }, { "project", project } });
             if (!create.Execute().Succeeded())
-            {
-                MessageDialog.Show("Create Project", create.ReportErrors(""));
                 return;
-            }
             ARaw load = new ARaw(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", project }, { "filename", rd.returnValue }, { "table", table } });
             if (!load.Execute().Succeeded())
-            {
-                MessageDialog.Show("Create Project", load.ReportErrors(""));
                 return;
-            }
             ResetScreen();
-            Open.OpenProject(project);
+            OpenControl.OpenProject(project);
         }
 
         private void mnuAddTableFromFile_Click(object sender, RoutedEventArgs e)
@@ -471,7 +460,7 @@ namespace MelvaVex
 
         private void mnuSelector2_Click(object sender, RoutedEventArgs e)
         {
-            // The data set selector is a plain control, so it is hosted as a data set tool.
+            // Smart Selector 2 is the data set selector (DataSetSelectorControl2).
             mnuDataSetViewer_Click(sender, e);
         }
 
@@ -752,7 +741,12 @@ namespace MelvaVex
         {
             RField fld = SelectedField();
             RTable table = fld != null ? fld.table : SelectedTable();
-            RTable primaryTable = table == null ? null : UISystem.GetOnlyPrimaryTableJoinedToThisTable(table);
+            if (table == null)
+            {
+                MessageDialog.Show("Aggregate", "Select the field or table to aggregate in the explorer first");
+                return;
+            }
+            RTable primaryTable = UISystem.GetOnlyPrimaryTableJoinedToThisTable(table);
             ShowWindow(new AddAggregate(primaryTable, table, fld));
         }
 
@@ -796,9 +790,7 @@ namespace MelvaVex
 
         private void mnuMakeTimeSeriesTable_Click(object sender, RoutedEventArgs e)
         {
-            RField f = SelectedField();
-            if (f != null)
-                ShowWindow(new AddTSRow3(f));
+            ShowWindow(new MakeTimeSeriesTable(SelectedTable()));
         }
 
         private void mnuEnhance_Click(object sender, RoutedEventArgs e)
@@ -883,24 +875,22 @@ namespace MelvaVex
 
         private void ImportReport_Click(object sender, RoutedEventArgs e)
         {
+            // The user's saved reports, data sets and templates of another project are picked in
+            // GetMyStuff and saved again into the active project.
             if (UISystem.activeproject == null)
                 return;
-            BTools.LoadFile(out string filename, "Report Files (*.json)|*.json", "*.json");
-            if (filename == null || !File.Exists(filename))
+            new GetMyStuff() { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen }.ShowDialog();
+            if (GetMyStuff.returnArray == null || GetMyStuff.returnArray.Count == 0)
                 return;
-            try
+            foreach (BsonValue v in GetMyStuff.returnArray)
             {
-                Report r = new Report(BsonDocument.Parse(File.ReadAllText(filename)));
-                string err = "";
-                if (Report.Add(r, ref err))
-                    RefreshReports();
-                else
-                    MessageDialog.Show("Import Report", err);
+                BsonDocument request = v.AsBsonDocument.DeepClone().AsBsonDocument;
+                request["project"] = UISystem.activeproject;
+                new ARaw(request).Execute();
             }
-            catch (Exception ex)
-            {
-                MessageDialog.Show("Import Report", ex.Message);
-            }
+            RefreshTreeAndSets();
+            RefreshTemplates();
+            RefreshReports();
         }
 
         private void ImportCompoundResultSet_Click(object sender, RoutedEventArgs e)
@@ -931,10 +921,6 @@ namespace MelvaVex
                 Notepad np = new Notepad(call.response);
                 Adopt(np);
                 np.Show();
-            }
-            else
-            {
-                MessageDialog.Show("Pull Results", call.ReportErrors(""));
             }
         }
 
@@ -1032,13 +1018,36 @@ namespace MelvaVex
             ShowWindow(new AIPrompt());
         }
 
+        /// <summary>
+        /// Hosts the 6502 terminal: the terminal's text box beside the canvas and image it draws
+        /// on, in a tab of its own window.
+        /// </summary>
+        private void mnuTerminal_Click(object sender, RoutedEventArgs e)
+        {
+            var grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition());
+            grid.ColumnDefinitions.Add(new ColumnDefinition());
+            var txt = new TextBox();
+            var canvas = new GallaRio.BCommon.Basic.GameCanvas();
+            var img = new Image();
+            Grid.SetColumn(canvas, 1);
+            Grid.SetColumn(img, 1);
+            grid.Children.Add(txt);
+            grid.Children.Add(canvas);
+            grid.Children.Add(img);
+            var tab = new TabItem { Header = "Terminal", Content = grid };
+            var terminal = new GallaRio.BCommon.BasicTerminal(txt, tab);
+            terminal.SetCanvas(canvas, img, grid);
+            terminal.basic = new GallaRio.BCommon.Basic.Basic(terminal);
+            var tabs = new TabControl();
+            tabs.Items.Add(tab);
+            ShowWindow(new Window { Title = "Terminal", Content = tabs, Width = 1000, Height = 600 });
+        }
+
         private void mnuFlushTemplates_Click(object sender, RoutedEventArgs e)
         {
-            ASystemCommand call = new ASystemCommand("flushtemplates", "");
-            if (call.Execute().Succeeded())
+            if (new ASystemCommand("flushtemplates", "").Execute().Succeeded())
                 RefreshTemplates();
-            else
-                MessageDialog.Show("Flush Templates", call.ReportErrors(""));
         }
 
         private void mnuListener_Click(object sender, RoutedEventArgs e)
@@ -1062,10 +1071,6 @@ namespace MelvaVex
                 Adopt(np);
                 np.Show();
             }
-            else
-            {
-                MessageDialog.Show("User Management", call.ReportErrors(""));
-            }
         }
 
         private void mnuDataManagement_Click(object sender, RoutedEventArgs e)
@@ -1086,7 +1091,7 @@ namespace MelvaVex
 
         private void menuTestFrom_click(object sender, RoutedEventArgs e)
         {
-            ShowWindow(new GetMyStuff());
+            ShowWindow(new AutoAttributeSelector());
         }
 
         private void menuTestSegmentSelector_click(object sender, RoutedEventArgs e)
@@ -1658,6 +1663,37 @@ namespace MelvaVex
             toolbar_click_x = e.GetPosition(toolbar).X;
             toolbar_click_y = e.GetPosition(toolbar).Y;
             selectedDataSetTool = VisualUpwardSearch<DataSetTool>(e.OriginalSource as DependencyObject);
+            if (selectedDataSetTool == null)
+                return;
+            // A data set tool's menu: resolve it to another table, or remove it.
+            if (toolbarContextMenu == null)
+            {
+                toolbarContextMenu = new ContextMenu();
+                mnChangeResolveLevel = MenuHelper.CreateMenu("Resolve To");
+                toolbarContextMenu.Items.Add(mnChangeResolveLevel);
+                toolbarContextMenu.Items.Add(MenuHelper.CreateMenu("Delete", DeleteDataSetTool));
+                Login.Scale(toolbarContextMenu);
+            }
+            mnChangeResolveLevel.Items.Clear();
+            if (UIStructure.database != null)
+                foreach (RTable t in UIStructure.database.GetSortedTables(false))
+                    mnChangeResolveLevel.Items.Add(MenuHelper.CreateMenu(t.name, ResolveDataSetTool, t));
+            toolbarContextMenu.PlacementTarget = selectedDataSetTool;
+            toolbarContextMenu.IsOpen = true;
+            e.Handled = true;
+        }
+
+        private void ResolveDataSetTool(object sender, RoutedEventArgs e)
+        {
+            if (selectedDataSetTool != null)
+                selectedDataSetTool.ResolveTo((sender as MenuItem).Tag as RTable);
+        }
+
+        private void DeleteDataSetTool(object sender, RoutedEventArgs e)
+        {
+            if (selectedDataSetTool != null)
+                toolbar.Items.Remove(selectedDataSetTool);
+            selectedDataSetTool = null;
         }
 
         private void toolbar_Drop(object sender, DragEventArgs e)
@@ -1774,6 +1810,8 @@ namespace MelvaVex
             }
             foreach (TreeViewItem tvi in userNodes)
                 trTargetSets.Items.Add(tvi);
+            txtProjectName.Text = UISystem.activeproject ?? "";
+            EnableMenuItems(UISystem.activeproject != null);
             if (tiCollections.IsSelected)
                 GetDataSetCollections();
         }
@@ -1832,10 +1870,17 @@ namespace MelvaVex
                     {
                         main.lstTemplates.Items.Clear();
                         fieldlist.Clear();
+                        // The reply's "fields" runs parallel to its template names, one array
+                        // of "table.field" names each.
+                        BsonArray fields = call.response != null && call.response.Contains("fields") && call.response["fields"].IsBsonArray ? call.response["fields"].AsBsonArray : new BsonArray();
                         for (int i = 0; i < call.names.Count; i++)
                         {
+                            List<string> f = new List<string>();
+                            if (i < fields.Count && fields[i].IsBsonArray)
+                                foreach (BsonValue v in fields[i].AsBsonArray)
+                                    f.Add(v.ToString());
                             main.lstTemplates.Items.Add(call.names[i]);
-                            fieldlist.Add(call.fields[i]);
+                            fieldlist.Add(f);
                         }
                         BroadcastSystemMessage(ISystemMessageReceiver.MessageType.TEMPLATES_CHANGED, call);
                     }));
@@ -1946,7 +1991,7 @@ namespace MelvaVex
             ShowPropertiesOf(null);
         }
 
-        private void EnableMenuItems(bool projectOpen)
+        internal void EnableMenuItems(bool projectOpen)
         {
             foreach (UIElement element in new UIElement[] { mnuAnalyse, mnuCreate, mnuReporting, mnuModelling, mnuCloseProject, mnuLocks,
                 mnuOrderTables, mnuShowHideTables, mnuAddTableFromFile, btnCloseProject, btnGetDetails, btnVenn, btnDataViewer,
@@ -1956,10 +2001,24 @@ namespace MelvaVex
             }
         }
 
+        /// <summary>
+        /// Turns the tool tips of every element of the window on or off, as the Tool Tips menu
+        /// item is set.
+        /// </summary>
         private void SetTips()
         {
-            ToolTipService.SetIsEnabled(this, !suppressTips);
-            ToolTipService.SetIsEnabled(mainMenu, !suppressTips);
+            SetTipsOn(this, !suppressTips);
+        }
+
+        private static void SetTipsOn(DependencyObject element, bool on)
+        {
+            if (element is FrameworkElement)
+                ToolTipService.SetIsEnabled(element, on);
+            foreach (object child in LogicalTreeHelper.GetChildren(element))
+            {
+                if (child is DependencyObject)
+                    SetTipsOn(child as DependencyObject, on);
+            }
         }
 
         private void ShowPropertiesOf(object control)

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using MongoDB.Bson;
 using BCommon;
-using LorriTorInterface;
 using MelvaVex.Proxy;
 using FileInfo = System.IO.FileInfo;
 using Clipboard = System.Windows.Clipboard;
@@ -966,6 +965,458 @@ namespace MelvaVex
             UpdateResolveVariables();
             cbAutoSave.IsChecked = false;
             dirtyScript = true;
+        }
+        string _savedAsName = "";
+        string lastSavedName = "";
+        string lastPulledDescription = "";
+        string lastPulledProject = "";
+        string lastPulledScript = "";
+        string lastPulledRealm = "";
+        static System.Threading.Mutex SaveMutex = new System.Threading.Mutex();
+        static List<ScriptRunnerControl> editors = new List<ScriptRunnerControl>();
+
+        /// <summary>
+        /// Whether a script editor is running a script.
+        /// </summary>
+        internal static bool IsRunning()
+        {
+            return editors.Exists(x => x.running);
+        }
+
+        /// <summary>
+        /// Reads the steps of a script into entries; each parsed step counts as saved.
+        /// </summary>
+        internal void Parse(BsonArray script, List<ScriptEntry> entries)
+        {
+            try
+            {
+                int index = 0;
+                for (int i = 0; i < script.Count; i++)
+                {
+                    if (script[i] is BsonDocument)
+                    {
+                        ScriptEntry entry = new ScriptEntry(script[i].AsBsonDocument);
+                        entry.lastpersistedScript = entry.originalScript;
+                        entry.loadIndex = index++;
+                        entries.Add(entry);
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Replaces the script with the given steps.
+        /// </summary>
+        private void Load(BsonArray s)
+        {
+            if (s == null) return;
+            scriptEntries.Clear();
+            Parse(s, scriptEntries);
+            displayedEntry = null;
+            ClearJsonBox();
+            ReDisplay(null);
+            UpdateResolveVariables();
+        }
+
+        /// <summary>
+        /// Marks every step, sub script steps too, as saved in its present form.
+        /// </summary>
+        internal static void SetAllLastPersistedEntries(List<ScriptEntry> entries, Telerik.Windows.Controls.RadGridView grid)
+        {
+            foreach (ScriptEntry entry in entries)
+            {
+                entry.lastpersistedScript = entry.originalScript;
+                if (entry.subScriptEntries != null) SetAllLastPersistedEntries(entry.subScriptEntries, null);
+            }
+            if (grid != null) grid.Rebind();
+        }
+
+        /// <summary>
+        /// The version last pulled of a stored script; 0 when it was not pulled here.
+        /// </summary>
+        internal static int GetLastPulledVersion(string realm, string name)
+        {
+            foreach (var p in lastPulls)
+            {
+                if (p.realm == realm && p.scriptName == name) return p.pulledVersion;
+            }
+            return 0;
+        }
+
+        private static void SetLastPulledVersion(string realm, string name, int version)
+        {
+            lastPulls.RemoveAll(p => p.realm == realm && p.scriptName == name);
+            lastPulls.Add(new LastPulls() { realm = realm, scriptName = name, pulledVersion = version });
+        }
+
+        private void miClearFilters_Click(object sender, RoutedEventArgs e)
+        {
+            dtgScriptRad.FilterDescriptors.Clear();
+        }
+
+        /// <summary>
+        /// Fills a menu with the recently used script files; each item's Tag is the file's path.
+        /// </summary>
+        internal static void SetupExternalRecentOpenMenu(System.Windows.Controls.MenuItem root, RoutedEventHandler click)
+        {
+            List<string> recent = new List<string>();
+            BTools.LoadFromUserSection("recent_scripts", ref recent);
+            foreach (var s in recent)
+            {
+                // The label is the bare file name cut at the first dot.
+                string n = System.IO.Path.GetFileName(s);
+                if (n.Contains(".")) n = n.Substring(0, n.IndexOf("."));
+                root.Items.Add(MelvaVex.BCommon.MenuHelper.CreateTextBoxMenu(n, click, s, s));
+            }
+        }
+
+        private void SetupRecentMenu()
+        {
+            miOpenRecent.Items.Clear();
+            SetupExternalRecentOpenMenu(miOpenRecent, Recent_Clicked);
+            miOpenRecent.IsEnabled = miOpenRecent.Items.Count > 0;
+        }
+
+        /// <summary>
+        /// Keeps the file at the top of the recent scripts, at most ten.
+        /// </summary>
+        private void AddRecentFile(string filename)
+        {
+            List<string> recent = new List<string>();
+            BTools.LoadFromUserSection("recent_scripts", ref recent);
+            recent.Remove(filename);
+            recent.Insert(0, filename);
+            while (recent.Count > 10) recent.RemoveAt(recent.Count - 1);
+            BTools.SaveToUserSection("recent_scripts", ref recent);
+            SetupRecentMenu();
+        }
+
+        internal void Recent_Clicked(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (running || recording) return;
+                if (dirtyScript && scriptEntries.Count > 0 && MessageDialog.Show("", "Abandon Changes?", "Load") == MessageBoxResult.Cancel) return;
+                LoadFile(((sender as System.Windows.Controls.MenuItem).Tag).ToString());
+            }
+            catch
+            {
+            }
+        }
+
+        private void SetupRecentPullMenu()
+        {
+            miPullRecent.Items.Clear();
+            BsonArray recent = new BsonArray();
+            BTools.LoadFromUserSection("recent_pulled_scripts", ref recent);
+            foreach (BsonValue v in recent)
+            {
+                if (!v.IsBsonDocument) continue;
+                string n = BMongoTools.GetString(v.AsBsonDocument, "name");
+                if (n != null && n != "")
+                    miPullRecent.Items.Add(MelvaVex.BCommon.MenuHelper.CreateTextBoxMenu(n, PullRecent_Clicked, v.AsBsonDocument));
+            }
+            miPullRecent.IsEnabled = miPullRecent.Items.Count > 0;
+            miPullRecent.Visibility = UISystem.scriptStorageOperatingMode == "GITLIKE" ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private void PullRecent_Clicked(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                BsonDocument doc = (sender as System.Windows.Controls.MenuItem).Tag as BsonDocument;
+                if (doc != null) PullGitScript(doc["realm"].AsString, doc["name"].AsString, 0);
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// After a pull the script is the stored one: no file, and nothing changed yet.
+        /// </summary>
+        private void LoadPulled(BsonArray script, string project, string realm, string name, int version)
+        {
+            miClearFilters_Click(null, null);
+            Load(script);
+            SetSaveAsName("");
+            lastPulledProject = project ?? "";
+            lastPulledRealm = realm ?? "";
+            lastPulledScript = name ?? "";
+            if (realm != null) SetLastPulledVersion(realm, name, version);
+            lblLocalRemote.Text = "REMOTE:";
+            lblLocalRemote.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.DarkBlue);
+            lblFilename.Text = name;
+            SetAllLastPersistedEntries(scriptEntries, dtgScriptRad);
+            dirtyScript = false;
+        }
+
+        private void PullGitScript(string realm, string name, int version)
+        {
+            if (realm == null || name == null || name == "") return;
+            IsEnabled = false;
+            var puller = new AScriptPull("", name, false) { realm = realm, getVersion = version };
+            puller.ExecuteOnThread((_call) =>
+            {
+                IsEnabled = true;
+                if (puller.Succeeded())
+                {
+                    LoadPulled(puller.script, puller.GetReturnedProject(), realm, name, puller.pulledVersion);
+                    if (txtProject.Text.Trim() == "") txtProject.Text = puller.GetReturnedProject();
+                }
+                else
+                {
+                    MessageDialog.Show("Cannot pull script");
+                }
+            });
+        }
+
+        private void mnuPull_Click(object sender, RoutedEventArgs e)
+        {
+            if (running || recording) return;
+            if (dirtyScript && scriptEntries.Count > 0 && MessageDialog.Show("", "Abandon Changes?", "Pull") == MessageBoxResult.Cancel) return;
+            if (UISystem.scriptStorageOperatingMode != "GITLIKE")
+            {
+                mnuLocalPull_Click(sender, e);
+                return;
+            }
+            PullScriptGIT ps = new PullScriptGIT(false);
+            ps.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            MainWindow.Adopt(ps);
+            ps.ShowDialog();
+            PullGitScript(ps.GetRealm(), ps.GetName(), ps.GetVersion());
+        }
+
+        /// <summary>
+        /// Pulls a script stored in a project.
+        /// </summary>
+        private void mnuLocalPull_Click(object sender, RoutedEventArgs e)
+        {
+            PullScript ps = new PullScript(txtProject.Text.Trim());
+            ps.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            MainWindow.Adopt(ps);
+            ps.ShowDialog();
+            string project = ps.selectedProject;
+            string name = ps.selectedScript;
+            if (project == null || project == "" || name == null || name == "") return;
+            IsEnabled = false;
+            var puller = new AScriptPull(project, name, true);
+            puller.ExecuteOnThread((_call) =>
+            {
+                IsEnabled = true;
+                if (puller.Succeeded())
+                {
+                    LoadPulled(puller.script, project, null, name, puller.pulledVersion);
+                    lastPulledDescription = ps.txtDescription.Text;
+                    txtProject.Text = project;
+                }
+                else
+                {
+                    MessageDialog.Show("Cannot pull script");
+                }
+            });
+        }
+
+        private void mnuPush_Click(object sender, RoutedEventArgs e)
+        {
+            if (UISystem.scriptStorageOperatingMode != "GITLIKE")
+            {
+                mnuLocalPush_Click(sender, e);
+                return;
+            }
+            string realm = lastPulledRealm != "" ? lastPulledRealm : UserProfile.companyName;
+            PushScriptEx awin = new PushScriptEx(txtProject.Text.Trim(), lastPulledScript, null);
+            awin.Owner = MainWindow.main;
+            awin.txtDescription.Text = lastPulledDescription;
+            awin.ShowDialog();
+            if (PushScriptEx.cancelled || PushScriptEx.fileName == null || PushScriptEx.fileName.Trim() == "") return;
+            string name = PushScriptEx.fileName.Trim();
+            realm = awin.cbStorage.SelectedItem.ToString();
+            int lastPulled = GetLastPulledVersion(realm, name);
+            AScriptPull check = new AScriptPull(txtProject.Text.Trim(), name, false) { realm = realm };
+            check.JustCheckExists();
+            check.Execute();
+            if (check.Succeeded())
+            {
+                // A newer version than the one pulled here is only replaced when the user says so.
+                if (lastPulled != 0 && check.pulledVersion != 0 && check.pulledVersion != lastPulled)
+                {
+                    if (MessageDialog.Show("", "You pulled version '" + lastPulled + "' - do you want to push over current version '" + check.pulledVersion + "' ?", "Yes") != MessageBoxResult.Yes) return;
+                }
+                else if (!awin.cbOverwrite.IsChecked.Value && MessageDialog.Show("", "A script with that name already exists", "Update") != MessageBoxResult.Yes)
+                {
+                    return;
+                }
+            }
+            var pusher = new AScriptPush(true, txtProject.Text.Trim(), name, PushScriptEx.description, SerializeWholeScript(ref scriptEntries), realm, true);
+            pusher.commit = PushScriptEx.commitcomments;
+            pusher.status = awin.cboStatus.SelectedItem.ToString();
+            pusher.visibility = awin.cbVisibility.SelectedItem.ToString();
+            if (pusher.status == PushScriptEx.CustomStatusString) pusher.status = awin.txtStatus.Text.Trim();
+            IsEnabled = false;
+            pusher.ExecuteOnThread((_call) =>
+            {
+                IsEnabled = true;
+                if (pusher.Succeeded())
+                {
+                    // The pushed version is the one this editor now holds.
+                    AScriptPull apull = new AScriptPull(txtProject.Text.Trim(), name, false) { realm = realm };
+                    apull.JustCheckExists();
+                    apull.Execute();
+                    if (apull.Succeeded()) SetLastPulledVersion(realm, name, apull.pulledVersion);
+                    BTools.RememberScript(new PullScriptGIT.GListEntry { Name = name, realm = realm, Status = pusher.status, visibility = pusher.visibility });
+                    SetupRecentPullMenu();
+                    lastPulledRealm = realm;
+                    lastPulledScript = name;
+                    lastPulledDescription = PushScriptEx.description;
+                    SetAllLastPersistedEntries(scriptEntries, dtgScriptRad);
+                    dirtyScript = false;
+                    MessageDialog.Show("Script pushed to server");
+                }
+                else
+                {
+                    MessageDialog.Show("Cannot push script to server: " + pusher.ReportErrors(""));
+                }
+            });
+        }
+
+        /// <summary>
+        /// Stores the script in the project named in the project box.
+        /// </summary>
+        private void mnuLocalPush_Click(object sender, RoutedEventArgs e)
+        {
+            string project = txtProject.Text.Trim();
+            if (project == "")
+            {
+                MessageDialog.Show("", "No Project");
+                return;
+            }
+            NameDescriptionDialog dlg = new NameDescriptionDialog(lastPulledScript, lastPulledDescription);
+            dlg.Owner = MainWindow.main;
+            dlg.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            dlg.ShowDialog();
+            if (NameDescriptionDialog.cancelled || NameDescriptionDialog.fileName.Trim() == "") return;
+            string name = NameDescriptionDialog.fileName.Trim();
+            string description = NameDescriptionDialog.description;
+            AScriptPull check = new AScriptPull(project, name, true);
+            check.JustCheckExists();
+            check.Execute();
+            if (check.Succeeded() && MessageDialog.Show("", "A script with that name already exists", "Update") != MessageBoxResult.Yes) return;
+            var pusher = new AScriptPush(true, project, name, description, SerializeWholeScript(ref scriptEntries), null, false);
+            IsEnabled = false;
+            pusher.ExecuteOnThread((_call) =>
+            {
+                IsEnabled = true;
+                if (pusher.Succeeded())
+                {
+                    lastPulledProject = project;
+                    lastPulledScript = name;
+                    lastPulledDescription = description;
+                    SetAllLastPersistedEntries(scriptEntries, dtgScriptRad);
+                    dirtyScript = false;
+                    MessageDialog.Show("Script pushed to project");
+                }
+                else
+                {
+                    MessageDialog.Show("Cannot push script to project: " + pusher.ReportErrors(""));
+                }
+            });
+        }
+
+        private void mnuAppendFromFile_Click(object sender, RoutedEventArgs e)
+        {
+            string fileName = BTools.OpenLocatedFile("Append Script", "Script_Path", "script|*.json", "json");
+            if (fileName != "") AppendFile(fileName);
+        }
+
+        /// <summary>
+        /// Adds the steps of a script file below the selected step.
+        /// </summary>
+        private void AppendFile(string filename)
+        {
+            try
+            {
+                BsonArray s = BMongoTools.SerializeArray(System.IO.File.ReadAllText(filename));
+                if (s == null)
+                {
+                    MessageDialog.Show("", "Failed to parse JSON file");
+                    return;
+                }
+                List<ScriptEntry> added = new List<ScriptEntry>();
+                Parse(s, added);
+                int index = GetSelectedIndex();
+                if (index == -1) index = scriptEntries.Count - 1;
+                scriptEntries.InsertRange(index + 1, added);
+                ReDisplay(added.Count > 0 ? added[0] : null);
+                MakeDirtyScript();
+                UpdateResolveVariables();
+            }
+            catch (Exception ex)
+            {
+                MessageDialog.Show(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Sends the whole script to the server to run there as one ExecuteScript job.
+        /// </summary>
+        private void mnuRunAsJob_Click(object sender, RoutedEventArgs e)
+        {
+            string project = txtProject.Text.Trim();
+            if (project == "" || scriptEntries.Count == 0) return;
+            BsonDocument request = new BsonDocument() { { "method", "ExecuteScript" }, { "project", project }, { "targetProject", project }, { "script", SerializeWholeScript(ref scriptEntries) } };
+            ARaw call = new ARaw(request);
+            txtError.Text = "Job Started";
+            call.ExecuteOnThread((ABase _call) =>
+            {
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    txtError.Text = _call.Succeeded() ? "Job Complete-OK" : "Job Complete-FAIL  " + Notepad.ListToString(_call.errors);
+                }));
+            });
+        }
+
+        /// <summary>
+        /// Writes the grid (method, detail, state, time) to a tab separated text file.
+        /// </summary>
+        private void mnuExportGrid_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                string path = BTools.SaveLocatedFile("Export Grid To", "Script_Path", "Text (.txt)|*.txt", ".txt");
+                if (path == "") return;
+                System.Data.DataTable dt = new System.Data.DataTable();
+                dt.Columns.Add(new System.Data.DataColumn("Method"));
+                dt.Columns.Add(new System.Data.DataColumn("Detail"));
+                dt.Columns.Add(new System.Data.DataColumn("State"));
+                dt.Columns.Add(new System.Data.DataColumn("Time"));
+                AddToDataTable(ref dt, scriptEntries, true);
+                List<string> lines = new List<string>();
+                lines.Add("Method\tDetail\tState\tTime");
+                foreach (System.Data.DataRow row in dt.Rows)
+                    lines.Add(row[0] + "\t" + row[1] + "\t" + row[2] + "\t" + row[3]);
+                System.IO.File.WriteAllLines(path, lines);
+            }
+            catch (Exception ex)
+            {
+                MessageDialog.Show(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// One row (Method, Detail, State, Time) per step; with nested, sub script steps follow
+        /// their sub script.
+        /// </summary>
+        internal static void AddToDataTable(ref System.Data.DataTable dt, List<ScriptEntry> entries, bool nested)
+        {
+            foreach (ScriptEntry entry in entries)
+            {
+                dt.Rows.Add(entry.Method, entry.Detail, entry.State, entry.Time);
+                if (nested && entry.subScriptEntries != null) AddToDataTable(ref dt, entry.subScriptEntries, true);
+            }
         }
     }
 }

@@ -9,9 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
-using static MelvaVex.BCommon.BConsole;
-using static MelvaVex.BCommon.BHelpers;
-using static MelvaVex.ScriptBotControl;
 using static System.Net.Mime.MediaTypeNames;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 
@@ -653,6 +650,479 @@ namespace MelvaVex
 
 
         }
+
+        /// <summary>
+        /// The menu built on the last right-click in the JSON editor.
+        /// </summary>
+        ContextMenu cm;
+
+        /// <summary>
+        /// The step shown in the editor, parsed from its text; null when the text is not a JSON
+        /// document.
+        /// </summary>
+        private BsonDocument GetEditorBson()
+        {
+            string text = GetText(txtJson);
+            if (text == "") return null;
+            return BMongoTools.Serialize(text);
+        }
+
+        /// <summary>
+        /// Shows the changed step in the editor. The change is only an edit: Apply writes it into
+        /// the script.
+        /// </summary>
+        private void SetEditorBson(BsonDocument bson)
+        {
+            SetText(txtJson, BTools.PrettyPrint(bson));
+            textChanged = true;
+            btnApply.IsEnabled = displayedEntry != null;
+        }
+
+        private void SetEditorValue(string key, BsonValue value)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson == null) return;
+            bson[key] = value;
+            SetEditorBson(bson);
+        }
+
+        /// <summary>
+        /// A checkable item showing the step's boolean under key; a click turns it over.
+        /// </summary>
+        MenuItem CreateYesNoMenu(string header, string key)
+        {
+            MenuItem mnu = MenuHelper.CreateMenu(header, null, key);
+            mnu.IsCheckable = true;
+            BsonDocument bson = GetEditorBson();
+            mnu.IsChecked = bson != null && BMongoTools.GetBooleanOrFalse(bson, key);
+            mnu.Click += (s, e) => SetEditorValue(key, mnu.IsChecked);
+            return mnu;
+        }
+
+        /// <summary>
+        /// A sub menu with one item per value; the step's current value is checked and a click
+        /// writes the chosen value under key.
+        /// </summary>
+        MenuItem CreateMultiChoiceMenu<T>(string header, string key, T[] values)
+        {
+            MenuItem menu = MenuHelper.CreateMenu(header);
+            BsonDocument bson = GetEditorBson();
+            BsonValue current = bson != null && bson.Contains(key) ? bson[key] : null;
+            foreach (T v in values)
+            {
+                BsonValue value = BsonValue.Create(v);
+                MenuItem item = MenuHelper.CreateMenu(v.ToString() == "" ? "(none)" : v.ToString(), (s, e) => SetEditorValue(key, value));
+                item.IsChecked = current != null && current.Equals(value);
+                menu.Items.Add(item);
+            }
+            return menu;
+        }
+
+        MenuItem CreateMultiChoiceMenu<T>(MaterialDesignThemes.Wpf.PackIconKind icon, string header, string key, T[] values)
+        {
+            MenuItem menu = CreateMultiChoiceMenu(header, key, values);
+            menu.Icon = new MaterialDesignThemes.Wpf.PackIcon { Kind = icon };
+            return menu;
+        }
+
+        /// <summary>
+        /// Text shown by a menu item, whether its header is plain text, a TextBlock or a TextBox.
+        /// </summary>
+        private static string MenuText(MenuItem mi)
+        {
+            if (mi.Header is TextBlock tb) return tb.Text;
+            if (mi.Header is TextBox tx) return tx.Text;
+            return mi.Header?.ToString() ?? "";
+        }
+
+        /// <summary>
+        /// Writes the item's own text under the key held in its Tag.
+        /// </summary>
+        private void mnu_ReplaceHeaderInTagKey(object sender, RoutedEventArgs e)
+        {
+            MenuItem mi = sender as MenuItem;
+            if (mi == null || mi.Tag == null) return;
+            SetEditorValue(mi.Tag.ToString(), MenuText(mi));
+        }
+
+        /// <summary>
+        /// The Tag is a document of keys and values, each written into the step.
+        /// </summary>
+        private void mnu_SetValue(object sender, RoutedEventArgs e)
+        {
+            BsonDocument values = (sender as MenuItem)?.Tag as BsonDocument;
+            BsonDocument bson = GetEditorBson();
+            if (values == null || bson == null) return;
+            foreach (var v in values) bson[v.Name] = v.Value;
+            SetEditorBson(bson);
+        }
+
+        /// <summary>
+        /// Asks for the text stored under a key, starting from its current value.
+        /// </summary>
+        private void EnterValue(string key, string title)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson == null) return;
+            SimpleDialog dlg = new SimpleDialog(BMongoTools.GetAsString(bson, key));
+            dlg.Title = title;
+            dlg.Owner = MainWindow.main;
+            dlg.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            dlg.ShowDialog();
+            if (SimpleDialog.cancelled) return;
+            bson[key] = SimpleDialog.fileName;
+            SetEditorBson(bson);
+        }
+
+        private void MnuEnterValue(object sender, RoutedEventArgs e)
+        {
+            MenuItem mi = sender as MenuItem;
+            if (mi == null || mi.Tag == null) return;
+            EnterValue(mi.Tag.ToString(), MenuText(mi));
+        }
+
+        private void mnu_EditDescription(object sender, RoutedEventArgs e)
+        {
+            EnterValue("description", "Description");
+        }
+
+        private void mnu_EditToolTip(object sender, RoutedEventArgs e)
+        {
+            EnterValue("tooltip", "Tooltip");
+        }
+
+        private void mnu_EditRemark(object sender, RoutedEventArgs e)
+        {
+            EnterValue("text", "Remark");
+        }
+
+        private void mnu_TemplateName(object sender, RoutedEventArgs e)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson == null) return;
+            BsonDocument definition = bson["definition"].AsBsonDocument;
+            SimpleDialog dlg = new SimpleDialog(BMongoTools.GetString(definition, "xlTemplate"));
+            dlg.Title = "Template Name";
+            dlg.Owner = MainWindow.main;
+            dlg.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            dlg.ShowDialog();
+            if (SimpleDialog.cancelled) return;
+            definition["xlTemplate"] = SimpleDialog.fileName;
+            SetEditorBson(bson);
+        }
+
+        /// <summary>
+        /// Edits a text held in the step in a notepad; closing the notepad writes the text back.
+        /// </summary>
+        private void EditTextIn(BsonDocument holder, string key, BsonDocument bson)
+        {
+            Notepad pad = new Notepad(BMongoTools.GetString(holder, key) ?? "");
+            pad.Owner = MainWindow.main;
+            pad.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            pad.ShowDialog();
+            string text = pad.GetText();
+            if (text == (BMongoTools.GetString(holder, key) ?? "").Trim()) return;
+            holder[key] = text;
+            SetEditorBson(bson);
+        }
+
+        private void mnu_EditPython(object sender, RoutedEventArgs e)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson != null) EditTextIn(bson, "code", bson);
+        }
+
+        private void mnu_EditXProcessPython(object sender, RoutedEventArgs e)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson != null) EditTextIn(bson["param"].AsBsonDocument, "code", bson);
+        }
+
+        private void mnu_EditHexScript(object sender, RoutedEventArgs e)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson != null) EditTextIn(bson, "hscript", bson);
+        }
+
+        /// <summary>
+        /// Shows the step as last saved beside the step in the editor.
+        /// </summary>
+        private void mnu_viewChanges(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                BsonDocument changed = GetEditorBson();
+                if (changed == null || displayedEntry == null) return;
+                string saved = displayedEntry.lastpersistedScript ?? displayedEntry.originalScript;
+                ScriptDifferences diff = new ScriptDifferences(BMongoTools.Serialize(saved), changed);
+                diff.Owner = MainWindow.main;
+                diff.Show();
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Pulls the stored script the step runs and opens it read-only in a script viewer.
+        /// </summary>
+        private void mnu_ViewStoredScript(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                BsonDocument bson = GetEditorBson();
+                if (bson == null) return;
+                AScriptPull pull = new AScriptPull(BMongoTools.GetStringOrDefault(bson, "projectName", ""), BMongoTools.GetString(bson, "name"), false);
+                if (bson.Contains("realm")) pull.realm = BMongoTools.GetString(bson, "realm");
+                pull.Execute();
+                if (pull.Succeeded())
+                {
+                    MainWindow.OpenWindowOrTab(BMongoTools.GetString(bson, "name"), new ScriptSupport(false, pull.script));
+                }
+                else
+                {
+                    MessageDialog.Show("", Notepad.ListToString(pull.errors));
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// The Tag names the key the chosen file goes into.
+        /// </summary>
+        private void mnu_SelectFile(object sender, RoutedEventArgs e)
+        {
+            MenuItem mi = sender as MenuItem;
+            if (mi == null || mi.Tag == null) return;
+            string fileName = BTools.OpenLocatedFile("Select File", "Script_Path", "All files|*.*", "");
+            if (fileName != "") SetEditorValue(mi.Tag.ToString(), fileName);
+        }
+
+        private void mnu_SelectWorkbookFile(object sender, RoutedEventArgs e)
+        {
+            string fileName = BTools.OpenLocatedFile("Select Workbook", "Script_Path", "Workbook|*.xlsx", "xlsx");
+            if (fileName != "") SetEditorValue("fromWorkbook", fileName);
+        }
+
+        private void mnu_AutoScanPath(object sender, RoutedEventArgs e)
+        {
+            var dialog = new VistaFolderBrowserDialog();
+            if (dialog.ShowDialog(MainWindow.main) == true) SetEditorValue("autoScanPath", dialog.SelectedPath);
+        }
+
+        private void mnu_AutoScanComplete(object sender, RoutedEventArgs e)
+        {
+            MenuItem mi = sender as MenuItem;
+            if (mi != null && mi.Tag != null) SetEditorValue("autoScanOnComplete", mi.Tag.ToString());
+        }
+
+        private void ConvertMethod(string method)
+        {
+            SetEditorValue("method", method);
+        }
+
+        private void mnu_ConvertToLoad(object sender, RoutedEventArgs e)
+        {
+            ConvertMethod("LoadTableFromFile");
+        }
+
+        private void mnu_ConvertToUpdate(object sender, RoutedEventArgs e)
+        {
+            ConvertMethod("UpdateTableFromFile");
+        }
+
+        /// <summary>
+        /// Turns the sparse flag of a year-month or year-week field over.
+        /// </summary>
+        private void mnu_ToggleSparsity(object sender, RoutedEventArgs e)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson != null) SetEditorValue("sparse", !BMongoTools.GetBooleanOrFalse(bson, "sparse"));
+        }
+
+        /// <summary>
+        /// A BuildExpression step becomes the BuildBakedField expression form that replaces it.
+        /// </summary>
+        private void UpdateDeprecatedExpression(object sender, RoutedEventArgs e)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson == null) return;
+            bson["method"] = "BuildBakedField";
+            bson["function"] = "dmath";
+            if (bson.Contains("expression"))
+            {
+                bson["p2"] = bson["expression"];
+                bson.Remove("expression");
+            }
+            bson["p1"] = "expression";
+            SetEditorBson(bson);
+        }
+
+        /// <summary>
+        /// Adds an iterator to a report step: the report runs once per value of the field.
+        /// </summary>
+        private void ClickAddIterator(object sender, RoutedEventArgs e)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson == null) return;
+            if (!bson.Contains("iterator")) bson["iterator"] = new BsonDocument() { { "field", "" } };
+            SetEditorBson(bson);
+        }
+
+        private void mnu_RemoveDataSet(object sender, RoutedEventArgs e)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson == null) return;
+            bson.Remove("dataSet");
+            SetEditorBson(bson);
+        }
+
+        /// <summary>
+        /// Reads a two column sheet (code, label) into the step's decodes.
+        /// </summary>
+        private void mnu_ImportDecodes_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                BsonDocument bson = GetEditorBson();
+                if (bson == null) return;
+                string fileName = BTools.OpenLocatedFile("Import Decodes", "Script_Path", "Workbook|*.xlsx", "xlsx");
+                if (fileName == "") return;
+                System.Data.DataTable dt = BTools.GetDataFromExcel(fileName);
+                BsonArray decodes = new BsonArray();
+                foreach (System.Data.DataRow row in dt.Rows)
+                {
+                    decodes.Add(new BsonDocument() { { "code", row[0].ToString() }, { "label", row[1].ToString() } });
+                }
+                bson["decodes"] = decodes;
+                SetEditorBson(bson);
+            }
+            catch (System.Exception ex)
+            {
+                MessageDialog.Show("", ex.Message);
+            }
+        }
+
+        private void mnu_InjectPackageWizard_Click(object sender, RoutedEventArgs e)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson == null) return;
+            InjectPackageWizard wizard = new InjectPackageWizard(bson);
+            wizard.Owner = MainWindow.main;
+            wizard.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            wizard.ShowDialog();
+            if (wizard.ApplyTo(bson)) SetEditorBson(bson);
+        }
+
+        /// <summary>
+        /// Edits the step's target data sets; each set is written back as its document with its
+        /// name, or, for a collection, as name and dataSet.
+        /// </summary>
+        private void ManageDataSets(BsonDocument bson, bool collection)
+        {
+            if (bson == null) return;
+            if (!bson.Contains("targetDataSets")) bson["targetDataSets"] = new BsonArray();
+            ManageTargetDatasets manage = new ManageTargetDatasets();
+            manage.Owner = MainWindow.main;
+            manage.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            bool ok = collection ? manage.EditingDataSetCollection(bson) : manage.EditingCollection(bson);
+            if (!ok) return;
+            manage.ShowDialog();
+            if (!manage.wasSaved) return;
+            BsonArray sets = new BsonArray();
+            foreach (var set in manage.sets)
+            {
+                BsonDocument ds = set.detail.Serialize();
+                if (collection)
+                {
+                    sets.Add(new BsonDocument() { { "name", set.name }, { "dataSet", ds } });
+                }
+                else
+                {
+                    ds["name"] = set.name;
+                    sets.Add(ds);
+                }
+            }
+            bson[manage.datasetskey] = sets;
+            SetEditorBson(bson);
+        }
+
+        private void mnu_AnalyseSegmentsWizard_Click(object sender, RoutedEventArgs e)
+        {
+            ManageDataSets(GetEditorBson(), false);
+        }
+
+        private void mnu_IndexFromOverlap_Click(object sender, RoutedEventArgs e)
+        {
+            ManageDataSets(GetEditorBson(), false);
+        }
+
+        private void mnu_DataSetCollectionWizard_Click(object sender, RoutedEventArgs e)
+        {
+            ManageDataSets(GetEditorBson(), true);
+        }
+
+        /// <summary>
+        /// Checks the step's condition against the project now and shows the answer.
+        /// </summary>
+        private void mnu_EvaluateCondition(object sender, RoutedEventArgs e)
+        {
+            BsonDocument bson = GetEditorBson();
+            if (bson == null) return;
+            string project = txtProject.Text.Trim();
+            string errorstring;
+            bool result;
+            if (IFConditions.Check(BMongoTools.GetBooleanOrFalse(bson, "noDates"), BMongoTools.GetBooleanOrFalse(bson, "nonNumeric"), BMongoTools.GetString(bson, "condition"), out result, project, UISystem.currentInstanceId, UISystem.projectLockCode, out errorstring))
+            {
+                MessageDialog.Show("Condition", result ? "True" : "False");
+            }
+            else
+            {
+                MessageDialog.Show("Condition", "Bad Condition" + (errorstring == null ? "" : " " + errorstring));
+            }
+        }
+
+        /// <summary>
+        /// Shows the script's variables with their values resolved.
+        /// </summary>
+        private void ViewResolveVariables(object sender, RoutedEventArgs e)
+        {
+            UpdateResolveVariables();
+            ShowVariableViewer();
+        }
+
+        /// <summary>
+        /// Asks for the data set of a Defines variable; the item's text is the variable's key.
+        /// </summary>
+        private void BrowseToSetVariable(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                MenuItem mi = sender as MenuItem;
+                BsonDocument bson = GetEditorBson();
+                if (mi == null || bson == null) return;
+                string key = MenuText(mi);
+                foreach (BsonDocument item in bson["variables"].AsBsonArray)
+                {
+                    if (item["key"].AsString != key) continue;
+                    SimpleDialog dlg = new SimpleDialog(BMongoTools.GetAsString(item, "value"));
+                    dlg.Title = key;
+                    dlg.Owner = MainWindow.main;
+                    dlg.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                    dlg.ShowDialog();
+                    if (SimpleDialog.cancelled) return;
+                    item["value"] = SimpleDialog.fileName;
+                    SetEditorBson(bson);
+                    return;
+                }
+            }
+            catch
+            {
+            }
+        }
+
         #endregion
 
     }

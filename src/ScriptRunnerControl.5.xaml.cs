@@ -9,7 +9,6 @@ using MelvaVex.Proxy;
 using MongoDB.Bson;
 using BCommon;
 using Newtonsoft.Json;
-using MelvaVex.ADJInterfaces;
 using System.Net.Http;
 using System.Collections.Concurrent;
 using System.Windows.Media;
@@ -96,6 +95,11 @@ namespace MelvaVex
         static string[] nonConstructs = new string[] {
             "Profile","IProfile", "FProfile","Crosstab", "FCrosstab","ICrosstab","TransposeView" ,"GetFieldCreator","GetUsers","GetDataConnectionsInfo","GetProjectsStatus","GetProjectsInfo","UnloadProject","LockCodeAcquire","LockCodeRelease","MFProfile","Venn","View","CountDataSet","Stats","GetConfiguration","MultiStats","MultiGenProfile"
         };
+
+        /// <summary>
+        /// The script editor made last; set in the constructor.
+        /// </summary>
+        public static ScriptRunnerControl current;
 
         public static List<ScriptEntry> scriptEntries = new List<ScriptEntry>();
 
@@ -207,7 +211,7 @@ namespace MelvaVex
 
             public ScriptEntry(BsonDocument rowDoc)
             {
-                primaryFieldEx = BCommon.BTools.BsonMakesField(rowDoc);
+                primaryFieldEx = global::BCommon.BTools.BsonMakesField(rowDoc);
 
                 this.bson = rowDoc;
 
@@ -238,6 +242,23 @@ namespace MelvaVex
             public override string ToString()
             {
                 return method + ":" + detail;
+            }
+
+            /// <summary>
+            /// The string under key, or "" when it is missing or not a string.
+            /// </summary>
+            private static string GetStringOrBlank(BsonDocument doc, string key)
+            {
+                return doc.GetStringOrDefault(key, "");
+            }
+
+            /// <summary>
+            /// The tip of an IF step without a tooltip: its condition, or none when it has none.
+            /// </summary>
+            private static string FormatIfTip(string condition)
+            {
+                if (condition == null || condition == "") return "";
+                return "IF " + condition;
             }
 
             public void SetDetail()
@@ -580,7 +601,7 @@ namespace MelvaVex
                         if (bson.Contains("exportFilename"))
                             detail = "export: " + bson["exportFilename"].AsString;
                         else
-                            detail = GetStringOrDefault(bson, "description", "Profile");
+                            detail = bson.GetStringOrDefault("description", "Profile");
                     }
 
                     if (d=="IProfile" )
@@ -981,5 +1002,89 @@ namespace MelvaVex
 
         public static BsonArray allHistory = null;
         static List<ScriptHistory> historyWindows = new List<ScriptHistory>();
+
+        internal static void AddExecutionHistoryWindow(ScriptHistory history)
+        {
+            if (!historyWindows.Contains(history)) historyWindows.Add(history);
+        }
+
+        internal static void RemoveExecutionHistoryWindow(ScriptHistory history)
+        {
+            historyWindows.Remove(history);
+        }
+
+        static string HistoryFile()
+        {
+            return global::BCommon.BTools.GetHomeFolder() + "melvavex.history.json";
+        }
+
+        /// <summary>
+        /// The runs kept from earlier sessions; none when the file is missing or unreadable.
+        /// </summary>
+        static void LoadAllHistory()
+        {
+            try
+            {
+                if (System.IO.File.Exists(HistoryFile()))
+                    allHistory = BMongoTools.SerializeArray(System.IO.File.ReadAllText(HistoryFile()));
+            }
+            catch
+            {
+            }
+        }
+
+        static void SaveAllHistory()
+        {
+            try
+            {
+                System.IO.File.WriteAllText(HistoryFile(), (allHistory ?? new BsonArray()).ToString());
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// One item per kept run, newest first; the item's Tag is the run's id. With
+        /// showProject the header names the run's project too.
+        /// </summary>
+        internal static void UpdateExecutionHistoryMenu(MenuItem menu, bool showProject, RoutedEventHandler click)
+        {
+            menu.Items.Clear();
+            if (allHistory != null)
+            {
+                foreach (BsonValue v in allHistory)
+                {
+                    if (!v.IsBsonDocument) continue;
+                    BsonDocument doc = v.AsBsonDocument;
+                    string header = (showProject ? doc.GetStringOrDefault("project", "") + " " : "") + doc.GetStringOrDefault("when", "");
+                    menu.Items.Add(MelvaVex.BCommon.MenuHelper.CreateMenu(header, click, doc.GetStringOrDefault("id", "")));
+                }
+            }
+            menu.IsEnabled = menu.Items.Count > 0;
+        }
+
+        /// <summary>
+        /// Colours a step's row: failed red, complete green, remarks magenta, sub scripts slate
+        /// blue, disabled steps teal; steps in a folded view sit on a light background.
+        /// </summary>
+        internal static void ColorizeRow(Telerik.Windows.Controls.RadGridView grid, object sender, Telerik.Windows.Controls.GridView.RowLoadedEventArgs e, bool foldedMode)
+        {
+            ScriptEntry entry = e.DataElement as ScriptEntry;
+            if (entry == null || e.Row == null) return;
+            Brush brush = black;
+            if (entry.state == "Failed" || (entry.state != null && entry.state.StartsWith("Bad")))
+                brush = red;
+            else if (entry.state == "Complete" || entry.state == "Passed")
+                brush = darkgreen;
+            else if (entry.method != null && entry.method.StartsWith(";"))
+                brush = darkOrange;
+            else if (entry.subScriptEntries != null)
+                brush = darkSlateBlue;
+            else if (entry.method == "" || entry.method == "remark")
+                brush = darkmagenta;
+            e.Row.Foreground = brush;
+            if (foldedMode) e.Row.Background = veryLightGray;
+        }
     }
 }

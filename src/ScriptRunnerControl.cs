@@ -14,6 +14,216 @@ namespace MelvaVex
 {
     public partial class ScriptRunnerControl : UserControl, IFormControl
     {
+        string runnersInstanceId = null;
+        string runningProject = "";
+        string runningProjectName = null;
+        string lockcode = "";
+        string lockMessage = "";
+        string dstamp = "";
+        bool failed = false;
+        bool cancelled = false;
+        bool runOk = false;
+        bool onTest = false;
+        bool dropOnError = false;
+        bool sampling = false;
+        bool ignoreErrors = false;
+        bool ignoringSTAMP = false;
+        int ifLevel = 0;
+        int ignoreif = 0;
+        // One flag per IF level; level 0, outside every IF, always runs.
+        bool[] conditionalExecution = new bool[100];
+        DateTime outerStart;
+        ScriptEntry entryForTimer = null;
+        List<int> pids = new List<int>();
+        List<Variable> variables = new List<Variable>();
+        DynamicVariables dynamicVariables = new DynamicVariables();
+        System.Timers.Timer runTimer = new System.Timers.Timer(1000);
+        VariableViewer variableViewer = null;
+
+        /// <summary>
+        /// Runs the whole script against the project in the project box, on a worker thread.
+        /// </summary>
+        private void btnRun_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            if (running || scriptEntries.Count == 0) return;
+            runningProject = txtProject.Text.Trim();
+            runningProjectName = runningProject == "" ? null : runningProject;
+            failed = false;
+            cancelled = false;
+            runOk = false;
+            dropOnError = false;
+            ifLevel = 0;
+            ignoreif = 0;
+            conditionalExecution = new bool[100];
+            conditionalExecution[0] = true;
+            lockcode = "";
+            runnersInstanceId = null;
+            lockMessage = "Script " + (lastSavedName != "" ? lastSavedName : lastPulledScript);
+            pids.Clear();
+            dynamicVariables.Clear();
+            sampling = cbSample.IsChecked == true;
+            ignoreErrors = cbIgnoreErrors.IsChecked == true;
+            ignoringSTAMP = cbIgnoreDSTAMP.IsChecked == true;
+            dstamp = DateTime.Now.ToString("yyyyMMdd");
+            UpdateResolveVariables();
+            foreach (var entry in scriptEntries) entry.Reset();
+            txtError.Text = "";
+            txtLog.Text = "";
+            outerStart = DateTime.UtcNow;
+            SetBusy(true);
+            dispatcherTimer.Start();
+            runTimer.Start();
+            List<ScriptEntry> entries = scriptEntries;
+            Task.Run(() => Run(entries, 0, entries.Count, true, true));
+        }
+
+        /// <summary>
+        /// Each second while running: the elapsed time and the step states are shown.
+        /// </summary>
+        private void RunTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                double seconds = (DateTime.UtcNow - outerStart).TotalSeconds;
+                lblRunTime.Content = (entryForTimer != null ? entryForTimer.Method + " " : "") + seconds.ToString("0") + "s";
+                SimpleRebind();
+            }));
+        }
+
+        private void StopMyTimer()
+        {
+            runTimer.Stop();
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                lblRunTime.Content = "";
+            }));
+        }
+
+        /// <summary>
+        /// A failed step's errors go to the log.
+        /// </summary>
+        private void PostError(ScriptEntry entry)
+        {
+            string errors = entry.raw != null ? entry.raw.ReportErrors("") : "";
+            entry.errorsAsString = errors;
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                txtLog.Text += entry.Method + " " + entry.Detail + ": " + errors + "\r\n";
+                logTab.IsSelected = true;
+            }));
+        }
+
+        /// <summary>
+        /// A DynamicDefines step sets its variables (key, value) for the steps after it.
+        /// </summary>
+        private void AddDynamicVariables(ScriptEntry entry)
+        {
+            foreach (BsonValue v in entry.bson.GetValue("variables", new BsonArray()).AsBsonArray)
+            {
+                if (v.IsBsonDocument && v.AsBsonDocument.Contains("key") && v.AsBsonDocument.Contains("value"))
+                    dynamicVariables.Add(v.AsBsonDocument["key"].ToString(), v.AsBsonDocument["value"]);
+            }
+        }
+
+        /// <summary>
+        /// The step's text with the script's variables (the keys of its Defines steps, after
+        /// prefix) replaced by their values, a data set variable by its data set; %DSTAMP% becomes
+        /// dstamp, and a step that names a project runs against the given project when one is given.
+        /// </summary>
+        private string TranslateVariables(BsonDocument bson, string project, string prefix, string dstamp)
+        {
+            BsonDocument copy = (BsonDocument)bson.DeepClone();
+            if (project != null && project != "" && copy.Contains("project")) copy["project"] = project;
+            string s = copy.ToString();
+            foreach (Variable v in variables)
+            {
+                if (v.IsDataSet())
+                    s = s.Replace("\"" + prefix + v.key + "\"", v.dataset.ToString());
+                else
+                    s = s.Replace(prefix + v.key, v.value == null ? "" : v.value.ToString());
+            }
+            return s.Replace("%DSTAMP%", dstamp);
+        }
+
+        /// <summary>
+        /// The step as it would run now, for the variable viewer's preview.
+        /// </summary>
+        internal string TranslateForPreview(BsonDocument bson)
+        {
+            return TranslateVariables(bson, txtProject.Text.Trim(), "", DateTime.Now.ToString("yyyyMMdd"));
+        }
+
+        /// <summary>
+        /// Reads the variables from the script's Defines steps; the first definition of a key
+        /// wins.
+        /// </summary>
+        private void UpdateResolveVariables()
+        {
+            variables = new List<Variable>();
+            foreach (ScriptEntry entry in scriptEntries)
+            {
+                if (entry.bson.GetStringOrDefault("method", "") != "Defines" || !entry.bson.Contains("variables") || !entry.bson["variables"].IsBsonArray) continue;
+                foreach (BsonValue v in entry.bson["variables"].AsBsonArray)
+                {
+                    if (!v.IsBsonDocument) continue;
+                    BsonDocument d = v.AsBsonDocument;
+                    string key = d.GetString("key");
+                    if (key == null || Variable.ContainsKey(variables, key)) continue;
+                    Variable variable = new Variable() { key = key, type = d.GetStringOrDefault("type", "string") };
+                    if (variable.IsDataSet() && d.Contains("value") && d["value"].IsBsonDocument)
+                        variable.dataset = d["value"].AsBsonDocument;
+                    else
+                        variable.value = d.GetAsString("value");
+                    variables.Add(variable);
+                }
+            }
+            if (variableViewer != null) variableViewer.UpdateVariableView(VariablesTable());
+        }
+
+        private DataTable VariablesTable()
+        {
+            DataTable dt = new DataTable();
+            dt.Columns.Add("Key");
+            dt.Columns.Add("Type");
+            dt.Columns.Add("Value");
+            foreach (Variable v in variables)
+                dt.Rows.Add(v.key, v.type, v.IsDataSet() ? TargetSet.GetDetail(v.dataset) : v.value);
+            return dt;
+        }
+
+        private void ShowVariableViewer()
+        {
+            if (variableViewer == null)
+            {
+                variableViewer = new VariableViewer(VariablesTable(), true);
+                variableViewer.SetHideOnClose();
+                variableViewer.Owner = MainWindow.main;
+            }
+            variableViewer.Show();
+            variableViewer.SetTab(0);
+            variableViewer.UpdatePreview(displayedEntry);
+        }
+
+        /// <summary>
+        /// Opens a kept run (the item's Tag is its id); without an id, the newest run of the
+        /// project in the project box.
+        /// </summary>
+        private void OpenProjextExecutionHistory(object sender, System.Windows.RoutedEventArgs e)
+        {
+            if (allHistory == null) return;
+            string id = (sender as MenuItem)?.Tag as string;
+            foreach (BsonValue v in allHistory)
+            {
+                if (!v.IsBsonDocument) continue;
+                BsonDocument doc = v.AsBsonDocument;
+                if (id != null ? doc.GetString("id") == id : doc.GetString("project") == txtProject.Text.Trim())
+                {
+                    MainWindow.OpenWindowOrTab("Execution History", new ScriptHistory(false, doc));
+                    return;
+                }
+            }
+        }
+
         /// <summary>
         /// Runs entries[start..finish) of a script, recursing into nested scripts with
         /// outerLevelCall false. Only the outer call stops the timer, kills started processes,
@@ -44,7 +254,7 @@ namespace MelvaVex
                     // Variables are translated into a fresh document per entry, so values written
                     // later (loop variable, sample, ignoreErrors) never change the stored
                     // entry.bson.
-                    BsonDocument cpybson = BMongoTools.Serialize( TranslateVariables(entry.bson, runningProject, "", dstamp), out errorstring );
+                    BsonDocument cpybson = BMongoTools.Serialize( TranslateVariables(entry.bson, runningProject, "", dstamp), ref errorstring );
                     dynamicVariables.Process(ref cpybson);
 
                     // A null document means translation or serialisation failed. The run stops
@@ -77,7 +287,7 @@ namespace MelvaVex
                         bool ignoreErrors = BMongoTools.GetBooleanOrFalse(cpybson, "ignoreErrors");
                         ++i;
                         entry = entries[i];
-                        cpybson = BMongoTools.Serialize(TranslateVariables(entry.bson, runningProject, "", dstamp), out errorstring);
+                        cpybson = BMongoTools.Serialize(TranslateVariables(entry.bson, runningProject, "", dstamp), ref errorstring);
                         dynamicVariables.Process(ref cpybson);
                         long sticks = DateTime.Now.Ticks / 10000;
                         // Iterations run in batches of at most 8 tasks. A full batch is awaited
@@ -207,7 +417,7 @@ namespace MelvaVex
                                 BsonDocument bsonDataSet = BMongoTools.Serialize(dataSet.Replace("%RAND%", rand.ToString()).Replace("%TABLE%", table));
                                 bsonExportChunk["dataSet"] = bsonDataSet;
                                 bsonExportChunk["project"] = runningProject;
-                                ABase call = new ARaw(bsonExportChunk);
+                                ARaw call = new ARaw(bsonExportChunk);
                                 call.Execute(lockcode, runnersInstanceId);
                                 // The first failed post stops the remaining rows, but the script
                                 // itself does not fail.

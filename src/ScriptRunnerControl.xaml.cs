@@ -17,10 +17,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
-using Telerik.Windows.SyntaxEditor.Core.Document;
-using Telerik.Windows.SyntaxEditor.Core.Tokenization;
-using Telerik.Windows.SyntaxEditor.Core.Tokenization.Languages.JSON;
-using Side = Telerik.Windows.Controls.Docking.Side;
 
 using MelvaVex.BCommon;
 
@@ -209,6 +205,54 @@ namespace MelvaVex
 
 
         bool running = false;
+        bool busy = false;
+        bool recording = false;
+        bool dirtyScript = false;
+        bool textChanged = false;
+        bool trackingMethodHelp = false;
+        ScriptEntry displayedEntry = null;
+        string threadIdToTrack = null;
+        ContextMenu cmGrid = null;
+        MenuItem miGoto = null;
+        MenuItem mnAutoGuess = null;
+        MenuItem mnFold = null;
+        MenuItem mnUnFold = null;
+        MenuItem mnPeekFold = null;
+        JsonTagger tagger = null;
+        PropPanelBase ppb = new PropPanelBase();
+        Brush original;
+        Brush bRed = new SolidColorBrush(Colors.Red);
+        List<RadGridView> knownGrids = new List<RadGridView>();
+        Window ownerWindow = null;
+        MelvaVex.CustomControls.TabItemTool ownerTab = null;
+
+        public ScriptRunnerControl(BsonArray s = null)
+        {
+            InitializeComponent();
+            UISystem.Style(this);
+            current = this;
+            editors.Add(this);
+            ConnectLayoutEvents();
+            original = btnRecord.Background;
+            cmGrid = FindResource("cmGrid") as ContextMenu;
+            Login.Scale(cmGrid);
+            ppb.Create(GetType().Name);
+            if (!dispatcherTimerSetUp)
+            {
+                // The timer is static, so the thread stats go to the first editor made.
+                dispatcherTimer.Interval = TimeSpan.FromSeconds(1);
+                dispatcherTimer.Tick += dispatcherTimer_Tick;
+                dispatcherTimerSetUp = true;
+            }
+            runTimer.Elapsed += RunTimer_Elapsed;
+            dtgScriptRad.ItemsSource = scriptEntries;
+            if (allHistory == null) LoadAllHistory();
+            SetupRecentMenu();
+            SetupRecentPullMenu();
+            UpdateExecutionHistoryMenu(mnuExecutionHistory, true, OpenProjextExecutionHistory);
+            if (s != null) Load(s);
+            SetDisplayedEntry(null);
+        }
 
         private void btnRecord_Click(object sender, RoutedEventArgs e)
         {
@@ -394,7 +438,7 @@ namespace MelvaVex
                 {
                     foreach (var veryeallySelected in reallySelected)
                     {
-                        Guid id = veryeallySelected.Id;
+                        int id = veryeallySelected.Id;
                         scriptEntries.Remove(veryeallySelected);
                     }
 
@@ -996,5 +1040,832 @@ namespace MelvaVex
             mnu.IsEnabled = enabled;
             return mnu;
         }
+        /// <summary>
+        /// Rebinds the grid and selects the given entry, if any.
+        /// </summary>
+        private void ReDisplay(ScriptEntry selected = null)
+        {
+            SimpleRebind();
+            if (selected != null)
+            {
+                dtgScriptRad.SelectedItem = selected;
+                dtgScriptRad.ScrollIntoView(selected);
+            }
+        }
+
+        /// <summary>
+        /// Position of the selected step in the script; -1 when none is selected or the selected
+        /// step sits inside a sub script.
+        /// </summary>
+        private int GetSelectedIndex()
+        {
+            ScriptEntry selected = dtgScriptRad.SelectedItem as ScriptEntry;
+            if (selected == null) return -1;
+            return scriptEntries.IndexOf(selected);
+        }
+
+        /// <summary>
+        /// Marks the script changed; with Auto Save on and a file name known, it is saved at once.
+        /// </summary>
+        private void MakeDirtyScript()
+        {
+            dirtyScript = true;
+            if (cbAutoSave.IsChecked == true && _savedAsName != "")
+            {
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// A recorded step goes to the end of the script.
+        /// </summary>
+        private void AddEntry(ScriptEntry entry)
+        {
+            scriptEntries.Add(entry);
+            MakeDirtyScript();
+            dtgScriptRad.ScrollIntoView(entry);
+        }
+
+        /// <summary>
+        /// A new step goes below the selected one, or to the end when none is selected.
+        /// </summary>
+        private void AddAtCurrentEntry(ScriptEntry entry)
+        {
+            int index = GetSelectedIndex();
+            if (index == -1)
+                scriptEntries.Add(entry);
+            else
+                scriptEntries.Insert(index + 1, entry);
+            MakeDirtyScript();
+        }
+
+        /// <summary>
+        /// The selected step is a sub script, so it can be unfolded.
+        /// </summary>
+        private bool CanUnFold()
+        {
+            ScriptEntry selected = dtgScriptRad.SelectedItem as ScriptEntry;
+            return selected != null && selected.subScriptEntries != null;
+        }
+
+        /// <summary>
+        /// A fold viewer closed; its edits show once the grid is bound again.
+        /// </summary>
+        internal void FoldViewerClosing()
+        {
+            ReDisplay(displayedEntry);
+        }
+
+        private List<ScriptEntry> SelectedInOrder()
+        {
+            List<ScriptEntry> selected = new List<ScriptEntry>();
+            foreach (var i in dtgScriptRad.Items)
+            {
+                ScriptEntry ent = i as ScriptEntry;
+                if (ent != null && dtgScriptRad.SelectedItems.Contains(ent))
+                    selected.Add(ent);
+            }
+            return selected;
+        }
+
+        /// <summary>
+        /// Copies the selected steps, in script order, as a JSON array.
+        /// </summary>
+        private void CopyCommand(object sender, ExecutedRoutedEventArgs e)
+        {
+            try
+            {
+                BsonArray bs = new BsonArray();
+                foreach (var v in SelectedInOrder())
+                    bs.Add(BMongoTools.Serialize(v.originalScript));
+                if (bs.Count == 0) return;
+                ClipboardNative.CopyTextToClipboard(BTools.PrettyPrint(bs.ToString()));
+            }
+            catch
+            {
+            }
+        }
+
+        private void CutCommand(object sender, ExecutedRoutedEventArgs e)
+        {
+            List<ScriptEntry> selected = SelectedInOrder();
+            if (selected.Count == 0) return;
+            CopyCommand(sender, e);
+            foreach (var v in selected)
+                scriptEntries.Remove(v);
+            ClearJsonBox();
+            SimpleRebind();
+            MakeDirtyScript();
+        }
+
+        /// <summary>
+        /// Pastes a JSON array of steps, or one step, below the selected step.
+        /// </summary>
+        private void PasteCommand(object sender, ExecutedRoutedEventArgs e)
+        {
+            try
+            {
+                string text = System.Windows.Clipboard.GetText().Trim();
+                if (text == "") return;
+                BsonArray steps = text.StartsWith("[") ? BMongoTools.SerializeArray(text) : new BsonArray() { BMongoTools.Serialize(text) };
+                if (steps == null) return;
+                int index = GetSelectedIndex();
+                if (index == -1) index = scriptEntries.Count - 1;
+                ScriptEntry last = null;
+                foreach (var step in steps)
+                {
+                    if (!(step is BsonDocument)) continue;
+                    last = new ScriptEntry(step.AsBsonDocument);
+                    scriptEntries.Insert(++index, last);
+                }
+                if (last == null) return;
+                ReDisplay(last);
+                MakeDirtyScript();
+                UpdateResolveVariables();
+            }
+            catch
+            {
+                MessageDialog.Show("", "Clipboard does not hold script steps");
+            }
+        }
+
+        /// <summary>
+        /// The toolbar labels and the active menu items run the editor's commands by name.
+        /// </summary>
+        private void RunTool(string name)
+        {
+            switch (name)
+            {
+                case "Run": btnRun_Click(null, null); break;
+                case "Run This": btnRunThis_Click(null, null); break;
+                case "Cut": CutCommand(null, null); break;
+                case "Copy": CopyCommand(null, null); break;
+                case "Paste": PasteCommand(null, null); break;
+                case "Delete": DeleteRows(); break;
+                case "Remark": AddRemark(); break;
+                case "Edit": miEdit_Click(null, null); break;
+                case "Results": btnViewResults_Click(null, null); break;
+                case "Json": btnViewJson_Click(null, null); break;
+                case "Search": dtgScriptRad.ShowSearchPanel = !dtgScriptRad.ShowSearchPanel; break;
+                case "Variables": ViewResolveVariables(null, null); break;
+                case "Export Results": SaveResults(false); break;
+                case "Stored Script": ExecuteStoredScript(null, null); break;
+                case "Down": bDown_Click(null, null); break;
+                case "Up": bUp_Click(null, null); break;
+                case "Reset": ResetStates(); break;
+            }
+        }
+
+        private void ToolsClick(object sender, RoutedEventArgs e)
+        {
+            MenuItem mi = sender as MenuItem;
+            if (mi != null) RunTool((mi.Tag ?? mi.Header).ToString());
+        }
+
+        private void Controls_Click(object sender, MouseButtonEventArgs e)
+        {
+            Label label = sender as Label;
+            if (label != null && label.IsEnabled) RunTool((label.Tag ?? label.Content ?? "").ToString());
+        }
+
+        /// <summary>
+        /// Adds a remark step below the selected step.
+        /// </summary>
+        private void AddRemark()
+        {
+            ScriptEntry entry = new ScriptEntry(new BsonDocument() { { "method", "remark" }, { "text", "" }, { "description", "" } });
+            AddAtCurrentEntry(entry);
+            ReDisplay(entry);
+        }
+
+        /// <summary>
+        /// Clears the state and time of every step left by the last run.
+        /// </summary>
+        private void ResetStates()
+        {
+            foreach (var entry in scriptEntries)
+                entry.Reset();
+            SimpleRebind();
+        }
+
+        private void LabelEnable(bool enabled)
+        {
+            foreach (var child in tools.Children)
+            {
+                if (child is Label label)
+                {
+                    label.IsEnabled = enabled;
+                    label.Opacity = enabled ? 1.0 : 0.4;
+                }
+            }
+        }
+
+        private void LabelEnter(object sender, MouseEventArgs e)
+        {
+            if (sender is Label label) label.Foreground = darkOrange;
+        }
+
+        private void LabelLeave(object sender, MouseEventArgs e)
+        {
+            if (sender is Label label) label.Foreground = black;
+        }
+
+        private void dtgScript_SelectionChanged(object sender, SelectionChangeEventArgs e)
+        {
+            if (e != null)
+            {
+                // A selection inside a sub script's own grid shows that step read-only: Apply
+                // finds steps in the top list only.
+                DependencyObject dep = e.OriginalSource as DependencyObject;
+                RadGridView grid = dep as RadGridView;
+                while (dep != null && grid == null)
+                {
+                    dep = VisualTreeHelper.GetParent(dep);
+                    grid = dep as RadGridView;
+                }
+                if (grid != null && !grid.Equals(dtgScriptRad))
+                {
+                    if (!knownGrids.Contains(grid))
+                        knownGrids.Add(grid);
+                    ScriptEntry ent = grid.SelectedItem as ScriptEntry;
+                    if (ent != null)
+                    {
+                        SetDisplayedEntry(ent, true);
+                        dtgScriptRad.SelectedItems.Clear();
+                        foreach (var g in knownGrids)
+                        {
+                            if (!g.Equals(grid))
+                                g.SelectedItems.Clear();
+                        }
+                    }
+                    return;
+                }
+            }
+            foreach (var g in knownGrids)
+                g.SelectedItems.Clear();
+            if (dtgScriptRad.SelectedItems.Count == 1)
+            {
+                ScriptEntry entry = dtgScriptRad.SelectedItem as ScriptEntry;
+                SetDisplayedEntry(entry);
+                if (variableViewer != null) variableViewer.UpdatePreview(entry);
+            }
+            else
+            {
+                SetDisplayedEntry(null);
+            }
+        }
+
+        private void dtgScriptRad_RowLoaded(object sender, Telerik.Windows.Controls.GridView.RowLoadedEventArgs e)
+        {
+            ColorizeRow(dtgScriptRad, sender, e, false);
+        }
+
+        private void dtgScriptRad_Copying(object sender, GridViewClipboardEventArgs e)
+        {
+            // The grid's own tab separated copy is replaced by the JSON copy of the steps.
+            CopyCommand(null, null);
+            e.Cancel = true;
+        }
+
+        private void dtgScriptRad_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            bool ctrl = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
+            if (e.Key == Key.Delete)
+            {
+                DeleteRows();
+                e.Handled = true;
+            }
+            else if (ctrl && e.Key == Key.X)
+            {
+                CutCommand(null, null);
+                e.Handled = true;
+            }
+            else if (ctrl && e.Key == Key.V)
+            {
+                PasteCommand(null, null);
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>
+        /// Closing the search panel clears its filter, so the whole script shows again.
+        /// </summary>
+        private void dtgScriptRad_SearchPanelVisibilityChanged(object sender, VisibilityChangedEventArgs e)
+        {
+            if (e.NewVisibility != Visibility.Visible)
+                miClearFilters_Click(null, null);
+        }
+
+        private void dataGrid_Loaded(object sender, RoutedEventArgs e)
+        {
+            object t = dtgScriptRad.SelectedItem;
+            if (t != null)
+            {
+                dtgScriptRad.ScrollIntoView(dtgScriptRad.Items[dtgScriptRad.Items.Count - 1]);
+                dtgScriptRad.UpdateLayout();
+                dtgScriptRad.ScrollIntoView(t);
+            }
+        }
+
+        /// <summary>
+        /// A script file dropped on the grid is appended below the selected step.
+        /// </summary>
+        private void dtgScript_Drop(object sender, DragEventArgs e)
+        {
+            try
+            {
+                if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
+                foreach (string file in (string[])e.Data.GetData(DataFormats.FileDrop))
+                {
+                    AppendFile(file);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private void txtJson_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            bool ctrl = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
+            if (sender == tbSearch || sender == tbReplace)
+            {
+                if (e.Key == Key.Enter)
+                {
+                    if (sender == tbSearch) lblSearchNext_Click(sender, null); else lblReplaceNext_Click(sender, null);
+                    e.Handled = true;
+                }
+                return;
+            }
+            if (!ctrl) return;
+            if (e.Key == Key.H)
+            {
+                // Ctrl-H turns the method help in the right hand panel on and off.
+                trackingMethodHelp = !trackingMethodHelp;
+                if (trackingMethodHelp)
+                {
+                    BsonDocument js = GetEditorBson();
+                    if (js != null) HelpWithJSON(js);
+                }
+                e.Handled = true;
+            }
+            else if (e.Key == Key.L)
+            {
+                ViewResolveVariables(null, null);
+                e.Handled = true;
+            }
+            else if (e.Key == Key.P)
+            {
+                BsonDocument js = GetEditorBson();
+                if (js != null)
+                {
+                    bool changed = textChanged;
+                    SetText(txtJson, BTools.PrettyPrint(js));
+                    textChanged = changed;
+                    btnApply.IsEnabled = changed && displayedEntry != null;
+                }
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>
+        /// Ctrl-Enter applies the edit.
+        /// </summary>
+        private void txtJson_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter && (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) && btnApply.IsEnabled)
+            {
+                btnApply_Click(sender, null);
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>
+        /// A field dragged from the tree is typed into the editor at the caret.
+        /// </summary>
+        private void txtJson_Drop(object sender, DragEventArgs e)
+        {
+            try
+            {
+                if (GlobalDrag.IsField() && !txtJson.IsReadOnly)
+                {
+                    txtJson.SelectedText = GlobalDrag.AsField().FieldObject.GetExtendedName();
+                    e.Handled = true;
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private void RemarkTextChanged(object sender, TextChangedEventArgs e)
+        {
+            textChanged = true;
+            btnApply.IsEnabled = displayedEntry != null && !remarkText.IsReadOnly;
+        }
+
+        /// <summary>
+        /// Enter in the remark's title applies it.
+        /// </summary>
+        private void remarkText_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter && btnApply.IsEnabled)
+            {
+                btnApply_Click(sender, null);
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>
+        /// Ctrl-Enter in the remark's description applies it; a plain Enter is a new line.
+        /// </summary>
+        private void remarkDescription_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter && (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) && btnApply.IsEnabled)
+            {
+                btnApply_Click(sender, null);
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>
+        /// Shows the data set of the step in the editor as text.
+        /// </summary>
+        private void btnDataSet_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                BsonDocument js = GetEditorBson();
+                if (js == null || !js.Contains("dataSet") || !js["dataSet"].IsBsonDocument) return;
+                MessageDialog.Show("DataSet", TargetSet.GetDetail(js["dataSet"].AsBsonDocument));
+            }
+            catch
+            {
+            }
+        }
+
+        private void tbSearch_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            lblSearchNext.IsEnabled = tbSearch.Text != "";
+            lblReplaceNext.IsEnabled = tbSearch.Text != "" && tbReplace.Text != "";
+        }
+
+        private void tbReplace_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            lblReplaceNext.IsEnabled = tbSearch.Text != "" && tbReplace.Text != "";
+        }
+
+        /// <summary>
+        /// Selects the next step, after the selected one and wrapping round, whose JSON holds the
+        /// search text.
+        /// </summary>
+        private ScriptEntry FindNext()
+        {
+            string find = tbSearch.Text;
+            if (find == "" || scriptEntries.Count == 0) return null;
+            int start = GetSelectedIndex();
+            for (int n = 1; n <= scriptEntries.Count; n++)
+            {
+                ScriptEntry entry = scriptEntries[(start + n + scriptEntries.Count) % scriptEntries.Count];
+                if (entry.originalScript.Contains(find))
+                {
+                    Goto(entry);
+                    return entry;
+                }
+            }
+            return null;
+        }
+
+        private void lblSearchNext_Click(object sender, MouseButtonEventArgs e)
+        {
+            if (FindNext() == null) MessageDialog.Show("", "Not Found");
+        }
+
+        /// <summary>
+        /// Replaces the search text in the next step that holds it; with Confirm on, each
+        /// replacement is asked first.
+        /// </summary>
+        private void lblReplaceNext_Click(object sender, MouseButtonEventArgs e)
+        {
+            ScriptEntry entry = FindNext();
+            if (entry == null)
+            {
+                MessageDialog.Show("", "Not Found");
+                return;
+            }
+            if (cbConfirm.IsChecked == true && MessageDialog.Show("", "Replace in " + entry.Method + " " + entry.Detail + "?", "Replace") != MessageBoxResult.OK)
+                return;
+            BsonDocument bson = BMongoTools.Serialize(entry.originalScript.Replace(tbSearch.Text, tbReplace.Text));
+            if (bson == null)
+            {
+                MessageDialog.Show("", "Invalid JSON after replace");
+                return;
+            }
+            ScriptEntry replaced = new ScriptEntry(bson);
+            replaced.lastpersistedScript = entry.lastpersistedScript;
+            scriptEntries[scriptEntries.IndexOf(entry)] = replaced;
+            ReDisplay(replaced);
+            MakeDirtyScript();
+        }
+
+        private void cbJson_Checked(object sender, RoutedEventArgs e)
+        {
+            JSONWindow.Visibility = Visibility.Visible;
+        }
+
+        private void cbJson_Unchecked(object sender, RoutedEventArgs e)
+        {
+            JSONWindow.Visibility = Visibility.Collapsed;
+        }
+
+        private void cbShowDetail_Checked(object sender, RoutedEventArgs e)
+        {
+            dtgScriptRad.RowDetailsVisibilityMode = DataGridRowDetailsVisibilityMode.VisibleWhenSelected;
+        }
+
+        private void cbShowDetail_Unchecked(object sender, RoutedEventArgs e)
+        {
+            dtgScriptRad.RowDetailsVisibilityMode = DataGridRowDetailsVisibilityMode.Collapsed;
+        }
+
+        /// <summary>
+        /// The tree refreshes after a run only while this is on; turning it on refreshes now.
+        /// </summary>
+        private void cbAutoRefresh_Checked(object sender, RoutedEventArgs e)
+        {
+            if (!running && txtProject.Text.Trim() != "")
+                MainWindow.SystemSameProject(txtProject.Text.Trim(), true, true);
+        }
+
+        /// <summary>
+        /// Auto save needs a file: turning it on without one asks for it.
+        /// </summary>
+        private void cbAutoSave_Checked(object sender, RoutedEventArgs e)
+        {
+            if (_savedAsName == "")
+                mnuSaveAs_Click(null, null);
+            if (_savedAsName == "")
+                cbAutoSave.IsChecked = false;
+        }
+
+        /// <summary>
+        /// Enter in the project box moves every step to that project.
+        /// </summary>
+        private void txtProject_KeyUp(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter) return;
+            string project = txtProject.Text.Trim();
+            if (project == "") return;
+            foreach (var entry in scriptEntries)
+                entry.SetProject(project);
+            ReDisplay(displayedEntry);
+            SetDisplayedEntry(displayedEntry);
+            MakeDirtyScript();
+        }
+
+        private void Help_Click(object sender, MouseButtonEventArgs e)
+        {
+            UISystem.OpenHelp("ScriptEditor");
+        }
+
+        /// <summary>
+        /// Opens the script, as it stands, in a script runner of its own.
+        /// </summary>
+        private void OpenInRunner_Click(object sender, MouseButtonEventArgs e)
+        {
+            BsonArray script = new BsonArray();
+            foreach (var entry in scriptEntries)
+                script.Add(BMongoTools.Serialize(entry.originalScript));
+            MainWindow.OpenWindowOrTab("Script", new ScriptSupport(false, script));
+        }
+
+        /// <summary>
+        /// Shows the help of the step's method in the right hand panel.
+        /// </summary>
+        internal void HelpWithJSON(BsonDocument js)
+        {
+            string method = js.GetStringOrDefault("method", "");
+            if (method != "") UISystem.OpenInlineHelp(method);
+        }
+
+        /// <summary>
+        /// An editor window changed the step's bson: the step is rebuilt from it in place.
+        /// </summary>
+        internal void ExternalUpdate(ScriptEntry entry)
+        {
+            int index = scriptEntries.IndexOf(entry);
+            if (index == -1) return;
+            ScriptEntry updated = new ScriptEntry(entry.bson);
+            updated.lastpersistedScript = entry.lastpersistedScript;
+            scriptEntries[index] = updated;
+            ReDisplay(updated);
+            SetDisplayedEntry(updated);
+            MakeDirtyScript();
+        }
+
+        internal bool IsDirtry()
+        {
+            return dirtyScript && scriptEntries.Count > 0;
+        }
+
+        /// <summary>
+        /// A new project was made: the script is aimed at it.
+        /// </summary>
+        internal void NewProject()
+        {
+            if (UISystem.activeproject != null && txtProject.Text.Trim() == "")
+                txtProject.Text = UISystem.activeproject;
+        }
+
+        /// <summary>
+        /// Loads the given steps into the editor for the given project.
+        /// </summary>
+        internal void InitializeFrom(string project, BsonArray commands)
+        {
+            Load(commands);
+            ClearLastPulled();
+            SetSaveAsName("");
+            txtProject.Text = project;
+            dirtyScript = true;
+        }
+
+        /// <summary>
+        /// Puts the selected step back as it was last saved.
+        /// </summary>
+        private void miRevert_Click(object sender, RoutedEventArgs e)
+        {
+            ScriptEntry entry = dtgScriptRad.SelectedItem as ScriptEntry;
+            int index = GetSelectedIndex();
+            if (entry == null || index == -1 || entry.lastpersistedScript == null) return;
+            ScriptEntry reverted = new ScriptEntry(BMongoTools.Serialize(entry.lastpersistedScript));
+            reverted.lastpersistedScript = entry.lastpersistedScript;
+            scriptEntries[index] = reverted;
+            ReDisplay(reverted);
+            SetDisplayedEntry(reverted);
+            MakeDirtyScript();
+        }
+
+        /// <summary>
+        /// Guesses the layout (delimiter, format, headers, columns) of the selected load step's
+        /// file and writes it into the step.
+        /// </summary>
+        private void mnAutoGuess_Click(object sender, RoutedEventArgs e)
+        {
+            ScriptEntry entry = dtgScriptRad.SelectedItem as ScriptEntry;
+            int index = GetSelectedIndex();
+            if (entry == null || index == -1) return;
+            global::GallaRio.Script.AutoGuesser guesser = new global::GallaRio.Script.AutoGuesser();
+            if (!guesser.AnalyzeFile(BMongoTools.Serialize(entry.originalScript)))
+            {
+                MessageDialog.Show("", "Cannot guess the file layout");
+                return;
+            }
+            guesser.ApplyGuess(entry);
+            ScriptEntry guessed = new ScriptEntry(BMongoTools.Serialize(entry.originalScript));
+            guessed.lastpersistedScript = entry.lastpersistedScript;
+            scriptEntries[index] = guessed;
+            ReDisplay(guessed);
+            SetDisplayedEntry(guessed);
+            MakeDirtyScript();
+        }
+
+        /// <summary>
+        /// The selected steps become one sub script in their place.
+        /// </summary>
+        private void mnFold_Click(object sender, RoutedEventArgs e)
+        {
+            List<ScriptEntry> selected = SelectedInOrder();
+            if (selected.Count == 0) return;
+            SimpleDialog dlg = new SimpleDialog("");
+            dlg.Title = "Sub Script Description";
+            dlg.Owner = MainWindow.main;
+            dlg.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            dlg.ShowDialog();
+            if (SimpleDialog.cancelled) return;
+            BsonArray steps = new BsonArray();
+            foreach (var entry in selected)
+                steps.Add(BMongoTools.Serialize(entry.originalScript));
+            ScriptEntry folded = new ScriptEntry(new BsonDocument() { { "method", "SubScript" }, { "description", SimpleDialog.fileName.Trim() }, { "notes", "" }, { "entries", steps } });
+            int index = scriptEntries.IndexOf(selected[0]);
+            foreach (var entry in selected)
+                scriptEntries.Remove(entry);
+            scriptEntries.Insert(index, folded);
+            ReDisplay(folded);
+            MakeDirtyScript();
+        }
+
+        /// <summary>
+        /// The selected sub script is replaced by its steps.
+        /// </summary>
+        private void mnUnFold_Click(object sender, RoutedEventArgs e)
+        {
+            ScriptEntry entry = dtgScriptRad.SelectedItem as ScriptEntry;
+            int index = GetSelectedIndex();
+            if (entry == null || index == -1 || entry.subScriptBson == null) return;
+            List<ScriptEntry> steps = new List<ScriptEntry>();
+            Parse(entry.subScriptBson, steps);
+            scriptEntries.RemoveAt(index);
+            scriptEntries.InsertRange(index, steps);
+            ReDisplay(steps.Count > 0 ? steps[0] : null);
+            MakeDirtyScript();
+        }
+
+        /// <summary>
+        /// Shows the selected sub script's steps in a viewer of their own.
+        /// </summary>
+        private void mnPeekFold_Click(object sender, RoutedEventArgs e)
+        {
+            ScriptEntry entry = dtgScriptRad.SelectedItem as ScriptEntry;
+            if (entry == null || entry.subScriptBson == null) return;
+            ScriptSupport viewer = new ScriptSupport(false, entry.subScriptBson);
+            viewer.SetFoldedMode(this);
+            MainWindow.OpenWindowOrTab(entry.Detail ?? "Sub Script", viewer, true);
+        }
+
+        #region interface
+        public void PaletteUpdating()
+        {
+        }
+
+        public void IFCSetOwner(Window w)
+        {
+            ownerWindow = w;
+        }
+
+        public void IFCSetOwner(MelvaVex.CustomControls.TabItemTool t)
+        {
+            ownerTab = t;
+        }
+
+        public void IFCWindowClosing()
+        {
+            StopRecording();
+            MainWindow.SetFocus();
+        }
+
+        public void IFCMouseMove(object sender, MouseEventArgs e)
+        {
+        }
+
+        public void IFCRedrawControl()
+        {
+        }
+
+        public void IFCSetTitle(string t)
+        {
+            if (ownerWindow != null)
+                ownerWindow.Title = t;
+            else if (ownerTab != null)
+                ownerTab.SetLabel(t);
+        }
+
+        public string IFCGetTitle()
+        {
+            if (ownerWindow != null)
+                return ownerWindow.Title;
+            if (ownerTab != null)
+                return ownerTab.GetLabel();
+            return "";
+        }
+
+        public string IFCGetDescription()
+        {
+            return "Script Editor";
+        }
+
+        public void IFCSetDescription(string d)
+        {
+        }
+
+        public string IFCGetDatasetAsText()
+        {
+            return "";
+        }
+
+        public bool AnswersWhatsThis()
+        {
+            return false;
+        }
+
+        public string WhatsThis()
+        {
+            return "";
+        }
+
+        public int GetMinWidth()
+        {
+            return 0;
+        }
+
+        public int GetMinHeight()
+        {
+            return 0;
+        }
+
+        public PropPanelBase GetPropertyPanel()
+        {
+            return ppb;
+        }
+        #endregion
     }
 }

@@ -5,7 +5,6 @@ namespace MelvaVex
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Media;
-    using VennControl;
     using static System.Net.Mime.MediaTypeNames;
     using Color = System.Windows.Media.Color;
     using Paint = System.Windows.Media.Brush;

@@ -45,8 +45,8 @@ namespace MelvaVex
 
             // Fills the list through ref; the fresh list above is what the list box binds to.
             if (onlyChannels)
-                 BCommon.BTools.GetMailableChannels(ref emailTo);
-            else BCommon.BTools.GetAllMailable(ref emailTo);
+                 global::BCommon.BTools.GetMailableChannels(ref emailTo);
+            else global::BCommon.BTools.GetAllMailable(ref emailTo);
 
             lstTo.ItemsSource = emailTo;
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using MongoDB.Bson;
 using MelvaVex;
-using MelvaVex.Proxy;
 
 namespace BCommon
 {
@@ -12,7 +11,7 @@ namespace BCommon
     /// reader returns its default (or null) for a missing key instead of throwing. The methods are
     /// extension methods, so both BMongoTools.GetString(doc, key) and doc.GetString(key) work.
     /// </summary>
-    public static class BMongoTools
+    public static partial class BMongoTools
     {
         public static BsonDocument Serialize(this string arg)
         {
@@ -239,7 +238,7 @@ namespace BCommon
         /// <summary>
         /// Sets key to value, whether or not it is there already.
         /// </summary>
-        public static void Replace(BsonDocument doc, string key, BsonValue value)
+        public static void Replace(this BsonDocument doc, string key, BsonValue value)
         {
             if (doc != null)
                 doc[key] = value;
@@ -248,7 +247,7 @@ namespace BCommon
         /// <summary>
         /// Sets key to value only when the document already holds key.
         /// </summary>
-        public static void ReplaceIfPresent(BsonDocument doc, string key, BsonValue value)
+        public static void ReplaceIfPresent(this BsonDocument doc, string key, BsonValue value)
         {
             if (doc != null && doc.Contains(key))
                 doc[key] = value;
@@ -268,42 +267,57 @@ namespace BCommon
             }
         }
 
-        public static BsonArray GenProfileArrayToBSonArray(List<AGenProfile> profiles)
+        /// <summary>
+        /// Sets key to value, or removes key when value is null.
+        /// </summary>
+        public static void SetOrRemove(this BsonDocument doc, string key, BsonValue value)
         {
-            BsonArray arr = new BsonArray();
-            if (profiles != null)
-            {
-                foreach (AGenProfile p in profiles)
-                {
-                    arr.Add(p.Serialize());
-                }
-            }
-            return arr;
+            if (value == null)
+                RemoveIfPresent(doc, key);
+            else
+                doc[key] = value;
         }
 
-        public static List<AGenProfile> DeSerialzeGenProfileArray(BsonArray arr)
+        public static BsonArray GetArrayOrEmpty(this BsonDocument doc, string key)
         {
-            List<AGenProfile> list = new List<AGenProfile>();
-            if (arr != null)
+            if (doc != null && doc.Contains(key) && doc[key].IsBsonArray)
+                return doc[key].AsBsonArray;
+            return new BsonArray();
+        }
+
+        public static BsonArray SerialzeAsArray<T>(this IEnumerable<T> list)
+        {
+            return ArrayToBSonArray(list);
+        }
+
+        /// <summary>
+        /// The strings under key; empty when missing.
+        /// </summary>
+        public static List<string> DeserializeStringArray(this BsonDocument doc, string key)
+        {
+            return BsonStringArrayToList(doc, key) ?? new List<string>();
+        }
+
+        public static List<BsonArray> DeserializeBsonArrayArray(this BsonDocument doc, string key)
+        {
+            List<BsonArray> list = new List<BsonArray>();
+            foreach (BsonValue v in GetArrayOrEmpty(doc, key))
             {
-                foreach (BsonValue v in arr)
-                {
-                    if (v.IsBsonDocument)
-                    {
-                        AGenProfile p = AGenProfile.Create(v.AsBsonDocument);
-                        if (p != null)
-                            list.Add(p);
-                    }
-                }
+                if (v.IsBsonArray)
+                    list.Add(v.AsBsonArray);
             }
             return list;
         }
 
-        public static List<AGenProfile> DeSerialzeGenProfileArray(BsonDocument doc, string key)
+        public static List<BsonDocument> DeserializeBsonDocumentArray(this BsonDocument doc, string key)
         {
-            if (doc == null || !doc.Contains(key) || !doc[key].IsBsonArray)
-                return new List<AGenProfile>();
-            return DeSerialzeGenProfileArray(doc[key].AsBsonArray);
+            List<BsonDocument> list = new List<BsonDocument>();
+            foreach (BsonValue v in GetArrayOrEmpty(doc, key))
+            {
+                if (v.IsBsonDocument)
+                    list.Add(v.AsBsonDocument);
+            }
+            return list;
         }
 
         /// <summary>

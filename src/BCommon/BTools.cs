@@ -170,7 +170,7 @@ namespace BCommon
         /// <summary>
         /// JSON text indented; text that is not a document comes back as it is.
         /// </summary>
-        public static string PrettyPrint(string json)
+        public static string PrettyPrint(this string json)
         {
             BsonDocument doc = BMongoTools.Serialize(json);
             return doc == null ? json : PrettyPrint(doc);
@@ -245,6 +245,18 @@ namespace BCommon
             if (name == "" || char.IsDigit(name[0]))
                 return false;
             return name.All(c => char.IsLetterOrDigit(c) || c == '_');
+        }
+
+        /// <summary>
+        /// name with every character the server refuses in a name made '_'; fallback when
+        /// nothing is left.
+        /// </summary>
+        public static string MakeValidObjectName(this string name, string fallback)
+        {
+            string s = new string((name ?? "").Trim().Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
+            if (s.Trim('_') == "")
+                return fallback;
+            return char.IsDigit(s[0]) ? "_" + s : s;
         }
 
         /// <summary>
@@ -429,7 +441,7 @@ namespace BCommon
         /// <summary>
         /// A space typed into box is written as an underscore.
         /// </summary>
-        public static void TranslateSpaceOn(TextBox box)
+        public static void TranslateSpaceOn(this TextBox box)
         {
             box.PreviewTextInput += (s, e) =>
             {
@@ -569,5 +581,639 @@ namespace BCommon
         }
 
         #endregion
+
+        #region help
+
+        /// <summary>
+        /// The help entries by key ({ description, text, video, html, hex }), from ehelp.json beside
+        /// the program; null until LoadHelp finds it.
+        /// </summary>
+        public static BsonDocument ExplorerHelp;
+        public static string ExplorerHelpVersion = "";
+
+        /// <summary>
+        /// Settings of the help editor; its presence makes this user a help administrator.
+        /// </summary>
+        public static string helpAdminFile = GetHomeFolder() + "ehelpadmin.json";
+
+        public static void LoadHelp()
+        {
+            try
+            {
+                BsonDocument doc = BMongoTools.Serialize(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ehelp.json")));
+                if (doc != null)
+                {
+                    ExplorerHelp = BMongoTools.GetDocumentOrNull(doc, "help");
+                    ExplorerHelpVersion = BMongoTools.GetAsString(doc, "version") ?? "";
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        public static bool IsHelpAdmin()
+        {
+            return File.Exists(helpAdminFile);
+        }
+
+        static BsonDocument HelpEntry(string key)
+        {
+            return key == null ? null : BMongoTools.GetDocumentOrNull(ExplorerHelp, key);
+        }
+
+        public static bool HelpHasVideoFile(string key)
+        {
+            return !string.IsNullOrEmpty(BMongoTools.GetString(HelpEntry(key), "video"));
+        }
+
+        public static bool HelpHasURL(string key)
+        {
+            return !string.IsNullOrEmpty(BMongoTools.GetString(HelpEntry(key), "html"));
+        }
+
+        static void OpenWithShell(string target)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            }
+            catch
+            {
+            }
+        }
+
+        public static void HelpPlayVideoFile(string key)
+        {
+            if (HelpHasVideoFile(key))
+                OpenWithShell(BMongoTools.GetString(HelpEntry(key), "video"));
+        }
+
+        public static void HelpOpenUrl(string key)
+        {
+            if (HelpHasURL(key))
+                OpenWithShell(BMongoTools.GetString(HelpEntry(key), "html"));
+        }
+
+        /// <summary>
+        /// Shows the help text of key in box; empty when there is none.
+        /// </summary>
+        public static void SetContextHelp(string key, RichTextBox box)
+        {
+            SetRTBContent(box, BMongoTools.GetString(HelpEntry(key), "hex") ?? "", false);
+        }
+
+        /// <summary>
+        /// Fills box from rich text stored as hex; editable keeps it open to typing.
+        /// </summary>
+        public static void SetRTBContent(RichTextBox box, string hex, bool editable)
+        {
+            box.Document.Blocks.Clear();
+            box.IsReadOnly = !editable;
+            if (string.IsNullOrEmpty(hex))
+                return;
+            try
+            {
+                byte[] bytes = Convert.FromHexString(hex);
+                TextRange range = new TextRange(box.Document.ContentStart, box.Document.ContentEnd);
+                using (MemoryStream ms = new MemoryStream(bytes))
+                {
+                    range.Load(ms, DataFormats.Rtf);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        public static string GetRTFContent(RichTextBox box)
+        {
+            TextRange range = new TextRange(box.Document.ContentStart, box.Document.ContentEnd);
+            using (MemoryStream ms = new MemoryStream())
+            {
+                range.Save(ms, DataFormats.Rtf);
+                return Encoding.UTF8.GetString(ms.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// The box's rich text as hex, the form help entries store it in.
+        /// </summary>
+        public static string GetHEXContent(RichTextBox box)
+        {
+            TextRange range = new TextRange(box.Document.ContentStart, box.Document.ContentEnd);
+            using (MemoryStream ms = new MemoryStream())
+            {
+                range.Save(ms, DataFormats.Rtf);
+                return Convert.ToHexString(ms.ToArray());
+            }
+        }
+
+        #endregion
+
+        #region project structure in combos and drops
+
+        public static void FillSortedTableCombo(this ComboBox combo, RDatabase database, bool includeHidden = false)
+        {
+            combo.Items.Clear();
+            if (database == null)
+                return;
+            foreach (RTable t in database.GetSortedTables(includeHidden))
+                combo.Items.Add(t.name);
+        }
+
+        public static void FillSortedFieldCombo(this ComboBox combo, RTable table)
+        {
+            combo.Items.Clear();
+            if (table == null)
+                return;
+            foreach (RField f in table.GetSortedFields())
+                combo.Items.Add(f.name);
+        }
+
+        /// <summary>
+        /// A table dropped on the combo is selected in it.
+        /// </summary>
+        public static void ComboAcceptsTables(this ComboBox combo)
+        {
+            combo.AllowDrop = true;
+            combo.PreviewDragOver += (s, e) =>
+            {
+                e.Effects = GlobalDrag.IsTable() ? DragDropEffects.Copy : DragDropEffects.None;
+                e.Handled = true;
+            };
+            combo.PreviewDrop += (s, e) =>
+            {
+                if (GlobalDrag.IsTable())
+                {
+                    combo.SelectedItem = GlobalDrag.AsTable().Table;
+                    e.Handled = true;
+                }
+            };
+        }
+
+        /// <summary>
+        /// A field dropped on the combo is selected in it.
+        /// </summary>
+        public static void ComboAcceptsFields(this ComboBox combo)
+        {
+            combo.AllowDrop = true;
+            combo.PreviewDragOver += (s, e) =>
+            {
+                e.Effects = GlobalDrag.IsField() ? DragDropEffects.Copy : DragDropEffects.None;
+                e.Handled = true;
+            };
+            combo.PreviewDrop += (s, e) =>
+            {
+                GlobalDrag.DraggedField f = GlobalDrag.IsField() ? GlobalDrag.AsField() : null;
+                if (f != null)
+                {
+                    combo.SelectedItem = f.Field;
+                    e.Handled = true;
+                }
+            };
+        }
+
+        /// <summary>
+        /// A field dropped on either combo selects its table in cboTable and the field in
+        /// cboField.
+        /// </summary>
+        public static void SetFieldTableDropper(ComboBox cboField, ComboBox cboTable)
+        {
+            DragEventHandler over = (s, e) =>
+            {
+                e.Effects = GlobalDrag.IsField() ? DragDropEffects.Copy : DragDropEffects.None;
+                e.Handled = true;
+            };
+            DragEventHandler drop = (s, e) =>
+            {
+                GlobalDrag.DraggedField f = GlobalDrag.IsField() ? GlobalDrag.AsField() : null;
+                if (f != null)
+                {
+                    cboTable.SelectedItem = f.Table;
+                    if (UIStructure.database != null)
+                        FillSortedFieldCombo(cboField, UIStructure.database.FindTable(f.Table));
+                    cboField.SelectedItem = f.Field;
+                    e.Handled = true;
+                }
+            };
+            foreach (ComboBox c in new[] { cboField, cboTable })
+            {
+                c.AllowDrop = true;
+                c.PreviewDragOver += over;
+                c.PreviewDrop += drop;
+            }
+        }
+
+        /// <summary>
+        /// The data set being dragged, as a TargetSet; null when no data set is dragged.
+        /// </summary>
+        public static TargetSet MakeTargetSetFromDropOrNull()
+        {
+            if (!GlobalDrag.IsTargetSet())
+                return null;
+            GlobalDrag.DraggedTargetSet d = GlobalDrag.AsTargetSet();
+            if (d == null || d.TargetSet == null)
+                return null;
+            return new TargetSet(d.TargetSet);
+        }
+
+        #endregion
+
+        #region server lists
+
+        /// <summary>
+        /// The locations of the top folders of the last GetDisk, in the order of its
+        /// subDirectories.
+        /// </summary>
+        public static List<string> llocationsId = new List<string>();
+
+        /// <summary>
+        /// The server's disk as a folder tree; depth limits how many levels are listed (all when
+        /// not given).
+        /// </summary>
+        public static RemoteDirectoryEntry GetDisk(int depth = -1)
+        {
+            RemoteDirectoryEntry root = new RemoteDirectoryEntry("", null);
+            BsonDocument req = new BsonDocument { { "method", "GetDisk" } };
+            if (depth >= 0)
+                req["depth"] = depth;
+            ARaw call = new ARaw(req);
+            if (call.Execute().Succeeded())
+            {
+                List<string> entries = BMongoTools.BsonStringArrayToList(call.response, "disk") ?? new List<string>();
+                entries.Sort();
+                List<string> newfiles = new List<string>();
+                foreach (string d in entries)
+                {
+                    root.AddEntry(d, ref newfiles);
+                }
+            }
+            llocationsId = root.subDirectories.Select(d => d.location).ToList();
+            return root;
+        }
+
+        static void GetMailable(string kind, ref List<string> list)
+        {
+            ARaw call = new ARaw(new BsonDocument { { "method", "GetMailable" }, { "kind", kind } });
+            if (call.Execute().Succeeded())
+            {
+                List<string> names = BMongoTools.BsonStringArrayToList(call.response, "mailable");
+                if (names != null)
+                    list.AddRange(names);
+            }
+        }
+
+        /// <summary>
+        /// Adds the channels mail can be sent to.
+        /// </summary>
+        public static void GetMailableChannels(ref List<string> list)
+        {
+            GetMailable("channels", ref list);
+        }
+
+        /// <summary>
+        /// Adds every user and channel mail can be sent to.
+        /// </summary>
+        public static void GetAllMailable(ref List<string> list)
+        {
+            GetMailable("all", ref list);
+        }
+
+        static List<BsonDocument> GetPrefabs()
+        {
+            List<BsonDocument> prefabs = new List<BsonDocument>();
+            if (UISystem.activeproject == null)
+                return prefabs;
+            AGetCollection call = new AGetCollection(UISystem.activeproject, "PREFABS");
+            if (call.Execute().Succeeded())
+            {
+                foreach (AGetCollection.CollectionEntry e in call.entries)
+                {
+                    if (e.definition != null)
+                    {
+                        BsonDocument d = e.definition;
+                        if (!d.Contains("name"))
+                            d["name"] = e.name;
+                        prefabs.Add(d);
+                    }
+                }
+            }
+            return prefabs;
+        }
+
+        /// <summary>
+        /// The prefabricated report of that name; null when there is none.
+        /// </summary>
+        public static BsonDocument FindPrefab(string name)
+        {
+            return GetPrefabs().FirstOrDefault(d => BMongoTools.GetString(d, "name") == name);
+        }
+
+        /// <summary>
+        /// One menu item per prefabricated report, opening it.
+        /// </summary>
+        public static List<MenuItem> GetPrefabMenuItems()
+        {
+            List<MenuItem> items = new List<MenuItem>();
+            foreach (BsonDocument d in GetPrefabs())
+            {
+                items.Add(MelvaVex.BCommon.MenuHelper.CreateMenu(BMongoTools.GetString(d, "name"), (s, e) =>
+                {
+                    Report.OpenReportInWindowOrTable(new Report(((MenuItem)s).Tag as BsonDocument), null, null);
+                }, d));
+            }
+            return items;
+        }
+
+        /// <summary>
+        /// Keeps a pushed script at the top of the recently pulled list.
+        /// </summary>
+        public static void RememberScript(PullScriptGIT.GListEntry entry)
+        {
+            BsonArray recent = new BsonArray();
+            LoadFromUserSection("recent_pulled_scripts", ref recent);
+            BsonDocument doc = new BsonDocument { { "name", entry.Name ?? "" }, { "realm", entry.realm ?? "" }, { "status", entry.Status ?? "" }, { "visibility", entry.visibility ?? "" } };
+            BsonArray updated = new BsonArray { doc };
+            foreach (BsonValue v in recent)
+            {
+                if (v.IsBsonDocument && !(BMongoTools.GetString(v.AsBsonDocument, "name") == entry.Name && BMongoTools.GetString(v.AsBsonDocument, "realm") == entry.realm) && updated.Count < 10)
+                    updated.Add(v);
+            }
+            WriteUserSection("recent_pulled_scripts", updated);
+        }
+
+        public static void LoadFromUserSection(string key, ref BsonArray values)
+        {
+            BsonDocument doc = ReadUserSection();
+            if (doc.Contains(key) && doc[key].IsBsonArray)
+                values = doc[key].AsBsonArray;
+        }
+
+        /// <summary>
+        /// "table.field" of the field a script step makes; "" when the step makes none.
+        /// </summary>
+        public static string BsonMakesField(BsonDocument step)
+        {
+            string method = BMongoTools.GetString(step, "method");
+            string name = BMongoTools.GetString(step, "name");
+            if (method == null || string.IsNullOrEmpty(name))
+                return "";
+            string table = BMongoTools.GetString(step, "targetTable") ?? BMongoTools.GetString(step, "table");
+            switch (method)
+            {
+                case "BuildBakedField":
+                case "BuildAggregate":
+                case "AddDerivedField":
+                case "CopyDown":
+                case "CopyUp":
+                case "BuildExpression":
+                    return table == null ? "" : table + "." + name;
+            }
+            return "";
+        }
+
+        /// <summary>
+        /// A local path in the form the server reads ('/' separators).
+        /// </summary>
+        public static string GetTranslatedFilename(string filename)
+        {
+            return filename == null ? null : filename.Replace('\\', '/');
+        }
+
+        #endregion
+
+        #region Excel and Parquet
+
+        /// <summary>
+        /// The sheet at position idx (1-based) named name, made when the workbook lacks it;
+        /// isNew tells which.
+        /// </summary>
+        public static ClosedXML.Excel.IXLWorksheet GetOrMakeWorksheet(ClosedXML.Excel.XLWorkbook wb, int idx, string name, ref bool isNew)
+        {
+            if (wb.Worksheets.TryGetWorksheet(name, out ClosedXML.Excel.IXLWorksheet ws))
+            {
+                isNew = false;
+                return ws;
+            }
+            isNew = true;
+            return idx > 0 && idx <= wb.Worksheets.Count + 1 ? wb.Worksheets.Add(name, idx) : wb.Worksheets.Add(name);
+        }
+
+        /// <summary>
+        /// Writes the model's grid (columns of cells) from row, col; numbers as numbers.
+        /// </summary>
+        public static void WriteDataModelToWorksheet(ClosedXML.Excel.IXLWorksheet ws, int row, int col, DJServer.BCommon.DataTableModel model)
+        {
+            for (int c = 0; c < model.grid.Count; c++)
+            {
+                for (int r = 0; r < model.grid[c].Count; r++)
+                {
+                    string v = model.grid[c][r];
+                    var cell = ws.Cell(row + r, col + c);
+                    if (double.TryParse(v, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double d))
+                        cell.SetValue(d);
+                    else
+                        cell.SetValue(v);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Asks for a file and writes the model to a sheet of it, from row, col.
+        /// </summary>
+        public static void ExportModelToExcel(DJServer.BCommon.DataTableModel model, string filename = "", string sheet = "", int row = 1, int col = 1)
+        {
+            if (model == null)
+                return;
+            if (string.IsNullOrEmpty(filename))
+                filename = SaveLocatedFile("Export Excel File To", "Excel_Path", "Excel documents (.xlsx)|*.xlsx", ".xlsx");
+            if (filename == "")
+                return;
+            using (var wb = File.Exists(filename) ? new ClosedXML.Excel.XLWorkbook(filename) : new ClosedXML.Excel.XLWorkbook())
+            {
+                bool isNew = false;
+                var ws = GetOrMakeWorksheet(wb, 0, string.IsNullOrEmpty(sheet) ? "Sheet1" : sheet, ref isNew);
+                WriteDataModelToWorksheet(ws, row, col, model);
+                wb.SaveAs(filename);
+            }
+        }
+
+        /// <summary>
+        /// Asks for a file and writes the model to it as Parquet, every column as text.
+        /// </summary>
+        public static void ExportModelToParquet(DJServer.BCommon.DataTableModel model)
+        {
+            if (model == null)
+                return;
+            string filename = SaveLocatedFile("Export Parquet File To", "Parquet_Path", "Parquet files (.parquet)|*.parquet", ".parquet");
+            if (filename == "")
+                return;
+            DataTable dt = model.GetDataTable(false);
+            var fields = dt.Columns.Cast<DataColumn>().Select(c => (Parquet.Schema.Field)new Parquet.Schema.DataField<string>(c.ColumnName)).ToArray();
+            var schema = new Parquet.Schema.ParquetSchema(fields);
+            List<IDictionary<string, object>> rows = dt.Rows.Cast<DataRow>()
+                .Select(r => (IDictionary<string, object>)dt.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => r[c] == DBNull.Value ? null : (object)r[c].ToString()))
+                .ToList();
+            using (Stream fs = File.Create(filename))
+            {
+                Parquet.Serialization.ParquetSerializer.SerializeUntypedAsync(rows, schema, fs).Wait();
+            }
+        }
+
+        public static void ExcelWrite(DataTable table, string filename)
+        {
+            if (table == null || string.IsNullOrEmpty(filename))
+                return;
+            using (var wb = new ClosedXML.Excel.XLWorkbook())
+            {
+                wb.Worksheets.Add(table, string.IsNullOrEmpty(table.TableName) ? "Sheet1" : table.TableName);
+                wb.SaveAs(filename);
+            }
+        }
+
+        /// <summary>
+        /// The first sheet of a workbook as a table, its first row the column names.
+        /// </summary>
+        public static DataTable GetDataFromExcel(string path)
+        {
+            DataTable dt = new DataTable();
+            using (var wb = new ClosedXML.Excel.XLWorkbook(path))
+            {
+                var ws = wb.Worksheets.First();
+                var range = ws.RangeUsed();
+                if (range == null)
+                    return dt;
+                bool first = true;
+                foreach (var row in range.Rows())
+                {
+                    if (first)
+                    {
+                        foreach (var cell in row.Cells())
+                            dt.Columns.Add(UniqueLabel(dt.Columns, cell.GetString()));
+                        first = false;
+                        continue;
+                    }
+                    dt.Rows.Add(row.Cells().Take(dt.Columns.Count).Select(c => (object)c.GetString()).ToArray());
+                }
+            }
+            return dt;
+        }
+
+        /// <summary>
+        /// The sheet names of a workbook; null when it cannot be read.
+        /// </summary>
+        public static List<string> GetAllWorkSheetNames(string path)
+        {
+            try
+            {
+                using (var wb = new ClosedXML.Excel.XLWorkbook(path))
+                {
+                    return wb.Worksheets.Select(w => w.Name).ToList();
+                }
+            }
+            catch
+            {
+            }
+            return null;
+        }
+
+        #endregion
+
+        #region Excel templates kept on the server
+
+        static string TemplateFile(string id)
+        {
+            return "xltemplates/" + id;
+        }
+
+        /// <summary>
+        /// The id to store a template under: the current one when there is one, else one made
+        /// from the file's name.
+        /// </summary>
+        public static string TemplateId(string current, string localFile)
+        {
+            if (!string.IsNullOrEmpty(current))
+                return current;
+            return ObjectId.GenerateNewId().ToString() + "_" + Path.GetFileName(localFile);
+        }
+
+        /// <summary>
+        /// Uploads the workbook under id; the id, or "" when it could not be read or stored (the
+        /// error is shown).
+        /// </summary>
+        public static string OpenAndPushExcelTemplate(FrameworkElement owner, string localFile, string id)
+        {
+            try
+            {
+                string hex = Convert.ToHexString(File.ReadAllBytes(localFile));
+                ARaw call = new ARaw(new BsonDocument { { "method", "WriteBytes" }, { "filename", TemplateFile(id) }, { "bytes", hex } });
+                if (call.Execute().Succeeded())
+                    return id;
+            }
+            catch (Exception ex)
+            {
+                MessageDialog.Show("", ex.Message);
+            }
+            return "";
+        }
+
+        /// <summary>
+        /// The stored template's bytes as hex; error says why when it could not be read.
+        /// </summary>
+        public static string PullTemplateAsFile(string id, ref string error)
+        {
+            ARaw call = new ARaw(new BsonDocument { { "method", "ReadBytes" }, { "filename", TemplateFile(id) } });
+            if (call.Execute().Succeeded())
+            {
+                string hex = BMongoTools.GetString(call.response, "bytes");
+                if (hex != null)
+                    return hex;
+                error = "No template content";
+                return "";
+            }
+            error = call.ReportErrors("");
+            if (error == "")
+                error = "Cannot read template";
+            return "";
+        }
+
+        /// <summary>
+        /// Saves the stored template to a file the user picks.
+        /// </summary>
+        public static void DownloadTemplate(string id)
+        {
+            if (string.IsNullOrEmpty(id))
+                return;
+            string error = "";
+            string hex = PullTemplateAsFile(id, ref error);
+            if (error != "")
+            {
+                MessageDialog.Show("", error);
+                return;
+            }
+            string suggestion = id.Contains('_') ? id.Substring(id.IndexOf('_') + 1) : id;
+            if (SaveFileWithSuggestion(out string filename, "Excel documents (.xlsx)|*.xlsx", ".xlsx", suggestion))
+                File.WriteAllBytes(filename, Convert.FromHexString(hex));
+        }
+
+        #endregion
+
+        /// <summary>
+        /// True while the dashboard hosting a control is in design mode (its title is editable
+        /// only then).
+        /// </summary>
+        public static bool InContainerDesignMode(object container)
+        {
+            return container is DashBoardTilesControl d && !d.dashBoardTitle.IsReadOnly;
+        }
+
+        /// <summary>
+        /// The grid's search waits delay milliseconds after the last key before filtering.
+        /// </summary>
+        public static void SetupSearchPanel(Telerik.Windows.Controls.RadGridView grid, int delay)
+        {
+            grid.SearchDelay = TimeSpan.FromMilliseconds(delay);
+        }
     }
 }

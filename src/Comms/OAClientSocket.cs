@@ -58,6 +58,34 @@ namespace MelvaVex.Comms
                 }
             }
             /// <summary>
+            /// A copy of the ids now held.
+            /// </summary>
+            public List<string> GetAll()
+            {
+                ASyncCallMutex.WaitOne();
+                List<string> all = new List<string>(threadsIds);
+                ASyncCallMutex.ReleaseMutex();
+                return all;
+            }
+
+            /// <summary>
+            /// Holds a name (a script task's) among the ids until Deregister.
+            /// </summary>
+            public void Register(string name)
+            {
+                ASyncCallMutex.WaitOne();
+                threadsIds.Add(name);
+                ASyncCallMutex.ReleaseMutex();
+            }
+
+            public void Deregister(string name)
+            {
+                ASyncCallMutex.WaitOne();
+                threadsIds.Remove(name);
+                ASyncCallMutex.ReleaseMutex();
+            }
+
+            /// <summary>
             /// Blocks the caller until the server no longer lists any id from a snapshot taken at
             /// start, polling once a second. Ids added after the snapshot are neither waited on nor
             /// removed.

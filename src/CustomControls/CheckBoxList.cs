@@ -53,5 +53,11 @@ namespace MelvaVex.CustomControls
             foreach (CheckBox box in Items)
                 box.IsChecked = true;
         }
+
+        public void ClearAll()
+        {
+            foreach (CheckBox box in Items)
+                box.IsChecked = false;
+        }
     }
 }

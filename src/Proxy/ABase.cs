@@ -78,6 +78,15 @@ namespace MelvaVex.Proxy
         }
 
         /// <summary>
+        /// Shows the errors of the last post, when there are any.
+        /// </summary>
+        public void TryReportErrors()
+        {
+            if (errors.Count != 0)
+                MessageDialog.Show("", ReportErrors(""));
+        }
+
+        /// <summary>
         /// Sends request with the session's token and keeps the reply in response. No reply, or
         /// a reply with "executed" false, is a failure: its errors are kept in errors and shown.
         /// </summary>
@@ -96,6 +105,7 @@ namespace MelvaVex.Proxy
             string err = "";
             string message = request.ToJson(new JsonWriterSettings { OutputMode = JsonOutputMode.RelaxedExtendedJson });
             response = OAClientSocket.ProcessCall(ref request, message, ref err);
+            Listener.Hear(request, response);
 
             if (response == null)
             {

@@ -64,5 +64,25 @@ namespace MelvaVex.Proxy
             return this;
         }
 
+        /// <summary>
+        /// Adds the new field to the open project's structure, typed like the field it was copied
+        /// from, so it shows before the next refresh.
+        /// </summary>
+        public void AddedFieldLikeObject(string table, string field)
+        {
+            RDatabase db = UIStructure.database;
+            RTable t = db == null ? null : db.FindTable(table);
+            if (t == null || t.FindField(field) != null)
+                return;
+            RTable source = db.FindTable(primaryTable);
+            RField like = source == null ? null : source.FindField(primaryField);
+            RField f = new RField(t, field);
+            if (like != null)
+            {
+                f.type = like.type;
+                f.dataType = like.dataType;
+            }
+            t.fields.Add(f);
+        }
     }
 }

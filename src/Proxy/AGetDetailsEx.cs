@@ -41,6 +41,10 @@ namespace MelvaVex.Proxy
         public HDPair fieldPart;
         public HDPair joinPart;
         public HDPair datasetPart;
+        /// <summary>
+        /// True when the server already corrected the discrete counts for nulls.
+        /// </summary>
+        public bool discreteAdjusted;
 
         /// <summary>
         /// A null or empty table audits every table of the project.
@@ -64,6 +68,7 @@ namespace MelvaVex.Proxy
                 fieldPart = HDPair.Create(response.GetDocumentOrNull("fieldPart"));
                 joinPart = HDPair.Create(response.GetDocumentOrNull("joinPart"));
                 datasetPart = HDPair.Create(response.GetDocumentOrNull("datasetPart"));
+                discreteAdjusted = response.GetBooleanOrFalse("discreteAdjusted");
                 success = tablePart != null && fieldPart != null;
             }
             return this;

@@ -89,7 +89,8 @@ namespace MelvaVex.Proxy
             call.limitRows = limitRows;
             return call;
         }
-            public static void DropProject(string project, CompleteFunction complete)
+
+        public static void DropProject(string project, CompleteFunction complete)
         {
             new ADropProject(project).ExecuteOnThread(complete);
         }
@@ -203,7 +204,8 @@ namespace MelvaVex.Proxy
             ARaw call = new ARaw(new BsonDocument { { "method", "LockCodeRelease" }, { "project", project }, { "lockCode", lockCode ?? "" }, { "currentInstanceId", instanceId ?? "" }, { "all", forAll } });
             return call.Execute().Succeeded();
         }
-            public static void GetDetails(string project, CompleteFunction complete)
+
+        public static void GetDetails(string project, CompleteFunction complete)
         {
             new AGetDetails(project).ExecuteOnThread(complete);
         }

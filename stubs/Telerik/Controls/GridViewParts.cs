@@ -98,7 +98,10 @@ namespace Telerik.Windows.Controls.GridView
             border.SetBinding(Border.BackgroundProperty, new Binding { Source = this, Path = new PropertyPath(BackgroundProperty) });
             Content = border;
 
-            searchBox.TextChanged += (s, e) => grid.Search(searchBox.Text);
+            // The search runs once the grid's SearchDelay has passed since the last key.
+            System.Windows.Threading.DispatcherTimer delay = new System.Windows.Threading.DispatcherTimer();
+            delay.Tick += (s, e) => { delay.Stop(); grid.Search(searchBox.Text); };
+            searchBox.TextChanged += (s, e) => { delay.Stop(); delay.Interval = grid.SearchDelay; delay.Start(); };
             CommandBindings.Add(new CommandBinding(GridViewSearchPanelCommands.ClearSearchValue, (s, e) => searchBox.Text = ""));
         }
     }

@@ -160,6 +160,8 @@ namespace Telerik.Windows.Controls
         /// <summary>The text typed in the search panel.</summary>
         internal string SearchText { get; private set; } = "";
 
+        public System.TimeSpan SearchDelay { get; set; }
+
         /// <summary>Reads the items source again.</summary>
         public void Rebind()
         {

@@ -80,6 +80,7 @@ namespace Telerik.Windows.Documents.Spreadsheet.Model
             Columns = new ColumnsAccess(this);
             Rows = new RowsAccess(this);
             Cells = new CellsAccess(this);
+            Shapes = new ShapeCollection(this);
         }
 
         internal IXLWorksheet XL { get; }
@@ -95,6 +96,9 @@ namespace Telerik.Windows.Documents.Spreadsheet.Model
         /// not saved with the workbook.
         /// </summary>
         public Collection<FloatingChartShape> Charts { get; } = new Collection<FloatingChartShape>();
+
+        /// <summary>The pictures placed on the sheet, saved with the workbook.</summary>
+        public ShapeCollection Shapes { get; }
     }
 
     public class ColumnsAccess

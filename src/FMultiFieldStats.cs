@@ -1,0 +1,90 @@
+using BCommon;
+using DJServer.BCommon;
+using MelvaVex.Proxy;
+using MongoDB.Bson;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace MelvaVex
+{
+    /// <summary>
+    /// The statistics of several fields side by side (count, minimum, maximum, mean ...) over the
+    /// data set (or all records), in one MultiFieldStats job. Fields are dropped on the field
+    /// list.
+    /// </summary>
+    public class FMultiFieldStats : RequestFormControl
+    {
+        private List<string> fields = new List<string>();
+        private readonly ListBox lstFields = new ListBox { MinWidth = 200, MinHeight = 26, Margin = new Thickness(2), AllowDrop = true };
+
+        public FMultiFieldStats() : this(null)
+        {
+        }
+
+        public FMultiFieldStats(Report report) : base("Multi Stats", report)
+        {
+            setupPanel.Children.Add(new Label { Content = "Fields:", VerticalAlignment = VerticalAlignment.Center });
+            setupPanel.Children.Add(lstFields);
+            Button remove = new Button { Content = "Remove", Margin = new Thickness(2) };
+            setupPanel.Children.Add(remove);
+            lstFields.Drop += Fields_Drop;
+            remove.Click += (s, e) =>
+            {
+                if (lstFields.SelectedItem is string f)
+                {
+                    fields.Remove(f);
+                    ShowSetup();
+                }
+            };
+            dataSetBox.SetBaseFilterChanged(Calculate);
+        }
+
+        private void Fields_Drop(object sender, DragEventArgs e)
+        {
+            List<string> dropped = DroppedFields();
+            if (dropped == null)
+                return;
+            e.Handled = true;
+            foreach (string f in dropped)
+            {
+                if (!fields.Contains(f))
+                    fields.Add(f);
+            }
+            ShowSetup();
+            Calculate();
+        }
+
+        protected override void ShowSetup()
+        {
+            lstFields.Items.Clear();
+            foreach (string f in fields)
+                lstFields.Items.Add(f);
+        }
+
+        protected override ABase BuildCall(BsonDocument dataSet)
+        {
+            if (fields.Count == 0)
+                return null;
+            BsonDocument request = new BsonDocument { { "method", "MultiFieldStats" }, { "project", UISystem.activeproject ?? "" }, { "fields", new BsonArray(fields) } };
+            if (dataSet != null)
+                request["dataSet"] = dataSet;
+            return new ARaw(request);
+        }
+
+        protected override DataTableModel ModelOf(ABase call)
+        {
+            return ReplyModel(call);
+        }
+
+        protected override void WriteDefinition(BsonDocument def)
+        {
+            def["fields"] = new BsonArray(fields);
+        }
+
+        protected override void ReadDefinition(BsonDocument def)
+        {
+            fields = BMongoTools.BsonStringArrayToList(def, "fields") ?? new List<string>();
+        }
+    }
+}
