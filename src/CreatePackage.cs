@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
-using UI_SDK;
 using MelvaVex.Proxy;
 using static MelvaVex.BCommon.ISystemMessageReceiver;
 

@@ -10,11 +10,9 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using BCommon;
-using MelvaVex.BAnalyse;
 using MelvaVex.BCommon;
 using MelvaVex.Comms;
 using MelvaVex.CustomControls;
-using MelvaVex.Interfaces;
 using MelvaVex.Proxy;
 namespace MelvaVex
 {

@@ -15,11 +15,8 @@ using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 using BCommon;
 using Ookii.Dialogs.Wpf;
-using BCommon.Network;
 using System.Windows.Threading;
 using System.Diagnostics;
-using MelvaVex.Runner;
-using Telerik.Windows.Spreadsheet.FormatProviders.OpenXml;
 using Telerik.Windows.Documents.Spreadsheet.Model.Shapes;
 using GallaRio.Comms;
 using System.Windows.Media.Animation;
@@ -27,14 +24,12 @@ using System.Windows.Documents;
 using static BCommon.BTools;
 using MongoDB.Bson.Serialization.Attributes;
 using MelvaVex.BCommon;
-using FunctionInterface;
 using MelvaVex.Proxy;
 using System.Windows.Shapes;
 using MongoDB.Bson;
 using static BCommon.BMongoTools;
 using Path = System.IO.Path;
 using Telerik.Windows.Documents.Spreadsheet.FormatProviders.OpenXml.Xlsx;
-using Telerik.Windows.Documents.Spreadsheet.FormatProviders.TextBased;
 using MongoDB.Bson.Serialization;
 using System.Text.Json;
 
@@ -213,7 +208,7 @@ namespace MelvaVex
                         // Writes the empty list into the ini document under "recentProjects".
                         // Errors while saving are swallowed.
                         BsonDocument doc = GetIni();
-                        doc["recentProjects"] = ArrayToBSonArray(recentProjects);
+                        doc["recentProjects"] = BMongoTools.ArrayToBSonArray(recentProjects);
                         SetIni(doc);
                     }
                     catch { }
@@ -453,18 +448,18 @@ namespace MelvaVex
                             dataTable.Rows.Add(new object[] { "Injected", "True" });
                             if (rtable.sourceDoc != null && rtable.sourceDoc.Contains("hpOnline"))
                             {
-                                dataTable.Rows.Add(new object[] { "HomePath", GetBooleanOrFalse(rtable.sourceDoc, "hpOnline") ? "Online" : "Offline" });
+                                dataTable.Rows.Add(new object[] { "HomePath", BMongoTools.GetBooleanOrFalse(rtable.sourceDoc, "hpOnline") ? "Online" : "Offline" });
                             }
                             if (rtable.injectedSource != null)
                             {
-                                string formatTableProject = GetString(rtable.injectedSource, "project");
+                                string formatTableProject = BMongoTools.GetString(rtable.injectedSource, "project");
                                 // Projects that are empty or equal to "~~EXTERNAL~~" are not shown
                                 // as an injection source.
                                 if (formatTableProject != "" && formatTableProject != "~~EXTERNAL~~")
                                 {
                                     dataTable.Rows.Add(new object[] { "Inj Source", formatTableProject });
                                 }
-                                formatTableProject = GetString(rtable.injectedSource, "createdTime");
+                                formatTableProject = BMongoTools.GetString(rtable.injectedSource, "createdTime");
                                 if (formatTableProject != "")
                                 {
                                     dataTable.Rows.Add(new object[] { "Inj Source Date", formatTableProject });
@@ -479,7 +474,7 @@ namespace MelvaVex
                                 }
                                 else
                                 {
-                                    dataTable.Rows.Add(new object[] { "Is Package", GetBooleanOrFalse(rtable.injectedSource, "isPackage") });
+                                    dataTable.Rows.Add(new object[] { "Is Package", BMongoTools.GetBooleanOrFalse(rtable.injectedSource, "isPackage") });
                                 }
                             }
                         }

@@ -1,16 +1,6 @@
-using MelvaVex.AccessControl;
 using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
-using MelvaVex.Dialogs;
-using MelvaVex.DJData;
-using MelvaVex.FormControls;
-using MelvaVex.Metadata;
-using MelvaVex.Monitoring;
-using MelvaVex.PropertyWindow;
 using MelvaVex.Proxy;
-using MelvaVex.Query;
-using MelvaVex.SetBuilder;
-using MelvaVex.Utility;
 using MaterialDesignThemes.Wpf;
 using MongoDB.Bson;
 using Newtonsoft.Json;

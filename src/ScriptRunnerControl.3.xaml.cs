@@ -872,7 +872,9 @@ namespace MelvaVex
             {
                 BsonDocument bson = GetEditorBson();
                 if (bson == null) return;
-                AScriptPull pull = new AScriptPull(BMongoTools.GetStringOrDefault(bson, "projectName", ""), BMongoTools.GetString(bson, "name"), false);
+                string projectName = BMongoTools.GetStringOrDefault(bson, "projectName", "");
+                // A script stored in a project is pulled from it; otherwise from the realm's store.
+                AScriptPull pull = new AScriptPull(projectName, BMongoTools.GetString(bson, "name"), projectName != "");
                 if (bson.Contains("realm")) pull.realm = BMongoTools.GetString(bson, "realm");
                 pull.Execute();
                 if (pull.Succeeded())

@@ -297,6 +297,7 @@ namespace MelvaVex
                         Task[] tasksArray = new Task[Max];
 
                         int maxxx = 0;
+                        int shownId = 0;
                         int n = 0;
 
                         for (int j = from; j <= to; j++)
@@ -321,6 +322,26 @@ namespace MelvaVex
                                     entry.raw.Execute(lockcode, runnersInstanceId);
                                 }
                                 OAClientSocket.GlobalAsyncCalls.Deregister(taskName);
+                                Dispatcher.BeginInvoke(new Action(() =>
+                                {
+                                    try
+                                    {
+                                        // Only raises the shown value: callbacks can run out of order, so a
+                                        // lower id arriving late never overwrites a higher one, and nothing
+                                        // changes once the state is Complete.
+                                        if (entry.state != "Complete" && id > shownId)
+                                        {
+                                            shownId = id;
+                                            entry.state = "... " + id;
+                                            // Ticks / 10000 gives milliseconds; 2500 ms elapsed shows as "2.5".
+                                            entry.stime = ((double)(DateTime.Now.Ticks / 10000 - sticks) / 1000.0).ToString("0.##");
+                                        }
+                                    }
+                                    catch
+                                    {
+                                    }
+                                    System.Windows.Input.Mouse.OverrideCursor = null;
+                                }));
                             }));
                             if (n == Max)
                             {

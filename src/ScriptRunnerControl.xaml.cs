@@ -1578,14 +1578,23 @@ namespace MelvaVex
             JSONWindow.Visibility = Visibility.Collapsed;
         }
 
+        private void ShowDetailColumn(bool show)
+        {
+            foreach (DataGridColumn c in dtgScriptRad.Columns)
+            {
+                if ((c.Header ?? "").ToString() == "Detail")
+                    c.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+
         private void cbShowDetail_Checked(object sender, RoutedEventArgs e)
         {
-            dtgScriptRad.RowDetailsVisibilityMode = DataGridRowDetailsVisibilityMode.VisibleWhenSelected;
+            ShowDetailColumn(true);
         }
 
         private void cbShowDetail_Unchecked(object sender, RoutedEventArgs e)
         {
-            dtgScriptRad.RowDetailsVisibilityMode = DataGridRowDetailsVisibilityMode.Collapsed;
+            ShowDetailColumn(false);
         }
 
         /// <summary>
@@ -1799,7 +1808,7 @@ namespace MelvaVex
 
         public void IFCWindowClosing()
         {
-            StopRecording();
+            if (recording) StopRecording();
             MainWindow.SetFocus();
         }
 

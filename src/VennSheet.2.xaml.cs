@@ -112,5 +112,99 @@ namespace MelvaVex
             public string type = "Report";
             public string name = "";
         }
+
+        #region IFormControl
+
+        private System.Windows.Window ownerWindow = null;
+        private CustomControls.TabItemTool ownerTab = null;
+        private string title = "Venn";
+        private string description = "";
+
+        public void PaletteUpdating()
+        {
+            UISystem.Style(this);
+        }
+
+        public void IFCSetOwner(System.Windows.Window w)
+        {
+            ownerWindow = w;
+        }
+
+        public void IFCSetOwner(CustomControls.TabItemTool t)
+        {
+            ownerTab = t;
+        }
+
+        public void IFCWindowClosing()
+        {
+        }
+
+        public void IFCMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+        }
+
+        public void IFCRedrawControl()
+        {
+        }
+
+        public void IFCSetTitle(string t)
+        {
+            title = t;
+            if (ownerWindow != null)
+                ownerWindow.Title = t;
+            else if (ownerTab != null)
+                ownerTab.SetLabel(t);
+        }
+
+        public string IFCGetTitle()
+        {
+            if (ownerWindow != null)
+                return ownerWindow.Title;
+            if (ownerTab != null)
+                return ownerTab.GetLabel();
+            return title;
+        }
+
+        public string IFCGetDescription()
+        {
+            return description;
+        }
+
+        public void IFCSetDescription(string d)
+        {
+            description = d;
+        }
+
+        public string IFCGetDatasetAsText()
+        {
+            return "";
+        }
+
+        public bool AnswersWhatsThis()
+        {
+            return false;
+        }
+
+        public string WhatsThis()
+        {
+            return "";
+        }
+
+        public int GetMinWidth()
+        {
+            return 400;
+        }
+
+        public int GetMinHeight()
+        {
+            return 300;
+        }
+
+        public PropPanelBase GetPropertyPanel()
+        {
+            return null;
+        }
+
+        #endregion
     }
 }

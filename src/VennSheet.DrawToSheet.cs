@@ -1,5 +1,9 @@
 using MelvaVex.BCommon;
 using DJServer.BCommon;
+using MongoDB.Bson;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Telerik.Documents.Common.Model;
@@ -16,7 +20,14 @@ namespace MelvaVex
     {
         #region Sheet Payload
 
-        
+        /// <summary>
+        /// Writes the text into the cells of the range, in bold or not.
+        /// </summary>
+        private void FillCellText(CellRange range, Worksheet sheet, string text, bool bold)
+        {
+            sheet.Cells[range].SetValue(text);
+            sheet.Cells[range].SetIsBold(bold);
+        }
 
         /// <summary>
         /// Lays out the overlap summary on the active worksheet only; it writes cells and never
@@ -144,7 +155,300 @@ namespace MelvaVex
 
         }
 
-      
+        // The circles of the diagram, in cells: centres (row, column) of A, B and C, and the
+        // radius. The diagram's cells are made square, so the circles come out round.
+        private const int vennSize = 23;
+        private const int vennCellSize = 20;
+        private const double vennRadius = 6;
+        private static readonly double[,] vennCentres = { { 9, 8 }, { 9, 15 }, { 15, 11.5 } };
+        // Where each set's name goes: above the circles of A and B, below the circle of C.
+        private static readonly int[,] vennNameCells = { { 1, 2 }, { 1, 15 }, { 22, 9 } };
+
+        private List<VennGridEntry> vennEntries = new List<VennGridEntry>();
+
+        private void Populatefor2(List<VennGridEntry> entries)
+        {
+            DrawVenn(entries, 2);
+        }
+
+        private void Populatefor3(List<VennGridEntry> entries)
+        {
+            DrawVenn(entries, 3);
+        }
+
+        /// <summary>
+        /// Draws the circles of the first sets (2 or 3) on the active worksheet, one cell a point:
+        /// a cell inside circles takes the colour of the nearest of their centres, the full colour
+        /// inside one set, the lighter shade inside two and the lightest inside three. Each region
+        /// (the cells inside the same sets) shows in its middle cell the count whose key names
+        /// those sets ("A", "AB", "ABC" ...); the set names stand by their circles, and every
+        /// count is listed, one row each, to the right of the diagram.
+        /// </summary>
+        private void DrawVenn(List<VennGridEntry> entries, int sets)
+        {
+            vennEntries = entries;
+            Worksheet sheet = radSpreadsheet.ActiveWorksheet;
+            string[] letters = { "A", "B", "C" };
+            string[] names = { AName, BName, CName };
+            System.Windows.Media.Color[][] shades =
+            {
+                new[] { colorA, colorA2, colorA3 },
+                new[] { colorB, colorB2, colorB3 },
+                new[] { colorC, colorC2, colorC3 }
+            };
+
+            Dictionary<string, List<int[]>> regions = new Dictionary<string, List<int[]>>();
+            for (int r = 0; r < vennSize; r++)
+            {
+                sheet.Columns[r].SetWidth(new ColumnWidth(vennCellSize, true));
+                sheet.Rows[r].SetHeight(new RowHeight(vennCellSize, true));
+                for (int c = 0; c < vennSize; c++)
+                {
+                    string key = "";
+                    int nearest = -1;
+                    double nearestDistance = 0;
+                    for (int s = 0; s < sets; s++)
+                    {
+                        double dr = r + 0.5 - vennCentres[s, 0];
+                        double dc = c + 0.5 - vennCentres[s, 1];
+                        double d = Math.Sqrt(dr * dr + dc * dc);
+                        if (d <= vennRadius)
+                        {
+                            key += letters[s];
+                            if (nearest < 0 || d < nearestDistance)
+                            {
+                                nearest = s;
+                                nearestDistance = d;
+                            }
+                        }
+                    }
+                    if (nearest < 0)
+                        continue;
+
+                    sheet.Cells[r, c, r, c].SetFill(new PatternFill(PatternType.Solid, shades[nearest][key.Length - 1], Colors.Transparent));
+                    if (!regions.ContainsKey(key))
+                        regions[key] = new List<int[]>();
+                    regions[key].Add(new[] { r, c });
+                }
+            }
+
+            for (int s = 0; s < sets; s++)
+            {
+                FillCellText(new CellRange(vennNameCells[s, 0], vennNameCells[s, 1], vennNameCells[s, 0], vennNameCells[s, 1]), sheet, letters[s] + ": " + names[s], true);
+            }
+
+            foreach (VennGridEntry entry in entries)
+            {
+                if (!regions.ContainsKey(entry.Key))
+                    continue;
+                List<int[]> cells = regions[entry.Key];
+                double mr = cells.Average(x => x[0]);
+                double mc = cells.Average(x => x[1]);
+                int[] middle = cells.OrderBy(x => (x[0] - mr) * (x[0] - mr) + (x[1] - mc) * (x[1] - mc)).First();
+                FillCellText(new CellRange(middle[0], middle[1], middle[0], middle[1]), sheet, entry.number, true);
+            }
+
+            int tableColumn = vennSize + 1;
+            FillCellText(new CellRange(1, tableColumn, 1, tableColumn), sheet, "Set", true);
+            FillCellText(new CellRange(1, tableColumn + 1, 1, tableColumn + 1), sheet, "Count", true);
+            for (int i = 0; i < entries.Count; i++)
+            {
+                FillCellText(new CellRange(2 + i, tableColumn, 2 + i, tableColumn), sheet, entries[i].Key, false);
+                FillCellText(new CellRange(2 + i, tableColumn + 1, 2 + i, tableColumn + 1), sheet, entries[i].number, false);
+            }
+        }
+
+        #endregion
+
+        #region IEmbeddedDisplayControl
+
+        private DataTableModel model;
+        private int externalGridRow;
+        private int externalGridColumn;
+        private int externalGridRowSpan = 1;
+        private int externalGridColumnSpan = 1;
+        private int indexInParent = -1;
+        private object ownerContainer;
+
+        int IEmbeddedDisplayControl.IndexInParent { get => indexInParent; set => indexInParent = value; }
+        int IEmbeddedDisplayControl.ExternalGridColumn { get => externalGridColumn; set => externalGridColumn = value; }
+        int IEmbeddedDisplayControl.ExternalGridRow { get => externalGridRow; set => externalGridRow = value; }
+        UserControl IEmbeddedDisplayControl.AsUserControl => this;
+        int IEmbeddedDisplayControl.ExternalGridColumnSpan { get => externalGridColumnSpan; set => externalGridColumnSpan = value; }
+        int IEmbeddedDisplayControl.ExternalGridRowSpan { get => externalGridRowSpan; set => externalGridRowSpan = value; }
+
+        void IEmbeddedDisplayControl.SetOwnerContainer(object owner)
+        {
+            ownerContainer = owner;
+        }
+
+        string IEmbeddedDisplayControl.GetTitle()
+        {
+            return title;
+        }
+
+        void IEmbeddedDisplayControl.SetTitleAndDescriptionTip(string name, string description)
+        {
+            title = name;
+            this.description = description;
+        }
+
+        /// <summary>
+        /// The sheet shows no title of its own, so there is nothing to hide.
+        /// </summary>
+        string IEmbeddedDisplayControl.ReturnAndHideTitlet()
+        {
+            return title;
+        }
+
+        void IEmbeddedDisplayControl.EnableZoom(bool v)
+        {
+        }
+
+        void IEmbeddedDisplayControl.EnableExports(bool v)
+        {
+        }
+
+        void IEmbeddedDisplayControl.EnableGridAndGraph(bool v)
+        {
+        }
+
+        void IEmbeddedDisplayControl.HideMicroTooolBar(bool v, bool inDash)
+        {
+        }
+
+        void IEmbeddedDisplayControl.MakeTitleReadOnly(bool v)
+        {
+        }
+
+        DataTableModel IEmbeddedDisplayControl.GetModel()
+        {
+            return model;
+        }
+
+        /// <summary>
+        /// The Venn on the sheet: the set names, their colours and the counts.
+        /// </summary>
+        BsonDocument IEmbeddedDisplayControl.GetSerializedState()
+        {
+            BsonDocument counts = new BsonDocument();
+            foreach (VennGridEntry e in vennEntries)
+                counts[e.Key] = e.number;
+            return new BsonDocument
+            {
+                { "names", new BsonArray { AName, BName, CName } },
+                { "colors", new BsonArray { colorA.ToString(), colorB.ToString(), colorC.ToString() } },
+                { "counts", counts }
+            };
+        }
+
+        /// <summary>
+        /// Draws the Venn of a state that GetSerializedState wrote; a state without counts draws
+        /// nothing.
+        /// </summary>
+        void IEmbeddedDisplayControl.SetSerializedState(BsonDocument controlState)
+        {
+            if (controlState == null || !controlState.Contains("counts"))
+                return;
+            List<string> names = controlState["names"].AsBsonArray.Select(v => v.AsString).ToList();
+            List<Brush> brushes = controlState["colors"].AsBsonArray.Select(v => (Brush)new SolidColorBrush((System.Windows.Media.Color)ColorConverter.ConvertFromString(v.AsString))).ToList();
+            PopulateWith(controlState["counts"].AsBsonDocument, names, brushes);
+        }
+
+        void IEmbeddedDisplayControl.Reset()
+        {
+            model = null;
+        }
+
+        void IEmbeddedDisplayControl.DeserializeReducedConfig(BsonDocument asBsonDocument)
+        {
+        }
+
+        BsonDocument IEmbeddedDisplayControl.SerializeReducedConfig()
+        {
+            return null;
+        }
+
+        void IEmbeddedDisplayControl.SetModel(DataTableModel _model, BsonDocument report)
+        {
+            model = _model;
+            PopulateOverlap(model);
+        }
+
+        void IEmbeddedDisplayControl.SetModel(DataTableModel _model)
+        {
+            model = _model;
+            PopulateOverlap(model);
+        }
+
+        void IEmbeddedDisplayControl.SetPreferredChart(string v)
+        {
+        }
+
+        void IEmbeddedDisplayControl.RemoveGraphOptions()
+        {
+        }
+
+        void IEmbeddedDisplayControl.SetAsUnconnectedGrid()
+        {
+        }
+
+        void IEmbeddedDisplayControl.ShowAsNotCalculated()
+        {
+        }
+
+        void IEmbeddedDisplayControl.SetGridGraphVisibility()
+        {
+        }
+
+        void IEmbeddedDisplayControl.RemoveUnusedControls()
+        {
+        }
+
+        void IEmbeddedDisplayControl.DisableGridSort()
+        {
+        }
+
+        void IEmbeddedDisplayControl.AdoptStyle(ref DashBoardExControl.FormStyling styling)
+        {
+            if (styling != null)
+                Background = styling.background;
+        }
+
+        #endregion
+
+        #region ICanSerializeReport
+
+        int ICanSerializeReport.NumberOfReports()
+        {
+            return 1;
+        }
+
+        /// <summary>
+        /// A report of the sheet's type holding the Venn's state.
+        /// </summary>
+        BsonDocument ICanSerializeReport.SerializeReport(int idx, string n, string d, object srcControl)
+        {
+            Report r = new Report(n, d);
+            r.type = GetType().ToString();
+            r.user = Login.GetUserName();
+            r.def = ((IEmbeddedDisplayControl)this).GetSerializedState();
+            return r.Serialize();
+        }
+
+        void ICanSerializeReport.CloseWindow()
+        {
+            if (ownerWindow != null)
+                ownerWindow.Close();
+        }
+
+        /// <summary>
+        /// The sheet loads nothing after it is made.
+        /// </summary>
+        bool ICanSerializeReport.HasLoaded()
+        {
+            return true;
+        }
 
         #endregion
     }

@@ -15,6 +15,35 @@ namespace MelvaVex
     public partial class VennSheet :UserControl,IFormControl, MelvaVex.BCommon.IEmbeddedDisplayControl, MelvaVex.BCommon.ICanSerializeReport
     {
         /// <summary>
+        /// One count of the Venn: the name of its element in the counts document ("A", "AB",
+        /// "ABC" ... for the sets and their overlaps) and its value as text.
+        /// </summary>
+        internal class VennGridEntry
+        {
+            public string Key { get; set; }
+            public string number { get; set; }
+        }
+
+        private string AName = "";
+        private string BName = "";
+        private string CName = "";
+
+        private Color colorA;
+        private Color colorA2;
+        private Color colorA3;
+        private Color colorB;
+        private Color colorB2;
+        private Color colorB3;
+        private Color colorC;
+        private Color colorC2;
+        private Color colorC3;
+
+        public VennSheet()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
         /// Requires at least three set names and three brushes, each a SolidColorBrush; shorter
         /// lists throw on indexing and other brush types fail the cast.
         /// </summary>

@@ -351,11 +351,12 @@ namespace BCommon
         }
 
         /// <summary>
-        /// Asks where to save, starting in the folder last used for key; "" when cancelled.
+        /// Asks where to save, starting in the folder last used for key with suggestion as the
+        /// file name (none when null); "" when cancelled.
         /// </summary>
-        public static string SaveLocatedFile(string title, string key, string filter, string ext)
+        public static string SaveLocatedFile(string title, string key, string filter, string ext, string suggestion = null)
         {
-            SaveFileDialog dlg = new SaveFileDialog { Title = title, Filter = filter, DefaultExt = ext };
+            SaveFileDialog dlg = new SaveFileDialog { Title = title, Filter = filter, DefaultExt = ext, FileName = suggestion ?? "" };
             string dir = PersistedDirectory(key);
             if (dir != null)
                 dlg.InitialDirectory = dir;
@@ -413,11 +414,11 @@ namespace BCommon
         #region dialogs
 
         /// <summary>
-        /// Asks for a name; null when cancelled.
+        /// Asks for a name, starting from suggested; null when cancelled.
         /// </summary>
-        public static string GetFromDialog(string title)
+        public static string GetFromDialog(string title, string suggested = "")
         {
-            NameDialog nd = new NameDialog("");
+            NameDialog nd = new NameDialog(suggested ?? "");
             nd.Title = title;
             nd.ShowDialog();
             if (NameDialog.cancelled)
@@ -426,16 +427,12 @@ namespace BCommon
         }
 
         /// <summary>
-        /// As GetFromDialog, starting from suggested; spaces in the answer become underscores.
+        /// As GetFromDialog; spaces in the answer become underscores.
         /// </summary>
         public static string GetFromDialogNoSpace(string title, string suggested)
         {
-            NameDialog nd = new NameDialog(suggested ?? "");
-            nd.Title = title;
-            nd.ShowDialog();
-            if (NameDialog.cancelled)
-                return null;
-            return NameDialog.fileName.Trim().Replace(' ', '_');
+            string name = GetFromDialog(title, suggested);
+            return name == null ? null : name.Trim().Replace(' ', '_');
         }
 
         /// <summary>
@@ -477,9 +474,44 @@ namespace BCommon
             DragDrop.DoDragDrop(source, data, effects);
         }
 
-        public static TreeViewItem DJTreeviewItem()
+        /// <summary>
+        /// Gives a tree item (a new one when item is null) the look of the application's tree
+        /// items.
+        /// </summary>
+        public static TreeViewItem DJTreeviewItem(TreeViewItem item = null)
         {
-            return new TreeViewItem();
+            if (item == null)
+                item = new TreeViewItem();
+            if (Application.Current?.TryFindResource("MaterialDesignTreeViewItem") is Style style)
+                item.Style = style;
+            return item;
+        }
+
+        /// <summary>
+        /// The text of a menu item (the sender of its Click), whether its header is text, a
+        /// TextBlock or a TextBox.
+        /// </summary>
+        public static string GetMenuString(object sender)
+        {
+            MenuItem mi = sender as MenuItem;
+            if (mi == null)
+                return "";
+            if (mi.Header is TextBlock tb)
+                return tb.Text;
+            if (mi.Header is TextBox tx)
+                return tx.Text;
+            return mi.Header?.ToString() ?? "";
+        }
+
+        /// <summary>
+        /// The cell of the grid's item at row, in its column col; null when there is no such
+        /// item.
+        /// </summary>
+        public static Telerik.Windows.Controls.GridViewCellInfo GetCellInfo(Telerik.Windows.Controls.RadGridView grid, int row, int col)
+        {
+            if (row < 0 || row >= grid.Items.Count)
+                return null;
+            return new Telerik.Windows.Controls.GridViewCellInfo(grid.Items[row], col >= 0 && col < grid.Columns.Count ? grid.Columns[col] : null);
         }
 
         /// <summary>
@@ -853,31 +885,34 @@ namespace BCommon
             return root;
         }
 
-        static void GetMailable(string kind, ref List<string> list)
+        static void GetMailable(bool onlyChannels, ref List<SelectContacts.CheckEntry> list)
         {
-            ARaw call = new ARaw(new BsonDocument { { "method", "GetMailable" }, { "kind", kind } });
-            if (call.Execute().Succeeded())
+            AGetMailable call = new AGetMailable(UISystem.activeproject);
+            call.Execute();
+            for (int i = 0; i < call.names.Count; ++i)
             {
-                List<string> names = BMongoTools.BsonStringArrayToList(call.response, "mailable");
-                if (names != null)
-                    list.AddRange(names);
+                // The channels are the kinds SelectContacts.CheckEntry shows with their own icon;
+                // every other kind is an email address.
+                string type = call.types[i];
+                if (!onlyChannels || type == "slack" || type == "gmeet" || type == "mteams")
+                    list.Add(new SelectContacts.CheckEntry(call.names[i], call.types[i]));
             }
         }
 
         /// <summary>
-        /// Adds the channels mail can be sent to.
+        /// Adds the channels (Slack, Meet, Teams) messages can be sent to.
         /// </summary>
-        public static void GetMailableChannels(ref List<string> list)
+        public static void GetMailableChannels(ref List<SelectContacts.CheckEntry> list)
         {
-            GetMailable("channels", ref list);
+            GetMailable(true, ref list);
         }
 
         /// <summary>
-        /// Adds every user and channel mail can be sent to.
+        /// Adds every address and channel messages can be sent to.
         /// </summary>
-        public static void GetAllMailable(ref List<string> list)
+        public static void GetAllMailable(ref List<SelectContacts.CheckEntry> list)
         {
-            GetMailable("all", ref list);
+            GetMailable(false, ref list);
         }
 
         static List<BsonDocument> GetPrefabs()
@@ -1003,7 +1038,7 @@ namespace BCommon
         /// <summary>
         /// Writes the model's grid (columns of cells) from row, col; numbers as numbers.
         /// </summary>
-        public static void WriteDataModelToWorksheet(ClosedXML.Excel.IXLWorksheet ws, int row, int col, DJServer.BCommon.DataTableModel model)
+        public static void WriteDataModelToWorksheet(this ClosedXML.Excel.IXLWorksheet ws, int row, int col, DJServer.BCommon.DataTableModel model)
         {
             for (int c = 0; c < model.grid.Count; c++)
             {
@@ -1061,13 +1096,28 @@ namespace BCommon
             }
         }
 
-        public static void ExcelWrite(DataTable table, string filename)
+        /// <summary>
+        /// Writes the table to a new workbook, its column names in the first row. The cells of
+        /// the columns numbered in numericColumns (0-based) are written as numbers where they
+        /// parse as one.
+        /// </summary>
+        public static void ExcelWrite(DataTable table, string filename, int[] numericColumns = null)
         {
             if (table == null || string.IsNullOrEmpty(filename))
                 return;
             using (var wb = new ClosedXML.Excel.XLWorkbook())
             {
-                wb.Worksheets.Add(table, string.IsNullOrEmpty(table.TableName) ? "Sheet1" : table.TableName);
+                var ws = wb.Worksheets.Add(table, string.IsNullOrEmpty(table.TableName) ? "Sheet1" : table.TableName);
+                foreach (int c in numericColumns ?? new int[0])
+                {
+                    if (c < 0 || c >= table.Columns.Count)
+                        continue;
+                    for (int r = 0; r < table.Rows.Count; r++)
+                    {
+                        if (double.TryParse(table.Rows[r][c].ToString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double d))
+                            ws.Cell(r + 2, c + 1).SetValue(d);
+                    }
+                }
                 wb.SaveAs(filename);
             }
         }

@@ -11,9 +11,10 @@ namespace MelvaVex.Proxy
 {
     /// <summary>
     /// The base of every server request. A subclass builds request in Execute, calls PostToServer,
-    /// reads response and sets success.
+    /// reads response and sets success (kept by BCCL.ThreadResult, so a finished call is a
+    /// thread's result).
     /// </summary>
-    public class ABase
+    public class ABase : BCCL.ThreadResult
     {
         /// <summary>
         /// The UI thread's dispatcher (set by Login and the main window): error messages and the
@@ -23,8 +24,13 @@ namespace MelvaVex.Proxy
 
         public BsonDocument request;
         public BsonDocument response;
-        public bool success;
         public List<string> errors = new List<string>();
+
+        /// <summary>
+        /// False when the caller shows a failure its own way: PostToServer then keeps the errors
+        /// without showing them.
+        /// </summary>
+        public bool reportErrors = true;
 
         public virtual ABase Execute()
         {
@@ -88,7 +94,8 @@ namespace MelvaVex.Proxy
 
         /// <summary>
         /// Sends request with the session's token and keeps the reply in response. No reply, or
-        /// a reply with "executed" false, is a failure: its errors are kept in errors and shown.
+        /// a reply with "executed" false, is a failure: its errors are kept in errors and shown
+        /// (unless reportErrors is off).
         /// </summary>
         public bool PostToServer()
         {
@@ -131,7 +138,7 @@ namespace MelvaVex.Proxy
         void ShowErrors()
         {
             string text = ReportErrors("");
-            if (dispatcher == null)
+            if (dispatcher == null || !reportErrors)
                 return;
             if (dispatcher.CheckAccess())
                 MessageDialog.Show("", text);

@@ -7,8 +7,9 @@ namespace MelvaVex.Proxy
 {
     /// <summary>
     /// Profiles one or more fields (GenProfile): the server returns a model whose first grid
-    /// column holds the values and the others the counts. The request document is also how a
-    /// profile is stored (Serialize / Create).
+    /// column holds the values and the others the counts, or with measures, each measure's
+    /// function of its field (a sum ...). A pivot field crosstabs the values; countAtTable counts
+    /// at that table. The request document is also how a profile is stored (Serialize / Create).
     /// </summary>
     public class AGenProfile : ABase
     {
@@ -21,6 +22,11 @@ namespace MelvaVex.Proxy
         public int limitRows;
         public bool alwaysShowNull;
         public bool profilePercentColumn;
+        public string pivot = "";
+        public BsonArray measures;
+        public string countAtTable = "";
+        public bool favorInteger;
+        public bool zscore;
         public DataTableModel model;
 
         public AGenProfile()
@@ -59,13 +65,27 @@ namespace MelvaVex.Proxy
                 { "method", "GenProfile" },
                 { "project", project ?? "" },
                 { "name", name ?? "" },
-                { "fieldEntries", fields },
+                { "fields", fields },
                 { "sortMode", sortMode },
                 { "rowLimitMode", rowLimitMode },
                 { "limitRows", limitRows },
                 { "alwaysShowNull", alwaysShowNull },
-                { "profilePercentColumn", profilePercentColumn }
+                { "profilePercentColumn", profilePercentColumn },
+                { "favorInteger", favorInteger },
+                { "zscore", zscore }
             };
+            if (!string.IsNullOrEmpty(pivot))
+            {
+                doc["pivot"] = FieldEntry.Create(pivot).Serialize();
+            }
+            if (measures != null)
+            {
+                doc["measures"] = measures;
+            }
+            if (!string.IsNullOrEmpty(countAtTable))
+            {
+                doc["countAtTable"] = countAtTable;
+            }
             // No target set means the whole table: the key is left out.
             if (targetSet != null)
             {
@@ -81,9 +101,9 @@ namespace MelvaVex.Proxy
             AGenProfile p = new AGenProfile();
             p.project = doc.GetString("project");
             p.name = doc.GetStringOrDefault("name", "");
-            if (doc.Contains("fieldEntries") && doc["fieldEntries"].IsBsonArray)
+            if (doc.Contains("fields") && doc["fields"].IsBsonArray)
             {
-                foreach (BsonValue v in doc["fieldEntries"].AsBsonArray)
+                foreach (BsonValue v in doc["fields"].AsBsonArray)
                 {
                     if (v.IsBsonDocument)
                         p.fieldEntries.Add(new FieldEntry(v.AsBsonDocument));
@@ -95,6 +115,13 @@ namespace MelvaVex.Proxy
             p.limitRows = doc.GetIntegerOrDefault("limitRows", 0);
             p.alwaysShowNull = doc.GetBooleanOrFalse("alwaysShowNull");
             p.profilePercentColumn = doc.GetBooleanOrFalse("profilePercentColumn");
+            p.favorInteger = doc.GetBooleanOrFalse("favorInteger");
+            p.zscore = doc.GetBooleanOrFalse("zscore");
+            BsonDocument pv = doc.GetDocumentOrNull("pivot");
+            p.pivot = pv != null ? new FieldEntry(pv).name : "";
+            if (doc.Contains("measures") && doc["measures"].IsBsonArray)
+                p.measures = doc["measures"].AsBsonArray;
+            p.countAtTable = doc.GetStringOrDefault("countAtTable", "");
             return p;
         }
     }

@@ -90,9 +90,35 @@ namespace MelvaVex.Proxy
             return call;
         }
 
+        /// <summary>
+        /// A profile of field, run on a worker thread: with measureField, each value's function
+        /// ("sum" ...) of measureField as its measure; with pivot, crosstabbed by that field;
+        /// countAtTable counts at that table. dataSet null means all records, limitRows 0 no
+        /// limit.
+        /// </summary>
+        public static void FProfile(string project, string field, string function, string pivot, string measureField, BsonDocument dataSet, string countAtTable,
+            bool alwaysShowNull, bool favorInteger, int sortMode, string name, int limitRows, bool profilePercentColumn, bool zscore, CompleteFunction complete)
+        {
+            AGenProfile call = Profile(project, field, sortMode, dataSet, alwaysShowNull, 0, limitRows);
+            call.name = name ?? "";
+            call.pivot = pivot ?? "";
+            if (!string.IsNullOrEmpty(measureField))
+                call.measures = new BsonArray { new BsonDocument { { "function", function ?? "" }, { "field", measureField } } };
+            call.countAtTable = countAtTable ?? "";
+            call.favorInteger = favorInteger;
+            call.profilePercentColumn = profilePercentColumn;
+            call.zscore = zscore;
+            call.ExecuteOnThread(complete);
+        }
+
         public static void DropProject(string project, CompleteFunction complete)
         {
             new ADropProject(project).ExecuteOnThread(complete);
+        }
+
+        public static void UnloadProject(string project, CompleteFunction complete)
+        {
+            new AUnloadProject(project).ExecuteOnThread(complete);
         }
 
         public static void BuildAggregate(string project, string targetTable, string primaryTable, string field, string function, string name, TargetSet targetSet, bool overwrite, CompleteFunction complete)
@@ -225,9 +251,12 @@ namespace MelvaVex.Proxy
             return call.Succeeded() && call.exists;
         }
 
-        public static void CountDataSet(bool hint, string project, TargetSet dataSet, CompleteFunction complete)
+        /// <summary>
+        /// With reportErrors false a failed count is not shown: the caller shows it.
+        /// </summary>
+        public static void CountDataSet(bool hint, string project, TargetSet dataSet, CompleteFunction complete, bool reportErrors = true)
         {
-            new ACountDataSet(hint, project, dataSet).ExecuteOnThread(complete);
+            new ACountDataSet(hint, project, dataSet) { reportErrors = reportErrors }.ExecuteOnThread(complete);
         }
 
         public static void Stats(bool hint, string project, string field, BsonDocument targetSet, CompleteFunction complete)

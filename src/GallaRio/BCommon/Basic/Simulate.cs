@@ -234,8 +234,8 @@ namespace GallaRio.BCommon.Basic
             RegA = after & 0xff;
             FZ = RegA == 0;
             FN = (RegA & 0x80) != 0;
-            // Overflow here tests the raw difference, so it relies on A and M each being 0..255.
-            FO = after > 127 || after < -128;
+            // Overflow: the operands' signs differ and the result's sign differs from A's.
+            FO = ((before ^ M) & (before ^ RegA) & 0x80) != 0;
             FC = after >= 0;
         }
 
