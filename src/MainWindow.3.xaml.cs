@@ -951,6 +951,21 @@ namespace MelvaVex
             }
         }
 
+        /// <summary>
+        /// True when a window of type T is open in the application.
+        /// </summary>
+        private static bool IsWindowInstantiated<T>() where T : Window
+        {
+            foreach (Window w in Application.Current.Windows)
+            {
+                if (w is T)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
         private void mnuVariables_Click(object sender, RoutedEventArgs e)
         {
             // Only one Variables window is allowed; a second request does nothing.

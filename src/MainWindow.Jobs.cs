@@ -767,6 +767,15 @@ namespace MelvaVex
             ShowWindow(new AddRank(NewCreator("BuildBakedField", "rank")));
         }
 
+        /// <summary>
+        /// RFM: the setup dialog, then the score fields are built as a job; the tree shows them
+        /// once the job hands back its table.
+        /// </summary>
+        private void mnuRFM_Click(object sender, RoutedEventArgs e)
+        {
+            new RFMCoded(UISystem.activeproject).Run(this, Dispatcher, (title, table, plot) => Dispatcher.BeginInvoke(new Action(RefreshTreeAndSets)));
+        }
+
         private void mnuJoins_Click(object sender, RoutedEventArgs e)
         {
             ShowWindow(new AddJoin());

@@ -180,7 +180,7 @@ namespace MelvaVex
             if (variableViewer != null) variableViewer.UpdateVariableView(VariablesTable());
         }
 
-        private DataTable VariablesTable()
+        internal DataTable VariablesTable()
         {
             DataTable dt = new DataTable();
             dt.Columns.Add("Key");

@@ -1075,6 +1075,22 @@ namespace BCommon
         }
 
         /// <summary>
+        /// Asks for a file (when none is given) and saves the spreadsheet's workbook to it as it
+        /// is shown.
+        /// </summary>
+        public static void ExportModelToExcel(Telerik.Windows.Controls.RadSpreadsheet spreadsheet, string filename = "", string sheet = "", int row = 1, int col = 1)
+        {
+            if (string.IsNullOrEmpty(filename))
+                filename = SaveLocatedFile("Export Excel File To", "Excel_Path", "Excel documents (.xlsx)|*.xlsx", ".xlsx");
+            if (filename == "")
+                return;
+            using (Stream fs = File.Create(filename))
+            {
+                new Telerik.Windows.Documents.Spreadsheet.FormatProviders.OpenXml.Xlsx.XlsxFormatProvider().Export(spreadsheet.Workbook, fs);
+            }
+        }
+
+        /// <summary>
         /// Asks for a file and writes the model to it as Parquet, every column as text.
         /// </summary>
         public static void ExportModelToParquet(DJServer.BCommon.DataTableModel model)

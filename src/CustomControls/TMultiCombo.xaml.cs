@@ -238,6 +238,15 @@ namespace MelvaVex.CustomControls
             }
         }
 
+        /// <summary>
+        /// The most height the drop-down list may take.
+        /// </summary>
+        public double MaxDropDownHeight
+        {
+            get { return radComboBox.MaxDropDownHeight; }
+            set { radComboBox.MaxDropDownHeight = value; }
+        }
+
         private void RadComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
         }

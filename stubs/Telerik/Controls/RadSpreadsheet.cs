@@ -25,7 +25,7 @@ namespace Telerik.Windows.Controls
             AutoGenerateColumns = true;
         }
 
-        internal Workbook Workbook { get; } = new Workbook();
+        public Workbook Workbook { get; } = new Workbook();
 
         public Worksheet ActiveWorksheet
         {
