@@ -8,33 +8,18 @@ namespace MelvaVex
     /// Field from a stored routine: a discrete processor field whose code is the named routine
     /// kept on the server.
     /// </summary>
-    public partial class AStoredRoutine : Window
+    public partial class AStoredRoutine : FieldEditorWindow
     {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-
         public AStoredRoutine(BsonDocument creator)
         {
-            Setup();
+            InitializeComponent();
+            Setup(gmain, txtName, cboTable);
             Load(creator);
         }
 
-        public AStoredRoutine(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public AStoredRoutine(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
-        }
-
-        void Setup()
-        {
-            InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboTable);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         void Load(BsonDocument doc)
@@ -58,13 +43,7 @@ namespace MelvaVex
                 { "function", "PyDiscreteProc" }, { "targetTable", cboTable.Text.Trim() }, { "name", txtName.Text.Trim() },
                 { "routine", txtRoutine.Text.Trim() }, { "dataSet", FieldEditors.SetValue(FieldEditors.FilterOrNull(filterBox)) }
             };
-            if (referencedScript != null)
-            {
-                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, settings);
-                Close();
-                return;
-            }
-            FieldEditors.Build(this, "Stored Routine", cboTable.Text.Trim(), txtName.Text.Trim(), overwrite => FieldEditors.RawBuild("BuildBakedField", settings, overwrite));
+            SaveOrBuild("Stored Routine", cboTable.Text.Trim(), txtName.Text.Trim(), settings, overwrite => FieldEditors.RawBuild("BuildBakedField", settings, overwrite));
         }
     }
 }

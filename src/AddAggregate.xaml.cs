@@ -10,11 +10,8 @@ namespace MelvaVex
     /// Aggregate field on the primary table: the function (sum, min, max, avg, count) of a field of
     /// the joined table, or the count of its rows.
     /// </summary>
-    public partial class AddAggregate : Window
-    {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-        private string targetTable = "";
+    public partial class AddAggregate : FieldEditorWindow
+    {        private string targetTable = "";
 
         public AddAggregate(RTable primaryTable, RTable table, RField field)
         {
@@ -33,23 +30,15 @@ namespace MelvaVex
             Load(creator);
         }
 
-        public AddAggregate(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public AddAggregate(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         void Setup()
         {
             InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboPrimaryTable);
-            FieldEditors.FillTables(cboTable);
+            Setup(gmain, txtName, cboPrimaryTable, cboTable);
         }
 
         /// <summary>
@@ -83,18 +72,11 @@ namespace MelvaVex
             string function = cboFunction.Text.Trim();
             string name = txtName.Text.Trim();
             TargetSet ts = FieldEditors.FilterOrNull(filterBox);
-            if (referencedScript != null)
+            SaveOrBuild("Aggregate", targetTable == "" ? primary : targetTable, name, new BsonDocument
             {
-                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, new BsonDocument
-                {
-                    { "targetTable", targetTable == "" ? primary : targetTable }, { "p1", primary }, { "p2", field },
-                    { "function", function }, { "name", name }, { "dataSet", FieldEditors.SetValue(ts) }
-                });
-                Close();
-                return;
-            }
-            FieldEditors.Build(this, "Aggregate", targetTable == "" ? primary : targetTable, name,
-                overwrite => new ABuildAggregate(UISystem.activeproject, targetTable, primary, field, function, name, ts, overwrite));
+                { "targetTable", targetTable == "" ? primary : targetTable }, { "p1", primary }, { "p2", field },
+                { "function", function }, { "name", name }, { "dataSet", FieldEditors.SetValue(ts) }
+            }, overwrite => new ABuildAggregate(UISystem.activeproject, targetTable, primary, field, function, name, ts, overwrite));
         }
 
         private void cboTable_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -10,33 +10,18 @@ namespace MelvaVex
     /// Auto banded field: the values of the numeric field split into the given number of bands,
     /// named by their ranges or, with named bands, by name.
     /// </summary>
-    public partial class AddAutoBanded : Window
+    public partial class AddAutoBanded : FieldEditorWindow
     {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-
         public AddAutoBanded(BsonDocument creator)
         {
-            Setup();
+            InitializeComponent();
+            Setup(gmain, txtName, cboTable);
             Load(creator);
         }
 
-        public AddAutoBanded(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public AddAutoBanded(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
-        }
-
-        void Setup()
-        {
-            InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboTable);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         void Load(BsonDocument doc)
@@ -68,17 +53,11 @@ namespace MelvaVex
                 return;
             }
             bool named = chkNamed.IsChecked == true;
-            if (referencedScript != null)
+            SaveOrBuild("Auto Banded", table, name, new BsonDocument
             {
-                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, new BsonDocument
-                {
-                    { "targetTable", table }, { "p1", field }, { "name", name }, { "auto", true },
-                    { "bands", bands }, { "named", named }, { "dataSet", FieldEditors.SetValue(ts) }
-                });
-                Close();
-                return;
-            }
-            FieldEditors.Build(this, "Auto Banded", table, name, overwrite => new ABuildBespokeBanding(name, table, field, bands, named, ts, overwrite));
+                { "targetTable", table }, { "p1", field }, { "name", name }, { "auto", true },
+                { "bands", bands }, { "named", named }, { "dataSet", FieldEditors.SetValue(ts) }
+            }, overwrite => new ABuildBespokeBanding(name, table, field, bands, named, ts, overwrite));
         }
 
         private void cboTable_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -8,38 +8,22 @@ namespace MelvaVex
     /// Function field: a field built by one of the server's functions from its parameters p1,
     /// p2 ... (fields, or constants after #).
     /// </summary>
-    public partial class AddBakedFieldEx : Window
+    public partial class AddBakedFieldEx : FieldEditorWindow
     {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-
         public AddBakedFieldEx()
         {
-            Setup();
+            InitializeComponent();
+            Setup(gmain, txtName, cboTable);
         }
 
-        public AddBakedFieldEx(BsonDocument creator)
+        public AddBakedFieldEx(BsonDocument creator) : this()
         {
-            Setup();
             Load(creator);
         }
 
-        public AddBakedFieldEx(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public AddBakedFieldEx(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
-        }
-
-        void Setup()
-        {
-            InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboTable);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         /// <summary>
@@ -75,13 +59,7 @@ namespace MelvaVex
                 { "dataSet", FieldEditors.SetValue(FieldEditors.FilterOrNull(filterBox)) }
             };
             FieldEditors.AddParameters(settings, txtParameters, referencedScript?.bson);
-            if (referencedScript != null)
-            {
-                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, settings);
-                Close();
-                return;
-            }
-            FieldEditors.Build(this, "Function Field", cboTable.Text.Trim(), txtName.Text.Trim(), overwrite => FieldEditors.RawBuild("BuildBakedField", settings, overwrite));
+            SaveOrBuild("Function Field", cboTable.Text.Trim(), txtName.Text.Trim(), settings, overwrite => FieldEditors.RawBuild("BuildBakedField", settings, overwrite));
         }
     }
 }

@@ -10,38 +10,22 @@ namespace MelvaVex
     /// Banded field: each value of the numeric field falls in the band whose low and high hold it
     /// and takes that band's label.
     /// </summary>
-    public partial class AddCustomBanded : Window
+    public partial class AddCustomBanded : FieldEditorWindow
     {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-
         public AddCustomBanded()
         {
-            Setup();
+            InitializeComponent();
+            Setup(gmain, txtName, cboTable);
         }
 
-        public AddCustomBanded(BsonDocument creator)
+        public AddCustomBanded(BsonDocument creator) : this()
         {
-            Setup();
             Load(creator);
         }
 
-        public AddCustomBanded(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public AddCustomBanded(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
-        }
-
-        void Setup()
-        {
-            InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboTable);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         /// <summary>
@@ -77,20 +61,14 @@ namespace MelvaVex
             string field = cboField.Text.Trim();
             string name = txtName.Text.Trim();
             TargetSet ts = FieldEditors.FilterOrNull(filterBox);
-            if (referencedScript != null)
+            SaveOrBuild("Banded", table, name, new BsonDocument
             {
-                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, new BsonDocument
-                {
-                    { "targetTable", table }, { "p1", field }, { "name", name }, { "auto", false },
-                    { "label", FieldEditors.Lines(txtLabels).ArrayToBSonArray() },
-                    { "low", FieldEditors.Lines(txtLows).ArrayToBSonArray() },
-                    { "high", FieldEditors.Lines(txtHighs).ArrayToBSonArray() },
-                    { "dataSet", FieldEditors.SetValue(ts) }
-                });
-                Close();
-                return;
-            }
-            FieldEditors.Build(this, "Banded", table, name, overwrite => new ABuildBespokeBanding(name, table, field,
+                { "targetTable", table }, { "p1", field }, { "name", name }, { "auto", false },
+                { "label", FieldEditors.Lines(txtLabels).ArrayToBSonArray() },
+                { "low", FieldEditors.Lines(txtLows).ArrayToBSonArray() },
+                { "high", FieldEditors.Lines(txtHighs).ArrayToBSonArray() },
+                { "dataSet", FieldEditors.SetValue(ts) }
+            }, overwrite => new ABuildBespokeBanding(name, table, field,
                 FieldEditors.Lines(txtLabels), FieldEditors.Lines(txtLows), FieldEditors.Lines(txtHighs), ts, overwrite));
         }
 

@@ -20,38 +20,11 @@ namespace MelvaVex
 
         public AddJoin()
         {
-            Title = "Add Join";
-            Width = 420;
-            SizeToContent = SizeToContent.Height;
-            ResizeMode = ResizeMode.NoResize;
-
-            Grid grid = new Grid() { Margin = new Thickness(8) };
-            grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
-            grid.ColumnDefinitions.Add(new ColumnDefinition());
-            AddRow(grid, 0, "Primary Table:", cboPrimaryTable);
-            AddRow(grid, 1, "Primary Field:", cboPrimaryField);
-            AddRow(grid, 2, "Foreign Table:", cboForeignTable);
-            AddRow(grid, 3, "Foreign Field:", cboForeignField);
-            AddRow(grid, 4, "Kind:", cboKind);
-            AddRow(grid, 5, "Pivoting Table:", cboPivotTable);
-
-            Button btnJoin = new Button() { Content = "Join", Width = 90, Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
-            btnJoin.Click += btnJoin_Click;
-            grid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
-            Grid.SetRow(btnJoin, 6);
-            Grid.SetColumn(btnJoin, 1);
-            grid.Children.Add(btnJoin);
-            Content = grid;
-
-            if (UIStructure.database != null)
-            {
-                foreach (RTable t in UIStructure.database.GetSortedTables(false))
-                {
-                    cboPrimaryTable.Items.Add(t.name);
-                    cboForeignTable.Items.Add(t.name);
-                    cboPivotTable.Items.Add(t.name);
-                }
-            }
+            FormLayout.Build(this, "Add Join", 420, "Join", btnJoin_Click, ("Primary Table:", cboPrimaryTable), ("Primary Field:", cboPrimaryField),
+                ("Foreign Table:", cboForeignTable), ("Foreign Field:", cboForeignField), ("Kind:", cboKind), ("Pivoting Table:", cboPivotTable));
+            FieldEditors.FillTables(cboPrimaryTable);
+            FieldEditors.FillTables(cboForeignTable);
+            FieldEditors.FillTables(cboPivotTable);
             cboKind.Items.Add("Join");
             cboKind.Items.Add("Join Layer");
             cboKind.Items.Add("Many To Many");
@@ -60,17 +33,6 @@ namespace MelvaVex
             cboPrimaryTable.SelectionChanged += (s, e) => FillFields(cboPrimaryTable, cboPrimaryField);
             cboForeignTable.SelectionChanged += (s, e) => FillFields(cboForeignTable, cboForeignField);
             UISystem.Style(this);
-        }
-
-        private static void AddRow(Grid grid, int row, string label, Control box)
-        {
-            grid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
-            Label l = new Label() { Content = label, Margin = new Thickness(4) };
-            Grid.SetRow(l, row);
-            Grid.SetRow(box, row);
-            Grid.SetColumn(box, 1);
-            grid.Children.Add(l);
-            grid.Children.Add(box);
         }
 
         private static void FillFields(ComboBox tables, ComboBox fields)

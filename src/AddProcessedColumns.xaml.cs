@@ -8,33 +8,18 @@ namespace MelvaVex
     /// Processed fields: the server's column processing (function "processcolumns") over the
     /// table, with its parameters p1, p2 ... and, where asked, every function at once.
     /// </summary>
-    public partial class AddProcessedColumns : Window
+    public partial class AddProcessedColumns : FieldEditorWindow
     {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-
         public AddProcessedColumns(BsonDocument creator)
         {
-            Setup();
+            InitializeComponent();
+            Setup(gmain, txtName, cboTable);
             Load(creator);
         }
 
-        public AddProcessedColumns(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public AddProcessedColumns(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
-        }
-
-        void Setup()
-        {
-            InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboTable);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         void Load(BsonDocument doc)
@@ -60,13 +45,7 @@ namespace MelvaVex
                 { "allFunctions", chkAllFunctions.IsChecked == true }, { "dataSet", FieldEditors.SetValue(FieldEditors.FilterOrNull(filterBox)) }
             };
             FieldEditors.AddParameters(settings, txtParameters, referencedScript?.bson);
-            if (referencedScript != null)
-            {
-                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, settings);
-                Close();
-                return;
-            }
-            FieldEditors.Build(this, "Process Fields", cboTable.Text.Trim(), txtName.Text.Trim(), overwrite => FieldEditors.RawBuild("BuildBakedField", settings, overwrite));
+            SaveOrBuild("Process Fields", cboTable.Text.Trim(), txtName.Text.Trim(), settings, overwrite => FieldEditors.RawBuild("BuildBakedField", settings, overwrite));
         }
     }
 }

@@ -10,34 +10,18 @@ namespace MelvaVex
     /// Rank field: the rows of the table ranked on the rank field for each record of the primary
     /// table; with a key field the rows are joined on it (rank2).
     /// </summary>
-    public partial class AddRank : Window
+    public partial class AddRank : FieldEditorWindow
     {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-
         public AddRank(BsonDocument creator)
         {
-            Setup();
+            InitializeComponent();
+            Setup(gmain, txtName, cboPrimaryTable, cboTable);
             Load(creator);
         }
 
-        public AddRank(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public AddRank(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
-        }
-
-        void Setup()
-        {
-            InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboPrimaryTable);
-            FieldEditors.FillTables(cboTable);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         void Load(BsonDocument doc)
@@ -68,18 +52,12 @@ namespace MelvaVex
             bool ascending = chkAscending.IsChecked == true;
             bool always = chkAlwaysIncrement.IsChecked == true;
             TargetSet ts = FieldEditors.FilterOrNull(filterBox);
-            if (referencedScript != null)
+            SaveOrBuild("Rank", table, name, new BsonDocument
             {
-                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, new BsonDocument
-                {
-                    { "function", key == "" ? "rank" : "rank2" }, { "targetTable", table }, { "p1", primary }, { "p2", field },
-                    { "p3", key == "" ? (BsonValue)BsonNull.Value : key }, { "name", name },
-                    { "ascending", ascending }, { "alwaysIncrement", always }, { "dataSet", FieldEditors.SetValue(ts) }
-                });
-                Close();
-                return;
-            }
-            FieldEditors.Build(this, "Rank", table, name, overwrite => key == ""
+                { "function", key == "" ? "rank" : "rank2" }, { "targetTable", table }, { "p1", primary }, { "p2", field },
+                { "p3", key == "" ? (BsonValue)BsonNull.Value : key }, { "name", name },
+                { "ascending", ascending }, { "alwaysIncrement", always }, { "dataSet", FieldEditors.SetValue(ts) }
+            }, overwrite => key == ""
                 ? new ABuildRank(UISystem.activeproject, primary, table, field, name, ts, ascending, always, overwrite)
                 : new ABuildRank(UISystem.activeproject, primary, table, field, key, name, ts, ascending, always, overwrite));
         }

@@ -4,8 +4,6 @@ using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace MelvaVex
 {
@@ -13,15 +11,11 @@ namespace MelvaVex
     /// The campaigns of the open project: its campaign history, as the server keeps it, in a grid.
     /// The request says which of the two views (local or not) asks.
     /// </summary>
-    public partial class CampaignViewerControl2 : UserControl, IFormControl
+    public partial class CampaignViewerControl2 : HostedFormControl
     {
         private bool local;
-        private Window ownerWindow = null;
-        private TabItemTool ownerTab = null;
-        private string title = "Campaigns";
-        private string description = "";
 
-        public CampaignViewerControl2(bool _local)
+        public CampaignViewerControl2(bool _local) : base("Campaigns", 300, 300)
         {
             InitializeComponent();
             UISystem.Style(this);
@@ -66,94 +60,5 @@ namespace MelvaVex
                     resultControl.SetModel(DataTableModel.FromErrorString(call.Succeeded() ? "No campaigns" : call.ReportErrors("")));
             });
         }
-
-        #region IFormControl
-
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
-        {
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return description;
-        }
-
-        public void IFCSetDescription(string d)
-        {
-            description = d;
-        }
-
-        public string IFCGetDatasetAsText()
-        {
-            return "";
-        }
-
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 300;
-        }
-
-        public int GetMinHeight()
-        {
-            return 300;
-        }
-
-        public PropPanelBase GetPropertyPanel()
-        {
-            return null;
-        }
-
-        #endregion
     }
 }

@@ -17,38 +17,8 @@ namespace MelvaVex
 
         public ChangePassword()
         {
-            Title = "Change Password";
-            Width = 380;
-            SizeToContent = SizeToContent.Height;
-            ResizeMode = ResizeMode.NoResize;
-
-            Grid grid = new Grid() { Margin = new Thickness(8) };
-            grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
-            grid.ColumnDefinitions.Add(new ColumnDefinition());
-            AddRow(grid, 0, "Old Password:", txtOld);
-            AddRow(grid, 1, "New Password:", txtNew);
-            AddRow(grid, 2, "Confirm:", txtConfirm);
-
-            Button btnOK = new Button() { Content = "Change", Width = 90, Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
-            btnOK.Click += btnOK_Click;
-            grid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
-            Grid.SetRow(btnOK, 3);
-            Grid.SetColumn(btnOK, 1);
-            grid.Children.Add(btnOK);
-
-            Content = grid;
+            FormLayout.Build(this, "Change Password", 380, "Change", btnOK_Click, ("Old Password:", txtOld), ("New Password:", txtNew), ("Confirm:", txtConfirm));
             UISystem.Style(this);
-        }
-
-        private static void AddRow(Grid grid, int row, string label, Control box)
-        {
-            grid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
-            Label l = new Label() { Content = label, Margin = new Thickness(4) };
-            Grid.SetRow(l, row);
-            Grid.SetRow(box, row);
-            Grid.SetColumn(box, 1);
-            grid.Children.Add(l);
-            grid.Children.Add(box);
         }
 
         private void btnOK_Click(object sender, RoutedEventArgs e)

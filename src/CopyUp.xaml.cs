@@ -10,34 +10,18 @@ namespace MelvaVex
     /// Copy up: a field of a joined table copied to the target table. The step keeps its settings
     /// as copy down does: "p2" the source table, "p1" the source field, "targetTable" the target.
     /// </summary>
-    public partial class CopyUp : Window
+    public partial class CopyUp : FieldEditorWindow
     {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-
         public CopyUp(BsonDocument creator)
         {
-            Setup();
+            InitializeComponent();
+            Setup(gmain, txtName, cboSourceTable, cboTargetTable);
             Load(creator);
         }
 
-        public CopyUp(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public CopyUp(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
-        }
-
-        void Setup()
-        {
-            InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboSourceTable);
-            FieldEditors.FillTables(cboTargetTable);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         void Load(BsonDocument doc)
@@ -55,25 +39,14 @@ namespace MelvaVex
             }
         }
 
-        private BsonDocument Settings()
+        private void btnBuild_Click(object sender, RoutedEventArgs e)
         {
-            return new BsonDocument
+            BsonDocument settings = new BsonDocument
             {
                 { "targetTable", cboTargetTable.Text.Trim() }, { "p2", cboSourceTable.Text.Trim() }, { "p1", cboSourceField.Text.Trim() },
                 { "name", txtName.Text.Trim() }, { "dataSet", FieldEditors.SetValue(FieldEditors.FilterOrNull(filterBox)) }
             };
-        }
-
-        private void btnBuild_Click(object sender, RoutedEventArgs e)
-        {
-            BsonDocument settings = Settings();
-            if (referencedScript != null)
-            {
-                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, settings);
-                Close();
-                return;
-            }
-            FieldEditors.Build(this, "Copy Up", cboTargetTable.Text.Trim(), txtName.Text.Trim(), overwrite => FieldEditors.RawBuild("CopyUp", settings, overwrite));
+            SaveOrBuild("Copy Up", cboTargetTable.Text.Trim(), txtName.Text.Trim(), settings, overwrite => FieldEditors.RawBuild("CopyUp", settings, overwrite));
         }
 
         private void cboSourceTable_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -11,38 +11,22 @@ namespace MelvaVex
     /// and decodes are read from two columns of an Excel worksheet on the server (an Excel decode)
     /// when a workbook is given.
     /// </summary>
-    public partial class DInline : Window
+    public partial class DInline : FieldEditorWindow
     {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-
         public DInline()
         {
-            Setup();
+            InitializeComponent();
+            Setup(gmain, txtName, cboTable);
         }
 
-        public DInline(BsonDocument creator)
+        public DInline(BsonDocument creator) : this()
         {
-            Setup();
             Load(creator);
         }
 
-        public DInline(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public DInline(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
-        }
-
-        void Setup()
-        {
-            InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboTable);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         /// <summary>
@@ -96,42 +80,30 @@ namespace MelvaVex
             string name = txtName.Text.Trim();
             int.TryParse(txtRow.Text.Trim(), out int row);
             TargetSet ts = FieldEditors.FilterOrNull(filterBox);
-            if (referencedScript != null)
+            BsonDocument settings = new BsonDocument
             {
-                BsonDocument settings = new BsonDocument
-                {
-                    { "targetTable", table }, { "p1", field }, { "name", name },
-                    { "forceString", chkForceString.IsChecked == true }, { "dataSet", FieldEditors.SetValue(ts) }
-                };
-                if (IsExcel())
-                {
-                    settings.AddRange(new BsonDocument
-                    {
-                        { "function", "exceldecode" }, { "workbook", txtWorkbook.Text.Trim() }, { "worksheet", txtWorksheet.Text.Trim() },
-                        { "codeColumn", txtCodeColumn.Text.Trim() }, { "decodeColumn", txtDecodeColumn.Text.Trim() }, { "row", row },
-                        { "wild", chkWild.IsChecked == true }, { "regex", chkRegex.IsChecked == true }
-                    });
-                }
-                else
-                {
-                    settings.AddRange(new BsonDocument
-                    {
-                        { "function", "inlinedecode" }, { "codes", FieldEditors.Lines(txtCodes).ArrayToBSonArray() },
-                        { "decodes", FieldEditors.Lines(txtDecodes).ArrayToBSonArray() }, { "defaultDecode", txtDefault.Text }
-                    });
-                }
-                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, settings);
-                Close();
-                return;
-            }
+                { "targetTable", table }, { "p1", field }, { "name", name },
+                { "forceString", chkForceString.IsChecked == true }, { "dataSet", FieldEditors.SetValue(ts) }
+            };
             if (IsExcel())
             {
-                FieldEditors.Build(this, "Decode", table, name, overwrite => new ABuildExcelDecode(name, table, field, txtWorkbook.Text.Trim(), txtWorksheet.Text.Trim(),
+                settings.AddRange(new BsonDocument
+                {
+                    { "function", "exceldecode" }, { "workbook", txtWorkbook.Text.Trim() }, { "worksheet", txtWorksheet.Text.Trim() },
+                    { "codeColumn", txtCodeColumn.Text.Trim() }, { "decodeColumn", txtDecodeColumn.Text.Trim() }, { "row", row },
+                    { "wild", chkWild.IsChecked == true }, { "regex", chkRegex.IsChecked == true }
+                });
+                SaveOrBuild("Decode", table, name, settings, overwrite => new ABuildExcelDecode(name, table, field, txtWorkbook.Text.Trim(), txtWorksheet.Text.Trim(),
                     txtCodeColumn.Text.Trim(), txtDecodeColumn.Text.Trim(), row, ts, overwrite, chkForceString.IsChecked == true, chkWild.IsChecked == true, chkRegex.IsChecked == true));
             }
             else
             {
-                FieldEditors.Build(this, "Decode", table, name, overwrite => new ABuildInlineDecode(name, table, field, FieldEditors.Lines(txtCodes), FieldEditors.Lines(txtDecodes),
+                settings.AddRange(new BsonDocument
+                {
+                    { "function", "inlinedecode" }, { "codes", FieldEditors.Lines(txtCodes).ArrayToBSonArray() },
+                    { "decodes", FieldEditors.Lines(txtDecodes).ArrayToBSonArray() }, { "defaultDecode", txtDefault.Text }
+                });
+                SaveOrBuild("Decode", table, name, settings, overwrite => new ABuildInlineDecode(name, table, field, FieldEditors.Lines(txtCodes), FieldEditors.Lines(txtDecodes),
                     ts, overwrite, chkForceString.IsChecked == true, txtDefault.Text));
             }
         }

@@ -15,7 +15,7 @@ namespace MelvaVex
     /// rows below. Selected value cells can be dragged out as a data set: each cell is a condition
     /// "column = value", combined with the logic chosen in the filters logic combo.
     /// </summary>
-    public partial class DJSpreadsheet : UserControl, IFormControl, IEmbeddedDisplayControl
+    public partial class DJSpreadsheet : CustomControls.HostedFormControl, IEmbeddedDisplayControl
     {
         public RadComboBox filtersLogicCombo;
         private DataTableModel model;
@@ -26,9 +26,6 @@ namespace MelvaVex
         private double dragStartX = 0;
         private double dragStartY = 0;
 
-        private Window ownerWindow = null;
-        private CustomControls.TabItemTool ownerTab = null;
-        private string title = "Spreadsheet";
         private int externalGridRow;
         private int externalGridColumn;
         private int externalGridRowSpan = 1;
@@ -37,7 +34,7 @@ namespace MelvaVex
         private object ownerContainer;
         PropPanelBase ppb = new PropPanelBase();
 
-        public DJSpreadsheet()
+        public DJSpreadsheet() : base("Spreadsheet")
         {
             ppb.Create(GetType().Name);
             InitializeComponent();
@@ -157,87 +154,21 @@ namespace MelvaVex
 
         #region IFormControl
 
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(CustomControls.TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
-        {
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
+        public override void IFCMouseMove(object sender, MouseEventArgs e)
         {
             SentMouseMove(sender, e);
         }
 
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
+        public override string IFCGetDescription()
         {
             return openedReport != null ? openedReport.description : "";
         }
 
-        public void IFCSetDescription(string d)
+        public override void IFCSetDescription(string d)
         {
         }
 
-        public string IFCGetDatasetAsText()
-        {
-            return "";
-        }
-
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 400;
-        }
-
-        public int GetMinHeight()
-        {
-            return 300;
-        }
-
-        public PropPanelBase GetPropertyPanel()
+        public override PropPanelBase GetPropertyPanel()
         {
             return ppb;
         }

@@ -1,10 +1,6 @@
-using BCommon;
 using DJServer.BCommon;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
-using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace MelvaVex
 {
@@ -13,53 +9,14 @@ namespace MelvaVex
     /// data set (or all records), in one MultiFieldStats job. Fields are dropped on the field
     /// list.
     /// </summary>
-    public class FMultiFieldStats : RequestFormControl
+    public class FMultiFieldStats : FieldListFormControl
     {
-        private List<string> fields = new List<string>();
-        private readonly ListBox lstFields = new ListBox { MinWidth = 200, MinHeight = 26, Margin = new Thickness(2), AllowDrop = true };
-
         public FMultiFieldStats() : this(null)
         {
         }
 
         public FMultiFieldStats(Report report) : base("Multi Stats", report)
         {
-            setupPanel.Children.Add(new Label { Content = "Fields:", VerticalAlignment = VerticalAlignment.Center });
-            setupPanel.Children.Add(lstFields);
-            Button remove = new Button { Content = "Remove", Margin = new Thickness(2) };
-            setupPanel.Children.Add(remove);
-            lstFields.Drop += Fields_Drop;
-            remove.Click += (s, e) =>
-            {
-                if (lstFields.SelectedItem is string f)
-                {
-                    fields.Remove(f);
-                    ShowSetup();
-                }
-            };
-            dataSetBox.SetBaseFilterChanged(Calculate);
-        }
-
-        private void Fields_Drop(object sender, DragEventArgs e)
-        {
-            List<string> dropped = DroppedFields();
-            if (dropped == null)
-                return;
-            e.Handled = true;
-            foreach (string f in dropped)
-            {
-                if (!fields.Contains(f))
-                    fields.Add(f);
-            }
-            ShowSetup();
-            Calculate();
-        }
-
-        protected override void ShowSetup()
-        {
-            lstFields.Items.Clear();
-            foreach (string f in fields)
-                lstFields.Items.Add(f);
         }
 
         protected override ABase BuildCall(BsonDocument dataSet)
@@ -75,16 +32,6 @@ namespace MelvaVex
         protected override DataTableModel ModelOf(ABase call)
         {
             return ReplyModel(call);
-        }
-
-        protected override void WriteDefinition(BsonDocument def)
-        {
-            def["fields"] = new BsonArray(fields);
-        }
-
-        protected override void ReadDefinition(BsonDocument def)
-        {
-            fields = BMongoTools.BsonStringArrayToList(def, "fields") ?? new List<string>();
         }
     }
 }

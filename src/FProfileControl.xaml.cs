@@ -6,7 +6,6 @@ using MongoDB.Bson;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -19,7 +18,7 @@ namespace MelvaVex
     /// sorting and display settings; the result shows in the result grid. Saved as a report whose
     /// definition carries the fields, the data set, the options and the profile request.
     /// </summary>
-    public partial class FProfileControl : UserControl, IFormControl, ICanSerializeReport, ReportRendering, IEmbeddedDisplayControl
+    public partial class FProfileControl : HostedFormControl, ICanSerializeReport, ReportRendering, IEmbeddedDisplayControl
     {
         // Options (see ProfileOptions); the server takes the sorting, the row limit, the null
         // value and the percent column, the rest is kept with the report.
@@ -54,20 +53,16 @@ namespace MelvaVex
 
         private Report report = null;
         private List<string> tags = null;
-        private string title = "Profile";
-        private string description = "";
         private DataTableModel resultModel = null;
         private DataTableModel externalModel = null;
         private DataGridGraphControl alternateControl = null;
         private BsonDocument alternateDataSet = null;
         private bool isCalculatingExternally = false;
         private bool reportHasLoaded = false;
-        private Window ownerWindow = null;
-        private TabItemTool ownerTab = null;
         private object ownerContainer = null;
         protected PropPanelBase ppb = new PropPanelBase();
 
-        public FProfileControl()
+        public FProfileControl() : base("Profile")
         {
             ppb.Create(GetType().Name);
             InitializeComponent();
@@ -253,18 +248,10 @@ namespace MelvaVex
             }
 
             IsEnabled = false;
-            Task.Factory.StartNew(() =>
+            RunOffUIThread(call, () =>
             {
-                try
-                {
-                    call.Execute();
-                }
-                catch { }
-                Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    ShowResult(call, control);
-                    IsEnabled = true;
-                }));
+                ShowResult(call, control);
+                IsEnabled = true;
             });
         }
 
@@ -394,7 +381,7 @@ namespace MelvaVex
 
         #region report
 
-        internal void AdoptStyle(DashBoardExControl.FormStyling style, int indexInParent)
+        internal override void AdoptStyle(DashBoardExControl.FormStyling style, int indexInParent)
         {
             DashBoardExControl.FormStyling s = style;
             (resultControl as IEmbeddedDisplayControl).AdoptStyle(ref s);
@@ -518,12 +505,6 @@ namespace MelvaVex
             return 1;
         }
 
-        void ICanSerializeReport.CloseWindow()
-        {
-            if (ownerWindow != null)
-                ownerWindow.Close();
-        }
-
         bool ICanSerializeReport.HasLoaded()
         {
             return report == null || reportHasLoaded;
@@ -581,87 +562,12 @@ namespace MelvaVex
 
         #region IFormControl
 
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
-        {
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return description;
-        }
-
-        public void IFCSetDescription(string d)
-        {
-            description = d;
-        }
-
-        public string IFCGetDatasetAsText()
+        public override string IFCGetDatasetAsText()
         {
             return dataSet == null ? "" : new TargetSet(dataSet).GetAsString(0);
         }
 
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 400;
-        }
-
-        public int GetMinHeight()
-        {
-            return 300;
-        }
-
-        public PropPanelBase GetPropertyPanel()
+        public override PropPanelBase GetPropertyPanel()
         {
             return ppb;
         }

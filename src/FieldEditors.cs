@@ -161,4 +161,83 @@ namespace MelvaVex
             return ts != null ? ts.Serialize() : BsonNull.Value;
         }
     }
+
+    /// <summary>
+    /// The window of a field editor: opened on a creator it builds the field; opened on a script
+    /// step (OpenOnStep) its Build button saves the settings into the step.
+    /// </summary>
+    public class FieldEditorWindow : Window
+    {
+        protected ScriptRunnerControl scriptRunnerControl;
+        protected ScriptRunnerControl.ScriptEntry referencedScript;
+
+        /// <summary>
+        /// Styles and scales the window, turns spaces typed into the name into underscores and
+        /// lists the tables in each table box.
+        /// </summary>
+        protected void Setup(Grid gmain, TextBox txtName, params ComboBox[] tables)
+        {
+            UISystem.Style(this);
+            Login.Scale(this, gmain);
+            BTools.TranslateSpaceOn(txtName);
+            foreach (ComboBox c in tables)
+                FieldEditors.FillTables(c);
+        }
+
+        protected void OpenOnStep(ScriptRunnerControl _scriptRunnerControl, ScriptRunnerControl.ScriptEntry _referencedScript, Button btnBuild)
+        {
+            scriptRunnerControl = _scriptRunnerControl;
+            referencedScript = _referencedScript;
+            btnBuild.Content = "Save";
+        }
+
+        /// <summary>
+        /// Saves the settings into the step, or builds the field.
+        /// </summary>
+        protected void SaveOrBuild(string title, string table, string name, BsonDocument settings, Func<bool, ABase> makeCall)
+        {
+            if (referencedScript != null)
+            {
+                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, settings);
+                Close();
+                return;
+            }
+            FieldEditors.Build(this, title, table, name, makeCall);
+        }
+    }
+
+    /// <summary>
+    /// Lays out a window built in code (AddJoin, MakeTimeSeriesTable, ChangePassword): a label
+    /// and a box a row, and under them the window's default button.
+    /// </summary>
+    internal static class FormLayout
+    {
+        internal static void Build(Window w, string title, double width, string button, RoutedEventHandler click, params (string label, Control box)[] rows)
+        {
+            w.Title = title;
+            w.Width = width;
+            w.SizeToContent = SizeToContent.Height;
+            w.ResizeMode = ResizeMode.NoResize;
+            Grid grid = new Grid() { Margin = new Thickness(8) };
+            grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
+            grid.ColumnDefinitions.Add(new ColumnDefinition());
+            Button btn = new Button() { Content = button, Width = 90, Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
+            btn.Click += click;
+            for (int row = 0; row <= rows.Length; row++)
+            {
+                grid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
+                if (row < rows.Length)
+                {
+                    Label l = new Label() { Content = rows[row].label, Margin = new Thickness(4) };
+                    Grid.SetRow(l, row);
+                    grid.Children.Add(l);
+                }
+                Control box = row < rows.Length ? rows[row].box : btn;
+                Grid.SetRow(box, row);
+                Grid.SetColumn(box, 1);
+                grid.Children.Add(box);
+            }
+            w.Content = grid;
+        }
+    }
 }

@@ -13,19 +13,15 @@ namespace MelvaVex
     /// editing, and what is saved there replaces it in the flow. Saved with its reports under
     /// "reports".
     /// </summary>
-    public partial class FlowReport : UserControl, IFormControl, ICanSerializeReport
+    public partial class FlowReport : CustomControls.HostedFormControl, ICanSerializeReport
     {
         protected List<BsonDocument> reports = new List<BsonDocument>();
         private Report report = null;
         private int editedIndex = -1;
         private bool loaded = false;
-        private Window ownerWindow = null;
-        private CustomControls.TabItemTool ownerTab = null;
-        private string title = "Flow";
-        private string description = "";
         PropPanelBase ppb = new PropPanelBase();
 
-        public FlowReport()
+        public FlowReport() : base("Flow")
         {
             ppb.Create(GetType().Name);
             InitializeComponent();
@@ -153,12 +149,6 @@ namespace MelvaVex
             return r.Serialize();
         }
 
-        public void CloseWindow()
-        {
-            if (ownerWindow != null)
-                ownerWindow.Close();
-        }
-
         public bool HasLoaded()
         {
             return loaded;
@@ -168,87 +158,7 @@ namespace MelvaVex
 
         #region IFormControl
 
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(CustomControls.TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
-        {
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return description;
-        }
-
-        public void IFCSetDescription(string d)
-        {
-            description = d;
-        }
-
-        public string IFCGetDatasetAsText()
-        {
-            return "";
-        }
-
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 400;
-        }
-
-        public int GetMinHeight()
-        {
-            return 300;
-        }
-
-        public PropPanelBase GetPropertyPanel()
+        public override PropPanelBase GetPropertyPanel()
         {
             return ppb;
         }

@@ -21,52 +21,16 @@ namespace MelvaVex
 
         public MakeTimeSeriesTable(RTable table)
         {
-            Title = "Make Time Series Table";
-            Width = 440;
-            SizeToContent = SizeToContent.Height;
-            ResizeMode = ResizeMode.NoResize;
-
-            Grid grid = new Grid() { Margin = new Thickness(8) };
-            grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
-            grid.ColumnDefinitions.Add(new ColumnDefinition());
-            AddRow(grid, 0, "Table:", cboTable);
-            AddRow(grid, 1, "Bin (date) Field:", cboBin);
-            AddRow(grid, 2, "Key Field:", cboKey);
-            AddRow(grid, 3, "Accumulate:", lstAccums);
-            AddRow(grid, 4, "Values:", lstValues);
-            AddRow(grid, 5, "New Table:", txtName);
-
-            Button btnCreate = new Button() { Content = "Create", Width = 90, Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true };
-            btnCreate.Click += btnCreate_Click;
-            grid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
-            Grid.SetRow(btnCreate, 6);
-            Grid.SetColumn(btnCreate, 1);
-            grid.Children.Add(btnCreate);
-            Content = grid;
-
+            FormLayout.Build(this, "Make Time Series Table", 440, "Create", btnCreate_Click, ("Table:", cboTable), ("Bin (date) Field:", cboBin),
+                ("Key Field:", cboKey), ("Accumulate:", lstAccums), ("Values:", lstValues), ("New Table:", txtName));
             cboTable.SelectionChanged += (s, e) => FillFields();
-            if (UIStructure.database != null)
-            {
-                foreach (RTable t in UIStructure.database.GetSortedTables(false))
-                    cboTable.Items.Add(t.name);
-            }
+            FieldEditors.FillTables(cboTable);
             if (table != null)
             {
                 cboTable.SelectedItem = table.name;
                 txtName.Text = table.name + "_ts";
             }
             UISystem.Style(this);
-        }
-
-        private static void AddRow(Grid grid, int row, string label, Control box)
-        {
-            grid.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
-            Label l = new Label() { Content = label, Margin = new Thickness(4) };
-            Grid.SetRow(l, row);
-            Grid.SetRow(box, row);
-            Grid.SetColumn(box, 1);
-            grid.Children.Add(l);
-            grid.Children.Add(box);
         }
 
         private void FillFields()

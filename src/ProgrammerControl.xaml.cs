@@ -2,8 +2,6 @@ using BCommon;
 using MelvaVex.CustomControls;
 using MongoDB.Bson;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace MelvaVex
 {
@@ -11,23 +9,19 @@ namespace MelvaVex
     /// Programmed field: a discrete processor field (function "PyDiscreteProc") whose code, in the
     /// step's language (python or R), is written here; a model processor carries "model".
     /// </summary>
-    public partial class ProgrammerControl : UserControl, IFormControl
+    public partial class ProgrammerControl : HostedFormControl
     {
         private ScriptRunnerControl scriptRunnerControl;
         private ScriptRunnerControl.ScriptEntry referencedScript;
         private BsonDocument creator;
-        private Window ownerWindow = null;
-        private TabItemTool ownerTab = null;
-        private string title = "Programmed Field";
-        private string description = "";
 
-        public ProgrammerControl(BsonDocument _creator)
+        public ProgrammerControl(BsonDocument _creator) : base("Programmed Field", 500, 400)
         {
             Setup();
             Load(_creator);
         }
 
-        public ProgrammerControl(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public ProgrammerControl(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : base("Programmed Field", 500, 400)
         {
             scriptRunnerControl = _scriptRunnerControl;
             referencedScript = _referencedScript;
@@ -79,89 +73,9 @@ namespace MelvaVex
 
         #region IFormControl
 
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
-        {
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return description;
-        }
-
-        public void IFCSetDescription(string d)
-        {
-            description = d;
-        }
-
-        public string IFCGetDatasetAsText()
+        public override string IFCGetDatasetAsText()
         {
             return filterBox.IsEmpty() ? "" : filterBox.targetSet.GetAsString(0);
-        }
-
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 500;
-        }
-
-        public int GetMinHeight()
-        {
-            return 400;
-        }
-
-        public PropPanelBase GetPropertyPanel()
-        {
-            return null;
         }
 
         #endregion

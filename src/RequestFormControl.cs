@@ -3,11 +3,8 @@ using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
-using System;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace MelvaVex
@@ -19,7 +16,7 @@ namespace MelvaVex
     /// and saving and loading as a report of the tool's type (the setup, the data set and the job
     /// under "serializedAPI").
     /// </summary>
-    public abstract class RequestFormControl : UserControl, IFormControl, ICanSerializeReport
+    public abstract class RequestFormControl : HostedFormControl, ICanSerializeReport
     {
         protected readonly WrapPanel setupPanel = new WrapPanel { Orientation = Orientation.Horizontal };
         protected readonly FilterTextBox dataSetBox = new FilterTextBox { MinHeight = 26 };
@@ -29,14 +26,9 @@ namespace MelvaVex
 
         private Report report = null;
         private bool reportHasLoaded = false;
-        private string title;
-        private string description = "";
-        private Window ownerWindow = null;
-        private TabItemTool ownerTab = null;
 
-        protected RequestFormControl(string _title, Report _report)
+        protected RequestFormControl(string _title, Report _report) : base(_title, 500, 350)
         {
-            title = _title;
             report = _report;
             Grid grid = new Grid { Background = Brushes.White };
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -125,29 +117,16 @@ namespace MelvaVex
             if (call == null)
                 return;
             btnCalculate.IsEnabled = false;
-            Task.Factory.StartNew(() =>
+            RunOffUIThread(call, () =>
             {
-                try
-                {
-                    call.Execute();
-                }
-                catch { }
-                Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    btnCalculate.IsEnabled = true;
-                    DataTableModel model = call.Succeeded() ? ModelOf(call) : null;
-                    resultModel = model;
-                    ShowModel(model ?? DataTableModel.FromErrorString(call.ReportErrors("")));
-                }));
+                btnCalculate.IsEnabled = true;
+                DataTableModel model = call.Succeeded() ? ModelOf(call) : null;
+                resultModel = model;
+                ShowModel(model ?? DataTableModel.FromErrorString(call.ReportErrors("")));
             });
         }
 
-        internal void AdoptStyle(DashBoardExControl.FormStyling style, int indexInParent)
-        {
-            DashBoardExControl.FormStyling s = style;
-            (resultControl as IEmbeddedDisplayControl).AdoptStyle(ref s);
-            (resultControl as IEmbeddedDisplayControl).IndexInParent = indexInParent;
-        }
+        protected override IEmbeddedDisplayControl StyledControl => resultControl;
 
         /// <summary>
         /// A data set dropped on the tool (a set, a table, a value ...); null when the drop holds
@@ -195,12 +174,6 @@ namespace MelvaVex
             return 1;
         }
 
-        public void CloseWindow()
-        {
-            if (ownerWindow != null)
-                ownerWindow.Close();
-        }
-
         public bool HasLoaded()
         {
             return report == null || reportHasLoaded;
@@ -210,89 +183,9 @@ namespace MelvaVex
 
         #region IFormControl
 
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
-        {
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return description;
-        }
-
-        public void IFCSetDescription(string d)
-        {
-            description = d;
-        }
-
-        public string IFCGetDatasetAsText()
+        public override string IFCGetDatasetAsText()
         {
             return dataSetBox.IsEmpty() ? "" : dataSetBox.targetSet.GetAsString(0);
-        }
-
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 500;
-        }
-
-        public int GetMinHeight()
-        {
-            return 350;
-        }
-
-        public PropPanelBase GetPropertyPanel()
-        {
-            return null;
         }
 
         #endregion

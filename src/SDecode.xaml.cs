@@ -9,33 +9,18 @@ namespace MelvaVex
     /// Decoded derived field: a field derived from the values of another, each value shown as its
     /// decode (AddDerivedField of type "decoded").
     /// </summary>
-    public partial class SDecode : Window
+    public partial class SDecode : FieldEditorWindow
     {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-
         public SDecode(BsonDocument creator)
         {
-            Setup();
+            InitializeComponent();
+            Setup(gmain, txtName, cboTable);
             Load(creator);
         }
 
-        public SDecode(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public SDecode(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
-        }
-
-        void Setup()
-        {
-            InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboTable);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         void Load(BsonDocument doc)
@@ -60,13 +45,7 @@ namespace MelvaVex
                 { "type", "decoded" }, { "table", cboTable.Text.Trim() }, { "field", cboField.Text.Trim() }, { "name", txtName.Text.Trim() },
                 { "codes", FieldEditors.Lines(txtCodes).ArrayToBSonArray() }, { "decodes", FieldEditors.Lines(txtDecodes).ArrayToBSonArray() }
             };
-            if (referencedScript != null)
-            {
-                FieldEditors.SaveToScript(scriptRunnerControl, referencedScript, settings);
-                Close();
-                return;
-            }
-            FieldEditors.Build(this, "Decoded Field", cboTable.Text.Trim(), txtName.Text.Trim(), overwrite => FieldEditors.RawBuild("AddDerivedField", settings, overwrite));
+            SaveOrBuild("Decoded Field", cboTable.Text.Trim(), txtName.Text.Trim(), settings, overwrite => FieldEditors.RawBuild("AddDerivedField", settings, overwrite));
         }
 
         private void cboTable_SelectionChanged(object sender, SelectionChangedEventArgs e)

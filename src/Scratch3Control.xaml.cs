@@ -1,4 +1,3 @@
-using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
@@ -6,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace MelvaVex
@@ -16,17 +14,14 @@ namespace MelvaVex
     /// functions), counted on request, and dragged out from its count. With a view field, the
     /// values of that field within the set are listed with their counts.
     /// </summary>
-    public partial class Scratch3Control : UserControl, IFormControl
+    public partial class Scratch3Control : HostedFormControl
     {
         private static int MAX_VALUES = 256;
         private RField viewField = null;
-        private Window ownerWindow = null;
-        private TabItemTool ownerTab = null;
-        private string title = "Scratch";
         private Point dragStart;
         PropPanelBase ppb = new PropPanelBase();
 
-        public Scratch3Control()
+        public Scratch3Control() : base("Scratch")
         {
             ppb.Create(GetType().Name);
             InitializeComponent();
@@ -168,87 +163,17 @@ namespace MelvaVex
 
         #region IFormControl
 
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
+        public override void IFCSetDescription(string d)
         {
         }
 
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return "";
-        }
-
-        public void IFCSetDescription(string d)
-        {
-        }
-
-        public string IFCGetDatasetAsText()
+        public override string IFCGetDatasetAsText()
         {
             TargetSet ts = filter.GetTargetSetOrNull();
             return ts != null ? ts.GetAsString(0) : "";
         }
 
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 400;
-        }
-
-        public int GetMinHeight()
-        {
-            return 300;
-        }
-
-        public PropPanelBase GetPropertyPanel()
+        public override PropPanelBase GetPropertyPanel()
         {
             return ppb;
         }

@@ -4,11 +4,7 @@ using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
-using System;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace MelvaVex
 {
@@ -16,16 +12,12 @@ namespace MelvaVex
     /// The statistics of one field (count, minimum, maximum, mean ...) over the data set, or over
     /// all records. A saved report keeps the request under "serializedAPI" (its field and data set).
     /// </summary>
-    public partial class StatsControl : UserControl, IFormControl
+    public partial class StatsControl : HostedFormControl
     {
-        private Window ownerWindow = null;
-        private TabItemTool ownerTab = null;
-        private string title = "Stats";
-        private string description = "";
         private string field = null;
         private Report report = null;
 
-        public StatsControl(RField _field, TargetSet ts)
+        public StatsControl(RField _field, TargetSet ts) : base("Stats")
         {
             InitializeComponent();
             UISystem.Style(this);
@@ -56,12 +48,7 @@ namespace MelvaVex
             }
         }
 
-        internal void AdoptStyle(DashBoardExControl.FormStyling style, int indexInParent)
-        {
-            DashBoardExControl.FormStyling s = style;
-            (resultControl as IEmbeddedDisplayControl).AdoptStyle(ref s);
-            (resultControl as IEmbeddedDisplayControl).IndexInParent = indexInParent;
-        }
+        protected override IEmbeddedDisplayControl StyledControl => resultControl;
 
         private void Field_Drop(object sender, DragEventArgs e)
         {
@@ -84,109 +71,21 @@ namespace MelvaVex
                 return;
             AStats call = new AStats(UISystem.activeproject, field, dataSetBox.GetDocumentOrNull(), false);
             btnCalculate.IsEnabled = false;
-            Task.Factory.StartNew(() =>
+            RunOffUIThread(call, () =>
             {
-                try
-                {
-                    call.Execute();
-                }
-                catch { }
-                Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    btnCalculate.IsEnabled = true;
-                    if (call.Succeeded())
-                        resultControl.SetModel(((IDataModelProvider)call).GetModel());
-                    else
-                        resultControl.SetModel(DataTableModel.FromErrorString(call.ReportErrors("")));
-                }));
+                btnCalculate.IsEnabled = true;
+                if (call.Succeeded())
+                    resultControl.SetModel(((IDataModelProvider)call).GetModel());
+                else
+                    resultControl.SetModel(DataTableModel.FromErrorString(call.ReportErrors("")));
             });
         }
 
         #region IFormControl
 
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
-        {
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return description;
-        }
-
-        public void IFCSetDescription(string d)
-        {
-            description = d;
-        }
-
-        public string IFCGetDatasetAsText()
+        public override string IFCGetDatasetAsText()
         {
             return dataSetBox.IsEmpty() ? "" : dataSetBox.targetSet.GetAsString(0);
-        }
-
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 400;
-        }
-
-        public int GetMinHeight()
-        {
-            return 300;
-        }
-
-        public PropPanelBase GetPropertyPanel()
-        {
-            return null;
         }
 
         #endregion

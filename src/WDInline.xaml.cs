@@ -10,33 +10,18 @@ namespace MelvaVex
     /// Pattern decode field: a value of the field that matches a pattern (a wildcard pattern, or a
     /// regular expression) becomes that pattern's decode.
     /// </summary>
-    public partial class WDInline : Window
+    public partial class WDInline : FieldEditorWindow
     {
-        private ScriptRunnerControl scriptRunnerControl;
-        private ScriptRunnerControl.ScriptEntry referencedScript;
-
         public WDInline(BsonDocument creator)
         {
-            Setup();
+            InitializeComponent();
+            Setup(gmain, txtName, cboTable);
             Load(creator);
         }
 
-        public WDInline(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript)
+        public WDInline(ScriptRunnerControl _scriptRunnerControl, ref ScriptRunnerControl.ScriptEntry _referencedScript) : this(_referencedScript.bson)
         {
-            scriptRunnerControl = _scriptRunnerControl;
-            referencedScript = _referencedScript;
-            Setup();
-            btnBuild.Content = "Save";
-            Load(referencedScript.bson);
-        }
-
-        void Setup()
-        {
-            InitializeComponent();
-            UISystem.Style(this);
-            Login.Scale(this, gmain);
-            BTools.TranslateSpaceOn(txtName);
-            FieldEditors.FillTables(cboTable);
+            OpenOnStep(_scriptRunnerControl, _referencedScript, btnBuild);
         }
 
         void Load(BsonDocument doc)

@@ -3,11 +3,9 @@ using ClosedXML.Excel;
 using MelvaVex.CustomControls;
 using MongoDB.Bson;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace MelvaVex
 {
@@ -17,7 +15,7 @@ namespace MelvaVex
     /// result (online only); each result shows in the grid when picked. The book is saved to its
     /// file and exported to Excel, one sheet for each report type.
     /// </summary>
-    public partial class WorkbookViewer : UserControl, IFormControl
+    public partial class WorkbookViewer : HostedFormControl
     {
         /// <summary>
         /// One line of the list: a result of one report type.
@@ -37,12 +35,8 @@ namespace MelvaVex
         private string fileName = null;
         private bool offline = false;
         private bool changed = false;
-        private Window ownerWindow = null;
-        private TabItemTool ownerTab = null;
-        private string title = "Workbook";
-        private string description = "";
 
-        public WorkbookViewer()
+        public WorkbookViewer() : base("Workbook", 600, 400)
         {
             InitializeComponent();
             UISystem.Style(this);
@@ -182,90 +176,9 @@ namespace MelvaVex
 
         #region IFormControl
 
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
+        public override void IFCWindowClosing()
         {
             Closing();
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return description;
-        }
-
-        public void IFCSetDescription(string d)
-        {
-            description = d;
-        }
-
-        public string IFCGetDatasetAsText()
-        {
-            return "";
-        }
-
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 600;
-        }
-
-        public int GetMinHeight()
-        {
-            return 400;
-        }
-
-        public PropPanelBase GetPropertyPanel()
-        {
-            return null;
         }
 
         #endregion

@@ -4,9 +4,7 @@ using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
-using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -20,18 +18,14 @@ namespace MelvaVex
     /// data set dropped on the form; the reply's model shows in the grid. The form can be dragged
     /// by its title onto a report book.
     /// </summary>
-    public partial class DynamicReportFormControl : UserControl, IFormControl, IDataTableModelProvider
+    public partial class DynamicReportFormControl : HostedFormControl, IDataTableModelProvider
     {
-        private Window ownerWindow = null;
-        private TabItemTool ownerTab = null;
-        private string title = "Report";
-        private string description = "";
         private Report report = null;
         private BsonDocument serializedAPI = null;
         private List<BsonDocument> filters = new List<BsonDocument>();
         private DataTableModel resultModel = null;
 
-        public DynamicReportFormControl()
+        public DynamicReportFormControl() : base("Report")
         {
             InitializeComponent();
             UISystem.Style(this);
@@ -158,22 +152,14 @@ namespace MelvaVex
 
             ARaw call = new ARaw(request);
             btnRun.IsEnabled = false;
-            Task.Factory.StartNew(() =>
+            RunOffUIThread(call, () =>
             {
-                try
-                {
-                    call.Execute();
-                }
-                catch { }
-                Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    btnRun.IsEnabled = true;
-                    BsonDocument m = call.Succeeded() ? call.response.GetDocumentOrNull("model") : null;
-                    if (m != null)
-                        ShowModel(new DataTableModel(m, false));
-                    else
-                        ShowModel(DataTableModel.FromErrorString(call.Succeeded() ? "No model in the reply" : call.ReportErrors("")));
-                }));
+                btnRun.IsEnabled = true;
+                BsonDocument m = call.Succeeded() ? call.response.GetDocumentOrNull("model") : null;
+                if (m != null)
+                    ShowModel(new DataTableModel(m, false));
+                else
+                    ShowModel(DataTableModel.FromErrorString(call.Succeeded() ? "No model in the reply" : call.ReportErrors("")));
             });
         }
 
@@ -244,90 +230,15 @@ namespace MelvaVex
 
         #region IFormControl
 
-        public void PaletteUpdating()
+        public override void IFCSetTitle(string t)
         {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
-        {
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
             lblTitle.Content = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
+            base.IFCSetTitle(t);
         }
 
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return description;
-        }
-
-        public void IFCSetDescription(string d)
-        {
-            description = d;
-        }
-
-        public string IFCGetDatasetAsText()
+        public override string IFCGetDatasetAsText()
         {
             return dataSetBox.IsEmpty() ? "" : dataSetBox.targetSet.GetAsString(0);
-        }
-
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 400;
-        }
-
-        public int GetMinHeight()
-        {
-            return 300;
-        }
-
-        public PropPanelBase GetPropertyPanel()
-        {
-            return null;
         }
 
         #endregion

@@ -3,12 +3,8 @@ using MelvaVex.BCommon;
 using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
-using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace MelvaVex
 {
@@ -17,16 +13,12 @@ namespace MelvaVex
     /// the universe (all records when it is empty); the result shows as a funnel. A saved report
     /// keeps the stages under "dataSets" ({name, dataSet}) and the universe under "universe".
     /// </summary>
-    public partial class FunnelFormControlEx : UserControl, IFormControl
+    public partial class FunnelFormControlEx : HostedFormControl
     {
-        private Window ownerWindow = null;
-        private TabItemTool ownerTab = null;
-        private string title = "Funnel";
-        private string description = "";
         private Report report = null;
         private List<CorrelationControl.DataSetsEntry> targetSets = new List<CorrelationControl.DataSetsEntry>();
 
-        public FunnelFormControlEx()
+        public FunnelFormControlEx() : base("Funnel", 600, 400)
         {
             InitializeComponent();
             UISystem.Style(this);
@@ -67,12 +59,7 @@ namespace MelvaVex
             catch { }
         }
 
-        internal void AdoptStyle(DashBoardExControl.FormStyling style, int indexInParent)
-        {
-            DashBoardExControl.FormStyling s = style;
-            (funnelControl as IEmbeddedDisplayControl).AdoptStyle(ref s);
-            (funnelControl as IEmbeddedDisplayControl).IndexInParent = indexInParent;
-        }
+        protected override IEmbeddedDisplayControl StyledControl => funnelControl;
 
         private void lstDataSets_Drop(object sender, DragEventArgs e)
         {
@@ -116,109 +103,21 @@ namespace MelvaVex
             TargetSet universe = universeBox.GetTargetSetOrNull();
             AFunnel call = new AFunnel(UISystem.activeproject, universe != null ? universe.Serialize() : null, new List<CorrelationControl.DataSetsEntry>(targetSets));
             IsEnabled = false;
-            Task.Factory.StartNew(() =>
+            RunOffUIThread(call, () =>
             {
-                try
-                {
-                    call.Execute();
-                }
-                catch { }
-                Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    IsEnabled = true;
-                    if (call.Succeeded() && call.model != null)
-                        funnelControl.SetModel(call.model, null);
-                    else
-                        funnelControl.SetModel(DataTableModel.FromErrorString(call.ReportErrors("")), null);
-                }));
+                IsEnabled = true;
+                if (call.Succeeded() && call.model != null)
+                    funnelControl.SetModel(call.model, null);
+                else
+                    funnelControl.SetModel(DataTableModel.FromErrorString(call.ReportErrors("")), null);
             });
         }
 
         #region IFormControl
 
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
-        {
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return description;
-        }
-
-        public void IFCSetDescription(string d)
-        {
-            description = d;
-        }
-
-        public string IFCGetDatasetAsText()
+        public override string IFCGetDatasetAsText()
         {
             return universeBox.IsEmpty() ? "" : universeBox.targetSet.GetAsString(0);
-        }
-
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 600;
-        }
-
-        public int GetMinHeight()
-        {
-            return 400;
-        }
-
-        public PropPanelBase GetPropertyPanel()
-        {
-            return null;
         }
 
         #endregion

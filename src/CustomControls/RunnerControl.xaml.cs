@@ -4,8 +4,6 @@ using MelvaVex.Proxy;
 using MongoDB.Bson;
 using System;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace MelvaVex
 {
@@ -14,17 +12,13 @@ namespace MelvaVex
     /// ExecuteScript call for the open project. A single document is run as a one-step script. The
     /// reply, or the errors, show under the script.
     /// </summary>
-    public partial class RunnerControl : UserControl, IFormControl
+    public partial class RunnerControl : HostedFormControl
     {
-        private Window ownerWindow = null;
-        private TabItemTool ownerTab = null;
-        private string title = "Runner";
-        private string description = "";
 
         /// <summary>
         /// The steps to show, or null for an empty runner.
         /// </summary>
-        public RunnerControl(BsonArray steps)
+        public RunnerControl(BsonArray steps) : base("Runner")
         {
             InitializeComponent();
             UISystem.Style(this);
@@ -111,94 +105,5 @@ namespace MelvaVex
             txtResult.Clear();
             lblStatus.Content = "";
         }
-
-        #region IFormControl
-
-        public void PaletteUpdating()
-        {
-            UISystem.Style(this);
-        }
-
-        public void IFCSetOwner(Window w)
-        {
-            ownerWindow = w;
-        }
-
-        public void IFCSetOwner(TabItemTool t)
-        {
-            ownerTab = t;
-        }
-
-        public void IFCWindowClosing()
-        {
-        }
-
-        public void IFCMouseMove(object sender, MouseEventArgs e)
-        {
-        }
-
-        public void IFCRedrawControl()
-        {
-        }
-
-        public void IFCSetTitle(string t)
-        {
-            title = t;
-            if (ownerWindow != null)
-                ownerWindow.Title = t;
-            else if (ownerTab != null)
-                ownerTab.SetLabel(t);
-        }
-
-        public string IFCGetTitle()
-        {
-            if (ownerWindow != null)
-                return ownerWindow.Title;
-            if (ownerTab != null)
-                return ownerTab.GetLabel();
-            return title;
-        }
-
-        public string IFCGetDescription()
-        {
-            return description;
-        }
-
-        public void IFCSetDescription(string d)
-        {
-            description = d;
-        }
-
-        public string IFCGetDatasetAsText()
-        {
-            return "";
-        }
-
-        public bool AnswersWhatsThis()
-        {
-            return false;
-        }
-
-        public string WhatsThis()
-        {
-            return "";
-        }
-
-        public int GetMinWidth()
-        {
-            return 400;
-        }
-
-        public int GetMinHeight()
-        {
-            return 300;
-        }
-
-        public PropPanelBase GetPropertyPanel()
-        {
-            return null;
-        }
-
-        #endregion
     }
 }
