@@ -11,7 +11,8 @@ namespace MelvaVex
     /// the joined table, or the count of its rows.
     /// </summary>
     public partial class AddAggregate : FieldEditorWindow
-    {        private string targetTable = "";
+    {
+        private string targetTable = "";
 
         public AddAggregate(RTable primaryTable, RTable table, RField field)
         {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using BCommon;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
 

@@ -1,5 +1,4 @@
 using BCommon;
-using MelvaVex.Proxy;
 using MongoDB.Bson;
 using System.Windows;
 using System.Windows.Controls;
