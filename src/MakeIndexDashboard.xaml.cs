@@ -29,7 +29,7 @@ namespace MelvaVex
         /// </summary>
         public class GridEntry
         {
-            public String Field{get{return field;}set{field = value;}}
+            public String Field{get{return this.field;}set{this.field = value;}}
             public String ResolveTo{get{return resolveTo;}set{resolveTo = value;}}
             public String ShowEmpty{get{return empty;}set{empty = value;}}
             public String Sorted{get{return sorted;}set{sorted = value;}}
