@@ -1,5 +1,4 @@
 using MongoDB.Bson;
-using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Media;
@@ -33,10 +32,7 @@ namespace MelvaVex
         /// </summary>
         public static string GetSecretPassord()
         {
-            var home = Environment.OSVersion.Platform == PlatformID.Unix || Environment.OSVersion.Platform == PlatformID.MacOSX
-                ? Environment.GetEnvironmentVariable("HOME")
-                : Environment.ExpandEnvironmentVariables("%HOMEDRIVE%%HOMEPATH%");
-            var content = File.ReadAllText($"{home}{Path.DirectorySeparatorChar}djcred.json");
+            var content = File.ReadAllText(global::BCommon.BTools.GetHomeFolder() + "djcred.json");
             return BsonDocument.Parse(content)["password"].AsString;
         }
 
