@@ -1,10 +1,12 @@
 using BCommon;
 using DJServer.BCommon;
+using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace MelvaVex
 {
@@ -33,6 +35,7 @@ namespace MelvaVex
         private List<BsonDocument> targetDataSets = new List<BsonDocument>();
         private readonly ListBox lstSegments = new ListBox { MinWidth = 160, MinHeight = 26, Margin = new Thickness(2), AllowDrop = true };
         private readonly ListBox lstDataSets = new ListBox { MinWidth = 160, MinHeight = 26, Margin = new Thickness(2), AllowDrop = true };
+        private readonly AnalyseSegmentsControlPanel controlPanel = new AnalyseSegmentsControlPanel();
 
         public AnalyseSegmentsFormControl() : this(null)
         {
@@ -40,6 +43,12 @@ namespace MelvaVex
 
         public AnalyseSegmentsFormControl(Report report) : base("Analyse Segments", report)
         {
+            // The panel's buttons that this tool has no job for are hidden.
+            setupPanel.Children.Add(controlPanel);
+            controlPanel.SetCallback(ControlPanel_Click);
+            controlPanel.SetButtonVisibility("SendToScript", Visibility.Collapsed);
+            controlPanel.SetButtonVisibility("T11", Visibility.Collapsed);
+            controlPanel.SetButtonVisibility("Settings", Visibility.Collapsed);
             setupPanel.Children.Add(new Label { Content = "Segments:", VerticalAlignment = VerticalAlignment.Center });
             setupPanel.Children.Add(lstSegments);
             setupPanel.Children.Add(new Label { Content = "Data sets:", VerticalAlignment = VerticalAlignment.Center });
@@ -56,6 +65,34 @@ namespace MelvaVex
                     targetDataSets.RemoveAt(lstDataSets.SelectedIndex);
                 ShowSetup();
             };
+        }
+
+        private void ControlPanel_Click(object sender, MouseButtonEventArgs e)
+        {
+            switch ((sender as Label)?.Name)
+            {
+                case "Filters":
+                    resultControl.dgdProfileData.FilterDescriptors.Clear();
+                    break;
+                case "CopyToClipboard":
+                    resultControl.CopyDataToClipboard();
+                    break;
+                case "T10":
+                    BTools.ExportModelToExcel(resultModel);
+                    break;
+                case "Help":
+                    UISystem.OpenInlineHelp(GetType().Name);
+                    break;
+            }
+        }
+
+        protected override void ShowModel(DataTableModel model)
+        {
+            base.ShowModel(model);
+            if (resultModel != null)
+                controlPanel.UpdateCount(resultModel.rows);
+            else
+                controlPanel.ResetCount();
         }
 
         private void Segments_Drop(object sender, DragEventArgs e)

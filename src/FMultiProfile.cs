@@ -2,6 +2,8 @@ using DJServer.BCommon;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
 using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace MelvaVex
 {
@@ -15,8 +17,26 @@ namespace MelvaVex
         {
         }
 
+        /// <summary>
+        /// The options every field's profile takes (row limit, its mode, sort), set in the options
+        /// dialog, whose name is the tool's title.
+        /// </summary>
+        private AGenProfile options = new AGenProfile { name = "Field Profiles" };
+
         public FMultiProfile(Report report) : base("Field Profiles", report)
         {
+            Button btnOptions = new Button { Content = "Options", Margin = new Thickness(2) };
+            setupPanel.Children.Add(btnOptions);
+            btnOptions.Click += (s, e) =>
+            {
+                MultiProfileOptions dlg = new MultiProfileOptions(options) { Owner = MainWindow.main };
+                dlg.ShowDialog();
+                if (!dlg.hasChanged)
+                    return;
+                if (options.name != "")
+                    IFCSetTitle(options.name);
+                Calculate();
+            };
         }
 
         protected override ABase BuildCall(BsonDocument dataSet)
@@ -29,6 +49,9 @@ namespace MelvaVex
                 AGenProfile p = new AGenProfile();
                 p.project = UISystem.activeproject;
                 p.name = f;
+                p.sortMode = options.sortMode;
+                p.rowLimitMode = options.rowLimitMode;
+                p.limitRows = options.limitRows;
                 p.AddFieldEntry(FieldEntry.Create(f));
                 profiles.Add(p);
             }
@@ -38,6 +61,19 @@ namespace MelvaVex
         protected override DataTableModel ModelOf(ABase call)
         {
             return (call as AMultiGenProfile).model;
+        }
+
+        protected override void WriteDefinition(BsonDocument def)
+        {
+            base.WriteDefinition(def);
+            def["options"] = options.Serialize();
+        }
+
+        protected override void ReadDefinition(BsonDocument def)
+        {
+            base.ReadDefinition(def);
+            if (def.Contains("options") && def["options"].IsBsonDocument)
+                options = AGenProfile.Create(def["options"].AsBsonDocument);
         }
     }
 }

@@ -2429,6 +2429,16 @@ namespace MelvaVex
         }
 
         /// <summary>
+        /// Hands a request the server carried out to every registered script editor, which keeps
+        /// it as a step while it records.
+        /// </summary>
+        internal static void RecordRequest(BsonDocument request)
+        {
+            foreach (ScriptRunnerControl recorder in scriptRunnerControls.ToList())
+                recorder.Record(request);
+        }
+
+        /// <summary>
         /// The main window's marker shows red while a script records, green while one runs.
         /// </summary>
         internal static void StartedScriptRecording()

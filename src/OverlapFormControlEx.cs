@@ -1,11 +1,13 @@
 using BCommon;
 using DJClasses;
 using DJServer.BCommon;
+using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace MelvaVex
 {
@@ -21,6 +23,7 @@ namespace MelvaVex
         private readonly ListBox lstSets = new ListBox { MinWidth = 200, MinHeight = 26, Margin = new Thickness(2), AllowDrop = true };
         private readonly ComboBox cbTable = new ComboBox { MinWidth = 120, Margin = new Thickness(2) };
         private string resolveTable = "";
+        protected readonly GridOverlapControlPanel controlPanel = new GridOverlapControlPanel();
 
         public OverlapFormControlEx() : this(null)
         {
@@ -45,6 +48,12 @@ namespace MelvaVex
                     cbTable.Items.Add(t.name);
             }
             cbTable.SelectionChanged += (s, e) => resolveTable = cbTable.SelectedItem as string ?? "";
+            // The panel's buttons that this tool has no job for are hidden.
+            setupPanel.Children.Add(controlPanel);
+            controlPanel.SetCallback(ControlPanel_Click);
+            foreach (string b in new[] { "T1", "T2", "T3", "Rotate", "Heat", "Settings" })
+                controlPanel.SetButtonVisibility(b, Visibility.Collapsed);
+            controlPanel.SetFilterIcon(null);
             lstSets.Drop += Sets_Drop;
             remove.Click += (s, e) =>
             {
@@ -54,6 +63,39 @@ namespace MelvaVex
                     ShowSetup();
                 }
             };
+        }
+
+        private void ControlPanel_Click(object sender, MouseButtonEventArgs e)
+        {
+            switch ((sender as Label)?.Name)
+            {
+                case "T10":
+                    BTools.ExportModelToExcel(resultModel);
+                    break;
+                case "GenericExport":
+                    BTools.ExportModelToParquet(resultModel);
+                    break;
+                case "AsVenn":
+                    // The Venn takes the first three sets.
+                    VennControl venn = new VennControl();
+                    venn.sets.AddRange(sets.GetRange(0, System.Math.Min(3, sets.Count)));
+                    venn.resolveTable = resolveTable;
+                    if (dataSetBox.GetDocumentOrNull() != null)
+                        venn.dataSetBox.SetDataSet(new TargetSet(dataSetBox.GetDocumentOrNull()), true);
+                    venn.ShowSetup();
+                    MainWindow.OpenWindowOrTab("Venn", venn);
+                    venn.Calculate();
+                    break;
+                case "Help":
+                    UISystem.OpenInlineHelp(GetType().Name);
+                    break;
+            }
+        }
+
+        protected override void ShowModel(DataTableModel model)
+        {
+            base.ShowModel(model);
+            controlPanel.SetFilterIcon(IFCGetDatasetAsText());
         }
 
         private void Sets_Drop(object sender, DragEventArgs e)

@@ -124,6 +124,7 @@ namespace MelvaVex
             transposeControl.SetSelectable(false);
 
             transposeControl.Drop += UserControl_Drop;
+            transposePanel.SetCallback(TransposePanel_Click);
           
             helper = new RecordViewerSetupHelper(dgSetup, true);
         }
@@ -740,7 +741,18 @@ namespace MelvaVex
 
         void IEmbeddedDisplayControl.EnableExports(bool v)
         {
+            transposePanel.EnableExports(v);
+        }
 
+        /// <summary>
+        /// The transposed view's exports: T10 to a workbook, T11 to a Parquet file.
+        /// </summary>
+        private void TransposePanel_Click(object sender, MouseButtonEventArgs e)
+        {
+            if ((sender as Label)?.Name == "T10")
+                BTools.ExportModelToExcel(resultDataModel);
+            else if ((sender as Label)?.Name == "T11")
+                BTools.ExportModelToParquet(resultDataModel);
         }
 
         void IEmbeddedDisplayControl.EnableGridAndGraph(bool v)

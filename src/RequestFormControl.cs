@@ -48,6 +48,15 @@ namespace MelvaVex
             grid.Children.Add(resultControl);
             Content = grid;
             btnCalculate.Click += (s, e) => Calculate();
+            // The result grid's tool bar: help and the Excel export; the tool saves itself.
+            resultControl.toolBarControl.SetForModelViewer();
+            resultControl.SetControlsCallback(cmd =>
+            {
+                if (cmd == "Help")
+                    UISystem.OpenInlineHelp(GetType().Name);
+                else if (cmd == "ExportToExcel")
+                    global::BCommon.BTools.ExportModelToExcel(resultModel);
+            });
             Loaded += Report_Loaded;
         }
 

@@ -18,6 +18,7 @@ namespace MelvaVex
     {
         private static int MAX_VALUES = 256;
         private RField viewField = null;
+        private DJServer.BCommon.DataTableModel valuesModel = null;
         private Point dragStart;
         PropPanelBase ppb = new PropPanelBase();
 
@@ -27,6 +28,29 @@ namespace MelvaVex
             InitializeComponent();
             UISystem.Style(this);
             filter.SetBaseFilterChanged(FilterChanged);
+            // The panel's buttons that the scratch pad has no job for are hidden.
+            controlPanel.SetCallback(ControlPanel_Click);
+            foreach (UIElement b in new UIElement[] { controlPanel.T1, controlPanel.Table, controlPanel.GridTable, controlPanel.Rotate, controlPanel.T10, controlPanel.ExportIntoTable })
+                b.Visibility = Visibility.Collapsed;
+        }
+
+        private void ControlPanel_Click(object sender, MouseButtonEventArgs e)
+        {
+            switch ((sender as FrameworkElement)?.Name)
+            {
+                case "Refresh":
+                    Count();
+                    break;
+                case "Export":
+                    global::BCommon.BTools.ExportModelToParquet(valuesModel);
+                    break;
+                case "ExportIntoWorkbook":
+                    global::BCommon.BTools.ExportModelToExcel(valuesModel);
+                    break;
+                case "Help":
+                    UISystem.OpenInlineHelp(GetType().Name);
+                    break;
+            }
         }
 
         /// <summary>
@@ -107,6 +131,7 @@ namespace MelvaVex
         private void ShowValues()
         {
             dtgValues.ItemsSource = null;
+            valuesModel = null;
             if (viewField == null)
                 return;
             string entity = viewField.GetExtendedName();
@@ -130,7 +155,10 @@ namespace MelvaVex
                     if (viewField == null || viewField.GetExtendedName() != entity)
                         return;
                     if (profile != null && profile.Succeeded() && profile.model != null)
+                    {
+                        valuesModel = profile.model;
                         dtgValues.ItemsSource = profile.model.GetDataTableExcel().DefaultView;
+                    }
                 }));
             });
         }

@@ -3,7 +3,6 @@ using MelvaVex.BCommon;
 using MelvaVex.Proxy;
 using DocumentFormat.OpenXml;
 using MongoDB.Bson;
-using Ookii.Dialogs.Wpf;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -910,8 +909,10 @@ namespace MelvaVex
 
         private void mnu_AutoScanPath(object sender, RoutedEventArgs e)
         {
-            var dialog = new VistaFolderBrowserDialog();
-            if (dialog.ShowDialog(MainWindow.main) == true) SetEditorValue("autoScanPath", dialog.SelectedPath);
+            // The server scans the path, so it is picked from the server's data directories.
+            var dialog = new RemoteDirectoryOnly() { Owner = MainWindow.main };
+            dialog.ShowDialog();
+            if (dialog.returnValue != null) SetEditorValue("autoScanPath", dialog.returnValue);
         }
 
         private void mnu_AutoScanComplete(object sender, RoutedEventArgs e)
@@ -1056,9 +1057,27 @@ namespace MelvaVex
             ManageDataSets(GetEditorBson(), false);
         }
 
+        /// <summary>
+        /// Asks for the step's table, prefix and overwrite, then for its data sets.
+        /// </summary>
         private void mnu_IndexFromOverlap_Click(object sender, RoutedEventArgs e)
         {
-            ManageDataSets(GetEditorBson(), false);
+            BsonDocument bson = GetEditorBson();
+            if (bson == null) return;
+            IndexFromOverlapParams dlg = new IndexFromOverlapParams(loc =>
+            {
+                loc.ctlTable.ItemsSource = UIStructure.database != null ? UIStructure.database.GetArrayOfTableNames() : null;
+                loc.ctlTable.SelectedItem = BMongoTools.GetString(bson, "table");
+                loc.ctlPrefix.Text = BMongoTools.GetString(bson, "prefix");
+                loc.ctlOverwrite.IsChecked = BMongoTools.GetBooleanOrFalse(bson, "overwrite");
+            }) { Owner = MainWindow.main };
+            dlg.ShowDialog();
+            if (dlg.cancelled) return;
+            bson["table"] = dlg.ctlTable.SelectedItem as string ?? "";
+            bson["prefix"] = dlg.ctlPrefix.Text.Trim();
+            bson["overwrite"] = dlg.ctlOverwrite.IsChecked == true;
+            SetEditorBson(bson);
+            ManageDataSets(bson, false);
         }
 
         private void mnu_DataSetCollectionWizard_Click(object sender, RoutedEventArgs e)

@@ -21,6 +21,7 @@ namespace MelvaVex
         public VennControl(Report report) : base("Venn", report)
         {
             maxSets = 3;
+            controlPanel.SetButtonVisibility("AsVenn", Visibility.Collapsed);
             setupPanel.Children.Add(diagram);
         }
 

@@ -128,6 +128,7 @@ namespace MelvaVex.Proxy
             }
             else
             {
+                MainWindow.RecordRequest(request);
                 return true;
             }
 
