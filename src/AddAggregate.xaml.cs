@@ -56,7 +56,7 @@ namespace MelvaVex
                 cboTable.SelectedItem = dot < 0 ? p2 : p2.Substring(0, dot);
                 if (dot >= 0)
                     cboField.SelectedItem = p2.Substring(dot + 1);
-                cboFunction.Text = doc.GetString("function") ?? "sum";
+                cboFunction.Text = doc.GetStringOrDefault("function", "sum");
                 txtName.Text = doc.GetString("name") ?? "";
                 FieldEditors.LoadFilter(filterBox, doc);
             }

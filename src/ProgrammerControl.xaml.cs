@@ -45,7 +45,7 @@ namespace MelvaVex
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
                 txtName.Text = doc.GetString("name") ?? "";
-                lblLanguage.Content = (doc.GetString("language") ?? "python") + (doc.GetBooleanOrFalse("model") ? " (model)" : "");
+                lblLanguage.Content = doc.GetStringOrDefault("language", "python") + (doc.GetBooleanOrFalse("model") ? " (model)" : "");
                 txtCode.Text = doc.GetString("code") ?? "";
                 FieldEditors.LoadFilter(filterBox, doc);
             }
@@ -59,7 +59,7 @@ namespace MelvaVex
             BsonDocument settings = new BsonDocument
             {
                 { "function", "PyDiscreteProc" }, { "targetTable", cboTable.Text.Trim() }, { "name", txtName.Text.Trim() },
-                { "language", creator.GetString("language") ?? "python" }, { "model", creator.GetBooleanOrFalse("model") },
+                { "language", creator.GetStringOrDefault("language", "python") }, { "model", creator.GetBooleanOrFalse("model") },
                 { "code", txtCode.Text }, { "dataSet", FieldEditors.SetValue(FieldEditors.FilterOrNull(filterBox)) }
             };
             if (referencedScript != null)

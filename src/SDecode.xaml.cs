@@ -27,8 +27,8 @@ namespace MelvaVex
         {
             try
             {
-                cboTable.SelectedItem = doc.GetString("table") ?? doc.GetString("targetTable");
-                cboField.SelectedItem = doc.GetString("field") ?? doc.GetString("p1");
+                cboTable.SelectedItem = doc.GetStringOrDefault("table", doc.GetString("targetTable"));
+                cboField.SelectedItem = doc.GetStringOrDefault("field", doc.GetString("p1"));
                 txtName.Text = doc.GetString("name") ?? "";
                 FieldEditors.SetLines(txtCodes, doc, "codes");
                 FieldEditors.SetLines(txtDecodes, doc, "decodes");

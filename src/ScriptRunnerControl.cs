@@ -168,7 +168,7 @@ namespace MelvaVex
                     if (!v.IsBsonDocument) continue;
                     BsonDocument d = v.AsBsonDocument;
                     string key = d.GetString("key");
-                    if (key == null || Variable.ContainsKey(variables, key)) continue;
+                    if (string.IsNullOrEmpty(key) || Variable.ContainsKey(variables, key)) continue;
                     Variable variable = new Variable() { key = key, type = d.GetStringOrDefault("type", "string") };
                     if (variable.IsDataSet() && d.Contains("value") && d["value"].IsBsonDocument)
                         variable.dataset = d["value"].AsBsonDocument;

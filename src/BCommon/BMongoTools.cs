@@ -8,7 +8,7 @@ namespace BCommon
 {
     /// <summary>
     /// Reads and writes the BSON documents that the requests send and the server returns. Every
-    /// reader returns its default (or null) for a missing key instead of throwing. The methods are
+    /// reader returns its default ("" or null) for a missing key instead of throwing. The methods are
     /// extension methods, so both BMongoTools.GetString(doc, key) and doc.GetString(key) work.
     /// </summary>
     public static partial class BMongoTools
@@ -36,11 +36,12 @@ namespace BCommon
             return MongoTools.SerializeArray(arg);
         }
 
+        /// <summary>
+        /// The string under key; "" when missing or not a string.
+        /// </summary>
         public static string GetString(this BsonDocument doc, string key)
         {
-            if (doc != null && doc.Contains(key) && doc[key].IsString)
-                return doc[key].AsString;
-            return null;
+            return GetStringOrDefault(doc, key, "");
         }
 
         /// <summary>
@@ -56,8 +57,9 @@ namespace BCommon
 
         public static string GetStringOrDefault(this BsonDocument doc, string key, string def)
         {
-            string s = GetString(doc, key);
-            return s ?? def;
+            if (doc != null && doc.Contains(key) && doc[key].IsString)
+                return doc[key].AsString;
+            return def;
         }
 
         public static bool GetBooleanOrFalse(this BsonDocument doc, string key)

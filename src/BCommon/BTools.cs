@@ -994,7 +994,7 @@ namespace BCommon
             string name = BMongoTools.GetString(step, "name");
             if (method == null || string.IsNullOrEmpty(name))
                 return "";
-            string table = BMongoTools.GetString(step, "targetTable") ?? BMongoTools.GetString(step, "table");
+            string table = BMongoTools.GetStringOrDefault(step, "targetTable", BMongoTools.GetString(step, "table"));
             switch (method)
             {
                 case "BuildBakedField":
@@ -1232,7 +1232,7 @@ namespace BCommon
             ARaw call = new ARaw(new BsonDocument { { "method", "ReadBytes" }, { "filename", TemplateFile(id) } });
             if (call.Execute().Succeeded())
             {
-                string hex = BMongoTools.GetString(call.response, "bytes");
+                string hex = BMongoTools.GetStringOrDefault(call.response, "bytes", null);
                 if (hex != null)
                     return hex;
                 error = "No template content";

@@ -24,7 +24,7 @@ namespace MelvaVex.Proxy
             request = new BsonDocument { { "method", "ReadFile" }, { "filename", filename }, { "lines", lines } };
             if (PostToServer())
             {
-                content = response.GetString("content");
+                content = response.GetStringOrDefault("content", null);
                 encoding = response.GetStringOrDefault("encoding", "");
                 // A reply without the file's text is no read.
                 success = content != null;

@@ -43,12 +43,14 @@ namespace MelvaVex.Tests.Requests
         }
 
         [Fact]
-        public void MissingProjectIsReadAsNullButMissingPortFails()
+        public void MissingProjectIsReadAsEmptyButMissingPortFails()
         {
             File.WriteAllText(Path.Combine(home, "djcred.json"), "{ \"company\" : \"acme\", \"username\" : \"ann\", \"url\" : \"h\", \"port\" : 7 }");
             var c = new Credentials();
+            c.project = null;
             Assert.True(c.ReadCredentials());
-            Assert.Null(c.project);
+            // GetString gives "" for a missing key, as its callers' emptiness checks expect.
+            Assert.Equal("", c.project);
 
             File.WriteAllText(Path.Combine(home, "djcred.json"), "{ \"company\" : \"other\", \"username\" : \"bob\", \"url\" : \"h2\", \"project\" : \"p\" }");
             var d = new Credentials();
