@@ -27,8 +27,8 @@ namespace MelvaVex
             try
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
-                txtName.Text = doc.GetString("name") ?? "";
-                txtRoutine.Text = doc.GetString("routine") ?? "";
+                txtName.Text = doc.GetString("name");
+                txtRoutine.Text = doc.GetString("routine");
                 FieldEditors.LoadFilter(filterBox, doc);
             }
             catch

@@ -49,15 +49,15 @@ namespace MelvaVex
         {
             try
             {
-                targetTable = doc.GetString("targetTable") ?? "";
+                targetTable = doc.GetString("targetTable");
                 cboPrimaryTable.SelectedItem = doc.GetString("p1");
-                string p2 = doc.GetString("p2") ?? "";
+                string p2 = doc.GetString("p2");
                 int dot = p2.IndexOf('.');
                 cboTable.SelectedItem = dot < 0 ? p2 : p2.Substring(0, dot);
                 if (dot >= 0)
                     cboField.SelectedItem = p2.Substring(dot + 1);
                 cboFunction.Text = doc.GetStringOrDefault("function", "sum");
-                txtName.Text = doc.GetString("name") ?? "";
+                txtName.Text = doc.GetString("name");
                 FieldEditors.LoadFilter(filterBox, doc);
             }
             catch

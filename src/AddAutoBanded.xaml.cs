@@ -30,7 +30,7 @@ namespace MelvaVex
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
                 cboField.SelectedItem = doc.GetString("p1");
-                txtName.Text = doc.GetString("name") ?? "";
+                txtName.Text = doc.GetString("name");
                 if (doc.Contains("bands"))
                     txtBands.Text = doc.GetIntegerOrDefault("bands", 10).ToString();
                 chkNamed.IsChecked = doc.GetBooleanOrFalse("named");

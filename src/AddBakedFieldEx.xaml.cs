@@ -41,8 +41,8 @@ namespace MelvaVex
             try
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
-                txtName.Text = doc.GetString("name") ?? "";
-                txtFunction.Text = doc.GetString("function") ?? "";
+                txtName.Text = doc.GetString("name");
+                txtFunction.Text = doc.GetString("function");
                 FieldEditors.SetParameters(txtParameters, doc);
                 FieldEditors.LoadFilter(filterBox, doc);
             }

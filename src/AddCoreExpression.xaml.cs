@@ -27,8 +27,8 @@ namespace MelvaVex
             try
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
-                txtName.Text = doc.GetString("name") ?? "";
-                txtExpression.Text = doc.GetString("p2") ?? "";
+                txtName.Text = doc.GetString("name");
+                txtExpression.Text = doc.GetString("p2");
                 FieldEditors.LoadFilter(filterBox, doc);
             }
             catch

@@ -44,7 +44,7 @@ namespace MelvaVex
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
                 cboField.SelectedItem = doc.GetString("p1");
-                txtName.Text = doc.GetString("name") ?? "";
+                txtName.Text = doc.GetString("name");
                 FieldEditors.SetLines(txtLabels, doc, "label");
                 FieldEditors.SetLines(txtLows, doc, "low");
                 FieldEditors.SetLines(txtHighs, doc, "high");

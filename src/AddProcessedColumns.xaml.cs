@@ -27,7 +27,7 @@ namespace MelvaVex
             try
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
-                txtName.Text = doc.GetString("name") ?? "";
+                txtName.Text = doc.GetString("name");
                 chkAllFunctions.IsChecked = doc.GetBooleanOrFalse("allFunctions");
                 FieldEditors.SetParameters(txtParameters, doc);
                 FieldEditors.LoadFilter(filterBox, doc);

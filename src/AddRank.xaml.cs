@@ -31,8 +31,8 @@ namespace MelvaVex
                 cboTable.SelectedItem = doc.GetString("targetTable");
                 cboPrimaryTable.SelectedItem = doc.GetString("p1");
                 cboField.SelectedItem = doc.GetString("p2");
-                cboKeyField.Text = doc.GetString("p3") ?? "";
-                txtName.Text = doc.GetString("name") ?? "";
+                cboKeyField.Text = doc.GetString("p3");
+                txtName.Text = doc.GetString("name");
                 chkAscending.IsChecked = doc.GetBooleanOrDefault("ascending", true);
                 chkAlwaysIncrement.IsChecked = doc.GetBooleanOrFalse("alwaysIncrement");
                 FieldEditors.LoadFilter(filterBox, doc);

@@ -30,7 +30,7 @@ namespace MelvaVex
                 cboTargetTable.SelectedItem = doc.GetString("targetTable");
                 cboSourceTable.SelectedItem = doc.GetString("p2");
                 cboSourceField.SelectedItem = doc.GetString("p1");
-                txtName.Text = doc.GetString("name") ?? "";
+                txtName.Text = doc.GetString("name");
                 FieldEditors.LoadFilter(filterBox, doc);
             }
             catch

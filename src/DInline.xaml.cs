@@ -45,18 +45,18 @@ namespace MelvaVex
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
                 cboField.SelectedItem = doc.GetString("p1");
-                txtName.Text = doc.GetString("name") ?? "";
+                txtName.Text = doc.GetString("name");
                 FieldEditors.SetLines(txtCodes, doc, "codes");
                 FieldEditors.SetLines(txtDecodes, doc, "decodes");
-                txtDefault.Text = doc.GetString("defaultDecode") ?? "";
+                txtDefault.Text = doc.GetString("defaultDecode");
                 chkForceString.IsChecked = doc.GetBooleanOrFalse("forceString");
                 if (doc.GetString("function") == "exceldecode")
                 {
                     expExcel.IsExpanded = true;
-                    txtWorkbook.Text = doc.GetString("workbook") ?? "";
-                    txtWorksheet.Text = doc.GetString("worksheet") ?? "";
-                    txtCodeColumn.Text = doc.GetString("codeColumn") ?? "";
-                    txtDecodeColumn.Text = doc.GetString("decodeColumn") ?? "";
+                    txtWorkbook.Text = doc.GetString("workbook");
+                    txtWorksheet.Text = doc.GetString("worksheet");
+                    txtCodeColumn.Text = doc.GetString("codeColumn");
+                    txtDecodeColumn.Text = doc.GetString("decodeColumn");
                     txtRow.Text = doc.GetIntegerOrDefault("row", 1).ToString();
                     chkWild.IsChecked = doc.GetBooleanOrFalse("wild");
                     chkRegex.IsChecked = doc.GetBooleanOrFalse("regex");

@@ -31,11 +31,11 @@ namespace MelvaVex
             {
                 BsonDocument doc = entry.bson;
                 txtProject.Text = doc.GetStringOrDefault("project", txtProject.Text);
-                txtFile.Text = doc.GetString("filename") ?? "";
-                txtTable.Text = doc.GetString("table") ?? "";
+                txtFile.Text = doc.GetString("filename");
+                txtTable.Text = doc.GetString("table");
                 if (doc.Contains("delimiter"))
                     cboDelimiter.Text = doc.GetString("delimiter");
-                cboDateFormat.Text = doc.GetString("dateFormat") ?? "";
+                cboDateFormat.Text = doc.GetString("dateFormat");
             }
         }
 

@@ -19,8 +19,8 @@ namespace MelvaVex
             UISystem.Style(this);
             Login.Scale(this, gmain);
             step = entry != null && entry.bson != null ? entry.bson : new BsonDocument { { "method", "CreateTableFromWorkbook" } };
-            txtFile.Text = step.GetString("filename") ?? "";
-            txtTable.Text = step.GetString("table") ?? "";
+            txtFile.Text = step.GetString("filename");
+            txtTable.Text = step.GetString("table");
             chkAllString.IsChecked = step.GetBooleanOrFalse("allStringTypes");
             chkIgnoreEmptyRows.IsChecked = step.GetBooleanOrFalse("ignoreEmptyRows");
             chkLeadingZero.IsChecked = step.GetBooleanOrFalse("leadingZeroAsStringType");

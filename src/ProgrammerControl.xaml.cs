@@ -44,9 +44,9 @@ namespace MelvaVex
             try
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
-                txtName.Text = doc.GetString("name") ?? "";
+                txtName.Text = doc.GetString("name");
                 lblLanguage.Content = doc.GetStringOrDefault("language", "python") + (doc.GetBooleanOrFalse("model") ? " (model)" : "");
-                txtCode.Text = doc.GetString("code") ?? "";
+                txtCode.Text = doc.GetString("code");
                 FieldEditors.LoadFilter(filterBox, doc);
             }
             catch

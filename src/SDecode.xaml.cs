@@ -29,7 +29,7 @@ namespace MelvaVex
             {
                 cboTable.SelectedItem = doc.GetStringOrDefault("table", doc.GetString("targetTable"));
                 cboField.SelectedItem = doc.GetStringOrDefault("field", doc.GetString("p1"));
-                txtName.Text = doc.GetString("name") ?? "";
+                txtName.Text = doc.GetString("name");
                 FieldEditors.SetLines(txtCodes, doc, "codes");
                 FieldEditors.SetLines(txtDecodes, doc, "decodes");
             }

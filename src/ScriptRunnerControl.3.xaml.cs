@@ -815,12 +815,12 @@ namespace MelvaVex
         /// </summary>
         private void EditTextIn(BsonDocument holder, string key, BsonDocument bson)
         {
-            Notepad pad = new Notepad(BMongoTools.GetString(holder, key) ?? "");
+            Notepad pad = new Notepad(BMongoTools.GetString(holder, key));
             pad.Owner = MainWindow.main;
             pad.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             pad.ShowDialog();
             string text = pad.GetText();
-            if (text == (BMongoTools.GetString(holder, key) ?? "").Trim()) return;
+            if (text == BMongoTools.GetString(holder, key).Trim()) return;
             holder[key] = text;
             SetEditorBson(bson);
         }

@@ -30,7 +30,7 @@ namespace MelvaVex
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
                 cboField.SelectedItem = doc.GetString("p1");
-                txtName.Text = doc.GetString("name") ?? "";
+                txtName.Text = doc.GetString("name");
                 FieldEditors.SetLines(txtCodes, doc, "codes");
                 FieldEditors.SetLines(txtDecodes, doc, "decodes");
                 chkRegex.IsChecked = doc.GetBooleanOrFalse("regex");

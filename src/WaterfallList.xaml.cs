@@ -29,7 +29,7 @@ namespace MelvaVex
             try
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
-                txtName.Text = doc.GetString("name") ?? "";
+                txtName.Text = doc.GetString("name");
                 chkHits.IsChecked = doc.GetBooleanOrFalse("hits");
                 chkPrefix.IsChecked = doc.GetBooleanOrFalse("prefix");
                 if (doc.Contains("values") && doc.Contains("datasets"))
