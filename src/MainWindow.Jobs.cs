@@ -73,9 +73,9 @@ namespace MelvaVex
 
         /// <summary>
         /// Sends a request that has no class of its own, as the other tools do with ARaw, and
-        /// refreshes the tree when it succeeds.
+        /// refreshes the tree, and runs done, when it succeeds.
         /// </summary>
-        private static void RunRaw(string title, BsonDocument request, bool refreshTree)
+        private static void RunRaw(string title, BsonDocument request, bool refreshTree, Action done = null)
         {
             int id = Job.SubmitTask(title, "");
             BTools.BusyThenWaitForRendered();
@@ -88,6 +88,7 @@ namespace MelvaVex
                     Job.CloseTask(id, true, null);
                     if (refreshTree)
                         RefreshTreeAndSets();
+                    done?.Invoke();
                 }
                 else
                 {
@@ -815,6 +816,7 @@ namespace MelvaVex
         private void mnuDataSetCollection_Click(object sender, RoutedEventArgs e)
         {
             ManageTargetDatasets mtd = new ManageTargetDatasets() { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
+            mtd.EditingDataSetCollection(new BsonDocument { { "targetDataSets", new BsonArray() } });
             mtd.ShowDialog();
             if (mtd.wasSaved && mtd.sets.Count > 0)
             {
@@ -824,8 +826,7 @@ namespace MelvaVex
                 BsonArray sets = new BsonArray();
                 foreach (WaterfallSet s in mtd.sets)
                     sets.Add(new BsonDocument { { "name", s.name }, { "dataSet", s.detail.Serialize() } });
-                RunRaw("Data Set Collection", new BsonDocument { { "method", "SaveDataSetCollection" }, { "project", UISystem.activeproject }, { "name", name }, { "dataSets", sets } }, false);
-                GetDataSetCollections();
+                RunRaw("Data Set Collection", new BsonDocument { { "method", "SaveDataSetCollection" }, { "project", UISystem.activeproject }, { "name", name }, { "dataSets", sets } }, false, () => GetDataSetCollections());
             }
         }
 
@@ -1363,7 +1364,7 @@ namespace MelvaVex
             if (collection == null)
                 return;
             ManageTargetDatasets mtd = new ManageTargetDatasets() { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
-            if (mtd.EditingCollection(collection, "dataSets"))
+            if (mtd.EditingDataSetCollection(collection, "dataSets"))
             {
                 mtd.ShowDialog();
                 if (mtd.wasSaved)
@@ -1371,8 +1372,7 @@ namespace MelvaVex
                     BsonArray sets = new BsonArray();
                     foreach (WaterfallSet s in mtd.sets)
                         sets.Add(new BsonDocument { { "name", s.name }, { "dataSet", s.detail.Serialize() } });
-                    RunRaw("Data Set Collection", new BsonDocument { { "method", "SaveDataSetCollection" }, { "project", UISystem.activeproject }, { "name", BMongoTools.GetString(collection, "name") }, { "dataSets", sets }, { "overwrite", true } }, false);
-                    GetDataSetCollections();
+                    RunRaw("Data Set Collection", new BsonDocument { { "method", "SaveDataSetCollection" }, { "project", UISystem.activeproject }, { "name", BMongoTools.GetString(collection, "name") }, { "dataSets", sets }, { "overwrite", true } }, false, () => GetDataSetCollections());
                 }
             }
         }
@@ -1423,9 +1423,8 @@ namespace MelvaVex
             if (dts == null || set == null)
                 return;
             BsonArray sets = collection.Contains("dataSets") ? collection["dataSets"].AsBsonArray : new BsonArray();
-            sets.Add(new BsonDocument { { "name", BMongoTools.GetString(set, "name") }, { "dataSet", set } });
-            RunRaw("Data Set Collection", new BsonDocument { { "method", "SaveDataSetCollection" }, { "project", UISystem.activeproject }, { "name", BMongoTools.GetString(collection, "name") }, { "dataSets", sets }, { "overwrite", true } }, false);
-            GetDataSetCollections();
+            sets.Add(new BsonDocument { { "name", dts.Name }, { "dataSet", set } });
+            RunRaw("Data Set Collection", new BsonDocument { { "method", "SaveDataSetCollection" }, { "project", UISystem.activeproject }, { "name", BMongoTools.GetString(collection, "name") }, { "dataSets", sets }, { "overwrite", true } }, false, () => GetDataSetCollections());
         }
 
         private void dscolSearch_MouseDown(object sender, MouseButtonEventArgs e)
@@ -1932,8 +1931,7 @@ namespace MelvaVex
             if (t == null || UISystem.activeproject == null)
                 return;
             if (MessageDialog.Show("", "Delete template " + t + "?", "Delete") == MessageBoxResult.OK)
-                RunRaw("Delete Template", new BsonDocument { { "method", "DeleteTemplate" }, { "project", UISystem.activeproject }, { "name", t } }, false);
-            RefreshTemplates();
+                RunRaw("Delete Template", new BsonDocument { { "method", "DeleteTemplate" }, { "project", UISystem.activeproject }, { "name", t } }, false, RefreshTemplates);
         }
 
         /// <summary>
