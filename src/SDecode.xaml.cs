@@ -1,4 +1,5 @@
 using BCommon;
+using MelvaVex.Proxy;
 using MongoDB.Bson;
 using System.Windows;
 using System.Windows.Controls;
@@ -27,11 +28,11 @@ namespace MelvaVex
         {
             try
             {
+                BsonDocument decoded = doc.GetDocumentOrNull("decodedField");
                 cboTable.SelectedItem = doc.GetStringOrDefault("table", doc.GetString("targetTable"));
-                cboField.SelectedItem = doc.GetStringOrDefault("field", doc.GetString("p1"));
+                cboField.SelectedItem = decoded.GetStringOrDefault("name", doc.GetString("field"));
                 txtName.Text = doc.GetString("name");
-                FieldEditors.SetLines(txtCodes, doc, "codes");
-                FieldEditors.SetLines(txtDecodes, doc, "decodes");
+                txtFile.Text = decoded.GetString("filename");
             }
             catch
             {
@@ -42,10 +43,10 @@ namespace MelvaVex
         {
             BsonDocument settings = new BsonDocument
             {
-                { "type", "decoded" }, { "table", cboTable.Text.Trim() }, { "field", cboField.Text.Trim() }, { "name", txtName.Text.Trim() },
-                { "codes", FieldEditors.Lines(txtCodes).ArrayToBSonArray() }, { "decodes", FieldEditors.Lines(txtDecodes).ArrayToBSonArray() }
+                { "type", "decoded" }, { "table", cboTable.Text.Trim() }, { "name", txtName.Text.Trim() },
+                { "decodedField", new BsonDocument { { "name", cboField.Text.Trim() }, { "filename", txtFile.Text.Trim() } } }
             };
-            SaveOrBuild("Decoded Field", cboTable.Text.Trim(), txtName.Text.Trim(), settings, overwrite => FieldEditors.RawBuild("AddDerivedField", settings, overwrite));
+            SaveOrBuild("Decoded Field", cboTable.Text.Trim(), txtName.Text.Trim(), settings, overwrite => new AAddDerivedField(UISystem.activeproject, cboTable.Text.Trim(), cboField.Text.Trim(), "decoded", txtName.Text.Trim(), txtFile.Text.Trim(), null));
         }
 
         private void cboTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
