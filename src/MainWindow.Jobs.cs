@@ -726,7 +726,15 @@ namespace MelvaVex
 
         private void mnuCopyUp_Click(object sender, RoutedEventArgs e)
         {
-            ShowWindow(new CopyUp(NewCreator("CopyUp", null)));
+            // The selected field's table is the source; the table it joins up to is the target.
+            BsonDocument creator = NewCreator("CopyUp", null);
+            RField f = SelectedField();
+            RTable t = f != null ? f.table : SelectedTable();
+            RTable up = UISystem.GetOnlyPrimaryTableJoinedToThisTable(t);
+            if (t != null)
+                creator["p2"] = t.name;
+            creator["targetTable"] = up != null ? up.name : "";
+            ShowWindow(new CopyUp(creator));
         }
 
         private void mnuCopyDown_Click(object sender, RoutedEventArgs e)
@@ -765,7 +773,14 @@ namespace MelvaVex
 
         private void mnuCreateRank_Click(object sender, RoutedEventArgs e)
         {
-            ShowWindow(new AddRank(NewCreator("BuildBakedField", "rank")));
+            // AddRank reads p1 as the primary table and p2 as the rank field.
+            BsonDocument creator = NewCreator("BuildBakedField", "rank");
+            if (creator.Contains("p1"))
+            {
+                creator["p2"] = creator["p1"];
+                creator.Remove("p1");
+            }
+            ShowWindow(new AddRank(creator));
         }
 
         /// <summary>
