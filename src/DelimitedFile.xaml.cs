@@ -110,8 +110,6 @@ namespace MelvaVex
                     MainWindow.RefreshTreeAndSets();
                     Close();
                 }
-                else
-                    MessageDialog.Show(Title, _call.ReportErrors(""));
             });
         }
 

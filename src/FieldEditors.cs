@@ -88,8 +88,8 @@ namespace MelvaVex
 
         /// <summary>
         /// Builds the field: a field of that name on the table is replaced only when the user
-        /// agrees. The job list shows the build; when it succeeds the explorer is refreshed and an
-        /// editor window closes, otherwise the errors show and the editor stays open.
+        /// agrees. The job list shows the build; when it succeeds the explorer is refreshed and the
+        /// editor's window or tab closes, otherwise the editor stays open (a failed post has shown its errors).
         /// </summary>
         internal static void Build(FrameworkElement w, string title, string table, string name, Func<bool, ABase> makeCall)
         {
@@ -116,11 +116,11 @@ namespace MelvaVex
                     Job.CloseTask(id, true, null);
                     MainWindow.RefreshTreeAndSets();
                     (w as Window)?.Close();
+                    (w as HostedFormControl)?.CloseOwner();
                 }
                 else
                 {
                     Job.CloseTask(id, false, _call.errors);
-                    MessageDialog.Show(title, _call.ReportErrors(""));
                 }
             });
         }

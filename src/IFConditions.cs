@@ -142,7 +142,7 @@ namespace MelvaVex
         {
             count = 0;
             errorstring = null;
-            ARaw call = new ARaw(new BsonDocument() { { "method", "CountDataSet" }, { "project", project ?? "" }, { "dataSet", dataSet } });
+            ARaw call = new ARaw(new BsonDocument() { { "method", "CountDataSet" }, { "project", project ?? "" }, { "dataSet", dataSet } }) { reportErrors = false };
             call.Execute(lockCode, instanceId);
             List<long> totals = call.response == null ? null : BMongoTools.BsonLongArrayToList(call.response, "outerTotalCounts");
             if (!call.Succeeded() || totals == null || totals.Count == 0)

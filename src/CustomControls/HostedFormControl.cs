@@ -47,6 +47,15 @@ namespace MelvaVex.CustomControls
         }
 
         /// <summary>
+        /// Closes the window or the tab that hosts the control.
+        /// </summary>
+        public void CloseOwner()
+        {
+            CloseWindow();
+            ownerTab?.Close();
+        }
+
+        /// <summary>
         /// Runs the job off the UI thread, then done on the UI thread.
         /// </summary>
         protected void RunOffUIThread(ABase call, System.Action done)

@@ -120,6 +120,14 @@ namespace MelvaVex.CustomControls
             }
         }
 
+        /// <summary>
+        /// Closes the tab as its close button does.
+        /// </summary>
+        public void Close()
+        {
+            btnClose_Click(this, null);
+        }
+
         private void btnClose_Click(object sender, RoutedEventArgs e)
         {
             if (closeCallback != null)

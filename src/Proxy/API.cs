@@ -48,7 +48,7 @@ namespace MelvaVex.Proxy
 
         public static void ProcessTextCommand(string command, CompleteFunction complete)
         {
-            new AProcessTextCommand(command).ExecuteOnThread(complete);
+            new AProcessTextCommand(command) { reportErrors = false }.ExecuteOnThread(complete);
         }
 
         public static AGetProjects GetProjects()
@@ -200,7 +200,7 @@ namespace MelvaVex.Proxy
         /// </summary>
         public static string GetSysInfoForThread(string threadId)
         {
-            AGetSysInfo call = new AGetSysInfo(null) { threadId = threadId };
+            AGetSysInfo call = new AGetSysInfo(null) { threadId = threadId, reportErrors = false };
             if (!call.Execute().Succeeded())
                 return call.ReportErrors("");
             List<string> lines = new List<string> { string.Join("\t", call.headers) };
