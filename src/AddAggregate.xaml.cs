@@ -70,7 +70,7 @@ namespace MelvaVex
             string primary = cboPrimaryTable.Text.Trim();
             string table = cboTable.Text.Trim();
             string field = cboField.Text.Trim() == "" ? table : table + "." + cboField.Text.Trim();
-            string function = cboFunction.Text.Trim();
+            string function = cboField.Text.Trim() == "" ? "count" : cboFunction.Text.Trim();
             string name = txtName.Text.Trim();
             TargetSet ts = FieldEditors.FilterOrNull(filterBox);
             SaveOrBuild("Aggregate", targetTable == "" ? primary : targetTable, name, new BsonDocument
