@@ -6,7 +6,7 @@ namespace MelvaVex
 {
     /// <summary>
     /// Processed fields: the server's column processing (function "processcolumns") over the
-    /// table, with its parameters p1, p2 ... and, where asked, every function at once.
+    /// table, with its parameters p1, p2 ...
     /// </summary>
     public partial class AddProcessedColumns : FieldEditorWindow
     {
@@ -28,7 +28,6 @@ namespace MelvaVex
             {
                 cboTable.SelectedItem = doc.GetString("targetTable");
                 txtName.Text = doc.GetString("name");
-                chkAllFunctions.IsChecked = doc.GetBooleanOrFalse("allFunctions");
                 FieldEditors.SetParameters(txtParameters, doc);
                 FieldEditors.LoadFilter(filterBox, doc);
             }
@@ -42,7 +41,7 @@ namespace MelvaVex
             BsonDocument settings = new BsonDocument
             {
                 { "function", "processcolumns" }, { "targetTable", cboTable.Text.Trim() }, { "name", txtName.Text.Trim() },
-                { "allFunctions", chkAllFunctions.IsChecked == true }, { "dataSet", FieldEditors.SetValue(FieldEditors.FilterOrNull(filterBox)) }
+                { "dataSet", FieldEditors.SetValue(FieldEditors.FilterOrNull(filterBox)) }
             };
             FieldEditors.AddParameters(settings, txtParameters, referencedScript?.bson);
             SaveOrBuild("Process Fields", cboTable.Text.Trim(), txtName.Text.Trim(), settings, overwrite => FieldEditors.RawBuild("BuildBakedField", settings, overwrite));

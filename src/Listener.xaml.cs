@@ -34,7 +34,6 @@ namespace MelvaVex
             calls.Columns.Add("Project");
             calls.Columns.Add("Executed");
             dtgCalls.ItemsSource = calls.DefaultView;
-            txtFilterOut.Text = string.Join(",", filterout);
             listening.Add(this);
             Closed += (s, e) => listening.Remove(this);
         }
@@ -68,11 +67,6 @@ namespace MelvaVex
         {
             int i = dtgCalls.SelectedIndex;
             txtDetail.Text = i >= 0 && i < details.Count ? details[i] : "";
-        }
-
-        private void txtFilterOut_LostFocus(object sender, RoutedEventArgs e)
-        {
-            filterout = txtFilterOut.Text.Split(',').Select(k => k.Trim()).Where(k => k != "").ToArray();
         }
 
         private void btnClear_Click(object sender, RoutedEventArgs e)

@@ -757,9 +757,7 @@ namespace MelvaVex
 
         private void mnuProcessAllFunctions_Click(object sender, RoutedEventArgs e)
         {
-            BsonDocument creator = NewCreator("BuildBakedField", "processcolumns");
-            creator["allFunctions"] = true;
-            ShowWindow(new AddProcessedColumns(creator));
+            mnuProcessFields_Click(sender, e);
         }
 
         private void mnuCreateRank_Click(object sender, RoutedEventArgs e)
@@ -842,11 +840,7 @@ namespace MelvaVex
 
         private void mnuEntityViewer_Click(object sender, RoutedEventArgs e)
         {
-            RField field = SelectedField();
-            Scratch3Control scc = new Scratch3Control();
-            if (field != null)
-                scc.SetDataViewerMode(field);
-            OpenWindowOrTab("Entity Viewer", scc, false, null, false);
+            mnuDataViewer_Click(sender, e);
         }
 
         private void mnuDataSetViewer_Click(object sender, RoutedEventArgs e)

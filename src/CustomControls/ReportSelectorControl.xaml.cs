@@ -6,8 +6,8 @@ using System.Windows.Input;
 namespace MelvaVex.CustomControls
 {
     /// <summary>
-    /// The reports of the current user (Report.reports), narrowed by the search text. A double
-    /// click opens a report; a report drags out to a dashboard or flow.
+    /// The reports of the current user (Report.reports). A double click opens a report; a report
+    /// drags out to a dashboard or flow.
     /// </summary>
     public partial class ReportSelectorControl : UserControl
     {
@@ -25,7 +25,6 @@ namespace MelvaVex.CustomControls
         /// </summary>
         public void Refresh()
         {
-            txtSearch.Text = "";
             Report.LoadReports(lstReports);
         }
 
@@ -45,22 +44,6 @@ namespace MelvaVex.CustomControls
         public Report FindReport(string name)
         {
             return Report.reports.FirstOrDefault(r => r.name == name);
-        }
-
-        private void btnRefresh_Click(object sender, RoutedEventArgs e)
-        {
-            Refresh();
-        }
-
-        private void txtSearch_TextChanged(object sender, TextChangedEventArgs e)
-        {
-            string s = txtSearch.Text.Trim().ToLower();
-            lstReports.Items.Clear();
-            foreach (Report r in Report.reports)
-            {
-                if (s == "" || r.name.ToLower().Contains(s))
-                    lstReports.Items.Add(r);
-            }
         }
 
         private void lstReports_MouseDoubleClick(object sender, MouseButtonEventArgs e)
