@@ -1229,7 +1229,7 @@ namespace MelvaVex
             if (noThread)
             {
                 // The synchronous path shows no dialog on failure and leaves the grid empty.
-                AGetDetailsEx call = new AGetDetailsEx(UISystem.activeproject, filterTable?.name);
+                AGetDetailsEx call = new AGetDetailsEx(UISystem.activeproject, filterTable);
                 call.Execute();
                 if (call.Succeeded())
                     Complete(call);
@@ -1238,7 +1238,7 @@ namespace MelvaVex
 
             global::BCommon.BTools.BusyThenWaitForRendered();
 
-            API.GetDetailsEx(UISystem.activeproject, filterTable?.name, (_call) =>
+            API.GetDetailsEx(UISystem.activeproject, filterTable, (_call) =>
             {
                 AGetDetailsEx call = (AGetDetailsEx)_call;
                 if (call.Succeeded())

@@ -580,7 +580,7 @@ namespace MelvaVex
                     ICanSerializeReport ce = tabL.Children[i] as ICanSerializeReport;
                     if (ce != null)
                     {
-                        BsonDocument doc = ce.SerializeReport(0, s, "");
+                        BsonDocument doc = ce.SerializeReport(0, s);
                         if (doc != null)
                         {
                             Report.OpenReportInWindowOrTable(new Report(doc));
@@ -608,7 +608,7 @@ namespace MelvaVex
                     ICanSerializeReport ce = tabR.Children[i] as ICanSerializeReport;
                     if (ce != null)
                     {
-                        BsonDocument doc = ce.SerializeReport(0, s, "");
+                        BsonDocument doc = ce.SerializeReport(0, s);
                         if (doc != null)
                         {
                             Report.OpenReportInWindowOrTable(new Report(doc));

@@ -253,6 +253,14 @@ namespace MelvaVex
             }
 
             /// <summary>
+            /// The string under key, or def when it is missing or not a string.
+            /// </summary>
+            private static string GetStringOrDefault(BsonDocument doc, string key, string def)
+            {
+                return doc.GetStringOrDefault(key, def);
+            }
+
+            /// <summary>
             /// The tip of an IF step without a tooltip: its condition, or none when it has none.
             /// </summary>
             private static string FormatIfTip(string condition)
@@ -601,7 +609,7 @@ namespace MelvaVex
                         if (bson.Contains("exportFilename"))
                             detail = "export: " + bson["exportFilename"].AsString;
                         else
-                            detail = bson.GetStringOrDefault("description", "Profile");
+                            detail = GetStringOrDefault(bson, "description", "Profile");
                     }
 
                     if (d=="IProfile" )

@@ -254,7 +254,7 @@ namespace MelvaVex
                     // Variables are translated into a fresh document per entry, so values written
                     // later (loop variable, sample, ignoreErrors) never change the stored
                     // entry.bson.
-                    BsonDocument cpybson = BMongoTools.Serialize( TranslateVariables(entry.bson, runningProject, "", dstamp), ref errorstring );
+                    BsonDocument cpybson = BMongoTools.Serialize( TranslateVariables(entry.bson, runningProject, "", dstamp), out errorstring );
                     dynamicVariables.Process(ref cpybson);
 
                     // A null document means translation or serialisation failed. The run stops
@@ -287,7 +287,7 @@ namespace MelvaVex
                         bool ignoreErrors = BMongoTools.GetBooleanOrFalse(cpybson, "ignoreErrors");
                         ++i;
                         entry = entries[i];
-                        cpybson = BMongoTools.Serialize(TranslateVariables(entry.bson, runningProject, "", dstamp), ref errorstring);
+                        cpybson = BMongoTools.Serialize(TranslateVariables(entry.bson, runningProject, "", dstamp), out errorstring);
                         dynamicVariables.Process(ref cpybson);
                         long sticks = DateTime.Now.Ticks / 10000;
                         // Iterations run in batches of at most 8 tasks. A full batch is awaited
@@ -438,7 +438,7 @@ namespace MelvaVex
                                 BsonDocument bsonDataSet = BMongoTools.Serialize(dataSet.Replace("%RAND%", rand.ToString()).Replace("%TABLE%", table));
                                 bsonExportChunk["dataSet"] = bsonDataSet;
                                 bsonExportChunk["project"] = runningProject;
-                                ARaw call = new ARaw(bsonExportChunk);
+                                ABase call = new ARaw(bsonExportChunk);
                                 call.Execute(lockcode, runnersInstanceId);
                                 // The first failed post stops the remaining rows, but the script
                                 // itself does not fail.

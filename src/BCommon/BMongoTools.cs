@@ -31,6 +31,17 @@ namespace BCommon
             return doc;
         }
 
+        /// <summary>
+        /// As Serialize over arg's text; err is "" when it parses, else says it does not. (It takes
+        /// an object, as C# cannot tell an out overload from the ref one above.)
+        /// </summary>
+        public static BsonDocument Serialize(object arg, out string err)
+        {
+            BsonDocument doc = arg == null ? null : MongoTools.Serialize(arg.ToString());
+            err = doc == null ? "Invalid JSON" : "";
+            return doc;
+        }
+
         public static BsonArray SerializeArray(string arg)
         {
             return MongoTools.SerializeArray(arg);

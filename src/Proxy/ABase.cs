@@ -37,6 +37,21 @@ namespace MelvaVex.Proxy
             return this;
         }
 
+        /// <summary>
+        /// Runs the step under the script runner's project lock and instance.
+        /// </summary>
+        public ABase Execute(string lockCode, string instanceId)
+        {
+            if (request != null)
+            {
+                if (!string.IsNullOrEmpty(lockCode))
+                    request["lockerId"] = lockCode;
+                if (!string.IsNullOrEmpty(instanceId))
+                    request["currentInstanceId"] = instanceId;
+            }
+            return Execute();
+        }
+
         public bool Succeeded()
         {
             return success;

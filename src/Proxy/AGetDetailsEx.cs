@@ -47,12 +47,12 @@ namespace MelvaVex.Proxy
         public bool discreteAdjusted;
 
         /// <summary>
-        /// A null or empty table audits every table of the project.
+        /// A null table audits every table of the project.
         /// </summary>
-        public AGetDetailsEx(string _project, string _table)
+        public AGetDetailsEx(string _project, RTable _table)
         {
             project = _project;
-            table = _table;
+            table = _table?.name;
         }
 
         public override ABase Execute()

@@ -63,7 +63,7 @@ namespace MelvaVex.Proxy
             new AGetProjects().ExecuteOnThread(complete);
         }
 
-        public static void GetDetailsEx(string project, string table, CompleteFunction complete)
+        public static void GetDetailsEx(string project, RTable table, CompleteFunction complete)
         {
             new AGetDetailsEx(project, table).ExecuteOnThread(complete);
         }

@@ -26,21 +26,6 @@ namespace MelvaVex.Proxy
         }
 
         /// <summary>
-        /// Runs the step under the script runner's project lock and instance.
-        /// </summary>
-        public ABase Execute(string lockCode, string instanceId)
-        {
-            if (request != null)
-            {
-                if (!string.IsNullOrEmpty(lockCode))
-                    request["lockerId"] = lockCode;
-                if (!string.IsNullOrEmpty(instanceId))
-                    request["currentInstanceId"] = instanceId;
-            }
-            return Execute();
-        }
-
-        /// <summary>
         /// Replaces the errors with one line, for a step that failed before it was sent.
         /// </summary>
         public void ResetErrorsTo(string error)
