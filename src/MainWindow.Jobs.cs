@@ -19,7 +19,8 @@ namespace MelvaVex
     /// <summary>
     /// The jobs of the main window: the handlers that its menus, buttons, trees and labels are
     /// wired to. Each opens the window or control of its job, or sends its request, with the
-    /// selection the explorer gives.
+    /// selection the explorer gives. Beside them, what the other windows ask of the main window:
+    /// to own their windows, to reload its trees and lists after a change, to close a project.
     /// </summary>
     public partial class MainWindow
     {
@@ -1745,7 +1746,7 @@ namespace MelvaVex
 
         #endregion
 
-        #region members the pieces call and no file defines
+        #region owned windows, tree and list reloads, project close
 
         internal static void Adopt(Window w)
         {
