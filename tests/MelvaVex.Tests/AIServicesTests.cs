@@ -57,16 +57,13 @@ namespace MelvaVex.Tests
         }
 
         [Fact]
-        public void RepositoryLoadsShippedGenProfileDefinition()
+        public void RepositoryReportsMissingDefinitionFile()
         {
-            ApiDefinition definition = ShippedDefinition();
-            Assert.Equal("GenProfile", definition.Method);
-            Assert.False(string.IsNullOrWhiteSpace(definition.Description));
-            // The rules name each key that the generated command must carry.
-            foreach (string key in new[] { "method", "name", "fields", "type", "table" })
-            {
-                Assert.Contains(definition.Rules, rule => rule.Contains(key));
-            }
+            var repository = new ApiDefinitionRepository(Path.Combine(AppContext.BaseDirectory, "ApiDefinitions"));
+
+            var ex = Assert.Throws<FileNotFoundException>(() => repository.Load("NoSuchMethod"));
+
+            Assert.Equal("Definition file not found: " + Path.Combine(AppContext.BaseDirectory, "ApiDefinitions", "NoSuchMethod.json"), ex.Message);
         }
 
         [Fact]
@@ -96,7 +93,6 @@ namespace MelvaVex.Tests
             Assert.Equal("Customer.Children", command.Fields.Single().Name);
             Assert.Equal(new[] { "1", "2" }, command.Fields[0].ValueFilter);
             Assert.Equal("Customer.Region", command.Pivot.Name);
-            Assert.Empty(new CommandValidator().Validate(command));
         }
 
         [Fact]

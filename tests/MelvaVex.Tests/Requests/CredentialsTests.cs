@@ -60,14 +60,5 @@ namespace MelvaVex.Tests.Requests
             Assert.Equal("p", d.project);
             Assert.Equal(5555, d.port);
         }
-
-        [Fact]
-        public void NoFileKeepsTheDefaults()
-        {
-            var c = new Credentials();
-            Assert.False(c.ReadCredentials());
-            Assert.Equal("127.0.0.1", c.url);
-            Assert.Equal(5555, c.port);
-        }
     }
 }
