@@ -19,7 +19,8 @@ namespace MelvaVex
     /// <summary>
     /// The jobs of the main window: the handlers that its menus, buttons, trees and labels are
     /// wired to. Each opens the window or control of its job, or sends its request, with the
-    /// selection the explorer gives.
+    /// selection the explorer gives. Beside them, what the other windows ask of the main window:
+    /// to own their windows, to reload its trees and lists after a change, to close a project.
     /// </summary>
     public partial class MainWindow
     {
@@ -766,9 +767,7 @@ namespace MelvaVex
 
         private void mnuProcessAllFunctions_Click(object sender, RoutedEventArgs e)
         {
-            BsonDocument creator = NewCreator("BuildBakedField", "processcolumns");
-            creator["allFunctions"] = true;
-            ShowWindow(new AddProcessedColumns(creator));
+            mnuProcessFields_Click(sender, e);
         }
 
         private void mnuCreateRank_Click(object sender, RoutedEventArgs e)
@@ -858,11 +857,7 @@ namespace MelvaVex
 
         private void mnuEntityViewer_Click(object sender, RoutedEventArgs e)
         {
-            RField field = SelectedField();
-            Scratch3Control scc = new Scratch3Control();
-            if (field != null)
-                scc.SetDataViewerMode(field);
-            OpenWindowOrTab("Entity Viewer", scc, false, null, false);
+            mnuDataViewer_Click(sender, e);
         }
 
         private void mnuDataSetViewer_Click(object sender, RoutedEventArgs e)
@@ -1765,7 +1760,7 @@ namespace MelvaVex
 
         #endregion
 
-        #region members the pieces call and no file defines
+        #region owned windows, tree and list reloads, project close
 
         internal static void Adopt(Window w)
         {
