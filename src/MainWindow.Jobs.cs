@@ -1910,10 +1910,44 @@ namespace MelvaVex
 
         private void CreateTemplate()
         {
-            // A template is created from the fields picked in the editor.
-            EditTemplate et = new EditTemplate(new List<string>()) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
+            // A template is created from the field, or the table's fields, picked in the explorer.
+            List<string> seed = new List<string>();
+            RField f = SelectedField();
+            RTable tbl = SelectedTable();
+            if (f != null)
+                seed.Add(f.GetExtendedName());
+            else if (tbl != null)
+                foreach (RField tf in tbl.GetSortedFields())
+                    seed.Add(tf.GetExtendedName());
+            EditTemplate et = new EditTemplate(seed) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             et.Title = "Create Template";
-            et.Show();
+            et.ShowDialog();
+            if (et.cancelled)
+                return;
+            NameDialog dialog = new NameDialog((string)null);
+            dialog.SetTranslateSpaces();
+            dialog.Title = "Save Template";
+            dialog.lblName.Content = "Template Name:";
+            dialog.Owner = this;
+            dialog.cbSaveAsField.Visibility = Visibility.Hidden;
+            dialog.ShowDialog();
+            if (!NameDialog.cancelled)
+                SaveTemplate(dialog.txtName.Text.Trim(), et.fields);
+        }
+
+        /// <summary>
+        /// Saves the fields as the named template, overwriting one of that name, and reloads the list.
+        /// </summary>
+        private static void SaveTemplate(string name, List<string> fields)
+        {
+            API.AddTemplate(UISystem.activeproject, name, fields, true, delegate (ABase _call)
+            {
+                AAddTemplate call = _call as AAddTemplate;
+                if (call.Succeeded())
+                    RefreshTemplates();
+                else
+                    MessageDialog.Show("", call.ReportErrors(""));
+            });
         }
 
         private void EditTemplate()
@@ -1923,7 +1957,9 @@ namespace MelvaVex
                 return;
             EditTemplate et = new EditTemplate(new List<string>(GetTemplateFields(t))) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             et.Title = "Edit Template: " + t;
-            et.Show();
+            et.ShowDialog();
+            if (!et.cancelled)
+                SaveTemplate(t, et.fields);
         }
 
         private void DeleteTemplate()

@@ -1,17 +1,15 @@
 using System.Windows;
-using System.Windows.Input;
 
 namespace MelvaVex
 {
     /// <summary>
-    /// Asks for a name, or with numeric set for a number (only digits, sign and decimal point can
-    /// be typed). The answer is left in the static fields: cancelled, and otherwise fileName.
+    /// Asks for a name (callers that want a number parse it). The answer is left in the static
+    /// fields: cancelled, and otherwise fileName.
     /// </summary>
     public partial class NameDialog : Window
     {
         public static bool cancelled = true;
         public static string fileName = "";
-        private bool numeric = false;
 
         public NameDialog()
         {
@@ -23,7 +21,6 @@ namespace MelvaVex
 
         public NameDialog(bool _numeric) : this()
         {
-            numeric = _numeric;
         }
 
         public NameDialog(string text) : this()
@@ -42,17 +39,6 @@ namespace MelvaVex
         public void SetTranslateSpaces()
         {
             global::BCommon.BTools.TranslateSpaceOn(txtName);
-        }
-
-        private void txtName_PreviewTextInput(object sender, TextCompositionEventArgs e)
-        {
-            if (!numeric)
-                return;
-            foreach (char c in e.Text)
-            {
-                if (!char.IsDigit(c) && c != '.' && c != '-')
-                    e.Handled = true;
-            }
         }
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
