@@ -1000,12 +1000,18 @@ namespace MelvaVex
 
         private void mnuScriptHistory_Click(object sender, RoutedEventArgs e)
         {
-            OpenWindowOrTab("Script History", new ScriptHistory(true, null));
+            ShowWindow(new Threads("Scripts"));
         }
 
+        /// <summary>
+        /// The runs kept on this machine: the newest is shown, the view's History menu lists the rest.
+        /// </summary>
         private void mnuScriptLocalHistory_Click(object sender, RoutedEventArgs e)
         {
-            OpenWindowOrTab("Script Support", new ScriptSupport(true));
+            if (ScriptRunnerControl.allHistory == null)
+                ScriptRunnerControl.LoadAllHistory();
+            BsonArray runs = ScriptRunnerControl.allHistory;
+            OpenWindowOrTab("Local History", new ScriptHistory(true, runs != null && runs.Count > 0 && runs[0].IsBsonDocument ? runs[0].AsBsonDocument : null));
         }
 
         private void mnuLoadLogs_Click(object sender, RoutedEventArgs e)

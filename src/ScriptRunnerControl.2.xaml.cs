@@ -102,6 +102,22 @@ namespace MelvaVex
             }
         }
 
+        System.Windows.Controls.MenuItem mnPlugins = null;
+
+        /// <summary>
+        /// The context menu's Plugins item lists SystemMetadata.scriptPlugins as they stand; each
+        /// carries its text as Tag and pastes it.
+        /// </summary>
+        private void SetPluginMenu()
+        {
+            if (mnPlugins == null)
+                cmGrid.Items.Add(mnPlugins = MelvaVex.BCommon.MenuHelper.CreateMenu("Plugins"));
+            mnPlugins.Items.Clear();
+            foreach (var plugin in SystemMetadata.scriptPlugins)
+                mnPlugins.Items.Add(MelvaVex.BCommon.MenuHelper.CreateMenu(plugin.name, PastePlugin, plugin.jsonAsString));
+            mnPlugins.IsEnabled = mnPlugins.Items.Count > 0;
+        }
+
         private void txtJson_DocumentContentChanged(object sender, Telerik.Windows.SyntaxEditor.Core.Text.TextContentChangedEventArgs e)
         {
             textChanged = true;
@@ -1228,7 +1244,7 @@ namespace MelvaVex
                 return;
             }
             string realm = lastPulledRealm != "" ? lastPulledRealm : UserProfile.companyName;
-            PushScriptEx awin = new PushScriptEx(txtProject.Text.Trim(), lastPulledScript, null);
+            PushScriptEx awin = new PushScriptEx(txtProject.Text.Trim(), lastPulledScript, new PullScriptGIT.GListEntry { Name = lastPulledScript, realm = realm });
             awin.Owner = MainWindow.main;
             awin.txtDescription.Text = lastPulledDescription;
             awin.ShowDialog();

@@ -1021,7 +1021,7 @@ namespace MelvaVex
         /// <summary>
         /// The runs kept from earlier sessions; none when the file is missing or unreadable.
         /// </summary>
-        static void LoadAllHistory()
+        internal static void LoadAllHistory()
         {
             try
             {

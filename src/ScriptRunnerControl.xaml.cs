@@ -512,6 +512,7 @@ namespace MelvaVex
             if (cmGrid != null)
             {
                 dtgScriptRad.ContextMenu = cmGrid;
+                SetPluginMenu();
 
                 // With several rows selected the selection is kept; otherwise the row under the
                 // mouse becomes the selection.
@@ -1174,8 +1175,10 @@ namespace MelvaVex
                 ScriptEntry last = null;
                 foreach (var step in steps)
                 {
-                    if (!(step is BsonDocument)) continue;
-                    last = new ScriptEntry(step.AsBsonDocument);
+                    // Script views copy each step as a JSON string.
+                    BsonDocument doc = step.IsString ? BMongoTools.Serialize(step.AsString) : step as BsonDocument;
+                    if (doc == null) continue;
+                    last = new ScriptEntry(doc);
                     scriptEntries.Insert(++index, last);
                 }
                 if (last == null) return;
@@ -1638,14 +1641,14 @@ namespace MelvaVex
         }
 
         /// <summary>
-        /// Opens the script, as it stands, in a script runner of its own.
+        /// Hands the script, as it stands, to the runner; with Ctrl held down it runs at once.
         /// </summary>
         private void OpenInRunner_Click(object sender, MouseButtonEventArgs e)
         {
             BsonArray script = new BsonArray();
             foreach (var entry in scriptEntries)
                 script.Add(BMongoTools.Serialize(entry.originalScript));
-            MainWindow.OpenWindowOrTab("Script", new ScriptSupport(false, script));
+            MainWindow.OpenInRunner(script.ToString(), Keyboard.IsKeyDown(Key.LeftCtrl));
         }
 
         /// <summary>

@@ -5,7 +5,7 @@ namespace MelvaVex.Proxy
 {
     /// <summary>
     /// Pulls a stored script: from a project's scripts, or (gitLike false) from the realm's
-    /// versioned store, optionally one version (getVersion, 0 for the latest). With
+    /// versioned store, optionally one version (getVersion; 0 or -1 for the latest). With
     /// JustCheckExists only its existence and version are asked for.
     /// </summary>
     public class AScriptPull : ABase
@@ -36,7 +36,7 @@ namespace MelvaVex.Proxy
             request = new BsonDocument { { "method", "ScriptPull" }, { "project", project ?? "" }, { "name", name }, { "fromProject", fromProject } };
             if (realm != null)
                 request["realm"] = realm;
-            if (getVersion != 0)
+            if (getVersion > 0)
                 request["version"] = getVersion;
             if (checkOnly)
                 request["checkOnly"] = true;
