@@ -706,6 +706,7 @@ namespace MelvaVex
 					ARaw response1 = new ARaw(new BsonDocument { { "method", "GetDisk" }, { "depth", 1 }, { "baseFolder", rd.GetFullPath()} });
 
 					response1.Execute();
+					RemoteDirectoryEntry.ReadFileInfo(response1.response);
 					List<String> entries = null;
 					entries = global::BCommon.BMongoTools.BsonStringArrayToList(response1.response, "disk");
 					entries.Sort();

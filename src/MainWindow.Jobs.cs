@@ -1090,7 +1090,21 @@ namespace MelvaVex
 
         private void mnuDataManagement_Click(object sender, RoutedEventArgs e)
         {
-            ShowWindow(new RemoteDirectoryEx("", "", "", true));
+            if (UISystem.activeproject == null)
+                return;
+            RemoteDirectoryEx rd = new RemoteDirectoryEx("", "", "", true) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
+            rd.ShowDialog();
+            List<string> names = new List<string>();
+            List<string> files = rd.GetFileList(ref names);
+            if (files == null)
+                return;
+            // Each checked file becomes a table of the open project, as Add Table From File does.
+            for (int i = 0; i < files.Count; i++)
+            {
+                string table = AskName("Table Name", Path.GetFileNameWithoutExtension(names[i]));
+                if (table != null)
+                    RunRaw("Add Table", new BsonDocument { { "method", "CreateTableFromFile" }, { "project", UISystem.activeproject }, { "filename", files[i] }, { "table", table } }, true);
+            }
         }
 
         private void mnuDownload_Click(object sender, RoutedEventArgs e)

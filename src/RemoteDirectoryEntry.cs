@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using BCommon;
+using MongoDB.Bson;
 using Telerik.Windows.Controls;
 
 namespace MelvaVex
@@ -20,6 +22,28 @@ namespace MelvaVex
 		/// Set once the folder's contents have been fetched and shown.
 		/// </summary>
 		public bool hasUpdated;
+
+		/// <summary>
+		/// Length and date of each file of the last disk reply, by its entry; AddEntry gives them
+		/// to the files it makes.
+		/// </summary>
+		static Dictionary<string, (long size, string date)> fileInfo = new Dictionary<string, (long, string)>();
+
+		/// <summary>
+		/// Keeps the lengths and dates of a disk reply: "fileLengths" and "fileDates" run parallel
+		/// to "disk", and are used only when each holds one value per entry.
+		/// </summary>
+		public static void ReadFileInfo(BsonDocument reply)
+		{
+			fileInfo.Clear();
+			List<string> disk = reply.BsonStringArrayToList("disk");
+			List<string> dates = reply.BsonAnyArrayToStringList("fileDates");
+			List<long> lengths = reply.BsonLongArrayToList("fileLengths");
+			if (disk == null || dates == null || lengths == null || dates.Count != disk.Count || lengths.Count != disk.Count)
+				return;
+			for (int i = 0; i < disk.Count; i++)
+				fileInfo[disk[i]] = (lengths[i], dates[i]);
+		}
 
 		/// <summary>
 		/// The top folder has the name "".
@@ -68,7 +92,13 @@ namespace MelvaVex
 			string fileName = parts[parts.Length - 1];
 			if (fileName != "" && !dir.files.Any(f => f.name == fileName))
 			{
-				dir.files.Add(new RemoteFileEntry(fileName));
+				RemoteFileEntry file = new RemoteFileEntry(fileName);
+				if (fileInfo.TryGetValue(entry, out var info))
+				{
+					file.Size = info.size;
+					file.Date = info.date;
+				}
+				dir.files.Add(file);
 				newfiles?.Add(entry);
 			}
 		}

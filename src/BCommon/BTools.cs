@@ -874,6 +874,7 @@ namespace BCommon
             if (call.Execute().Succeeded())
             {
                 List<string> entries = BMongoTools.BsonStringArrayToList(call.response, "disk") ?? new List<string>();
+                RemoteDirectoryEntry.ReadFileInfo(call.response);
                 entries.Sort();
                 List<string> newfiles = new List<string>();
                 foreach (string d in entries)
