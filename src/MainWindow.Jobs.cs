@@ -1011,12 +1011,18 @@ namespace MelvaVex
 
         private void mnuScriptHistory_Click(object sender, RoutedEventArgs e)
         {
-            OpenWindowOrTab("Script History", new ScriptHistory(true, null));
+            ShowWindow(new Threads("Scripts"));
         }
 
+        /// <summary>
+        /// The runs kept on this machine: the newest is shown, the view's History menu lists the rest.
+        /// </summary>
         private void mnuScriptLocalHistory_Click(object sender, RoutedEventArgs e)
         {
-            OpenWindowOrTab("Script Support", new ScriptSupport(true));
+            if (ScriptRunnerControl.allHistory == null)
+                ScriptRunnerControl.LoadAllHistory();
+            BsonArray runs = ScriptRunnerControl.allHistory;
+            OpenWindowOrTab("Local History", new ScriptHistory(true, runs != null && runs.Count > 0 && runs[0].IsBsonDocument ? runs[0].AsBsonDocument : null));
         }
 
         private void mnuLoadLogs_Click(object sender, RoutedEventArgs e)
@@ -1095,7 +1101,21 @@ namespace MelvaVex
 
         private void mnuDataManagement_Click(object sender, RoutedEventArgs e)
         {
-            ShowWindow(new RemoteDirectoryEx("", "", "", true));
+            if (UISystem.activeproject == null)
+                return;
+            RemoteDirectoryEx rd = new RemoteDirectoryEx("", "", "", true) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
+            rd.ShowDialog();
+            List<string> names = new List<string>();
+            List<string> files = rd.GetFileList(ref names);
+            if (files == null)
+                return;
+            // Each checked file becomes a table of the open project, as Add Table From File does.
+            for (int i = 0; i < files.Count; i++)
+            {
+                string table = AskName("Table Name", Path.GetFileNameWithoutExtension(names[i]));
+                if (table != null)
+                    RunRaw("Add Table", new BsonDocument { { "method", "CreateTableFromFile" }, { "project", UISystem.activeproject }, { "filename", files[i] }, { "table", table } }, true);
+            }
         }
 
         private void mnuDownload_Click(object sender, RoutedEventArgs e)
@@ -1919,10 +1939,44 @@ namespace MelvaVex
 
         private void CreateTemplate()
         {
-            // A template is created from the fields picked in the editor.
-            EditTemplate et = new EditTemplate(new List<string>()) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
+            // A template is created from the field, or the table's fields, picked in the explorer.
+            List<string> seed = new List<string>();
+            RField f = SelectedField();
+            RTable tbl = SelectedTable();
+            if (f != null)
+                seed.Add(f.GetExtendedName());
+            else if (tbl != null)
+                foreach (RField tf in tbl.GetSortedFields())
+                    seed.Add(tf.GetExtendedName());
+            EditTemplate et = new EditTemplate(seed) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             et.Title = "Create Template";
-            et.Show();
+            et.ShowDialog();
+            if (et.cancelled)
+                return;
+            NameDialog dialog = new NameDialog((string)null);
+            dialog.SetTranslateSpaces();
+            dialog.Title = "Save Template";
+            dialog.lblName.Content = "Template Name:";
+            dialog.Owner = this;
+            dialog.cbSaveAsField.Visibility = Visibility.Hidden;
+            dialog.ShowDialog();
+            if (!NameDialog.cancelled)
+                SaveTemplate(dialog.txtName.Text.Trim(), et.fields);
+        }
+
+        /// <summary>
+        /// Saves the fields as the named template, overwriting one of that name, and reloads the list.
+        /// </summary>
+        private static void SaveTemplate(string name, List<string> fields)
+        {
+            API.AddTemplate(UISystem.activeproject, name, fields, true, delegate (ABase _call)
+            {
+                AAddTemplate call = _call as AAddTemplate;
+                if (call.Succeeded())
+                    RefreshTemplates();
+                else
+                    MessageDialog.Show("", call.ReportErrors(""));
+            });
         }
 
         private void EditTemplate()
@@ -1932,7 +1986,9 @@ namespace MelvaVex
                 return;
             EditTemplate et = new EditTemplate(new List<string>(GetTemplateFields(t))) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             et.Title = "Edit Template: " + t;
-            et.Show();
+            et.ShowDialog();
+            if (!et.cancelled)
+                SaveTemplate(t, et.fields);
         }
 
         private void DeleteTemplate()
