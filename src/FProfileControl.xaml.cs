@@ -99,7 +99,7 @@ namespace MelvaVex
                 ReportLoaded(false);
         }
 
-        private void ShowFields()
+        protected void ShowFields()
         {
             lstFields.Items.Clear();
             foreach (string f in fields)
@@ -186,7 +186,7 @@ namespace MelvaVex
         /// </summary>
         protected virtual AGenProfile BuildCall(BsonDocument useDataSet)
         {
-            AGenProfile call = new AGenProfile();
+            AGenProfile call = NewCall();
             call.project = UISystem.activeproject;
             call.name = title;
             foreach (string f in fields)
@@ -210,6 +210,14 @@ namespace MelvaVex
             }
             call.targetSet = ts != null ? ts.Serialize() : null;
             return call;
+        }
+
+        /// <summary>
+        /// The request BuildCall fills: a GenProfile here.
+        /// </summary>
+        protected virtual AGenProfile NewCall()
+        {
+            return new AGenProfile();
         }
 
         public BsonDocument GetAPICall()

@@ -40,6 +40,16 @@ namespace MelvaVex
             return base.BuildCall(useDataSet);
         }
 
+        protected override Proxy.AGenProfile NewCall()
+        {
+            return new Proxy.AIProfile
+            {
+                showEmptyOrNullRows = showEmptyOrNullRows,
+                composite = chkComposite.IsChecked == true,
+                excludeNullsFromCombinedTotals = ExcludeNullsFromCombinedTotals.IsChecked == true
+            };
+        }
+
         protected override void WriteDefinition(BsonDocument def)
         {
             def["showEmpty"] = chkShowEmpty.IsChecked == true;
@@ -54,10 +64,18 @@ namespace MelvaVex
             ExcludeNullsFromCombinedTotals.IsChecked = def.GetValue("excludeNullsFromCombinedTotals", false).ToBoolean();
         }
 
+        /// <summary>
+        /// Adds a dimension; outside a report's construction it shows at once and is calculated
+        /// when the control is shown.
+        /// </summary>
         public void AddConstructedDimension(string field)
         {
             if (!fields.Contains(field))
                 fields.Add(field);
+            if (constructing)
+                return;
+            ShowFields();
+            Loaded += (s, e) => Calculate();
         }
 
         public void SetConstructedHorizontalLegend()

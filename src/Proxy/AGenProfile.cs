@@ -53,7 +53,7 @@ namespace MelvaVex.Proxy
             return this;
         }
 
-        public BsonDocument Serialize()
+        public virtual BsonDocument Serialize()
         {
             BsonArray fields = new BsonArray();
             foreach (FieldEntry f in fieldEntries)
