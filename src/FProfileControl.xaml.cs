@@ -18,7 +18,7 @@ namespace MelvaVex
     /// sorting and display settings; the result shows in the result grid. Saved as a report whose
     /// definition carries the fields, the data set, the options and the profile request.
     /// </summary>
-    public partial class FProfileControl : HostedFormControl, ICanSerializeReport, ReportRendering, IEmbeddedDisplayControl
+    public partial class FProfileControl : HostedFormControl, ICanSerializeReport, ReportRendering, IEmbeddedDisplayControl, ISupportsSecondaryFilter
     {
         // Options (see ProfileOptions); the server takes the sorting, the row limit, the null
         // value and the percent column, the rest is kept with the report.
@@ -57,6 +57,7 @@ namespace MelvaVex
         private DataTableModel externalModel = null;
         private DataGridGraphControl alternateControl = null;
         private BsonDocument alternateDataSet = null;
+        private TargetSet secondFilter = null;
         private bool isCalculatingExternally = false;
         private bool reportHasLoaded = false;
         private object ownerContainer = null;
@@ -196,8 +197,18 @@ namespace MelvaVex
             call.limitRows = limitRows;
             call.alwaysShowNull = alwaysShowNull;
             call.profilePercentColumn = percent > 0;
+            call.favorInteger = favorInteger;
+            call.zscore = zscore;
 
             TargetSet ts = useDataSet != null ? new TargetSet(useDataSet) : null;
+            // A dashboard's filter narrows the data set ("and"), or stands alone without one.
+            if (secondFilter != null)
+            {
+                if (ts == null)
+                    ts = new TargetSet(secondFilter.Serialize());
+                else
+                    ts.AddTargetSet("and", secondFilter);
+            }
             if (!string.IsNullOrEmpty(countAtTable))
             {
                 RTable table = UIStructure.FindTable(countAtTable);
@@ -564,6 +575,23 @@ namespace MelvaVex
         void ReportRendering.SetExternalModel(DataTableModel model)
         {
             externalModel = model;
+        }
+
+        #endregion
+
+        #region ISupportsSecondaryFilter
+
+        void ISupportsSecondaryFilter.SetFilter(TargetSet ts, bool doCalculate)
+        {
+            secondFilter = ts;
+            if (doCalculate)
+                Calculate();
+        }
+
+        void ISupportsSecondaryFilter.ClearFilter()
+        {
+            secondFilter = null;
+            Calculate();
         }
 
         #endregion
