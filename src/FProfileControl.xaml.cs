@@ -69,6 +69,7 @@ namespace MelvaVex
             InitializeComponent();
             UISystem.Style(this);
             resultControl.SetQueryMatixMode();
+            resultControl.SetControlsCallback(ControlCallback);
             ShowFields();
         }
 
@@ -175,6 +176,41 @@ namespace MelvaVex
         private void Calculate_Click(object sender, RoutedEventArgs e)
         {
             Calculate();
+        }
+
+        /// <summary>
+        /// The result tool bar's commands.
+        /// </summary>
+        public void ControlCallback(string cmd)
+        {
+            switch (cmd)
+            {
+                case "Help":
+                    UISystem.OpenInlineHelp(GetType().Name);
+                    break;
+                case "ContentSave":
+                    tags = SaveAsReport(AsReport, tags)?.tags ?? tags;
+                    break;
+                case "ExportToExcel":
+                    if (resultModel != null)
+                        global::BCommon.BTools.ExportModelToExcel(resultModel);
+                    break;
+                case "ExportToTable":
+                case "AsTable":
+                    ExportModelToTable(resultModel);
+                    break;
+                case "Settings":
+                    Options_Click(null, null);
+                    break;
+                case "Preview":
+                    DashBoardExControl.PreviewReport(AsReport(IFCGetTitle(), description));
+                    break;
+            }
+        }
+
+        private Report AsReport(string n, string d)
+        {
+            return new Report(SerializeReport(0, n, d));
         }
 
         #endregion
@@ -536,7 +572,10 @@ namespace MelvaVex
         void ReportRendering.SetAlternateControl(IEmbeddedDisplayControl alternate)
         {
             if (alternate is DataGridGraphControl)
+            {
                 alternateControl = alternate as DataGridGraphControl;
+                alternateControl.SetControlsCallback(ControlCallback);
+            }
         }
 
         bool ReportRendering.IsStillCalculatingExternally()

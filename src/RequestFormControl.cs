@@ -48,7 +48,7 @@ namespace MelvaVex
             grid.Children.Add(resultControl);
             Content = grid;
             btnCalculate.Click += (s, e) => Calculate();
-            // The result grid's tool bar: help and the Excel export; the tool saves itself.
+            // The result grid's tool bar: help, the Excel export and the model as a table; the tool saves itself.
             resultControl.toolBarControl.SetForModelViewer();
             resultControl.SetControlsCallback(cmd =>
             {
@@ -56,6 +56,8 @@ namespace MelvaVex
                     UISystem.OpenInlineHelp(GetType().Name);
                 else if (cmd == "ExportToExcel")
                     global::BCommon.BTools.ExportModelToExcel(resultModel);
+                else if (cmd == "AsTable")
+                    ExportModelToTable(resultModel);
             });
             Loaded += Report_Loaded;
         }

@@ -27,6 +27,8 @@ namespace MelvaVex
             if (ts != null)
                 dataSetBox.SetDataSet(ts, true);
             dataSetBox.SetBaseFilterChanged(Calculate);
+            resultControl.toolBarControl.Show("Settings", false);
+            resultControl.SetControlsCallback(ControlCallback);
             Loaded += (s, e) => Calculate();
         }
 
@@ -63,6 +65,47 @@ namespace MelvaVex
         private void Calculate_Click(object sender, RoutedEventArgs e)
         {
             Calculate();
+        }
+
+        /// <summary>
+        /// The result tool bar's commands.
+        /// </summary>
+        public void ControlCallback(string cmd)
+        {
+            DataTableModel model = ((IEmbeddedDisplayControl)resultControl).GetModel();
+            switch (cmd)
+            {
+                case "Help":
+                    UISystem.OpenInlineHelp(GetType().Name);
+                    break;
+                case "ContentSave":
+                    SaveAsReport(AsReport, null);
+                    break;
+                case "ExportToExcel":
+                    if (model != null)
+                        BTools.ExportModelToExcel(model);
+                    break;
+                case "ExportToTable":
+                case "AsTable":
+                    ExportModelToTable(model);
+                    break;
+                case "Preview":
+                    DashBoardExControl.PreviewReport(AsReport(IFCGetTitle(), description));
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// A report of this control: the Stats request (its field and data set) under
+        /// "serializedAPI", as the (Report) constructor reads it.
+        /// </summary>
+        private Report AsReport(string n, string d)
+        {
+            Report r = new Report(n, d);
+            r.type = GetType().ToString();
+            r.user = Login.GetUserName();
+            r.def = new BsonDocument { { "version", 1 }, { "serializedAPI", ((ICanSerializeAPI)new AStats(UISystem.activeproject, field, dataSetBox.GetDocumentOrNull(), false)).Serialize() } };
+            return r;
         }
 
         private void Calculate()

@@ -62,6 +62,58 @@ namespace MelvaVex.CustomControls
             });
         }
 
+        /// <summary>
+        /// Asks for the name, description and tags of a report, and saves the report that asReport
+        /// makes of the control under that name and description; the saved report, or null.
+        /// </summary>
+        protected Report SaveAsReport(System.Func<string, string, Report> asReport, System.Collections.Generic.List<string> tags)
+        {
+            NameDescriptionDialog dlg = new NameDescriptionDialog(IFCGetTitle(), description);
+            dlg.Title = "Save Report";
+            dlg.SetTags(tags);
+            dlg.Owner = MainWindow.main;
+            dlg.ShowDialog();
+            if (NameDescriptionDialog.cancelled)
+                return null;
+            Report rpt = asReport(NameDescriptionDialog.fileName, NameDescriptionDialog.description);
+            rpt.tags = global::BCommon.BTools.ProcessTags(dlg.txtTags.Text);
+            description = rpt.description;
+            string warnings = "";
+            if (!Report.Add(rpt, ref warnings))
+            {
+                MessageDialog.Show("Error Saving Report", warnings);
+                return null;
+            }
+            IFCSetTitle(rpt.name);
+            MainWindow.RefreshReports();
+            return rpt;
+        }
+
+        /// <summary>
+        /// Asks for a table name and has the server write the model into that table, as the data
+        /// model viewer's export to table does.
+        /// </summary>
+        protected void ExportModelToTable(DJServer.BCommon.DataTableModel model)
+        {
+            if (model == null)
+                return;
+            SimpleDialog sd = new SimpleDialog("");
+            sd.Title = "Enter Table Name";
+            sd.Owner = MainWindow.main;
+            sd.SetTranslateSpaces();
+            sd.ShowDialog();
+            string table = SimpleDialog.fileName.Trim();
+            if (SimpleDialog.cancelled || table == "")
+                return;
+            IsEnabled = false;
+            new ARaw(new MongoDB.Bson.BsonDocument { { "method", "ExportDataTableModelIntoTable" }, { "project", UISystem.activeproject }, { "table", table }, { "model", model.Serialize() } }).ExecuteOnThread(call =>
+            {
+                IsEnabled = true;
+                if (call.Succeeded())
+                    MainWindow.RefreshTreeAndSets();
+            });
+        }
+
         #region IFormControl
 
         public virtual void PaletteUpdating()
