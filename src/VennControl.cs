@@ -1,18 +1,21 @@
+using DJServer.BCommon;
+using MongoDB.Bson;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Shapes;
 
 namespace MelvaVex
 {
     /// <summary>
-    /// A Venn of two or three data sets: the sets drawn as overlapping circles, and their overlap
-    /// counted as the overlap tool counts it.
+    /// A Venn of two or three data sets: their overlap counted as the overlap tool counts it, and
+    /// drawn on a VennSheet from the counts of the result.
     /// </summary>
     public class VennControl : OverlapFormControlEx
     {
         private static readonly Color[] colors = { Colors.SteelBlue, Colors.IndianRed, Colors.SeaGreen };
-        private readonly Canvas diagram = new Canvas { Width = 260, Height = 200, Margin = new Thickness(4) };
+        private VennSheet sheet = null;
 
         public VennControl() : this(null)
         {
@@ -22,32 +25,45 @@ namespace MelvaVex
         {
             maxSets = 3;
             controlPanel.SetButtonVisibility("AsVenn", Visibility.Collapsed);
-            setupPanel.Children.Add(diagram);
         }
 
-        protected override void ShowSetup()
+        /// <summary>
+        /// Each row of the overlap holds "1" in the column of each set it lies in, then its count;
+        /// the rows give the counts keyed by their sets ("A", "AB", "ABC" ...) that the sheet
+        /// draws, on a new sheet in the result grid's place. Without such counts the grid shows.
+        /// </summary>
+        protected override void ShowModel(DataTableModel model)
         {
-            base.ShowSetup();
-            diagram.Children.Clear();
-            // Circle centres: two sets side by side, a third below between them.
-            Point[] centres = { new Point(95, 80), new Point(165, 80), new Point(130, 130) };
-            for (int i = 0; i < sets.Count && i < 3; i++)
+            base.ShowModel(model);
+            Grid grid = (Grid)Content;
+            if (sheet != null)
+                grid.Children.Remove(sheet);
+            sheet = null;
+            int n = sets.Count;
+            BsonDocument counts = new BsonDocument();
+            if (model != null && (n == 2 || n == 3) && model.grid.Count > n)
             {
-                Ellipse circle = new Ellipse
+                int rows = model.grid[n].Count - (model.hasTotalRow ? 1 : 0);
+                for (int r = 0; r < rows; r++)
                 {
-                    Width = 120,
-                    Height = 120,
-                    Fill = new SolidColorBrush(Color.FromArgb(80, colors[i].R, colors[i].G, colors[i].B)),
-                    Stroke = new SolidColorBrush(colors[i])
-                };
-                Canvas.SetLeft(circle, centres[i].X - 60);
-                Canvas.SetTop(circle, centres[i].Y - 60);
-                diagram.Children.Add(circle);
-                TextBlock name = new TextBlock { Text = sets[i].name, Foreground = new SolidColorBrush(colors[i]), FontWeight = FontWeights.Bold };
-                Canvas.SetLeft(name, i == 0 ? 0 : (i == 1 ? 190 : 100));
-                Canvas.SetTop(name, i == 2 ? 185 : 0);
-                diagram.Children.Add(name);
+                    string key = "";
+                    for (int c = 0; c < n; c++)
+                    {
+                        if (r < model.grid[c].Count && model.grid[c][r] == "1")
+                            key += "ABC"[c];
+                    }
+                    if (key != "")
+                        counts[key] = model.grid[n][r];
+                }
             }
+            resultControl.Visibility = counts.ElementCount > 0 ? Visibility.Collapsed : Visibility.Visible;
+            if (counts.ElementCount == 0)
+                return;
+            sheet = new VennSheet();
+            Grid.SetRow(sheet, 2);
+            grid.Children.Add(sheet);
+            List<string> names = new List<string> { sets[0].name, sets[1].name, n == 3 ? sets[2].name : "" };
+            sheet.PopulateWith(counts, names, colors.Select(c => (Brush)new SolidColorBrush(c)).ToList());
         }
     }
 }
