@@ -18,7 +18,7 @@ namespace MelvaVex
     /// sorting and display settings; the result shows in the result grid. Saved as a report whose
     /// definition carries the fields, the data set, the options and the profile request.
     /// </summary>
-    public partial class FProfileControl : HostedFormControl, ICanSerializeReport, ReportRendering, IEmbeddedDisplayControl
+    public partial class FProfileControl : HostedFormControl, ICanSerializeReport, ReportRendering, IEmbeddedDisplayControl, ISupportsSecondaryFilter
     {
         // Options (see ProfileOptions); the server takes the sorting, the row limit, the null
         // value and the percent column, the rest is kept with the report.
@@ -57,6 +57,7 @@ namespace MelvaVex
         private DataTableModel externalModel = null;
         private DataGridGraphControl alternateControl = null;
         private BsonDocument alternateDataSet = null;
+        private TargetSet secondFilter = null;
         private bool isCalculatingExternally = false;
         private bool reportHasLoaded = false;
         private object ownerContainer = null;
@@ -68,6 +69,7 @@ namespace MelvaVex
             InitializeComponent();
             UISystem.Style(this);
             resultControl.SetQueryMatixMode();
+            resultControl.SetControlsCallback(ControlCallback);
             ShowFields();
         }
 
@@ -99,7 +101,7 @@ namespace MelvaVex
                 ReportLoaded(false);
         }
 
-        private void ShowFields()
+        protected void ShowFields()
         {
             lstFields.Items.Clear();
             foreach (string f in fields)
@@ -176,6 +178,41 @@ namespace MelvaVex
             Calculate();
         }
 
+        /// <summary>
+        /// The result tool bar's commands.
+        /// </summary>
+        public void ControlCallback(string cmd)
+        {
+            switch (cmd)
+            {
+                case "Help":
+                    UISystem.OpenInlineHelp(GetType().Name);
+                    break;
+                case "ContentSave":
+                    tags = SaveAsReport(AsReport, tags)?.tags ?? tags;
+                    break;
+                case "ExportToExcel":
+                    if (resultModel != null)
+                        global::BCommon.BTools.ExportModelToExcel(resultModel);
+                    break;
+                case "ExportToTable":
+                case "AsTable":
+                    ExportModelToTable(resultModel);
+                    break;
+                case "Settings":
+                    Options_Click(null, null);
+                    break;
+                case "Preview":
+                    DashBoardExControl.PreviewReport(AsReport(IFCGetTitle(), description));
+                    break;
+            }
+        }
+
+        private Report AsReport(string n, string d)
+        {
+            return new Report(SerializeReport(0, n, d));
+        }
+
         #endregion
 
         #region calculation
@@ -186,7 +223,7 @@ namespace MelvaVex
         /// </summary>
         protected virtual AGenProfile BuildCall(BsonDocument useDataSet)
         {
-            AGenProfile call = new AGenProfile();
+            AGenProfile call = NewCall();
             call.project = UISystem.activeproject;
             call.name = title;
             foreach (string f in fields)
@@ -196,8 +233,18 @@ namespace MelvaVex
             call.limitRows = limitRows;
             call.alwaysShowNull = alwaysShowNull;
             call.profilePercentColumn = percent > 0;
+            call.favorInteger = favorInteger;
+            call.zscore = zscore;
 
             TargetSet ts = useDataSet != null ? new TargetSet(useDataSet) : null;
+            // A dashboard's filter narrows the data set ("and"), or stands alone without one.
+            if (secondFilter != null)
+            {
+                if (ts == null)
+                    ts = new TargetSet(secondFilter.Serialize());
+                else
+                    ts.AddTargetSet("and", secondFilter);
+            }
             if (!string.IsNullOrEmpty(countAtTable))
             {
                 RTable table = UIStructure.FindTable(countAtTable);
@@ -210,6 +257,14 @@ namespace MelvaVex
             }
             call.targetSet = ts != null ? ts.Serialize() : null;
             return call;
+        }
+
+        /// <summary>
+        /// The request BuildCall fills: a GenProfile here.
+        /// </summary>
+        protected virtual AGenProfile NewCall()
+        {
+            return new AGenProfile();
         }
 
         public BsonDocument GetAPICall()
@@ -517,7 +572,10 @@ namespace MelvaVex
         void ReportRendering.SetAlternateControl(IEmbeddedDisplayControl alternate)
         {
             if (alternate is DataGridGraphControl)
+            {
                 alternateControl = alternate as DataGridGraphControl;
+                alternateControl.SetControlsCallback(ControlCallback);
+            }
         }
 
         bool ReportRendering.IsStillCalculatingExternally()
@@ -556,6 +614,23 @@ namespace MelvaVex
         void ReportRendering.SetExternalModel(DataTableModel model)
         {
             externalModel = model;
+        }
+
+        #endregion
+
+        #region ISupportsSecondaryFilter
+
+        void ISupportsSecondaryFilter.SetFilter(TargetSet ts, bool doCalculate)
+        {
+            secondFilter = ts;
+            if (doCalculate)
+                Calculate();
+        }
+
+        void ISupportsSecondaryFilter.ClearFilter()
+        {
+            secondFilter = null;
+            Calculate();
         }
 
         #endregion
