@@ -1188,11 +1188,6 @@ namespace BCommon
 
         #region Excel templates kept on the server
 
-        static string TemplateFile(string id)
-        {
-            return "xltemplates/" + id;
-        }
-
         /// <summary>
         /// The id to store a template under: the current one when there is one, else one made
         /// from the file's name.
@@ -1213,7 +1208,7 @@ namespace BCommon
             try
             {
                 string hex = Convert.ToHexString(File.ReadAllBytes(localFile));
-                ARaw call = new ARaw(new BsonDocument { { "method", "WriteBytes" }, { "filename", TemplateFile(id) }, { "bytes", hex } });
+                ATemplatePush call = new ATemplatePush(UISystem.activeproject, id, hex);
                 if (call.Execute().Succeeded())
                     return id;
             }
@@ -1229,12 +1224,11 @@ namespace BCommon
         /// </summary>
         public static string PullTemplateAsFile(string id, ref string error)
         {
-            ARaw call = new ARaw(new BsonDocument { { "method", "ReadBytes" }, { "filename", TemplateFile(id) } });
+            ATemplatePull call = new ATemplatePull(UISystem.activeproject, id);
             if (call.Execute().Succeeded())
             {
-                string hex = BMongoTools.GetStringOrDefault(call.response, "bytes", null);
-                if (hex != null)
-                    return hex;
+                if (!string.IsNullOrEmpty(call.template))
+                    return call.template;
                 error = "No template content";
                 return "";
             }
