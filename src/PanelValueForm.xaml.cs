@@ -1,3 +1,6 @@
+using DJServer.BCommon;
+using MelvaVex.BCommon;
+using MelvaVex.CustomControls;
 using MelvaVex.Proxy;
 using MongoDB.Bson;
 using System;
@@ -12,7 +15,7 @@ namespace MelvaVex
     /// sum ...) with its label and format, calculated in one MultiStats job over the data set.
     /// Saved as a report whose definition holds the panel (under "definition") and the job.
     /// </summary>
-    public partial class PanelValueForm : Window
+    public partial class PanelValueForm : Window, ReportRendering, ICanSerializeReport
     {
         private readonly Report report;
         private readonly bool calculateOnLoad;
@@ -35,6 +38,67 @@ namespace MelvaVex
             txtColumns.Text = Math.Max(1, mmstats.columns).ToString();
             ShowTiles();
         }
+
+        /// <summary>
+        /// The panel of a dashboard tile: the window is not shown, its tiles are drawn in the
+        /// control that GetNewControl hands the dashboard.
+        /// </summary>
+        public PanelValueForm(Report _report) : this(_report, false)
+        {
+        }
+
+        private DataGridMStatsPanel tilePanel;
+
+        IEmbeddedDisplayControl ReportRendering.GetNewControl(object owner)
+        {
+            DataGridGraphControl c = new DataGridGraphControl();
+            c.SetOwnerContainer(owner);
+            c.dgdProfileData.Visibility = Visibility.Collapsed;
+            tilePanel = new DataGridMStatsPanel();
+            System.Windows.Controls.Grid.SetRow(tilePanel, 1);
+            c.gmain.Children.Add(tilePanel);
+            return c;
+        }
+
+        /// <summary>
+        /// Calculates the stored panel off the UI thread and draws its tiles in the tile's panel.
+        /// </summary>
+        bool ReportRendering.ReportLoaded(bool IsInWorkbook)
+        {
+            if (tilePanel == null || mmstats.entries.Count == 0)
+                return false;
+            mmstats.Render(tilePanel, tilePanel.gmain);
+            Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    mmstats.Calculate(null);
+                }
+                catch { }
+                Dispatcher.BeginInvoke(new Action(() => mmstats.Render(tilePanel, tilePanel.gmain)));
+            });
+            return true;
+        }
+
+        void ReportRendering.SetAlternateControl(IEmbeddedDisplayControl alternate) { }
+        bool ReportRendering.IsStillCalculatingExternally() { return false; }
+        void ReportRendering.SetAsCalculatingExternally() { }
+        void ReportRendering.CalculateWithAlternateDataSet(BsonDocument dataSet) { }
+        void ReportRendering.SetExternalModel(DataTableModel dataTableModel) { }
+
+        int ICanSerializeReport.NumberOfReports() { return 1; }
+
+        BsonDocument ICanSerializeReport.SerializeReport(int idx, string n, string d, object srcControl)
+        {
+            return report.Serialize();
+        }
+
+        void ICanSerializeReport.CloseWindow() { Close(); }
+
+        /// <summary>
+        /// The tile cannot change the panel, so a dashboard keeps the report it stored.
+        /// </summary>
+        bool ICanSerializeReport.HasLoaded() { return false; }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
