@@ -17,14 +17,14 @@ namespace MelvaVex
     public partial class DashBoardExControl : DashBoardTilesControl
     {
         /// <summary>
-        /// Report types that can't be placed in a dashboard tile: the boards themselves.
+        /// Report types that can't be placed in a dashboard tile: the sized boards. A tiles
+        /// dashboard can, and shows in its tile through a TileboardContainer.
         /// </summary>
         public static readonly string[] BadDashboardTypes = new string[]
         {
             "MelvaVex.DashBoardWindowEx",
             "MelvaVex.DashBoardWindowExContrl",
-            "MelvaVex.DashBoardExControl",
-            "MelvaVex.DashBoardTilesControl"
+            "MelvaVex.DashBoardExControl"
         };
 
         /// <summary>

@@ -1596,8 +1596,8 @@ namespace MelvaVex
 
         /// <summary>
         /// When embedded as a tile of another board, this builds its own content through
-        /// DashBoard_Loaded and then clears the external flag. That ends the host's wait in
-        /// CalculateEntry.
+        /// DashBoard_Loaded, hands its tiles to the TileboardContainer that shows it, and then
+        /// clears the external flag. That ends the host's wait in CalculateEntry.
         /// </summary>
         bool ReportRendering.ReportLoaded(bool IsInWorkbook = false)
         {
@@ -1605,6 +1605,8 @@ namespace MelvaVex
             if (dashboardReport != null)
             {
                 DashBoard_Loaded(null, null);
+                if (alternateControl != null)
+                    ((IEmbeddedDisplayControl)alternateControl).SetModel(((IDataTableModelProvider)this).GetDataTableModel(), dashboardReport.Serialize());
                 isCalculatingExternally = false;
                 return true;
             }

@@ -558,7 +558,7 @@ namespace MelvaVex
 
         private void mnuDashBoardss_Click(object sender, RoutedEventArgs e)
         {
-            OpenWindowOrTab("Tile Board " + (tabL.Children.Count).ToString(), new AnyControl(new TileboardContainer()));
+            OpenWindowOrTab("Dashboard Set " + (tabL.Children.Count).ToString(), new DashBoardTilesControl());
         }
 
         private void mnuConnectedReport_Click(object sender, RoutedEventArgs e)
