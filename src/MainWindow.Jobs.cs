@@ -1897,10 +1897,19 @@ namespace MelvaVex
             });
         }
 
+        /// <summary>
+        /// Reloads the report list, and the project's standardized reports that the workbook
+        /// takes dynamic reports by.
+        /// </summary>
         public static void RefreshReports()
         {
             if (main != null)
                 main.reportControl.Refresh();
+            new AGetCollection(UISystem.activeproject, "CUSTOMREPORTS").ExecuteOnThread((call) =>
+            {
+                if (call.Succeeded())
+                    dynamicReportCollection = (AGetCollection)call;
+            });
         }
 
         private void RefreshModels()
