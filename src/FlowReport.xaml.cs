@@ -1,3 +1,4 @@
+using BCommon;
 using MelvaVex.BCommon;
 using MongoDB.Bson;
 using System.Collections.Generic;
@@ -131,6 +132,30 @@ namespace MelvaVex
             reports[editedIndex] = doc;
             editedIndex = -1;
             ShowReports();
+        }
+
+        /// <summary>
+        /// Saves the flow with its reports as a new report of the project.
+        /// </summary>
+        private void btnSave_Click(object sender, RoutedEventArgs e)
+        {
+            NameDescriptionDialog dlg = new NameDescriptionDialog(IFCGetTitle(), description);
+            dlg.Title = "Save Report";
+            dlg.Owner = MainWindow.main;
+            dlg.ShowDialog();
+            if (NameDescriptionDialog.cancelled)
+                return;
+            Report rpt = new Report(SerializeReport(0, NameDescriptionDialog.fileName, NameDescriptionDialog.description));
+            rpt.tags = BTools.ProcessTags(dlg.txtTags.Text);
+            string warnings = "";
+            if (Report.Add(rpt, ref warnings))
+            {
+                IFCSetTitle(rpt.name);
+                description = rpt.description;
+                MainWindow.RefreshReports();
+            }
+            else
+                MessageDialog.Show("Error Saving Report", warnings);
         }
 
         #region ICanSerializeReport
