@@ -59,7 +59,8 @@ namespace MelvaVex
         }
 
         /// <summary>
-        /// Takes the project's palette and tells every open form to redraw with it.
+        /// Takes the project's palette and tells every open form, in a window or in a tab of the main
+        /// window, to redraw with it.
         /// </summary>
         public static void SetPalette(BsonDocument _palette)
         {
@@ -72,6 +73,15 @@ namespace MelvaVex
                     f.PaletteUpdating();
                 else if (w.Content is IFormControl fc)
                     fc.PaletteUpdating();
+                else if (w is AnyWindow aw)
+                    aw.PaletteUpdating();
+                else if (w is EditInPlaceWindow ew)
+                    ew.PaletteUpdating();
+            }
+            if (MainWindow.main != null)
+            {
+                foreach (object o in MainWindow.main.tabL.Children.Cast<object>().Concat(MainWindow.main.tabR.Children.Cast<object>()))
+                    (o as IFormControl)?.PaletteUpdating();
             }
         }
 
