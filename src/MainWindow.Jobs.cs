@@ -1050,7 +1050,9 @@ namespace MelvaVex
             terminal.basic = new GallaRio.BCommon.Basic.Basic(terminal);
             var tabs = new TabControl();
             tabs.Items.Add(tab);
-            ShowWindow(new Window { Title = "Terminal", Content = tabs, Width = 1000, Height = 600 });
+            var window = new Window { Title = "Terminal", Content = tabs, Width = 1000, Height = 600 };
+            window.Closed += (s, a) => terminal.Close();
+            ShowWindow(window);
         }
 
         private void mnuFlushTemplates_Click(object sender, RoutedEventArgs e)

@@ -25,7 +25,8 @@ namespace GallaRio.BCommon.Basic
         const int ROWS = 25;
 
         /// <summary>
-        /// Program threads running on a canvas; the terminal ignores keys while it is not 0.
+        /// Threads drawing on a canvas; the terminal ignores keys while it is not 0. The 6502 run
+        /// is not counted, so that Esc reaches the terminal and stops it.
         /// </summary>
         internal static int theadCounter;
         /// <summary>
@@ -139,50 +140,42 @@ namespace GallaRio.BCommon.Basic
 
             var thread = new Thread(() => RunProgram(doc, programRam));
             thread.IsBackground = true;
-            Interlocked.Increment(ref theadCounter);
             thread.Start();
             return thread;
         }
 
         static void RunProgram(string doc, int[] programRam)
         {
-            try
+            var asm = new Assembler();
+            var assembled = asm.Assemble(doc, programRam);
+            if (asm.Errors.Count > 0)
             {
-                var asm = new Assembler();
-                var assembled = asm.Assemble(doc, programRam);
-                if (asm.Errors.Count > 0)
-                {
-                    foreach (var error in asm.Errors)
-                        BasicTerminal.WriteLn(error);
-                    return;
-                }
-                if (assembled.Count == 0)
-                {
-                    BasicTerminal.Report("no code");
-                    return;
-                }
-
-                var sim = new Simulate(programRam);
-                sim.SetAssembled(asm, assembled);
-                sim.ResetPC();
-                while (!simulatorCancelled)
-                {
-                    var msg = sim.step();
-                    if (msg != "")
-                    {
-                        BasicTerminal.Report(msg);
-                        break;
-                    }
-                    if (sim.forceBreak)
-                    {
-                        BasicTerminal.Report(sim.forceBreakInfo);
-                        break;
-                    }
-                }
+                foreach (var error in asm.Errors)
+                    BasicTerminal.WriteLn(error);
+                return;
             }
-            finally
+            if (assembled.Count == 0)
             {
-                Interlocked.Decrement(ref theadCounter);
+                BasicTerminal.Report("no code");
+                return;
+            }
+
+            var sim = new Simulate(programRam);
+            sim.SetAssembled(asm, assembled);
+            sim.ResetPC();
+            while (!simulatorCancelled)
+            {
+                var msg = sim.step();
+                if (msg != "")
+                {
+                    BasicTerminal.Report(msg);
+                    break;
+                }
+                if (sim.forceBreak)
+                {
+                    BasicTerminal.Report(sim.forceBreakInfo);
+                    break;
+                }
             }
         }
 
