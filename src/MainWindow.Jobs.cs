@@ -560,7 +560,7 @@ namespace MelvaVex
 
         private void mnuDashBoardss_Click(object sender, RoutedEventArgs e)
         {
-            OpenWindowOrTab("Tile Board " + (tabL.Children.Count).ToString(), new AnyControl(new TileboardContainer()));
+            OpenWindowOrTab("Dashboard Set " + (tabL.Children.Count).ToString(), new DashBoardTilesControl());
         }
 
         private void mnuConnectedReport_Click(object sender, RoutedEventArgs e)
@@ -1067,7 +1067,9 @@ namespace MelvaVex
             terminal.basic = new GallaRio.BCommon.Basic.Basic(terminal);
             var tabs = new TabControl();
             tabs.Items.Add(tab);
-            ShowWindow(new Window { Title = "Terminal", Content = tabs, Width = 1000, Height = 600 });
+            var window = new Window { Title = "Terminal", Content = tabs, Width = 1000, Height = 600 };
+            window.Closed += (s, a) => terminal.Close();
+            ShowWindow(window);
         }
 
         private void mnuFlushTemplates_Click(object sender, RoutedEventArgs e)
@@ -1926,10 +1928,19 @@ namespace MelvaVex
             });
         }
 
+        /// <summary>
+        /// Reloads the report list, and the project's standardized reports that the workbook
+        /// takes dynamic reports by.
+        /// </summary>
         public static void RefreshReports()
         {
             if (main != null)
                 main.reportControl.Refresh();
+            new AGetCollection(UISystem.activeproject, "CUSTOMREPORTS").ExecuteOnThread((call) =>
+            {
+                if (call.Succeeded())
+                    dynamicReportCollection = (AGetCollection)call;
+            });
         }
 
         private void RefreshModels()
