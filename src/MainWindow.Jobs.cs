@@ -96,7 +96,7 @@ namespace MelvaVex
             });
         }
 
-        private static string AskName(string title, string suggested)
+        internal static string AskName(string title, string suggested)
         {
             NameDialog nd = new NameDialog(suggested);
             nd.Title = title;

@@ -1678,12 +1678,17 @@ namespace MelvaVex
         }
 
         /// <summary>
-        /// A new project was made: the script is aimed at it.
+        /// Starts a new project: its name is asked, the script is aimed at it, and a CreateProject
+        /// step makes it when the script runs.
         /// </summary>
         internal void NewProject()
         {
-            if (UISystem.activeproject != null && txtProject.Text.Trim() == "")
-                txtProject.Text = UISystem.activeproject;
+            string name = MainWindow.AskName("New Project", "");
+            if (string.IsNullOrEmpty(name)) return;
+            txtProject.Text = name;
+            ScriptEntry entry = new ScriptEntry(new BsonDocument() { { "method", "CreateProject" }, { "name", name } });
+            AddAtCurrentEntry(entry);
+            ReDisplay(entry);
         }
 
         /// <summary>
