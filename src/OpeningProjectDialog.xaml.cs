@@ -63,6 +63,8 @@ namespace MelvaVex
             if (error == "")
             {
                 MainWindow.SystemSameProject(project, false, ignoreDependencies);
+                MainWindow.main?.SetupFromProject();
+                UserProfile.activeCredentials.SetProject(project);
                 Close();
                 return;
             }
