@@ -58,7 +58,7 @@ namespace MelvaVex.CustomControls
             List<RTable> tables = new List<RTable>();
             if (current == null)
                 return tables;
-            foreach (RTable t in current.GetSortedTables())
+            foreach (RTable t in current.GetSortedTables(MainWindow.showHidden))
             {
                 if (!isFromMainWindow || !HideTables.hiddenTables.Contains(t.name))
                     tables.Add(t);
@@ -87,7 +87,7 @@ namespace MelvaVex.CustomControls
                 ti.Tag = t;
                 ti.ToolTip = t.description != "" ? t.description : null;
                 ti.IsExpanded = expanded.Contains(t.name);
-                foreach (RField f in t.GetSortedFields())
+                foreach (RField f in t.GetSortedFields(MainWindow.showHidden))
                 {
                     TreeViewItem fi = global::BCommon.BTools.DJTreeviewItem();
                     fi.Header = f.name;
