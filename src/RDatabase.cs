@@ -63,12 +63,12 @@ namespace MelvaVex
 		}
 
 		/// <summary>
-		/// Tables in name order. Tables the structure marks hidden are left out unless
-		/// includeHidden is set.
+		/// Tables in the order the structure gives them (the order Order Tables sets). Tables the
+		/// structure marks hidden are left out unless includeHidden is set.
 		/// </summary>
 		public List<RTable> GetSortedTables(bool includeHidden = false)
 		{
-			return tables.Where(t => includeHidden || !t.hidden).OrderBy(t => t.name, System.StringComparer.OrdinalIgnoreCase).ToList();
+			return tables.Where(t => includeHidden || !t.hidden).ToList();
 		}
 
 		public string[] GetArrayOfTableNames()
