@@ -1196,8 +1196,12 @@ namespace MelvaVex
             this.cbProfile.Items.Clear();
         }
 
+        // The version of the first GetVersion reply; the title asks for it at each activation.
+        private static string fullVersion = null;
+
         internal static string GetFullVersion()
         {
+            if (fullVersion != null) return fullVersion;
             var vb = UserProfile.versionNo;
 
             try
@@ -1216,6 +1220,7 @@ namespace MelvaVex
                         {
                             vb += "." + build;
                         }
+                        fullVersion = vb;
                     }
                 }
             }
