@@ -15,7 +15,7 @@ namespace MelvaVex
     /// then one cell per header holding the data set counted there. A data set dropped on a cell
     /// becomes that cell's set; the selected cell's set is shown in the query text. The graph
     /// settings of the selected column are edited with the plot controls and kept in the graph
-    /// options by column index.
+    /// options by the column's header.
     /// </summary>
     internal class QueryMatrixSetupHelper
     {
@@ -187,6 +187,7 @@ namespace MelvaVex
             int c = selectedColumn - 1;
             if (c < 0 || c >= headers.Count)
                 return;
+            graphOptions?.columns.Remove(headers[c]);
             headers.RemoveAt(c);
             countAt.RemoveAt(c);
             foreach (BsonDocument entry in entries)
@@ -259,6 +260,12 @@ namespace MelvaVex
                 string name = Microsoft.VisualBasic.Interaction.InputBox("Column name", "Query Matrix", headers[c]);
                 if (name.Trim() == "")
                     return;
+                if (graphOptions != null && graphOptions.columns.Contains(headers[c]))
+                {
+                    BsonValue options = graphOptions.columns[headers[c]];
+                    graphOptions.columns.Remove(headers[c]);
+                    graphOptions.columns[name.Trim()] = options;
+                }
                 headers[c] = name.Trim();
                 changed = true;
                 Show();
@@ -372,7 +379,7 @@ namespace MelvaVex
             int c = selectedColumn - 1;
             if (graphOptions == null || c < 0 || c >= headers.Count)
                 return null;
-            string key = c.ToString();
+            string key = headers[c];
             if (!graphOptions.columns.Contains(key))
                 graphOptions.columns[key] = new BsonDocument { { "draw", true }, { "plotAxis", false }, { "axisNumber", 1 }, { "plotType", "Bar" } };
             return graphOptions.columns[key].AsBsonDocument;
