@@ -640,6 +640,31 @@ namespace MelvaVex
             ShowWindow(new DInline(NewCreator("BuildBakedField", "inlinedecode")));
         }
 
+        /// <summary>
+        /// The field menu's Engineering items: the decode or banding editor started on the
+        /// selected field, as the audit's Engineering menu starts them.
+        /// </summary>
+        internal void FieldEngineeringMenuClick(object sender, RoutedEventArgs e)
+        {
+            RField field = SelectedField();
+            if (field == null)
+                return;
+            switch ((sender as MenuItem)?.Header as string)
+            {
+                case "Decode":
+                    DInline decode = new DInline();
+                    decode.SetStartup(field);
+                    ShowWindow(decode);
+                    break;
+                case "Banding":
+                    AddCustomBanded banded = new AddCustomBanded();
+                    banded.SetStartup("", field);
+                    banded.Title = "Banded " + field.GetExtendedName();
+                    ShowWindow(banded);
+                    break;
+            }
+        }
+
         private void mnuWDecode_Click(object sender, RoutedEventArgs e)
         {
             ShowWindow(new WDInline(NewCreator("BuildBakedField", "wilddecode")));
@@ -1620,7 +1645,7 @@ namespace MelvaVex
                 return;
             }
             cmMainDropPopObject = GlobalDrag.GetDraggedObject();
-            if (cmMainDropPopObject != null && cmMainDropPop != null)
+            if ((cmMainDropPopObject != null || GlobalDrag.SupportsTargetSet()) && cmMainDropPop != null)
             {
                 cmMainDropPop.PlacementTarget = sender as UIElement;
                 cmMainDropPop.IsOpen = true;

@@ -67,7 +67,8 @@ namespace MelvaVex
 
 		/// <summary>
 		/// The field engineering submenu. Its entries are handled by the audit control that asks
-		/// for it; built without one, it is the constant menu of the main window.
+		/// for it; built without one, it is the constant menu of the main window, whose entries
+		/// act on the explorer's selected field.
 		/// </summary>
 		public static MenuItem MakeFieldEngineeringMenu(DataAuditControl owner)
 		{
@@ -78,6 +79,10 @@ namespace MelvaVex
 				if (owner != null)
 				{
 					item.Click += owner.EngineeringMenuClick;
+				}
+				else
+				{
+					item.Click += (s, e) => MainWindow.main?.FieldEngineeringMenuClick(s, e);
 				}
 				menu.Items.Add(item);
 			}
