@@ -88,9 +88,16 @@ namespace MelvaVex
                 BTools.HelpPlayVideoFile(key);
         }
 
+        /// <summary>
+        /// A help entry with a URL or a video opens it; one that holds only text is shown in the
+        /// floating help.
+        /// </summary>
         public static void OpenInlineHelp(string key)
         {
-            OpenHelp(key);
+            if (BTools.HelpHasURL(key) || BTools.HelpHasVideoFile(key))
+                OpenHelp(key);
+            else
+                MainWindow.OpenFloatingHelp(key);
         }
 
         /// <summary>
