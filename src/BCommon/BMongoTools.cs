@@ -142,13 +142,13 @@ namespace BCommon
         }
 
         /// <summary>
-        /// Null when the key is missing or not an array; non-string entries are skipped.
+        /// Empty when the key is missing or not an array; non-string entries are skipped.
         /// </summary>
         public static List<string> BsonStringArrayToList(this BsonDocument doc, string key)
         {
-            if (doc == null || !doc.Contains(key) || !doc[key].IsBsonArray)
-                return null;
             List<string> list = new List<string>();
+            if (doc == null || !doc.Contains(key) || !doc[key].IsBsonArray)
+                return list;
             foreach (BsonValue v in doc[key].AsBsonArray)
             {
                 if (v.IsString)
@@ -174,9 +174,9 @@ namespace BCommon
 
         public static List<long> BsonLongArrayToList(this BsonDocument doc, string key)
         {
-            if (doc == null || !doc.Contains(key) || !doc[key].IsBsonArray)
-                return null;
             List<long> list = new List<long>();
+            if (doc == null || !doc.Contains(key) || !doc[key].IsBsonArray)
+                return list;
             foreach (BsonValue v in doc[key].AsBsonArray)
             {
                 if (v.IsNumeric)

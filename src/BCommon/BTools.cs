@@ -142,7 +142,7 @@ namespace BCommon
         public static void LoadFromUserSection(string key, ref List<string> values)
         {
             List<string> stored = BMongoTools.BsonStringArrayToList(ReadUserSection(), key);
-            if (stored != null)
+            if (stored.Count > 0)
                 values = stored;
         }
 

@@ -1,4 +1,6 @@
+using BCommon;
 using MelvaVex;
+using MongoDB.Bson;
 using Xunit;
 
 namespace MelvaVex.Tests
@@ -22,6 +24,15 @@ namespace MelvaVex.Tests
         {
             Assert.Null(MongoTools.Serialize("{ \"method\" : "));
             Assert.Null(MongoTools.SerializeArray("[1, 2"));
+        }
+
+        [Fact]
+        public void MissingArrayReadsAsEmptyList()
+        {
+            var doc = new BsonDocument { { "urls", new BsonArray { "a" } } };
+            Assert.Equal(new[] { "a" }, doc.BsonStringArrayToList("urls"));
+            Assert.Empty(doc.BsonStringArrayToList("features"));
+            Assert.Empty(doc.BsonLongArrayToList("features"));
         }
     }
 }
