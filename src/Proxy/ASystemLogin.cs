@@ -418,6 +418,7 @@ namespace MelvaVex.Proxy
                                 featureVersion = BMongoTools.GetIntegerOrDefault(response, "featureVersion", 100);
                                 minVersion = BMongoTools.GetIntegerOrDefault(response, "minVersion", 100);
                                 features = BMongoTools.BsonLongArrayToList(response, "features");
+                                UISystem.scriptStorageOperatingMode = BMongoTools.GetString(response, "scriptStorageOperatingMode");
 
                                 if (response.Contains("configuration") && response["configuration"].IsBsonDocument)
                                 {
