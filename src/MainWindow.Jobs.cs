@@ -395,10 +395,13 @@ namespace MelvaVex
             if (project == null)
                 return;
             string table = Path.GetFileNameWithoutExtension(rd.returnValue);
-            ARaw create = new ARaw(new BsonDocument { { "method", "CreateOrOpenProject" }, { "project", project } });
+            ScriptRunnerControl.ScriptEntry step = new ScriptRunnerControl.ScriptEntry(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", project }, { "filename", rd.returnValue }, { "table", table } });
+            if (!ScriptRunnerControl.GuessFileLayout(step))
+                return;
+            ARaw create = new ARaw(new BsonDocument { { "method", "CreateOrOpenProject" }, { "name", project } });
             if (!create.Execute().Succeeded())
                 return;
-            ARaw load = new ARaw(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", project }, { "filename", rd.returnValue }, { "table", table } });
+            ARaw load = new ARaw(step.bson);
             if (!load.Execute().Succeeded())
                 return;
             ResetScreen();
@@ -416,7 +419,9 @@ namespace MelvaVex
             string table = AskName("Table Name", Path.GetFileNameWithoutExtension(rd.returnValue));
             if (table == null)
                 return;
-            RunRaw("Add Table", new BsonDocument { { "method", "CreateTableFromFile" }, { "project", UISystem.activeproject }, { "filename", rd.returnValue }, { "table", table } }, true);
+            ScriptRunnerControl.ScriptEntry step = new ScriptRunnerControl.ScriptEntry(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", UISystem.activeproject }, { "filename", rd.returnValue }, { "table", table } });
+            if (ScriptRunnerControl.GuessFileLayout(step))
+                RunRaw("Add Table", step.bson, true);
         }
 
         private void ChangePassword_Click(object sender, RoutedEventArgs e)

@@ -1722,20 +1722,29 @@ namespace MelvaVex
         {
             ScriptEntry entry = dtgScriptRad.SelectedItem as ScriptEntry;
             int index = GetSelectedIndex();
-            if (entry == null || index == -1) return;
-            global::GallaRio.Script.AutoGuesser guesser = new global::GallaRio.Script.AutoGuesser();
-            if (!guesser.AnalyzeFile(BMongoTools.Serialize(entry.originalScript)))
-            {
-                MessageDialog.Show("", "Cannot guess the file layout");
-                return;
-            }
-            guesser.ApplyGuess(entry);
+            if (entry == null || index == -1 || !GuessFileLayout(entry)) return;
             ScriptEntry guessed = new ScriptEntry(BMongoTools.Serialize(entry.originalScript));
             guessed.lastpersistedScript = entry.lastpersistedScript;
             scriptEntries[index] = guessed;
             ReDisplay(guessed);
             SetDisplayedEntry(guessed);
             MakeDirtyScript();
+        }
+
+        /// <summary>
+        /// Writes the guessed layout of the step's file into the step; false, once said, when it
+        /// cannot be guessed.
+        /// </summary>
+        internal static bool GuessFileLayout(ScriptEntry entry)
+        {
+            global::GallaRio.Script.AutoGuesser guesser = new global::GallaRio.Script.AutoGuesser();
+            if (!guesser.AnalyzeFile(BMongoTools.Serialize(entry.originalScript)))
+            {
+                MessageDialog.Show("", "Cannot guess the file layout");
+                return false;
+            }
+            guesser.ApplyGuess(entry);
+            return true;
         }
 
         /// <summary>
