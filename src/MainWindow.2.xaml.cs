@@ -602,13 +602,13 @@ namespace MelvaVex
         }
 
         private void OpenLastDroppedProject(bool justOpen, bool ignoreDependencines) {
-            OpenControl.OpenProject(UISystem.lastDroppedProject);
+            Open.OpenProject(UISystem.lastDroppedProject);
         }
 
         static private void StackPanelButton_Click(object sender, RoutedEventArgs e) {
             try {
 
-                OpenControl.OpenProject(((sender as Button).Content).ToString());
+                Open.OpenProject(((sender as Button).Content).ToString());
             }
             catch{
             }

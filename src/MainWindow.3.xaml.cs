@@ -208,7 +208,7 @@ namespace MelvaVex
                         // Writes the empty list into the ini document under "recentProjects".
                         // Errors while saving are swallowed.
                         BsonDocument doc = GetIni();
-                        doc["recentProjects"] = BMongoTools.ArrayToBSonArray(recentProjects);
+                        doc["recentProjects"] = ArrayToBSonArray(recentProjects);
                         SetIni(doc);
                     }
                     catch { }
@@ -229,7 +229,7 @@ namespace MelvaVex
                 if (Application.Current != null)
                 {
                     main.ResetScreen();
-                    OpenControl.OpenProject(s);
+                    Open.OpenProject(s);
                 }
             }
             catch { }
@@ -448,18 +448,18 @@ namespace MelvaVex
                             dataTable.Rows.Add(new object[] { "Injected", "True" });
                             if (rtable.sourceDoc != null && rtable.sourceDoc.Contains("hpOnline"))
                             {
-                                dataTable.Rows.Add(new object[] { "HomePath", BMongoTools.GetBooleanOrFalse(rtable.sourceDoc, "hpOnline") ? "Online" : "Offline" });
+                                dataTable.Rows.Add(new object[] { "HomePath", GetBooleanOrFalse(rtable.sourceDoc, "hpOnline") ? "Online" : "Offline" });
                             }
                             if (rtable.injectedSource != null)
                             {
-                                string formatTableProject = BMongoTools.GetString(rtable.injectedSource, "project");
+                                string formatTableProject = GetString(rtable.injectedSource, "project");
                                 // Projects that are empty or equal to "~~EXTERNAL~~" are not shown
                                 // as an injection source.
                                 if (formatTableProject != "" && formatTableProject != "~~EXTERNAL~~")
                                 {
                                     dataTable.Rows.Add(new object[] { "Inj Source", formatTableProject });
                                 }
-                                formatTableProject = BMongoTools.GetString(rtable.injectedSource, "createdTime");
+                                formatTableProject = GetString(rtable.injectedSource, "createdTime");
                                 if (formatTableProject != "")
                                 {
                                     dataTable.Rows.Add(new object[] { "Inj Source Date", formatTableProject });
@@ -474,7 +474,7 @@ namespace MelvaVex
                                 }
                                 else
                                 {
-                                    dataTable.Rows.Add(new object[] { "Is Package", BMongoTools.GetBooleanOrFalse(rtable.injectedSource, "isPackage") });
+                                    dataTable.Rows.Add(new object[] { "Is Package", GetBooleanOrFalse(rtable.injectedSource, "isPackage") });
                                 }
                             }
                         }

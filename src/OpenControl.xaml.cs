@@ -1,3 +1,5 @@
+// Other windows open a project through OpenControl under its short name, Open.
+global using Open = MelvaVex.OpenControl;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -532,7 +534,7 @@ namespace MelvaVex
         private void btnLast_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (lastProject != null && lastProject != "")
-                OpenControl.OpenProject(lastProject);
+                Open.OpenProject(lastProject);
         }
 
         private void btnNew_Click(object sender, RoutedEventArgs e)

@@ -30,6 +30,16 @@ namespace BCommon
         public const string APPNAME = "MelvaVex";
 
         /// <summary>
+        /// BMongoTools' readers by their plain names, for code that imports BTools with using static
+        /// (using static brings no extension method in as a plain name).
+        /// </summary>
+        public static string GetString(BsonDocument doc, string key) => BMongoTools.GetString(doc, key);
+
+        public static bool GetBooleanOrFalse(BsonDocument doc, string key) => BMongoTools.GetBooleanOrFalse(doc, key);
+
+        public static BsonArray ArrayToBSonArray<T>(IEnumerable<T> list) => BMongoTools.ArrayToBSonArray(list);
+
+        /// <summary>
         /// Squared distance in pixels a mouse must move before a press becomes a drag.
         /// </summary>
         public const double MOUSEMOVEDRAGDISTANCE = 16;
