@@ -1145,8 +1145,11 @@ namespace MelvaVex
             for (int i = 0; i < files.Count; i++)
             {
                 string table = AskName("Table Name", Path.GetFileNameWithoutExtension(names[i]));
-                if (table != null)
-                    RunRaw("Add Table", new BsonDocument { { "method", "CreateTableFromFile" }, { "project", UISystem.activeproject }, { "filename", files[i] }, { "table", table } }, true);
+                if (table == null)
+                    continue;
+                ScriptRunnerControl.ScriptEntry step = new ScriptRunnerControl.ScriptEntry(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", UISystem.activeproject }, { "filename", files[i] }, { "table", table } });
+                if (ScriptRunnerControl.GuessFileLayout(step))
+                    RunRaw("Add Table", step.bson, true);
             }
         }
 
