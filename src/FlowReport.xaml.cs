@@ -1,4 +1,3 @@
-using BCommon;
 using MelvaVex.BCommon;
 using MongoDB.Bson;
 using System.Collections.Generic;
@@ -139,23 +138,7 @@ namespace MelvaVex
         /// </summary>
         private void btnSave_Click(object sender, RoutedEventArgs e)
         {
-            NameDescriptionDialog dlg = new NameDescriptionDialog(IFCGetTitle(), description);
-            dlg.Title = "Save Report";
-            dlg.Owner = MainWindow.main;
-            dlg.ShowDialog();
-            if (NameDescriptionDialog.cancelled)
-                return;
-            Report rpt = new Report(SerializeReport(0, NameDescriptionDialog.fileName, NameDescriptionDialog.description));
-            rpt.tags = BTools.ProcessTags(dlg.txtTags.Text);
-            string warnings = "";
-            if (Report.Add(rpt, ref warnings))
-            {
-                IFCSetTitle(rpt.name);
-                description = rpt.description;
-                MainWindow.RefreshReports();
-            }
-            else
-                MessageDialog.Show("Error Saving Report", warnings);
+            SaveAsReport((n, d) => new Report(SerializeReport(0, n, d)), null);
         }
 
         #region ICanSerializeReport
