@@ -1681,13 +1681,15 @@ namespace MelvaVex
         }
 
         /// <summary>
-        /// Starts a new project: its name is asked, the script is aimed at it, and a CreateProject
-        /// step makes it when the script runs.
+        /// Starts a new project: its name is asked, a new script is started and aimed at it, and a
+        /// CreateProject step makes it when the script runs.
         /// </summary>
         internal void NewProject()
         {
             string name = MainWindow.AskName("New Project", "");
             if (string.IsNullOrEmpty(name)) return;
+            mnuNew_Click(null, null);
+            if (scriptEntries.Count != 0) return;
             txtProject.Text = name;
             ScriptEntry entry = new ScriptEntry(new BsonDocument() { { "method", "CreateProject" }, { "name", name } });
             AddAtCurrentEntry(entry);
