@@ -62,7 +62,7 @@ namespace MelvaVex
 
         protected override void ReadDefinition(BsonDocument def)
         {
-            fields = BMongoTools.BsonStringArrayToList(def, "fields") ?? new List<string>();
+            fields = BMongoTools.BsonStringArrayToList(def, "fields");
         }
     }
 }

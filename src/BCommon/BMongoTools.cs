@@ -308,7 +308,7 @@ namespace BCommon
         /// </summary>
         public static List<string> DeserializeStringArray(this BsonDocument doc, string key)
         {
-            return BsonStringArrayToList(doc, key) ?? new List<string>();
+            return BsonStringArrayToList(doc, key);
         }
 
         public static List<BsonArray> DeserializeBsonArrayArray(this BsonDocument doc, string key)

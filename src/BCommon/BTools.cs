@@ -883,7 +883,7 @@ namespace BCommon
             ARaw call = new ARaw(req);
             if (call.Execute().Succeeded())
             {
-                List<string> entries = BMongoTools.BsonStringArrayToList(call.response, "disk") ?? new List<string>();
+                List<string> entries = BMongoTools.BsonStringArrayToList(call.response, "disk");
                 RemoteDirectoryEntry.ReadFileInfo(call.response);
                 entries.Sort();
                 List<string> newfiles = new List<string>();

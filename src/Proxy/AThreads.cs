@@ -38,8 +38,7 @@ namespace MelvaVex.Proxy
             {
                 headers = BMongoTools.BsonStringArrayToList(response, "headers");
                 data = BMongoTools.BsonStringArrayToList(response, "data");
-                // A missing array leaves the result unset rather than empty, so both lists must be
-                // present before the sizes are read.
+                // A missing array reads as empty; the sizes decide whether the reply holds a table.
                 if (headers != null && data != null)
                 {
                     if (response.Contains("rows") && response.Contains("columns"))
