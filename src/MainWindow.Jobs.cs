@@ -116,7 +116,8 @@ namespace MelvaVex
 
         private void Window_Activated(object sender, EventArgs e)
         {
-            UpdateTitle();
+            // Nothing to do: the title is set on load and on closing a project, as asking the
+            // version here would bring a failed request's dialog back on each activation.
         }
 
         private void Window_Closed(object sender, EventArgs e)
@@ -861,9 +862,11 @@ namespace MelvaVex
         {
             ManageTargetDatasets mtd = new ManageTargetDatasets() { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             mtd.EditingDataSetCollection(new BsonDocument { { "targetDataSets", new BsonArray() } });
-            mtd.ShowDialog();
-            if (mtd.wasSaved && mtd.sets.Count > 0)
+            // Modeless, so sets can be dragged in from the main window; saving follows its close.
+            mtd.Closed += (o, a) =>
             {
+                if (!mtd.wasSaved || mtd.sets.Count == 0)
+                    return;
                 string name = AskName("Data Set Collection", "collection");
                 if (name == null)
                     return;
@@ -871,7 +874,8 @@ namespace MelvaVex
                 foreach (WaterfallSet s in mtd.sets)
                     sets.Add(new BsonDocument { { "name", s.name }, { "dataSet", s.detail.Serialize() } });
                 RunRaw("Data Set Collection", new BsonDocument { { "method", "SaveDataSetCollection" }, { "project", UISystem.activeproject }, { "name", name }, { "dataSets", sets } }, false, () => GetDataSetCollections());
-            }
+            };
+            mtd.Show();
         }
 
         private void menuTestHTMLNotepad_click(object sender, RoutedEventArgs e)
@@ -1431,14 +1435,16 @@ namespace MelvaVex
             ManageTargetDatasets mtd = new ManageTargetDatasets() { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             if (mtd.EditingDataSetCollection(collection, "dataSets"))
             {
-                mtd.ShowDialog();
-                if (mtd.wasSaved)
+                mtd.Closed += (o, a) =>
                 {
+                    if (!mtd.wasSaved)
+                        return;
                     BsonArray sets = new BsonArray();
                     foreach (WaterfallSet s in mtd.sets)
                         sets.Add(new BsonDocument { { "name", s.name }, { "dataSet", s.detail.Serialize() } });
                     RunRaw("Data Set Collection", new BsonDocument { { "method", "SaveDataSetCollection" }, { "project", UISystem.activeproject }, { "name", BMongoTools.GetString(collection, "name") }, { "dataSets", sets }, { "overwrite", true } }, false, () => GetDataSetCollections());
-                }
+                };
+                mtd.Show();
             }
         }
 
@@ -1479,8 +1485,11 @@ namespace MelvaVex
 
         private void trCollections_Drop(object sender, DragEventArgs e)
         {
-            // A data set dropped on a collection is added to it.
-            BsonDocument collection = SelectedCollection();
+            // A data set dropped on a collection, or on one of its entries, is added to it.
+            TreeViewItem item = VisualUpwardSearch<TreeViewItem>(e.OriginalSource as DependencyObject);
+            if (item != null && !(item.Tag is BsonDocument))
+                item = ItemsControl.ItemsControlFromItemContainer(item) as TreeViewItem;
+            BsonDocument collection = item == null ? null : item.Tag as BsonDocument;
             if (collection == null || !GlobalDrag.IsTargetSet())
                 return;
             GlobalDrag.DraggedTargetSet dts = GlobalDrag.AsTargetSet();
@@ -1810,6 +1819,8 @@ namespace MelvaVex
             {
                 leftSelectedTab = ti;
                 SplitLeftTab(null, null);
+                // New tools open on the right once a tab has moved there.
+                droppedOnLeft = tabBarR.Items.Count == 0;
             }
         }
 

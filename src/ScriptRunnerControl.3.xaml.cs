@@ -1021,18 +1021,25 @@ namespace MelvaVex
 
         /// <summary>
         /// Edits the step's target data sets; each set is written back as its document with its
-        /// name, or, for a collection, as name and dataSet.
+        /// name, or, for a collection, as name and dataSet under "dataSets". The editor is
+        /// modeless, so sets can be dragged in from the main window; the step is written on close.
         /// </summary>
         private void ManageDataSets(BsonDocument bson, bool collection)
         {
             if (bson == null) return;
-            if (!bson.Contains("targetDataSets")) bson["targetDataSets"] = new BsonArray();
+            string key = collection ? "dataSets" : "targetDataSets";
+            if (!bson.Contains(key)) bson[key] = new BsonArray();
             ManageTargetDatasets manage = new ManageTargetDatasets();
             manage.Owner = MainWindow.main;
             manage.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            bool ok = collection ? manage.EditingDataSetCollection(bson) : manage.EditingCollection(bson);
+            bool ok = collection ? manage.EditingDataSetCollection(bson, key) : manage.EditingCollection(bson);
             if (!ok) return;
-            manage.ShowDialog();
+            manage.Closed += (o, a) => WriteManagedDataSets(bson, manage, collection);
+            manage.Show();
+        }
+
+        private void WriteManagedDataSets(BsonDocument bson, ManageTargetDatasets manage, bool collection)
+        {
             if (!manage.wasSaved) return;
             BsonArray sets = new BsonArray();
             foreach (var set in manage.sets)
