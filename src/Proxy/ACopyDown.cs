@@ -66,7 +66,7 @@ namespace MelvaVex.Proxy
 
         /// <summary>
         /// Adds the new field to the open project's structure, typed like the field it was copied
-        /// from, so it shows before the next refresh.
+        /// from, and rebuilds the explorer so it shows there.
         /// </summary>
         public void AddedFieldLikeObject(string table, string field)
         {
@@ -83,6 +83,7 @@ namespace MelvaVex.Proxy
                 f.dataType = like.dataType;
             }
             t.fields.Add(f);
+            MainWindow.RefreshTreeAndSets();
         }
     }
 }

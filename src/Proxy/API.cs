@@ -68,9 +68,10 @@ namespace MelvaVex.Proxy
             new AGetDetailsEx(project, table).ExecuteOnThread(complete);
         }
 
+        // Every caller shows a failure's errors itself, so the call shows none.
         public static void CopyDown(string project, string primaryTable, string primaryField, string foreignTable, string name, TargetSet targetSet, bool overwrite, CompleteFunction complete)
         {
-            new ACopyDown(project, primaryTable, primaryField, foreignTable, name, targetSet, overwrite).ExecuteOnThread(complete);
+            new ACopyDown(project, primaryTable, primaryField, foreignTable, name, targetSet, overwrite) { reportErrors = false }.ExecuteOnThread(complete);
         }
 
         /// <summary>
@@ -236,9 +237,10 @@ namespace MelvaVex.Proxy
             new AGetDetails(project).ExecuteOnThread(complete);
         }
 
+        // Every caller shows a failure's errors itself, so the call shows none.
         public static void DeleteFields(string project, List<string> fields, CompleteFunction complete)
         {
-            new ADeleteFields(project, fields).ExecuteOnThread(complete);
+            new ADeleteFields(project, fields) { reportErrors = false }.ExecuteOnThread(complete);
         }
 
         /// <summary>
@@ -269,9 +271,10 @@ namespace MelvaVex.Proxy
             new AGetTemplates(project).ExecuteOnThread(complete);
         }
 
+        // Every caller shows a failure's errors itself, so the call shows none.
         public static void AddTemplate(string project, string name, List<string> fields, bool overwrite, CompleteFunction complete)
         {
-            new AAddTemplate(project, name, fields, overwrite).ExecuteOnThread(complete);
+            new AAddTemplate(project, name, fields, overwrite) { reportErrors = false }.ExecuteOnThread(complete);
         }
 
         public static void CreatePackage(string project, string name, bool push, string description, bool system, bool includeMeta, string targetProject, bool autolock, bool createMeta,
