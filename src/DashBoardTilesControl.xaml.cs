@@ -1596,14 +1596,17 @@ namespace MelvaVex
 
         /// <summary>
         /// When embedded as a tile of another board, this builds its own content through
-        /// DashBoard_Loaded, hands its tiles to the TileboardContainer that shows it, and then
-        /// clears the external flag. That ends the host's wait in CalculateEntry.
+        /// DashBoard_Loaded, waiting for each of its tiles, hands their models to the
+        /// TileboardContainer that shows it, and then clears the external flag. That ends the
+        /// host's wait in CalculateEntry.
         /// </summary>
         bool ReportRendering.ReportLoaded(bool IsInWorkbook = false)
         {
             reportHasLoaded = true;
             if (dashboardReport != null)
             {
+                // Its own tiles then calculate on this thread, so their models are ready below.
+                isCalculatingExternally = true;
                 DashBoard_Loaded(null, null);
                 if (alternateControl != null)
                     ((IEmbeddedDisplayControl)alternateControl).SetModel(((IDataTableModelProvider)this).GetDataTableModel(), dashboardReport.Serialize());

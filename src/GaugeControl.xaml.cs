@@ -993,6 +993,8 @@ namespace MelvaVex
         /// </summary>
         bool ReportRendering.ReportLoaded(bool IsInWorkbook = false)
         {
+            // The gauges always calculate on a task, so a host never waits for them.
+            isCalculatingExternally = false;
             try
             {
                 reportHasLoaded = true;
