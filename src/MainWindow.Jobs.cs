@@ -398,7 +398,7 @@ namespace MelvaVex
             if (project == null)
                 return;
             string table = Path.GetFileNameWithoutExtension(rd.returnValue);
-            ScriptRunnerControl.ScriptEntry step = new ScriptRunnerControl.ScriptEntry(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", project }, { "filename", rd.returnValue }, { "table", table } });
+            ScriptRunnerControl.ScriptEntry step = new ScriptRunnerControl.ScriptEntry(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", project }, { "filename", rd.InArea(rd.returnValue) }, { "table", table } });
             if (!ScriptRunnerControl.GuessFileLayout(step))
                 return;
             ARaw create = new ARaw(new BsonDocument { { "method", "CreateOrOpenProject" }, { "name", project } });
@@ -422,7 +422,7 @@ namespace MelvaVex
             string table = AskName("Table Name", Path.GetFileNameWithoutExtension(rd.returnValue));
             if (table == null)
                 return;
-            ScriptRunnerControl.ScriptEntry step = new ScriptRunnerControl.ScriptEntry(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", UISystem.activeproject }, { "filename", rd.returnValue }, { "table", table } });
+            ScriptRunnerControl.ScriptEntry step = new ScriptRunnerControl.ScriptEntry(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", UISystem.activeproject }, { "filename", rd.InArea(rd.returnValue) }, { "table", table } });
             if (ScriptRunnerControl.GuessFileLayout(step))
                 RunRaw("Add Table", step.bson, true);
         }
@@ -1151,7 +1151,7 @@ namespace MelvaVex
                 string table = AskName("Table Name", Path.GetFileNameWithoutExtension(names[i]));
                 if (table == null)
                     continue;
-                ScriptRunnerControl.ScriptEntry step = new ScriptRunnerControl.ScriptEntry(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", UISystem.activeproject }, { "filename", files[i] }, { "table", table } });
+                ScriptRunnerControl.ScriptEntry step = new ScriptRunnerControl.ScriptEntry(new BsonDocument { { "method", "CreateTableFromFile" }, { "project", UISystem.activeproject }, { "filename", rd.InArea(files[i]) }, { "table", table } });
                 if (ScriptRunnerControl.GuessFileLayout(step))
                     RunRaw("Add Table", step.bson, true);
             }

@@ -455,6 +455,15 @@ namespace MelvaVex
         }
 
         /// <summary>
+        /// A picked path as the server reads it: the token of the area it was picked from, then
+        /// the path, as "%DATAPATH%x/y.txt".
+        /// </summary>
+        internal string InArea(string path)
+        {
+            return (this.cbSource.SelectedIndex == 0 ? "%DATAPATH%" : "%SHAREDDATAPATH%") + path.TrimStart('/');
+        }
+
+        /// <summary>
         /// Returns null when the dialog was cancelled or no file is checked. Otherwise it returns
         /// the full paths of checked files and adds their bare names to shorts. returnValue is left
         /// as the last checked path.
