@@ -1011,7 +1011,12 @@ namespace MelvaVex
                     return;
                 }
             if (globalScriptRunner.Parent == null)
-                OpenWindowOrTab("Script Editor", globalScriptRunner);
+            {
+                // A closed editor window lets go of the editor, so that it opens again.
+                AnyWindow aw = OpenWindowOrTab("Script Editor", globalScriptRunner) as AnyWindow;
+                if (aw != null)
+                    aw.Closed += (o, a) => aw.gmain.Children.Remove(globalScriptRunner);
+            }
             else if (Window.GetWindow(globalScriptRunner) != null)
                 Window.GetWindow(globalScriptRunner).Activate();
         }
@@ -2006,7 +2011,8 @@ namespace MelvaVex
             EditTemplate et = new EditTemplate(seed) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             et.Title = "Create Template";
             et.ShowDialog();
-            if (et.cancelled)
+            // Ticked "Save as new template", the dialog has asked the name and saved it itself.
+            if (et.cancelled || et.chkSaveNewTemplate.IsChecked == true)
                 return;
             NameDialog dialog = new NameDialog((string)null);
             dialog.SetTranslateSpaces();
@@ -2042,7 +2048,7 @@ namespace MelvaVex
             EditTemplate et = new EditTemplate(new List<string>(GetTemplateFields(t))) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterScreen };
             et.Title = "Edit Template: " + t;
             et.ShowDialog();
-            if (!et.cancelled)
+            if (!et.cancelled && et.chkSaveNewTemplate.IsChecked != true)
                 SaveTemplate(t, et.fields);
         }
 
