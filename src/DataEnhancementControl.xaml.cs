@@ -41,6 +41,8 @@ namespace MelvaVex
         public static bool isAdminSystem = false;
         private SolidColorBrush whiteBrush = new SolidColorBrush(Colors.White);
         private SolidColorBrush lightGrayBrush = new SolidColorBrush(Colors.LightGray);
+        private static void FillSortedTableCombo(ComboBox combo, RDatabase database, bool includeHidden) => global::BCommon.BTools.FillSortedTableCombo(combo, database, includeHidden);
+        private static void FillSortedFieldCombo(ComboBox combo, RTable table) => global::BCommon.BTools.FillSortedFieldCombo(combo, table);
 
         public void IFCSetDescription(string d)
         {
@@ -134,8 +136,8 @@ namespace MelvaVex
 
             // Both table combos list the same tables, so the target and source may be the same
             // table.
-            global::BCommon.BTools.FillSortedTableCombo(cboTargetTable, UIStructure.database, false);
-            global::BCommon.BTools.FillSortedTableCombo(cboSourceTable, UIStructure.database, false);
+            FillSortedTableCombo(cboTargetTable, UIStructure.database, false);
+            FillSortedTableCombo(cboSourceTable, UIStructure.database, false);
             
             List<string> ruleStrings = new List<string>();
 
@@ -306,7 +308,7 @@ namespace MelvaVex
                     RTable? t = UIStructure.database.FindTable(tableName);
                     if (t != null)
                     {
-                        global::BCommon.BTools.FillSortedFieldCombo(cboLinkFieldTarget, t);
+                        FillSortedFieldCombo(cboLinkFieldTarget, t);
                     }
                 }
             }
@@ -322,7 +324,7 @@ namespace MelvaVex
                     RTable? t = UIStructure.database.FindTable(tableName);
                     if (t != null)
                     {
-                        global::BCommon.BTools.FillSortedFieldCombo(cboLinkFieldSource, t);
+                        FillSortedFieldCombo(cboLinkFieldSource, t);
                         // The source field list is rebuilt from the whole table each time, but
                         // fieldsToCopy is not cleared, so fields already moved stay selected and
                         // reappear on the left.
@@ -400,8 +402,8 @@ namespace MelvaVex
             p.ShowDialog();
 
             // The combos are refilled so a table added by the dialog can be chosen.
-            global::BCommon.BTools.FillSortedTableCombo(cboTargetTable, UIStructure.database, false);
-            global::BCommon.BTools.FillSortedTableCombo(cboSourceTable, UIStructure.database, false);
+            FillSortedTableCombo(cboTargetTable, UIStructure.database, false);
+            FillSortedTableCombo(cboSourceTable, UIStructure.database, false);
 
 
         }

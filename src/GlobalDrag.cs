@@ -112,6 +112,7 @@ namespace MelvaVex
             draggedForm = form;
             draggedObject = dragged;
         }
+        public static void SetDraggedObject(Object form) { SetDraggedObject(form, null); }
         internal static bool IsDiscrete()
         {
             return draggedObject != null && draggedObject.GetType() == typeof(DraggedValue);

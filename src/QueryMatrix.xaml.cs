@@ -436,7 +436,7 @@ namespace MelvaVex
             {
                 if (Keyboard.IsKeyDown(Key.LeftCtrl))
                 {
-                    GlobalDrag.SetDraggedObject(this, null);
+                    GlobalDrag.SetDraggedObject(this);
                     BTools.DoDragDrop(this, this, DragDropEffects.Copy);
                 }
                 return;

@@ -7,7 +7,8 @@ namespace MelvaVex.BCommon
 	public interface ICanSerializeReport
 	{
 		int NumberOfReports();
-		BsonDocument SerializeReport(int idx, string n, string d = "",object srcControl=null);
+		BsonDocument SerializeReport(int idx, string n, string d,object srcControl=null);
+		BsonDocument SerializeReport(int idx, string n) => SerializeReport(idx, n, "");
 		void CloseWindow();
 		bool HasLoaded();
 	}
