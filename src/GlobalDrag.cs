@@ -1,4 +1,5 @@
 using MongoDB.Bson;
+using Org.BouncyCastle.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;

@@ -6,6 +6,7 @@ using System.Text;
 using System.Windows.Controls;
 using BCommon;
 using MongoDB.Bson;
+using Telerik.Windows.Controls;
 
 namespace MelvaVex
 {

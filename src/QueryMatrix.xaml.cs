@@ -17,6 +17,7 @@ using BCommon;
 using RadioButton = System.Windows.Controls.RadioButton;
 using MelvaVex.Proxy;
 using System.Threading.Tasks;
+using static MFProfileControl.ProcessItem;
 using MFProfileControl;
 using ClosedXML.Excel;
 using System.Net.Http;

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using GallaRio;
 using System.Threading.Tasks;
 using BCommon;
 using Telerik.Windows.Controls;

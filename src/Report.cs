@@ -15,6 +15,7 @@ using System.Windows.Data;
 
 using System.Threading.Tasks;
 using System.Threading;
+using Telerik.Windows.Documents.Spreadsheet.Model;
 
 namespace MelvaVex
 {

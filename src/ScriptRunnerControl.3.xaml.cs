@@ -3,6 +3,7 @@ using MelvaVex.BCommon;
 using MelvaVex.Proxy;
 using DocumentFormat.OpenXml;
 using MongoDB.Bson;
+using Ookii.Dialogs.Wpf;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;

@@ -12,6 +12,7 @@ using DJServer.BCommon;
 using MongoDB.Bson.Serialization;
 using ClosedXML.Excel;
 using System.Text.Json;
+using Telerik.Windows.Controls;
 
 namespace MelvaVex;
 

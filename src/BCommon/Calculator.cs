@@ -1,3 +1,4 @@
+using DJServer;
 using Microsoft.VisualBasic.Devices;
 using MongoDB.Bson;
 using Parquet;
@@ -6,6 +7,7 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using MelvaVex.BCommon;
+using DJServer.BCommon;
 using MongoDB.Driver;
 using Parquet.Schema;
 using MelvaVex.Proxy;

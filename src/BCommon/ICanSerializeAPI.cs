@@ -1,3 +1,4 @@
+using DJServer.BCommon;
 using MongoDB.Bson;
 namespace MelvaVex.BCommon
 {

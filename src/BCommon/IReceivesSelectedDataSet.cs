@@ -1,5 +1,6 @@
 using MongoDB.Bson;
 using System.Windows.Controls;
+using Telerik.Windows.Controls.ChartView;
 
 namespace MelvaVex.BCommon
 {

@@ -1,5 +1,6 @@
 using static MelvaVex.DashBoardExControl;
 using MelvaVex.BCommon;
+using DJServer;
 using DJServer.BCommon;
 using MongoDB.Bson;
 using Newtonsoft.Json;

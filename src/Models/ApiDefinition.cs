@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
+using static BCommon.BMongoTools;
 
 namespace MelvaVex.Models
 {

@@ -2,6 +2,7 @@ using MongoDB.Bson;
 using BCommon;
 using System.Collections.Generic;
 using MelvaVex.Proxy;
+using GallaRio;
 
 namespace MelvaVex.Proxy
 {
