@@ -1,4 +1,5 @@
 using MongoDB.Bson;
+using Org.BouncyCastle.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
@@ -112,6 +113,7 @@ namespace MelvaVex
             draggedForm = form;
             draggedObject = dragged;
         }
+        public static void SetDraggedObject(Object form) { SetDraggedObject(form, null); }
         internal static bool IsDiscrete()
         {
             return draggedObject != null && draggedObject.GetType() == typeof(DraggedValue);

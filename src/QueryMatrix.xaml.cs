@@ -17,6 +17,7 @@ using BCommon;
 using RadioButton = System.Windows.Controls.RadioButton;
 using MelvaVex.Proxy;
 using System.Threading.Tasks;
+using static MFProfileControl.ProcessItem;
 using MFProfileControl;
 using ClosedXML.Excel;
 using System.Net.Http;
@@ -436,7 +437,7 @@ namespace MelvaVex
             {
                 if (Keyboard.IsKeyDown(Key.LeftCtrl))
                 {
-                    GlobalDrag.SetDraggedObject(this, null);
+                    GlobalDrag.SetDraggedObject(this);
                     BTools.DoDragDrop(this, this, DragDropEffects.Copy);
                 }
                 return;
