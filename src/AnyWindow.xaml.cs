@@ -131,7 +131,7 @@ namespace MelvaVex
                 MainWindow.RemoveProjectWindow(this);
                 MainWindow.SetFocus();
             }
-            else if (Login.TABMODE)
+            else if (Login.TABMODE && control != null)
             {
                 this.gmain.Children.Remove(control as UIElement);
                 MainWindow.OpenWindowOrTab(this.Title, control, false);
