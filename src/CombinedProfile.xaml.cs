@@ -883,6 +883,10 @@ namespace MelvaVex
             catch
             {
             }
+            finally
+            {
+                IsEnabled = true;
+            }
         }
 
         string IEmbeddedDisplayControl.GetTitle()
