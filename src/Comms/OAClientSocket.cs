@@ -286,6 +286,10 @@ namespace MelvaVex.Comms
                 {
                     System.Console.WriteLine(ex.ToString());
                 }
+                finally
+                {
+                    sender.Close();
+                }
 
             }
             catch (Exception ex)
@@ -337,7 +341,7 @@ namespace MelvaVex.Comms
                     }
                     // With OKTA, the port comes from the URL or the scheme default instead of
                     // Login.
-                    if (!UserProfile.isOKTA)
+                    if (!UserProfile.isOKTA && Login.GetPort() != 0)
                     {
                         ub.Port = Login.GetPort();
                     }
