@@ -225,6 +225,8 @@ namespace MelvaVex
             grdSelectedReports.Rebind();
             grdTemplates.Rebind();
             grdSelectedTemplates.Rebind();
+            grdStdReports.Rebind();
+            grdSelectedStdReports.Rebind();
         }
 
         /// <summary>
@@ -481,7 +483,7 @@ namespace MelvaVex
             }
 
             string prod = "";
-            if (cboTargetProject.SelectedIndex > 0)
+            if (cboTargetProject.SelectedIndex >= 0)
             {
                 if (cboTargetProject.SelectedItem.ToString() != "")
                 {
@@ -498,7 +500,7 @@ namespace MelvaVex
 
             // The selected-table list goes to the server as toHide. The three selected lists are
             // passed as the live lists behind the grids.
-            API.CreatePackage(UISystem.activeproject, name, pushToRDoc, "", system, includeMeta, prod, autolock, createmeta, toHide,
+            API.CreatePackage(UISystem.activeproject, name, pushToRDoc, locationId, system, includeMeta, prod, autolock, createmeta, toHide,
                                selectedReports, selectedTemplates, selectedstdReports, delegate (ABase _call)
                                {
                                    ACreatePackage createPackage = (ACreatePackage)_call;

@@ -277,10 +277,10 @@ namespace MelvaVex.Proxy
             new AAddTemplate(project, name, fields, overwrite) { reportErrors = false }.ExecuteOnThread(complete);
         }
 
-        public static void CreatePackage(string project, string name, bool push, string description, bool system, bool includeMeta, string targetProject, bool autolock, bool createMeta,
+        public static void CreatePackage(string project, string name, bool push, string location, bool system, bool includeMeta, string targetProject, bool autolock, bool createMeta,
             List<string> tables, List<string> reports, List<string> templates, List<string> standardReports, CompleteFunction complete)
         {
-            new ACreatePackage(project, name, push, description, system, includeMeta, targetProject, autolock, createMeta, tables, reports, templates, standardReports).ExecuteOnThread(complete);
+            new ACreatePackage(project, name, push, location, system, includeMeta, targetProject, autolock, createMeta, tables, reports, templates, standardReports).ExecuteOnThread(complete);
         }
     }
 }

@@ -184,7 +184,7 @@ namespace MelvaVex.Proxy
         public string project;
         public string name;
         public bool push;
-        public string description;
+        public string location;
         public bool system;
         public bool includeMeta;
         public string targetProject;
@@ -195,13 +195,13 @@ namespace MelvaVex.Proxy
         public List<string> templates;
         public List<string> standardReports;
 
-        public ACreatePackage(string _project, string _name, bool _push, string _description, bool _system, bool _includeMeta, string _targetProject, bool _autolock, bool _createMeta,
+        public ACreatePackage(string _project, string _name, bool _push, string _location, bool _system, bool _includeMeta, string _targetProject, bool _autolock, bool _createMeta,
             List<string> _tables, List<string> _reports, List<string> _templates, List<string> _standardReports)
         {
             project = _project;
             name = _name;
             push = _push;
-            description = _description;
+            location = _location;
             system = _system;
             includeMeta = _includeMeta;
             targetProject = _targetProject;
@@ -220,7 +220,7 @@ namespace MelvaVex.Proxy
                 { "project", project },
                 { "name", name },
                 { "push", push },
-                { "description", description ?? "" },
+                { "location", location ?? "" },
                 { "system", system },
                 { "includeMeta", includeMeta },
                 { "targetProject", targetProject ?? "" },
