@@ -4,6 +4,7 @@ using MelvaVex.Proxy;
 using MongoDB.Bson;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -258,13 +259,13 @@ namespace MelvaVex.CustomControls
 
                             if (NameDialog.cancelled) return;
 
-                            // double.TryParse and ToString use the current culture, so the percent
-                            // text sent depends on the user's locale settings.
+                            // double.TryParse reads the text in the user's current culture; the
+                            // percent is sent in the invariant culture so its format does not vary.
                             if (double.TryParse(NameDialog.fileName, out double percent))
                             {
                                 intrinsic = new SIntrinsic();
                                 intrinsic.function = "random%";
-                                intrinsic.fparams.Add(percent.ToString());
+                                intrinsic.fparams.Add(percent.ToString(CultureInfo.InvariantCulture));
                                 intrinsic.fparams.Add((DateTime.Now.Ticks / 10000).ToString());
                             }
                         }

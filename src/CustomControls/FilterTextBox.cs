@@ -1,6 +1,7 @@
 namespace MelvaVex.CustomControls;
 
 using System;
+using System.Globalization;
 using MongoDB.Bson;
 using System.Windows;
 using System.Windows.Controls;
@@ -125,7 +126,7 @@ public partial class FilterTextBox : UserControl
                 {
                     si = new SIntrinsic();
                     si.function = "random%";
-                    si.fparams.Add(d.ToString());
+                    si.fparams.Add(d.ToString(CultureInfo.InvariantCulture));
                     si.fparams.Add((DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond).ToString());
                 }
                 break;
