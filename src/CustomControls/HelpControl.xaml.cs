@@ -100,9 +100,9 @@ namespace MelvaVex.CustomControls
         private void txtFind_KeyUp(object sender, KeyEventArgs e)
         {
             TextRange textRange = new TextRange(txtDescription.Document.ContentStart, txtDescription.Document.ContentEnd);
-            // Clearing every property removes the previous highlights before a new search. An
+            // Clearing the background removes the previous highlights before a new search. An
             // empty search only clears them.
-            textRange.ClearAllProperties();
+            textRange.ApplyPropertyValue(TextElement.BackgroundProperty, null);
 
             string text = textRange.Text;
             string searchString = txtFind.Text;
