@@ -286,12 +286,18 @@ namespace MelvaVex.CustomControls
                     global::BCommon.BTools.BusyThenWaitForRendered();
                     // If "models" has fewer items than the entries list, segs[i] throws, and the
                     // empty catch below leaves the remaining tiles as placeholders.
-                    for (int i = 0; i < dashboardEntries.Count; i++)
+                    try
                     {
-                        DashboardEntry e = dashboardEntries[i];
-                        CalculateEntry(e, segs[i] as BsonDocument);
+                        for (int i = 0; i < dashboardEntries.Count; i++)
+                        {
+                            DashboardEntry e = dashboardEntries[i];
+                            CalculateEntry(e, segs[i] as BsonDocument);
+                        }
                     }
-                    global::BCommon.BTools.WaitForRenderedThenDone();
+                    finally
+                    {
+                        global::BCommon.BTools.WaitForRenderedThenDone();
+                    }
                 }
                 catch
                 {
@@ -421,8 +427,9 @@ namespace MelvaVex.CustomControls
                                 uc.SizeChanged += Control_SizeChanged;
                                 entry.control = ctl;
 
-                                // Cleared just before SetSerializedState, so the new control
-                                // receives null as its state.
+                                // Kept aside before clearing, so the new control still receives
+                                // its stored state.
+                                var savedState = entry.controlState;
                                 entry.controlState = null;
                                 rr.SetAlternateControl(entry.control);
                                 // Passing bmodel! to the constructor throws if there was no model
@@ -430,7 +437,7 @@ namespace MelvaVex.CustomControls
                                 // showing.
                                 rr.SetExternalModel(new DataTableModel(bmodel!, false));
                                 rr.ReportLoaded(isInWorkbook);
-                                entry.control.SetSerializedState(entry.controlState);
+                                entry.control.SetSerializedState(savedState);
 
                                 if (entry.controlTitle != null)
                                 {
