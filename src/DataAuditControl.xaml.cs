@@ -1360,6 +1360,7 @@ namespace MelvaVex
             // The checkbox is read on the UI thread before the background task starts, because WPF
             // controls cannot be read from that thread.
             bool exportProfiles = control.cbExportProfiles.IsChecked.Value;
+            List<object> visibleRows = gAudit.Items.Cast<object>().ToList();
             Task.Factory.StartNew(() =>
             {
                 Thread.Sleep(500);
@@ -1399,9 +1400,9 @@ namespace MelvaVex
                     dtEx.Columns.Add("Method");
 
                     // Only the rows the grid currently shows are exported, in the grid's current
-                    // order, so active filters apply. gAudit is read from the background thread
-                    // here.
-                    int max = gAudit.Items.Count;
+                    // order, so active filters apply. The rows are taken from the grid on the UI
+                    // thread before the task starts.
+                    int max = visibleRows.Count;
 
 
                     for (int c = 0; c < max; c++)
@@ -1410,7 +1411,7 @@ namespace MelvaVex
                         int i=0;
 
 
-                        var d = (gAudit.Items[c] as AuditInfo);
+                        var d = (visibleRows[c] as AuditInfo);
                         if (d != null)
                         {
                             row[i++] = d.Table;
