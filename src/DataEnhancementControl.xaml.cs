@@ -123,8 +123,8 @@ namespace MelvaVex
             // rebind rather than replacing it.
             grdSelectedFields.ItemsSource = fieldsToCopy;
 
-            // Registration happens in the constructor and is undone on Unloaded, so the receiver
-            // is not re-registered if the control is loaded again.
+            // Registration happens in the constructor, is undone on Unloaded and is made again
+            // when the control is loaded again.
             this.Unloaded += DataEnhancementControl_Unloaded;
 
             MainWindow.RegisterMessageReceiver(this as ISystemMessageReceiver);
@@ -160,6 +160,14 @@ namespace MelvaVex
         private void DataEnhancementControl_Unloaded(object sender, RoutedEventArgs e)
         {
             MainWindow.UnRegisterMessageReceiver(this as ISystemMessageReceiver);
+            this.Loaded -= DataEnhancementControl_Loaded;
+            this.Loaded += DataEnhancementControl_Loaded;
+        }
+
+        private void DataEnhancementControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            this.Loaded -= DataEnhancementControl_Loaded;
+            MainWindow.RegisterMessageReceiver(this as ISystemMessageReceiver);
         }
 
         public DataEnhancementControl()
@@ -325,9 +333,13 @@ namespace MelvaVex
                     if (t != null)
                     {
                         FillSortedFieldCombo(cboLinkFieldSource, t);
-                        // The source field list is rebuilt from the whole table each time, but
-                        // fieldsToCopy is not cleared, so fields already moved stay selected and
-                        // reappear on the left.
+                        // The source field list is rebuilt from the whole table each time, and
+                        // fieldsToCopy is cleared because its fields belong to the previous table.
+                        if (fieldsToCopy != null)
+                        {
+                            fieldsToCopy.Clear();
+                            grdSelectedFields.Rebind();
+                        }
                         FillSourceFieldGrid(t);
                     }
                 }
@@ -380,9 +392,8 @@ namespace MelvaVex
                     // entry after Rebind.
                     grdSelectedFields.ItemsSource = fieldsToCopy;
                     grdSelectedFields.Rebind();
-                    // Removing by index rather than by value keeps the right entry when two names
-                    // are equal.
-                    fields.RemoveAt(selIndex);
+                    // Removing by value finds the entry in fields whatever order the grid shows.
+                    fields.Remove(y);
                     grdSourceFields.Rebind();
                 }
             }
@@ -421,8 +432,13 @@ namespace MelvaVex
                 if (cell != null)
                 {
                     string y = "";
-
-                    fields.Add(y);
+                    FieldsToCopy? ftc = cell.Item as FieldsToCopy;
+                    if (ftc != null)
+                    {
+                        y = ftc.fieldName;
+                        fieldsToCopy.Remove(ftc);
+                        fields.Add(y);
+                    }
                 }
 
             }
