@@ -73,8 +73,8 @@ namespace MelvaVex {
             }
 
             /// <summary>
-            /// Field values are put into the template as they are, so a quote in a value appears
-            /// unchanged in the output text.
+            /// Field values are escaped for JSON, so a quote or line break in a value stays inside
+            /// its string.
             /// </summary>
             public string GetAsString(string hex) {
                 return @"""%KEY%"": {
@@ -83,7 +83,7 @@ namespace MelvaVex {
 ""video"": ""%VIDEO%"",
 ""html"": ""%HTML%"",
 ""hex"": ""%HEX%""
-    }".Replace("%KEY%", this.key).Replace("%DESCRIPTION%", this.description).Replace("%HEX%", hex).Replace("%TEXT%", this.text).Replace("%HTML%", this.html).Replace("%VIDEO%", this.video);
+    }".Replace("%KEY%", this.key).Replace("%DESCRIPTION%", JsonEscape(this.description)).Replace("%HEX%", hex).Replace("%TEXT%", JsonEscape(this.text)).Replace("%HTML%", JsonEscape(this.html)).Replace("%VIDEO%", JsonEscape(this.video));
             }
 
         
@@ -96,7 +96,12 @@ namespace MelvaVex {
 ""video"": ""%VIDEO%"",
 ""html"": ""%HTML%"",
 ""hex"": ""%HEX%""
-    }".Replace("%KEY%", this.key).Replace("%DESCRIPTION%", this.description).Replace("%HEX%", hex).Replace("%TEXT%", this.text).Replace("%HTML%", this.html).Replace("%VIDEO%", this.video);
+    }".Replace("%KEY%", this.key).Replace("%DESCRIPTION%", JsonEscape(this.description)).Replace("%HEX%", hex).Replace("%TEXT%", JsonEscape(this.text)).Replace("%HTML%", JsonEscape(this.html)).Replace("%VIDEO%", JsonEscape(this.video));
+            }
+
+            private static string JsonEscape(string s) {
+                if (s == null) return "";
+                return s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
             }
         }
 
