@@ -169,6 +169,7 @@ namespace MelvaVex
                                         break;
                                     }
                                 }
+                                loadingModel = "";
                             }
                             // This restores the selection that lblRefresh_MouseDown saved. The
                             // saved name is cleared after one match, so a later reload won't
@@ -253,6 +254,10 @@ namespace MelvaVex
                                             image.StreamSource = mem;
                                             image.EndInit();
                                             imageView.Source = image;
+                                        }
+                                        else
+                                        {
+                                            imageView.Source = null;
                                         }
                                     }
                                     catch
