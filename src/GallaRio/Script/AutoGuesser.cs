@@ -194,9 +194,9 @@ namespace GallaRio.Script
                             i++;
                         }
                     }
-                    // This returns true even when the server call did not succeed, and the grid
+                    // This returns false when the server call did not succeed, and the grid
                     // then keeps its prior types.
-                    return true;
+                    return result.Succeeded();
                 }
                 catch
                 {
