@@ -446,7 +446,7 @@ namespace MelvaVex
                 System.Threading.Thread.Sleep(500);
                 // Both the universe filter and the dropped subset are passed on each run. A null
                 // droppedTargetSet means only the base statistics are meaningful.
-                AGaugeStats f = new AGaugeStats(UISystem.activeproject, fields, universeBox.GetTargetSetOrNull(), droppedTargetSet);
+                AGaugeStats f = new AGaugeStats(UISystem.activeproject, fields, secondFilter != null ? TargetSet.AndCopies(universeBox.targetSet, secondFilter) : universeBox.GetTargetSetOrNull(), droppedTargetSet);
                 f.ExecuteOnThread((_call) =>
                 {
                     AGaugeStats call = (AGaugeStats)_call;
@@ -726,6 +726,9 @@ namespace MelvaVex
                 else
                 {
                     this.marker2.Visibility = Visibility.Hidden;
+                    this.rangea2.Max = this.rangea2.Min;
+                    this.rangeb2.Max = this.rangeb2.Min;
+                    this.rangec2.Max = this.rangec2.Min;
                     this.needle2.Value = stats_avg;
                 }
                 txtBlock2.Text = fld;
@@ -750,6 +753,9 @@ namespace MelvaVex
                 else
                 {
                     this.marker3.Visibility = Visibility.Hidden;
+                    this.rangea3.Max = this.rangea3.Min;
+                    this.rangeb3.Max = this.rangeb3.Min;
+                    this.rangec3.Max = this.rangec3.Min;
                     this.needle3.Value = stats_avg;
                 }
                 txtBlock3.Text = fld;
@@ -774,6 +780,9 @@ namespace MelvaVex
                 else
                 {
                     this.marker4.Visibility = Visibility.Hidden;
+                    this.rangea4.Max = this.rangea4.Min;
+                    this.rangeb4.Max = this.rangeb4.Min;
+                    this.rangec4.Max = this.rangec4.Min;
                     this.needle4.Value = stats_avg;
                 }
                 txtBlock4.Text = fld;
@@ -798,6 +807,9 @@ namespace MelvaVex
                 else
                 {
                     this.marker5.Visibility = Visibility.Hidden;
+                    this.rangea5.Max = this.rangea5.Min;
+                    this.rangeb5.Max = this.rangeb5.Min;
+                    this.rangec5.Max = this.rangec5.Min;
                     this.needle5.Value = stats_avg;
                 }
                 txtBlock5.Text = fld;
@@ -822,6 +834,9 @@ namespace MelvaVex
                 else
                 {
                     this.marker6.Visibility = Visibility.Hidden;
+                    this.rangea6.Max = this.rangea6.Min;
+                    this.rangeb6.Max = this.rangeb6.Min;
+                    this.rangec6.Max = this.rangec6.Min;
                     this.needle6.Value = stats_avg;
                 }
                 txtBlock6.Text = fld;
@@ -987,9 +1002,9 @@ namespace MelvaVex
         }
 
         /// <summary>
-        /// Rebuilds the entries and universe from report.def. Every entry must hold both "name" and
-        /// a "dataSet" document. Otherwise the exception stops the load partway and the method
-        /// returns false. reportHasLoaded is set first, so it is true even when loading fails.
+        /// Rebuilds the entries and universe from report.def. Every entry must hold "name"; a
+        /// missing "dataSet" loads as null. Otherwise the exception stops the load partway and the
+        /// method returns false. reportHasLoaded is set first, so it is true even when loading fails.
         /// </summary>
         bool ReportRendering.ReportLoaded(bool IsInWorkbook = false)
         {
@@ -1006,10 +1021,12 @@ namespace MelvaVex
                 var seriesArray = def["dataSets"].AsBsonArray;
                 foreach (BsonDocument ts in seriesArray)
                 {
-                    CorrelationControl.DataSetsEntry dse = new CorrelationControl.DataSetsEntry(ts["name"].AsString, ts["dataSet"].AsBsonDocument);
+                    CorrelationControl.DataSetsEntry dse = new CorrelationControl.DataSetsEntry(ts["name"].AsString, ts.Contains("dataSet") ? ts["dataSet"].AsBsonDocument : null);
                     targetSets.Add(dse);
                 }
                 lstDataSets.Items.Refresh();
+                for (int n = 1; n <= lstDataSets.Items.Count; n++)
+                    SetupGauges(n);
 
 
                 // load the universal filter set (if it exists)
