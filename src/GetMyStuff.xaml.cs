@@ -78,6 +78,7 @@ namespace MelvaVex
             /// refilled in place, so the list must be refreshed by hand after each change.
             /// </summary>
             private List<Entry> scriptEntries = new List<Entry>();
+        private int recordingRequest = 0;
         public static BsonArray returnArray;
         public GetMyStuff()
         {
@@ -141,6 +142,7 @@ namespace MelvaVex
             // The old entries are cleared before the request, so a failed fetch or a cleared
             // selection leaves an empty list.
             scriptEntries.Clear();
+            int request = ++recordingRequest;
 
             if (cbSourceProject.SelectedIndex == -1) return;
 
@@ -148,6 +150,7 @@ namespace MelvaVex
             new AGetRecording(project).ExecuteOnThread((ABase _call) =>           //#thread
             {
                 AGetRecording res = _call as AGetRecording;
+                if (request != recordingRequest) return;
                 if (res.success)
                 {
                     List<AGetRecording.Record> records = res.records;
