@@ -234,9 +234,9 @@ namespace MelvaVex
                         AddEntries(ref doc, "reports", cblReports);
                         AddEntries(ref doc, "stdreports", cblStdReports);
 
-                        // When the box is unchecked the package's homePath overwrites the job's; a
+                        // When the box is checked the package's homePath overwrites the job's; a
                         // package without homePath throws and makes this return false.
-                        if (cbUsePackageHomePath.IsChecked.Value == false)
+                        if (cbUsePackageHomePath.IsChecked.Value == true)
                             doc["homePath"] = pentry.doc["homePath"];
 
                         doc["name"] = pentry.doc["name"];
