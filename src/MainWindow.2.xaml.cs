@@ -266,14 +266,10 @@ namespace MelvaVex
                         menuItem.Visibility = Visibility.Collapsed;
                     }
                 }
-                // When imports are not allowed, every item except miImportList2 is hidden. When
-                // they are allowed, every item except miEditSet is hidden.
+                // When imports are not allowed, the import popup's items are hidden.
                 ContextMenu cmImportPopup = FindResource("cmImportOnlyPopup") as ContextMenu;
-                foreach (MenuItem menuItem in popup.Items) {
+                foreach (MenuItem menuItem in cmImportPopup.Items) {
                     if (menuItem.Name != "miImportList2" && !Login.AllowsImportList()) {
-                        menuItem.Visibility = Visibility.Collapsed;
-                    }
-                    else if (menuItem.Name != "miEditSet") {
                         menuItem.Visibility = Visibility.Collapsed;
                     }
                 }
@@ -368,9 +364,9 @@ namespace MelvaVex
             txtUserName.Header = userName;
 
             if (!Login.offLine) {
-                // A stored port of 0 means none is set, so 5555 is used. TimeSpan.Parse reads "10"
-                // as a count of days, not seconds.
-                if (!OAClientSocket.IsPortOpen(UserProfile.url, UserProfile.port == 0 ? 5555 : UserProfile.port, TimeSpan.Parse("10"))) {
+                // A stored port of 0 means none is set, so 5555 is used. The check waits up to
+                // 10 seconds.
+                if (!OAClientSocket.IsPortOpen(UserProfile.url, UserProfile.port == 0 ? 5555 : UserProfile.port, TimeSpan.FromSeconds(10))) {
                     MessageDialog.Show("Login Error", "Server or URL Port Incorrect. Correct settings and restart UI");
                 } else {
                     string projectName = UserProfile.activeCredentials.project;
@@ -425,16 +421,15 @@ namespace MelvaVex
         internal static void ProgramedDataModelsChanged() {
             MFProfileControl pc = null;
 
-            // Every profile control in the left area is notified. The right area is searched only
-            // when the last child checked on the left was not a profile control, so with a profile
-            // control last on the left, the ones on the right are skipped.
+            // Every profile control in the left area is notified, then every one in the right
+            // area.
             foreach (object o in main.tabL.Children) {
                 pc = o as MFProfileControl;
                 if (pc != null) {
                     pc.ProgramedDataModelsChanged();
                 }
             }
-            if (pc == null) {
+            if (main.tabR.Children.Count > 0) {
                 foreach (object o in main.tabR.Children) {
                     pc = o as MFProfileControl;
                     if (pc != null) {
@@ -618,9 +613,8 @@ namespace MelvaVex
             bool found = false;
             DataAuditControl dac = null;
 
-            // The right area is scanned only when the last left child was not an audit control,
-            // the same rule used for profile controls. The result is true if any control was
-            // refreshed.
+            // Audit controls in both areas are refreshed, the same rule used for profile
+            // controls. The result is true if any control was refreshed.
             foreach (object o in main.tabL.Children) {
                 dac = o as DataAuditControl;
                 if (dac != null) {
@@ -628,7 +622,7 @@ namespace MelvaVex
                     found = true;
                 }
             }
-            if (dac == null) {
+            if (main.tabR.Children.Count > 0) {
                 foreach (object o in main.tabR.Children) {
                     dac = o as DataAuditControl;
                     if (dac != null) {
