@@ -57,16 +57,9 @@ namespace MelvaVex
             {
                 BsonDocument b = new BsonDocument();
                 b["field"] = field;
-                // Only "Yes" writes a true flag; "No" leaves the key out. Because reading defaults
-                // a missing key to true, a "No" saved here reads back as "Yes".
-                if (this.empty == "Yes")
-                {
-                    b["empty"] = true;
-                }
-                if (this.sorted == "Yes") 
-                {
-                    b["sorted"] = true;
-                }
+                // Each flag is written as true or false, so a "No" saved here reads back as "No".
+                b["empty"] = this.empty == "Yes";
+                b["sorted"] = this.sorted == "Yes";
                 // An empty resolveTo is left out, and reading back gives whatever
                 // BMongoTools.GetString returns for a missing key.
                 if (this.resolveTo != "")
