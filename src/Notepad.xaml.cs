@@ -114,6 +114,7 @@ namespace MelvaVex
         {
             InitializeComponent();
             UISystem.Style(this);
+            this.Closing += FormClosing;
             if (bson != null)
             {
                 txtText.Text = "Loading.......";
@@ -132,6 +133,7 @@ namespace MelvaVex
         {
             InitializeComponent();
             UISystem.Style(this);
+            this.Closing += FormClosing;
             txtText.Text = "Loading.......";
             Dispatcher.BeginInvoke(() =>
             {
