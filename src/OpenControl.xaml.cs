@@ -331,17 +331,17 @@ namespace MelvaVex
         AGetProjects apiCall;
         public static bool isAdminSystem;
         /// <summary>
-        /// Open windows of the current project are hidden before the checks, so an early return
-        /// still leaves them hidden.
+        /// Open windows of the current project are hidden only once a project is about to be
+        /// opened, and shown again if opening fails.
         /// </summary>
         void OpenProject()
         {
-            MainWindow.HideAllProjectWindows(UISystem.activeproject);
             {
                 if (dgdProjectsList.SelectedItem == null)
                     return;
                 if (selectedProject != "")
                 {
+                    MainWindow.HideAllProjectWindows(UISystem.activeproject);
                     BusyOut(false);
                     btnOpenProject.IsEnabled = false;
                     // The dialog is modal, so the lines after ShowDialog run only once opening has
@@ -350,6 +350,7 @@ namespace MelvaVex
                     this.Visibility = Visibility.Hidden;
                     
                     dlg.ShowDialog();
+                    this.Visibility = Visibility.Visible;
                     btnOpenProject.IsEnabled = true;
                     BusyOut(true);
                     // An empty error string means success; only then are the new project's windows
@@ -361,6 +362,7 @@ namespace MelvaVex
                     }
                     else
                     {
+                        MainWindow.ShowAllProjectWindows(UISystem.activeproject);
                         MessageDialog.Show("", "Error opening project. " + dlg.error);
                     }
                 }
