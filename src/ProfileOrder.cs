@@ -61,15 +61,18 @@ namespace MelvaVex
                 // selections then shifts together, and an item already at the top stays put, which
                 // blocks those below it.
                 List<string> itemsToMoveDown = GetOrderedItemsSelectedItems(all);
+                int limit = 0;
                 foreach (string item in itemsToMoveDown)
                 {
                     int k = all.IndexOf(item);
-                    if (k > 0)
+                    if (k > limit)
                     {
                         string t = all[k];
                         all.RemoveAt(k);
                         all.Insert(k - 1, t);
                     }
+                    else
+                        limit = k + 1;
                 }
                 RePopulateAndReSelect(all, itemsToMoveDown);
             }
@@ -84,15 +87,18 @@ namespace MelvaVex
                 // When moving down the order is reversed, so the lowest item moves first and
                 // adjacent selections do not swap with each other.
                 itemsToMoveDown.Reverse();
+                int limit = lstFields.Items.Count - 1;
                 foreach (string item in itemsToMoveDown)
                 {
                     int k = all.IndexOf(item);
-                    if (k < lstFields.Items.Count - 1)
+                    if (k < limit)
                     {
                         string g = all[k];
                         all.RemoveAt(k);
                         all.Insert(k + 1, g);
                     }
+                    else
+                        limit = k - 1;
                 }
                 RePopulateAndReSelect(all, itemsToMoveDown);
             }
