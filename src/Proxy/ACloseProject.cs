@@ -32,7 +32,7 @@ namespace MelvaVex.Proxy
             // Success needs "closed" true in the response as well as a successful post.
             if (PostToServer() && BMongoTools.GetBooleanOrFalse(response, "closed"))
             {
-                UISystem.activeproject = project;
+                UISystem.activeproject = null;
                 success = true;
 
             }
