@@ -575,7 +575,7 @@ namespace MelvaVex.Proxy
                     // filters does not change genProfile's own target set.
                     var d = AGenProfile.Create(genProfile.Serialize());
 
-                    var tsNew = AndTargetSets(d.targetSet, dataSet);
+                    var tsNew = AndTargetSets(d.targetSet, dataSet != null ? new TargetSet(dataSet.Serialize()) : null);
                     tsNew = AndTargetSets(tsNew, secondaryFilter);
                     d.targetSet = TargetSet.SerializeOrNull(tsNew);
                     
