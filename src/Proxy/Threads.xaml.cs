@@ -260,7 +260,10 @@ namespace MelvaVex.Proxy
                 });
             }
             catch
-            { }
+            {
+                if (dispatcherTimer != null)
+                    dispatcherTimer.Start();
+            }
             finally
             {
                 // Re-enables the window even if the request failed before the callback ran. If the
