@@ -721,7 +721,7 @@ namespace MelvaVex
                     IsEnabled = true;
                 }
             }
-            catch { }
+            catch { IsEnabled = true; }
         }
 
         private void CopyData_Click(object sender, RoutedEventArgs e)
@@ -1046,9 +1046,10 @@ namespace MelvaVex
         ABase IProducesDataModelReturningAPICall.GetProxyObject()
         {
             TargetSet ts = null;
-            if (dataSet != null)
+            BsonDocument activeDataSet = useAlternateDataSet ? alternateDataset : dataSet;
+            if (activeDataSet != null)
             {
-                ts = new TargetSet(dataSet);
+                ts = new TargetSet(activeDataSet);
             }
           
             if (secondFilter != null)
