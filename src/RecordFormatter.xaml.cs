@@ -423,8 +423,8 @@ namespace MelvaVex
         Boolean useAlternateDataSet = false;
         /// <summary>
         /// The alternate dataset is only recorded, together with its flag, for the length of one
-        /// Calculate call, and both are reset even if Calculate throws. GetProxyObject does not
-        /// read them, so the proxy still uses secondFilter or dataSet.
+        /// Calculate call, and both are reset even if Calculate throws. GetProxyObject reads
+        /// them while Calculate builds the proxy, so the alternate dataset is used for that call.
         /// </summary>
         void ReportRendering.CalculateWithAlternateDataSet(BsonDocument dataSet)
         {
@@ -583,20 +583,25 @@ namespace MelvaVex
                 // Clearing the model first means GetModel returns null while a calculation is
                 // running. It is not left holding results from an earlier definition.
                 resultDataModel = null;
+                // The proxy is built here, while any alternate dataset is still set, and is
+                // executed off the UI thread.
+                ATransposeView pv = (this as IProducesDataModelReturningAPICall).GetProxyObject() as ATransposeView;
                 // The panel stays disabled until the dispatcher callback's finally block runs.
                 // This stops further clicks or drops from starting an overlapping calculation.
                 IsEnabled = false;
-                ATransposeView pv = null;
-                // The proxy is built and executed off the UI thread. Touching the grid is only
-                // allowed inside the BeginInvoke callback below. If GetProxyObject returns
-                // something other than ATransposeView, pv is null and Execute throws inside the
-                // task. BeginInvoke is then never reached, so IsEnabled is not restored.
+                // Touching the grid is only allowed inside the BeginInvoke callback below. If
+                // Execute throws inside the task, the model stays null and the callback still runs.
                 Task t = new Task(() =>
                 {
-                    pv = (this as IProducesDataModelReturningAPICall).GetProxyObject() as ATransposeView;
-
-                    pv.Execute();
-                    resultDataModel = pv.model;
+                    try
+                    {
+                        pv.Execute();
+                        resultDataModel = pv.model;
+                    }
+                    catch
+                    {
+                        resultDataModel = null;
+                    }
                     // The grid belongs to the UI thread, so it can only be updated through the
                     // Dispatcher.
                     this.Dispatcher.BeginInvoke(() =>
@@ -719,7 +724,7 @@ namespace MelvaVex
             }
             catch
             {
-
+                IsEnabled = true;
             }
 
         }
@@ -1003,14 +1008,19 @@ namespace MelvaVex
         }
 
         /// <summary>
-        /// The target set is chosen by precedence: the secondary filter from a dashboard first,
+        /// The target set is chosen by precedence: an alternate dataset from
+        /// CalculateWithAlternateDataSet first, then the secondary filter from a dashboard,
         /// then the dataset from a drop or a saved definition, and last all rows of reportTable.
         /// The secondary filter is serialized and rebuilt so the proxy gets a separate copy.
         /// </summary>
         ABase IProducesDataModelReturningAPICall.GetProxyObject()
         {
             TargetSet ts = null;
-            if (secondFilter != null)
+            if (useAlternateDataSet && alternateDataset != null)
+            {
+                ts = new TargetSet(alternateDataset);
+            }
+            else if (secondFilter != null)
             {
                 ts = new TargetSet(secondFilter.Serialize());
             }
