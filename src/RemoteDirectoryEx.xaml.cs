@@ -345,8 +345,8 @@ namespace MelvaVex
         /// <summary>
         /// With files, the result is subDirectory + "/" + the selected name, and the slash is added
         /// only if missing. With no selection the result is the directory itself. In directory-only
-        /// mode the name is appended directly, which relies on subDirectory ending in '/' or being
-        /// "".
+        /// mode a "/" is added before the name when subDirectory is not "" and lacks a trailing
+        /// '/'.
         /// </summary>
         private void Open()
         {
@@ -364,6 +364,8 @@ namespace MelvaVex
             {
                 if (this.lstDirectories.SelectedItem != null)
                 {
+                    if (returnValue != "" && !returnValue.EndsWith("/"))
+                        returnValue += "/";
                     returnValue += this.lstDirectories.SelectedItem.ToString();
                 }
             }
@@ -405,7 +407,7 @@ namespace MelvaVex
                 {
                     // Subdirectories are always stored with a trailing '/', which the ".." scan
                     // above expects.
-                    this.subDirectory = subDirectory + rd.ToString() + "/";
+                    this.subDirectory = subDirectory + (subDirectory != "" && !subDirectory.EndsWith("/") ? "/" : "") + rd.ToString() + "/";
                     ReadDirectory(this.cbSource.SelectedIndex == 0 ? "%DATAPATH%" : "%SHAREDDATAPATH%",this.subDirectory);
                     this.Title = orgTitle + " : " + subDirectory;
                     int loc2 = searchBase.IndexOf(this.subDirectory);
