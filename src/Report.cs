@@ -671,7 +671,7 @@ namespace MelvaVex
 
                 if (report.type == "MelvaVex.DJSpreadsheet")
                 {
-                    DJSpreadsheet dac = new DJSpreadsheet();
+                    DJSpreadsheet dac = new DJSpreadsheet(report);
                     uc = dac;
                     return uc;
                 }
