@@ -551,6 +551,8 @@ namespace MelvaVex
                     if (pull.Succeeded())
                     {
                         pull.GetReturnedProject();
+                        currentHistoryEntry = null;
+                        txtLog.Text = "";
                         Load(pull.script);
                     }
                     else
@@ -577,6 +579,8 @@ namespace MelvaVex
                 pull.Execute();
                 if (pull.Succeeded())
                 {
+                    currentHistoryEntry = null;
+                    txtLog.Text = "";
                     Load(pull.script);
                 }
                 else
