@@ -362,8 +362,9 @@ namespace MelvaVex
                 jout.Add("]");
                 System.IO.File.WriteAllLines(fileName, jout);
             }
-            catch
+            catch (Exception ex)
             {
+                MessageDialog.Show(ex.Message);
             }
         }
 
