@@ -313,13 +313,13 @@ namespace MelvaVex
                                 string taskName = variable + "-" + id;
                                 OAClientSocket.GlobalAsyncCalls.Register(taskName);
                                 {
-                                    // All tasks in a batch write into the same cpybson and
-                                    // entry.raw, so the value and the raw call an iteration sees
-                                    // depend on timing.
-                                    cpybson[variable] = id.ToString();
-                                    outerLevelCall = false;
-                                    entry.raw = new ARaw(cpybson);
-                                    entry.raw.Execute(lockcode, runnersInstanceId);
+                                    // Each task works on its own copy of cpybson and its own raw
+                                    // call; entry.raw keeps the last one assigned.
+                                    BsonDocument iterBson = (BsonDocument)cpybson.DeepClone();
+                                    iterBson[variable] = id.ToString();
+                                    ARaw iterRaw = new ARaw(iterBson);
+                                    entry.raw = iterRaw;
+                                    iterRaw.Execute(lockcode, runnersInstanceId);
                                 }
                                 OAClientSocket.GlobalAsyncCalls.Deregister(taskName);
                                 Dispatcher.BeginInvoke(new Action(() =>
@@ -587,16 +587,15 @@ namespace MelvaVex
                         dropOnError = BMongoTools.GetBooleanOrFalse(cpybson, "dropOnError"); 
                         continue; 
                     }
-                    // A nested script is run by a recursive call that is not awaited, so the
-                    // failed check below only sees failures that are set before that call first
-                    // yields.
+                    // A nested script is run by an awaited recursive call, so the failed check
+                    // below sees failures from the nested entries.
                     if (entry.subScriptBson != null )
                     {
                         long sticks = DateTime.Now.Ticks / 10000;
                         entry.state = "Running";
                         try
                         {
-                            Run(entry.subScriptEntries, -1,-1, isFullRun, false);
+                            await Run(entry.subScriptEntries, 0, entry.subScriptEntries.Count, isFullRun, false);
                             if (failed)
                             {
                                 entry.stime = ((DateTime.Now.Ticks / 10000 - sticks) / 1000.0).ToString("0.##");
@@ -851,12 +850,12 @@ namespace MelvaVex
                     }
                 }
 
-                // runOk is set only when the loop finishes without an exception. An exception is
-                // swallowed, and cleanup below still runs.
+                // runOk is set only when the loop finishes without an exception. An exception
+                // marks the run failed, and cleanup below still runs.
                 foreach (var t in tasks) t.Wait();
                 runOk = true;
             }
-            catch { };
+            catch { failed = true; };
 
 #pragma warning disable CS8600 // Converting null literal or possible null value to non-nullable type.
             if ( outerLevelCall )
@@ -943,9 +942,8 @@ namespace MelvaVex
                     }
                 }));
 
-                // This sits inside an outerLevelCall block, so !outerLevelCall is false here and
-                // the drop never runs.
-                if ( !outerLevelCall && failed && dropOnError )
+                // The project is dropped when the run failed and dropOnError is set.
+                if ( failed && dropOnError )
                 {
                     string progId = runningProject;
                     API.DropProject(progId, _call => { if (((ADropProject)_call).Succeeded()) { txtError.Text += "\r\n\r\nProject Dropped";  } });
