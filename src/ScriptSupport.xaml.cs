@@ -786,7 +786,11 @@ namespace MelvaVex
               }
             catch { };
             }
-          File.Delete( path );
+          try
+            {
+            File.Delete( path );
+            }
+          catch { };
           // If the delete failed, the file still exists and saving is refused instead of writing
           // over it.
           if (!File.Exists(path))
@@ -1018,6 +1022,7 @@ namespace MelvaVex
       {
       // row is 1-based, so row 1 selects scriptEntries[0]. Zero or a value above the entry count
       // throws, because there is no catch here.
+      dtgScriptRad.SelectedItems.Clear();
       dtgScriptRad.SelectedItems.Add( scriptEntries[row-1] );
       // Scrolls twice with UpdateLayout in between. The first scroll can measure against a layout
       // that is out of date, and the second uses the settled layout.
