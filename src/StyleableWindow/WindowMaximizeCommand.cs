@@ -16,9 +16,9 @@ namespace MelvaVex.StyleableWindow
         {
             if (parameter is Window window)
             {
-                // Always sets Normal, so executing it restores the window from any state,
-                // including maximized.
-                window.WindowState = WindowState.Normal;
+                // Maximizes the window, or restores it to Normal when it is already
+                // maximized.
+                window.WindowState = window.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
             }
         }
     }
