@@ -32,6 +32,7 @@ namespace MelvaVex
             this.Loaded += MessageDialog_Loaded;
             myTimer = new DispatcherTimer();
             myTimer.Tick += closeOnTimer;
+            this.Closed += (s, e) => myTimer.Stop();
             // The countdown starts in the constructor, before the text is set or the window is
             // shown, so the ten seconds include setup time.
             myTimer.Interval = new TimeSpan(0, 0, 10);
