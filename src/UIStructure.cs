@@ -168,7 +168,7 @@ internal class UIStructure
         }
         catch
         {
-
+            campaignDetailsModelException = true;
         }
 
 
@@ -178,10 +178,14 @@ internal class UIStructure
             {
                 campaignDetailsModel = new DataTableModel(call.response["model"].AsBsonDocument);
             }
+            else
+            {
+                campaignDetailsModelException = true;
+            }
         }
         catch
         {
-
+            campaignDetailsModelException = true;
         }
 
     }
