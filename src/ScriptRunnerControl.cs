@@ -296,7 +296,7 @@ namespace MelvaVex
                         int Max = 8;
                         Task[] tasksArray = new Task[Max];
 
-                        int maxxx = 0;
+                        int peakAsyncCalls = 0;
                         int shownId = 0;
                         int n = 0;
 
@@ -309,7 +309,7 @@ namespace MelvaVex
                                 // and then registers itself under "variable-id", for example
                                 // "i-3". Later ASyncWait entries wait on these names as well.
                                 Comms.OAClientSocket.GlobalAsyncCalls.Wait();
-                                maxxx = Math.Max(OAClientSocket.GlobalAsyncCalls.GetAll().Count, maxxx);
+                                peakAsyncCalls = Math.Max(OAClientSocket.GlobalAsyncCalls.GetAll().Count, peakAsyncCalls);
                                 string taskName = variable + "-" + id;
                                 OAClientSocket.GlobalAsyncCalls.Register(taskName);
                                 {
