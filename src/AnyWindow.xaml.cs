@@ -46,7 +46,7 @@ namespace MelvaVex
             control = _control;
             if (control != null)
             {
-                IFormControl ifc = control as IFormControl;
+                IFormControl ifc = control;
                 if (ifc != null)
                     ifc.IFCSetOwner(this);
                 // Gauge windows get a fixed minimum width of 800 and ignore the control's own

@@ -49,7 +49,7 @@ namespace MelvaVex
             // registration or load handler.
             if (control != null)
             {
-                (control as IFormControl)?.IFCSetOwner(this);
+                control?.IFCSetOwner(this);
                 // Gauges get a fixed minimum width of 800 instead of the control's own minimum
                 // width. Minimum height still takes the larger of the two.
                 if (control is GaugeControl)

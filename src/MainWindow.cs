@@ -317,7 +317,7 @@ namespace MelvaVex
 							(control as UserControl).Width = main.tabL.ActualWidth;
 							(control as UserControl).Height = main.tabL.ActualHeight;
 						}
-						IFormControl i = control as IFormControl;
+						IFormControl i = control;
 						if (i != null)
 						{
 							i.IFCSetOwner(ti);
@@ -345,7 +345,7 @@ namespace MelvaVex
 
 						ti.SetLabel(title);
 						main.tabBarR.Items.Add(ti);
-						IFormControl i = control as IFormControl;
+						IFormControl i = control;
 						if (i != null)
 						{
 							i.IFCSetOwner(ti);
