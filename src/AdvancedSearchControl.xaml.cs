@@ -1646,7 +1646,7 @@ namespace MelvaVex
 			try
 			{
 				DJSpreadsheet cntl = new();									
-				(cntl as DJSpreadsheet).SetUnconnectedPossiblyHotModel(currentModel);
+				cntl.SetUnconnectedPossiblyHotModel(currentModel);
 				AnyWindow wnd = new AnyWindow(cntl as UserControl);
 				MainWindow.Adopt(wnd);
 				

@@ -1209,7 +1209,7 @@ namespace MelvaVex
                     {
                         if (c is ProcessItem)
                         {
-                            iList.Add(c as ProcessItem);
+                            iList.Add(c);
                         }
                     }
                     processGridpad = new ProcessGridpad(this, iList);

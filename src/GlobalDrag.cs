@@ -37,7 +37,7 @@ namespace MelvaVex
         static internal bool IsFlagFieldField()
         {
             if(AsField()!=null && AsField().FieldObject != null)
-            return ((AsField().FieldObject as RField).flag);
+            return (AsField().FieldObject.flag);
 
             
             return false;

@@ -456,7 +456,7 @@ namespace MelvaVex
                 if (field != null)
                 {
 
-                    RField fld = field as RField;
+                    RField fld = field;
                     RTable table = fld.table;
                     RTable primaryTable = UISystem.GetOnlyPrimaryTableJoinedToThisTable(table);
                     // The aggregate function name is the lower-cased menu header, for example
@@ -534,7 +534,7 @@ namespace MelvaVex
 
 				if (table != null)
 				{
-					RTable tbl = table as RTable;
+					RTable tbl = table;
 					// The aggregate is built against the single primary table joined to this
 					// table. When there is none, nothing happens and no message is shown.
 					RTable primaryTable = UISystem.GetOnlyPrimaryTableJoinedToThisTable( tbl);

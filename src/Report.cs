@@ -318,7 +318,7 @@ namespace MelvaVex
                         // returns false.
                         foreach (BsonDocument _entry in def["entries"].AsBsonArray)
                         {
-                            BsonDocument entry = (BsonDocument)_entry;
+                            BsonDocument entry = _entry;
                             BsonDocument breport = entry["report"].AsBsonDocument;
                             if (!breport["def"].AsBsonDocument.Contains("serializedAPI")) return false;
                         }

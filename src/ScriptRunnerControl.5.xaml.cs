@@ -885,8 +885,8 @@ namespace MelvaVex
                             {
                                 if(d.ElementCount == 1)
                                 {
-                                    string field = ((BsonDocument)d).ElementAt(0).Name;
-                                    string variable = ((BsonDocument)d).ElementAt(0).Value.ToString();
+                                    string field = d.ElementAt(0).Name;
+                                    string variable = d.ElementAt(0).Value.ToString();
                                     if(response.Contains(field))
                                     {
                                         Add(variable, response[field]);
