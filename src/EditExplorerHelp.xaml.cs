@@ -580,43 +580,43 @@ namespace MelvaVex {
                 cm = new ContextMenu();
 
                 var fFamily = MenuHelper.CreateMenu("Font Family");
-                (fFamily.Items as ItemCollection).Add(MenuHelper.CreateMenu("Arial", changeFont));
-                (fFamily.Items as ItemCollection).Add(MenuHelper.CreateMenu("Calibri", changeFont));
-                (fFamily.Items as ItemCollection).Add(MenuHelper.CreateMenu("Courier New", changeFont));
-                (cm.Items as ItemCollection).Add(fFamily);
+                fFamily.Items.Add(MenuHelper.CreateMenu("Arial", changeFont));
+                fFamily.Items.Add(MenuHelper.CreateMenu("Calibri", changeFont));
+                fFamily.Items.Add(MenuHelper.CreateMenu("Courier New", changeFont));
+                cm.Items.Add(fFamily);
 
 
                 var fSize = MenuHelper.CreateMenu("Font Size");
-                (fSize.Items as ItemCollection).Add(MenuHelper.CreateMenu("10", changeFontSize));
-                (fSize.Items as ItemCollection).Add(MenuHelper.CreateMenu("12", changeFontSize));
-                (fSize.Items as ItemCollection).Add(MenuHelper.CreateMenu("14", changeFontSize));
-                (fSize.Items as ItemCollection).Add(MenuHelper.CreateMenu("16", changeFontSize));
-                (fSize.Items as ItemCollection).Add(MenuHelper.CreateMenu("18", changeFontSize));
-                (fSize.Items as ItemCollection).Add(MenuHelper.CreateMenu("20", changeFontSize));
-                (cm.Items as ItemCollection).Add(fSize);
+                fSize.Items.Add(MenuHelper.CreateMenu("10", changeFontSize));
+                fSize.Items.Add(MenuHelper.CreateMenu("12", changeFontSize));
+                fSize.Items.Add(MenuHelper.CreateMenu("14", changeFontSize));
+                fSize.Items.Add(MenuHelper.CreateMenu("16", changeFontSize));
+                fSize.Items.Add(MenuHelper.CreateMenu("18", changeFontSize));
+                fSize.Items.Add(MenuHelper.CreateMenu("20", changeFontSize));
+                cm.Items.Add(fSize);
 
                 var align = MenuHelper.CreateMenu("Text Align");
-                (align.Items as ItemCollection).Add(MenuHelper.CreateMenu("Left", TextAlign));
-                (align.Items as ItemCollection).Add(MenuHelper.CreateMenu("Center", TextAlign));
-                (align.Items as ItemCollection).Add(MenuHelper.CreateMenu("Right", TextAlign));
-                (cm.Items as ItemCollection).Add(align);
+                align.Items.Add(MenuHelper.CreateMenu("Left", TextAlign));
+                align.Items.Add(MenuHelper.CreateMenu("Center", TextAlign));
+                align.Items.Add(MenuHelper.CreateMenu("Right", TextAlign));
+                cm.Items.Add(align);
 
                 var color = MenuHelper.CreateMenu("Text Color");
-                (color.Items as ItemCollection).Add(MenuHelper.CreateMenu("Red", FontColor));
-                (color.Items as ItemCollection).Add(MenuHelper.CreateMenu("Green", FontColor));
-                (color.Items as ItemCollection).Add(MenuHelper.CreateMenu("Blue", FontColor));
-                (cm.Items as ItemCollection).Add(color);
+                color.Items.Add(MenuHelper.CreateMenu("Red", FontColor));
+                color.Items.Add(MenuHelper.CreateMenu("Green", FontColor));
+                color.Items.Add(MenuHelper.CreateMenu("Blue", FontColor));
+                cm.Items.Add(color);
 
 
-                (cm.Items as ItemCollection).Add(MenuHelper.CreateMenu("Toggle Bullets", ToggleBullets));
+                cm.Items.Add(MenuHelper.CreateMenu("Toggle Bullets", ToggleBullets));
 
-                (cm.Items as ItemCollection).Add(MenuHelper.CreateMenu("Toggle Numbers", ToggleNumbers));
+                cm.Items.Add(MenuHelper.CreateMenu("Toggle Numbers", ToggleNumbers));
 
                 var lineSpace = MenuHelper.CreateMenu("Line Spacing");
-                (lineSpace.Items as ItemCollection).Add(MenuHelper.CreateMenu("8", LineSpacing));
-                (lineSpace.Items as ItemCollection).Add(MenuHelper.CreateMenu("16", LineSpacing));
-                (lineSpace.Items as ItemCollection).Add(MenuHelper.CreateMenu("32", LineSpacing));
-                (cm.Items as ItemCollection).Add(lineSpace);
+                lineSpace.Items.Add(MenuHelper.CreateMenu("8", LineSpacing));
+                lineSpace.Items.Add(MenuHelper.CreateMenu("16", LineSpacing));
+                lineSpace.Items.Add(MenuHelper.CreateMenu("32", LineSpacing));
+                cm.Items.Add(lineSpace);
 
 
                 Login.Scale(cm);
