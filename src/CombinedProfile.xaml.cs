@@ -937,8 +937,7 @@ namespace MelvaVex
 
         BsonDocument IEmbeddedDisplayControl.GetSerializedState()
         {
-            var control = GetActiveControl();
-            return control.GetSerializedState();
+            return GetActiveControl().GetSerializedState();
         }
 
         void IEmbeddedDisplayControl.SetSerializedState(BsonDocument controlState)
@@ -1058,8 +1057,7 @@ namespace MelvaVex
 
         BsonDocument IProducesDataModelReturningAPICall.GetControlState()
         {
-            var control = GetActiveControl();
-            return control.GetSerializedState();
+            return GetActiveControl().GetSerializedState();
         }
 
         string IProducesDataModelReturningAPICall.GetDataModelRenderingControlName()

@@ -200,8 +200,7 @@ namespace MelvaVex.CustomControls
 
 		internal BsonDocument SerializeReducedConfig()
 		{
-			BsonDocument rv = new BsonDocument();
-			return rv;
+			return new BsonDocument();
 		}
 
 		/// <summary>

@@ -959,8 +959,7 @@ namespace GallaRio.BCommon
         {
             if (field.Contains("."))
             {
-                var x = field.Split(".");
-                return x[1];
+                return field.Split(".")[1];
             }
             return field;
 

@@ -268,8 +268,7 @@ namespace GallaRio.Comms
 
                             LoginSimple.Log("response:");
 
-                            BsonDocument r2 = BMongoTools.Serialize(responseIm);
-                            return r2;
+                            return BMongoTools.Serialize(responseIm);
                         }
                     }
                 }
