@@ -316,9 +316,8 @@ namespace MelvaVex
 
                         // Each entry must hold report.def; a missing key throws and the catch
                         // returns false.
-                        foreach (BsonDocument _entry in def["entries"].AsBsonArray)
+                        foreach (BsonDocument entry in def["entries"].AsBsonArray)
                         {
-                            BsonDocument entry = _entry;
                             BsonDocument breport = entry["report"].AsBsonDocument;
                             if (!breport["def"].AsBsonDocument.Contains("serializedAPI")) return false;
                         }
