@@ -893,7 +893,7 @@ namespace GallaRio.BCommon.Basic
                     // success. Any exception gives 0xFF.
                     if (!fileInfo.Exists)
                         RegA = 1;
-                    else if (fileInfo.Length != 2048)
+                    else if (fileInfo.Length != CharRom.SET_SIZE)
                         RegA = 2;
                     else if (RegA < CharRom.PredefineSets())
                         RegA = 3;
