@@ -317,7 +317,7 @@ namespace MelvaVex
 							(control as UserControl).Width = main.tabL.ActualWidth;
 							(control as UserControl).Height = main.tabL.ActualHeight;
 						}
-						IFormControl i = control as IFormControl;
+						IFormControl i = control;
 						if (i != null)
 						{
 							i.IFCSetOwner(ti);
@@ -345,7 +345,7 @@ namespace MelvaVex
 
 						ti.SetLabel(title);
 						main.tabBarR.Items.Add(ti);
-						IFormControl i = control as IFormControl;
+						IFormControl i = control;
 						if (i != null)
 						{
 							i.IFCSetOwner(ti);
@@ -456,7 +456,7 @@ namespace MelvaVex
                 if (field != null)
                 {
 
-                    RField fld = field as RField;
+                    RField fld = field;
                     RTable table = fld.table;
                     RTable primaryTable = UISystem.GetOnlyPrimaryTableJoinedToThisTable(table);
                     // The aggregate function name is the lower-cased menu header, for example
@@ -534,7 +534,7 @@ namespace MelvaVex
 
 				if (table != null)
 				{
-					RTable tbl = table as RTable;
+					RTable tbl = table;
 					// The aggregate is built against the single primary table joined to this
 					// table. When there is none, nothing happens and no message is shown.
 					RTable primaryTable = UISystem.GetOnlyPrimaryTableJoinedToThisTable( tbl);
