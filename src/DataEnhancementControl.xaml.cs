@@ -123,8 +123,8 @@ namespace MelvaVex
             // rebind rather than replacing it.
             grdSelectedFields.ItemsSource = fieldsToCopy;
 
-            // Registration happens in the constructor, is undone on Unloaded and is made again
-            // when the control is loaded again.
+            // Registration happens in the constructor and is undone on Unloaded, so the receiver
+            // is not re-registered if the control is loaded again.
             this.Unloaded += DataEnhancementControl_Unloaded;
 
             MainWindow.RegisterMessageReceiver(this as ISystemMessageReceiver);
@@ -160,14 +160,6 @@ namespace MelvaVex
         private void DataEnhancementControl_Unloaded(object sender, RoutedEventArgs e)
         {
             MainWindow.UnRegisterMessageReceiver(this as ISystemMessageReceiver);
-            this.Loaded -= DataEnhancementControl_Loaded;
-            this.Loaded += DataEnhancementControl_Loaded;
-        }
-
-        private void DataEnhancementControl_Loaded(object sender, RoutedEventArgs e)
-        {
-            this.Loaded -= DataEnhancementControl_Loaded;
-            MainWindow.RegisterMessageReceiver(this as ISystemMessageReceiver);
         }
 
         public DataEnhancementControl()

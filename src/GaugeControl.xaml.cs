@@ -444,9 +444,10 @@ namespace MelvaVex
             Task.Factory.StartNew(() =>
             {
                 System.Threading.Thread.Sleep(500);
-                // Both the universe filter and the dropped subset are passed on each run. A null
-                // droppedTargetSet means only the base statistics are meaningful.
-                AGaugeStats f = new AGaugeStats(UISystem.activeproject, fields, secondFilter != null ? TargetSet.AndCopies(universeBox.targetSet, secondFilter) : universeBox.GetTargetSetOrNull(), droppedTargetSet);
+                // The universe filter, ANDed with any secondary filter, and the dropped subset are
+                // passed on each run. A null droppedTargetSet means only the base statistics are
+                // meaningful.
+                AGaugeStats f = new AGaugeStats(UISystem.activeproject, fields, TargetSet.AndCopies(universeBox.targetSet, secondFilter), droppedTargetSet);
                 f.ExecuteOnThread((_call) =>
                 {
                     AGaugeStats call = (AGaugeStats)_call;

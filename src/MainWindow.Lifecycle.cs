@@ -429,12 +429,10 @@ namespace MelvaVex
                     pc.ProgramedDataModelsChanged();
                 }
             }
-            if (main.tabR.Children.Count > 0) {
-                foreach (object o in main.tabR.Children) {
-                    pc = o as MFProfileControl;
-                    if (pc != null) {
-                        pc.ProgramedDataModelsChanged();
-                    }
+            foreach (object o in main.tabR.Children) {
+                pc = o as MFProfileControl;
+                if (pc != null) {
+                    pc.ProgramedDataModelsChanged();
                 }
             }
         }
@@ -622,13 +620,11 @@ namespace MelvaVex
                     found = true;
                 }
             }
-            if (main.tabR.Children.Count > 0) {
-                foreach (object o in main.tabR.Children) {
-                    dac = o as DataAuditControl;
-                    if (dac != null) {
-                        dac.RefreshAudit();
-                        found = true;
-                    }
+            foreach (object o in main.tabR.Children) {
+                dac = o as DataAuditControl;
+                if (dac != null) {
+                    dac.RefreshAudit();
+                    found = true;
                 }
             }
             return found;
