@@ -243,6 +243,11 @@ namespace MelvaVex
             try
             {
                 Report r = GetAsReport();
+                if (r == null)
+                {
+                    MessageDialog.Show("Error Saving Report", "The report cannot be saved", MessageBoxButton.OK);
+                    return;
+                }
                 r.name = NameDescriptionDialog.fileName;
                 r.tags = global::BCommon.BTools.ProcessTags(d.txtTags.Text);
                 tags = r.tags;
@@ -469,6 +474,7 @@ namespace MelvaVex
         BsonDocument ICanSerializeReport.SerializeReport(int idx, string n, string d, object srcControl)
         {
             Report r = GetAsReport();
+            if (r == null) return null;
             r.name = n; r.description = d;
             return r.Serialize();
         }
@@ -547,11 +553,12 @@ namespace MelvaVex
                 // The alternate control, when set, takes all output, and funnelControl is left
                 // untouched.
                 control = alternateControl != null ? alternateControl : funnelControl;
+                // The proxy is built here, while any alternate data set is still set.
+                MelvaVex.Proxy.ATransposeView tv = (this as IProducesDataModelReturningAPICall).GetProxyObject() as Proxy.ATransposeView;
                 var task = Task.Factory.StartNew(() =>
                 {
                     // Execute blocks, which is why this runs inside the task and not on the UI
                     // thread.
-                    MelvaVex.Proxy.ATransposeView tv = (this as IProducesDataModelReturningAPICall).GetProxyObject() as Proxy.ATransposeView;
                     tv.Execute();
                     resultDataModel = tv.model;
 
@@ -888,10 +895,10 @@ namespace MelvaVex
         }
 
         /// <summary>
-        /// A null doc leaves the current setup unchanged. "table", "headers", "entries" and
-        /// "controlState" are read without a presence check; an absent key makes the BsonDocument
-        /// indexer throw, and the callers swallow that. A missing "dataSet" keeps whatever dataSet
-        /// was already held.
+        /// A null doc leaves the current setup unchanged. "table", "headers" and "entries" are read
+        /// without a presence check; an absent key makes the BsonDocument indexer throw, and the
+        /// callers swallow that. A missing "dataSet" keeps whatever dataSet was already held; a
+        /// missing "controlState" (not written when the state was null at save) leaves none.
         /// </summary>
         private void LoadFromDefinition(BsonDocument doc)
         {
@@ -904,7 +911,7 @@ namespace MelvaVex
                 {
                     dataSet = doc["dataSet"].AsBsonDocument;
                 }
-                funnelControlState = doc["controlState"].AsBsonDocument;
+                funnelControlState = doc.Contains("controlState") ? doc["controlState"].AsBsonDocument : null;
             }
         }
 
@@ -919,13 +926,18 @@ namespace MelvaVex
         }
 
         /// <summary>
-        /// Data set precedence: the secondary filter wins over the saved dataSet, and that wins
-        /// over the whole of reportTable. In the fallback, the table is added as a single "or" row.
+        /// Data set precedence: an alternate data set from CalculateWithAlternateDataSet wins over
+        /// the secondary filter, that wins over the saved dataSet, and that wins over the whole of
+        /// reportTable. In the fallback, the table is added as a single "or" row.
         /// </summary>
         Proxy.ABase IProducesDataModelReturningAPICall.GetProxyObject()
         {
             TargetSet dataSet = null;
-            if (secondFilter != null)
+            if (useAlternateDataSet && alternateDataset != null)
+            {
+                dataSet = new TargetSet(alternateDataset);
+            }
+            else if (secondFilter != null)
             {
                 // Rebuilt from its serialized form so the proxy gets its own TargetSet and not the
                 // filter object itself.
