@@ -161,10 +161,13 @@ namespace MelvaVex
             }
             try
             {
-                // GetAsReport returns null if building the definition fails. The next line then
-                // throws, and the empty catch below swallows the error, so nothing is saved and no
-                // message is shown.
+                // GetAsReport returns null if building the definition fails, and nothing is saved.
                 Report nr = GetAsReport();
+                if (nr == null)
+                {
+                    MessageDialog.Show("Error Saving Report", "The report cannot be saved", MessageBoxButton.OK);
+                    return;
+                }
                 nr.name = NameDescriptionDialog.fileName;
                 nr.tags = BTools.ProcessTags(d.txtTags.Text);
                 tags = nr.tags;
@@ -455,6 +458,7 @@ namespace MelvaVex
         BsonDocument ICanSerializeReport.SerializeReport(int idx, string n, string d, Object srcControl)
         {
             Report r = GetAsReport();
+            if (r == null) return null;
             r.name = n;
             r.description = d;
             
