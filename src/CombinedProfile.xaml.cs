@@ -560,7 +560,7 @@ namespace MelvaVex
 
         /// <summary>
         /// The alternate dataset is only held for the length of this call and is reset afterwards
-        /// even if Calculate throws. GetProxyObject does not read it.
+        /// even if Calculate throws. GetProxyObject reads it in place of the saved data set.
         /// </summary>
         void ReportRendering.CalculateWithAlternateDataSet(BsonDocument dataSet)
         {
@@ -1018,15 +1018,17 @@ namespace MelvaVex
         }
         /// <summary>
         /// Builds the calculation proxy from the current UI state. The filter passed on is the
-        /// saved data set alone, the secondary filter alone, or both joined with "and"; when
-        /// neither is set it is null and the calculation runs unfiltered.
+        /// saved data set (or the alternate one while it is in use) alone, the secondary filter
+        /// alone, or both joined with "and"; when neither is set it is null and the calculation
+        /// runs unfiltered.
         /// </summary>
         ABase IProducesDataModelReturningAPICall.GetProxyObject()
         {
             TargetSet set = null;
-            if (dataSet != null)
+            BsonDocument activeDataSet = useAlternateDataSet ? alternateDataset : dataSet;
+            if (activeDataSet != null)
             {
-                set = new TargetSet(dataSet);
+                set = new TargetSet(activeDataSet);
             }
             if (secondFilter != null)
             {
