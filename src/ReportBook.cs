@@ -303,9 +303,6 @@ namespace MelvaVex
 					entries.Add(rbEntry);
 				}
 				rbEntry.reportTypeName = reportTypeName;
-				// The name is added before the filters are read, so a failure in the filter loop
-				// leaves modelNames one item longer than the other lists.
-				rbEntry.modelNames.Add(modelName);
 				try
 				{
 					BsonArray arr = new BsonArray();
@@ -320,6 +317,9 @@ namespace MelvaVex
 						arr.Add(f);
 					}
 					rbEntry.filters.Add(arr);
+					// The name is added only once its filters are read, so a failure in the
+					// filter loop leaves the parallel lists in step.
+					rbEntry.modelNames.Add(modelName);
 				}
 				catch (Exception e)
 				{
