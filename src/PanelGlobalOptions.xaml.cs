@@ -68,14 +68,16 @@ namespace MelvaVex
             {
                 if (cboFormat.SelectedItem != null)
                 {
+                    // Double.Parse throws on empty or non-numeric text before any setting is
+                    // written; the catch below shows why and leaves the dialog open with
+                    // cancelled still true.
+                    double lowest = Double.Parse(lblowest.Text), low = Double.Parse(lblow.Text);
+                    double high = Double.Parse(lblHigh.Text), highest = Double.Parse(lblHighest.Text);
                     mmstats.globalFormat = cboFormat.SelectedItem.ToString();
-                    // Double.Parse throws on empty or non-numeric text, and the empty catch below
-                    // then leaves the dialog open with cancelled still true. Fields assigned
-                    // before the failing parse keep their new values.
-                    mmstats.globalLowest = Double.Parse(lblowest.Text);
-                    mmstats.globalLow = Double.Parse(lblow.Text);
-                    mmstats.globalHigh = Double.Parse(lblHigh.Text);
-                    mmstats.globalHighest = Double.Parse(lblHighest.Text);
+                    mmstats.globalLowest = lowest;
+                    mmstats.globalLow = low;
+                    mmstats.globalHigh = high;
+                    mmstats.globalHighest = highest;
                     // A negative SelectedIndex means no mode was picked, so it is stored as the
                     // first mode rather than -1.
                     mmstats.globalMode = Math.Max(0, cbMode.SelectedIndex);
@@ -83,7 +85,10 @@ namespace MelvaVex
                     Close();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageDialog.Show("Configuration Error " + ex.Message);
+            }
         }
     }
 }

@@ -111,6 +111,10 @@ namespace MelvaVex
                 // Save does nothing while any of them is empty.
                 if (cboTable.SelectedItem != null && cboField.SelectedItem != null && cboFormat.SelectedItem != null && cboFunction.SelectedItem != null)
                 {
+                    // The thresholds are parsed first, so a bad one throws before the entry is
+                    // touched and the catch below shows why Save did not close.
+                    double lowest = Double.Parse(lblowest.Text), low = Double.Parse(lblow.Text);
+                    double high = Double.Parse(lblHigh.Text), highest = Double.Parse(lblHighest.Text);
                     // Stored as "table.field"; the constructor only restores the combos when
                     // splitting on "." yields exactly two parts, so names containing a dot are not
                     // restored.
@@ -138,18 +142,18 @@ namespace MelvaVex
                     {
                         entry.targetSet = null;
                     }
-                    // A bad threshold throws after the field, label, format, function and filters
-                    // have already been written to the entry, and the empty catch hides it; the
-                    // entry is left partly updated with cancelled still true.
-                    entry.lowest = Double.Parse(lblowest.Text);
-                    entry.low = Double.Parse(lblow.Text);
-                    entry.high = Double.Parse(lblHigh.Text);
-                    entry.highest = Double.Parse(lblHighest.Text);
+                    entry.lowest = lowest;
+                    entry.low = low;
+                    entry.high = high;
+                    entry.highest = highest;
                     cancelled = false;
                     Close();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageDialog.Show("Configuration Error " + ex.Message);
+            }
         }
 
         private void cboTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
