@@ -47,7 +47,7 @@ namespace MelvaVex {
         }
         /// <summary>
         /// Name of the table every listed field must belong to. Empty means no table is fixed yet,
-        /// and the first dropped field or list sets it.
+        /// and the first loaded, dropped or picked field sets it.
         /// </summary>
         string usingtable = "";
         SolidColorBrush color = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#3591CF"));
@@ -71,10 +71,11 @@ namespace MelvaVex {
                 if (doc.Contains("dataSet"))
                     this.filterBox.SetDataSet(new TargetSet(doc["dataSet"].AsBsonDocument), false);
                 List<string> featuresList = BMongoTools.BsonStringArrayToList(doc, "fields");
-                // With no fields saved, the placeholder stays in the list. Note that usingtable is
-                // not set here, so the first drop after loading picks the table.
+                // With no fields saved, the placeholder stays in the list and the first drop after
+                // loading picks the table; otherwise the saved table is fixed.
                 if (featuresList.Count > 0) {
                     this.RemoveInfo();
+                    usingtable = tableName;
                     foreach (string s in featuresList) 
                         lstFields.Items.Add(tableName + "." + s);
                 }
@@ -167,14 +168,16 @@ namespace MelvaVex {
                         MessageDialog.Show("", "Dropped table does not match template table.");
                         return;
                     }
-                    // A null result means the picker was cancelled, and nothing is added. Note
-                    // that usingtable is not set from a dropped table.
+                    // A null result means the picker was cancelled, and nothing is added. The
+                    // first field added from a dropped table fixes its table.
                     List<object> found = PopupCheckList.SelectNumericFields(table, false);
                     if (found != null) //cancelled
                         foreach (RField fld in found) {
                             if (!lstFields.Items.Contains(fld.GetExtendedName())) {
                                 this.RemoveInfo();
                                 lstFields.Items.Add(fld.GetExtendedName());
+                                if (usingtable == "")
+                                    usingtable = table.name;
                             }
                         }
                 }
@@ -232,7 +235,8 @@ namespace MelvaVex {
         }
         /// <summary>
         /// Removes a single selection by index. A multi-selection is copied to a list first,
-        /// because removing items changes SelectedItems while it is being read.
+        /// because removing items changes SelectedItems while it is being read. As with Remove,
+        /// emptying the list releases the table lock and shows the placeholder again.
         /// </summary>
         private void lblDelete_MouseDown(object sender, MouseButtonEventArgs e) {
             if (lstFields.SelectedIndex < 0) return;
@@ -252,6 +256,10 @@ namespace MelvaVex {
                         lstFields.Items.Remove(item);
                     }
                 }
+            }
+            if (lstFields.Items.Count == 0) {
+                usingtable = "";
+                lstFields.Items.Add(info);
             }
         }
 
