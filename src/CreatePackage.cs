@@ -498,6 +498,16 @@ namespace MelvaVex
             bool autolock = (bool)cbAutoLock.IsChecked;
             bool createmeta = (bool)cbCreateMeta.IsChecked;
 
+            // Package All moves every table, report, template and standard report to the
+            // selected side, so the lists below hold them all.
+            if (cbPackageAll.IsChecked == true)
+            {
+                btnAllRight_Click(sender, e);
+                btnAllRightR_Click(sender, e);
+                btnAllRightT_Click(sender, e);
+                btnAllRightStd_Click(sender, e);
+            }
+
             // The selected-table list goes to the server as toHide. The three selected lists are
             // passed as the live lists behind the grids.
             API.CreatePackage(UISystem.activeproject, name, pushToRDoc, locationId, system, includeMeta, prod, autolock, createmeta, toHide,
@@ -835,7 +845,7 @@ namespace MelvaVex
 
         /// <summary>
         /// Package All disables the whole tab control, so the per-item lists and options cannot be
-        /// changed while it is ticked.
+        /// changed while it is ticked; btnCreate_Click then selects every item.
         /// </summary>
         private void cbPackageAll_Checked(object sender, RoutedEventArgs e)
         {
