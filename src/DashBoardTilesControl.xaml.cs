@@ -1868,14 +1868,13 @@ namespace MelvaVex
                             }
                         }
 
-                        // Several selected sets are joined with "or". The first set's detail
-                        // object is used as the base and changed in place, so AddTargetSet
-                        // modifies the stored set itself.
+                        // Several selected sets are joined with "or". The base is a copy of the
+                        // first set's detail, so AddTargetSet leaves the stored set unchanged.
                         if (target != null && !target.detail.IsEmpty())
                         {
                             if (appliedFilter == null)
                             {
-                                appliedFilter = target.detail;
+                                appliedFilter = new TargetSet(target.detail.Serialize());
                                 tooltip = target.name;
                             }
                             else
