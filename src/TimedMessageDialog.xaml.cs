@@ -128,6 +128,12 @@ namespace MelvaVex
             SetImageOfMessageBox(_messageBox, image);
             _messageBox.ShowDialog();
 
+            // The dialog has only OK and Cancel buttons: for a Yes/No question they answer Yes and
+            // No, and for Yes/No/Cancel the confirming button answers Yes.
+            if (button == MessageBoxButton.YesNo)
+                return _messageBox._result == MessageBoxResult.OK ? MessageBoxResult.Yes : MessageBoxResult.No;
+            if (button == MessageBoxButton.YesNoCancel && _messageBox._result == MessageBoxResult.OK)
+                return MessageBoxResult.Yes;
             return _messageBox._result;
         }
         private void SetSize()
@@ -162,7 +168,7 @@ namespace MelvaVex
         /// <summary>
         /// For OK, Cancel is collapsed and OK gets focus. For OKCancel, Cancel gets the focus, so
         /// Enter does not confirm by default. Other button sets keep both buttons visible with no
-        /// focus set.
+        /// focus set, OK labelled Yes (and Cancel No for YesNo).
         /// </summary>
         private static void SetVisibilityOfButtons(TimedMessageDialog _messageBox, MessageBoxButton button)
         {
@@ -174,6 +180,13 @@ namespace MelvaVex
                     break;
                 case MessageBoxButton.OKCancel:
                     _messageBox.btnCancel.Focus();
+                    break;
+                case MessageBoxButton.YesNo:
+                    _messageBox.btnOk.Content = "Yes";
+                    _messageBox.btnCancel.Content = "No";
+                    break;
+                case MessageBoxButton.YesNoCancel:
+                    _messageBox.btnOk.Content = "Yes";
                     break;
             }
         }
