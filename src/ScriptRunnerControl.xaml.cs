@@ -990,8 +990,8 @@ namespace MelvaVex
                         ARaw call = new ARaw(req);
                         call.ExecuteOnThread((ABase call) =>
                         {
-                            // The callback runs on the worker thread, yet writes txtError
-                            // directly; only SetBusy(false) goes through the dispatcher.
+                            // ExecuteOnThread hands the callback to the UI thread through
+                            // ABase.dispatcher (set at Login), so txtError is written directly.
                             if (call.Succeeded())
                             {
                                 txtError.Text = "Complete-OK";
